@@ -1,0 +1,36 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using NLog;
+using Strip;
+using Evvefen.Strip.Platform;
+using Evvefen.Strip.Repository;
+using Evvefen.Strip.Resources;
+using Evvefen.Strip.Resources.Strings;
+using Evvefen.Strip.Utilities;
+using Evvefen.Strip.Windows.ViewModels;
+
+namespace Evvefen.Strip.Windows.Preferences
+{
+    /// <summary>
+    /// Interaction logic for GeneralPreferences.xaml
+    /// </summary>
+    public partial class GeneralPreferences
+    {
+        public GeneralPreferences(PreferencesWindowViewModel model)
+        {
+            this.InitializeComponent();
+            // Set after InitializeComponent; the page's child controls inherit this model as their
+            // data context.
+            this.DataContext = model;
+        }
+
+        private void HelloLearnMore_OnClick(object sender, RoutedEventArgs e)
+        {
+            // On .NET Framework Process.Start uses the shell by default, so the address opens in
+            // the default browser.
+            Process.Start("http://docs.example/app/documentation/preferences/?platform=windows#general-win");
+        }
+    }
+}

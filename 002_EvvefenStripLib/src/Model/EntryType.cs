@@ -1,0 +1,11 @@
+namespace Evvefen.StripLib.Model
+{
+    /// <summary>
+    /// Distinguishes a regular entry from a note.
+    /// </summary>
+    public enum EntryType
+    {
+        Entry,
+        Note,
+    }
+}

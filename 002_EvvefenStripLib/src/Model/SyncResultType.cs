@@ -1,0 +1,13 @@
+namespace Evvefen.StripLib.Model
+{
+
+    /// <summary>
+    /// Overall outcome of a sync run.
+    /// </summary>
+    public enum SyncResultType
+    {
+        Success,
+        Error,
+        Cancel
+    }
+}

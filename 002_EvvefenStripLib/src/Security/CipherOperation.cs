@@ -1,0 +1,11 @@
+namespace Evvefen.StripLib.Security
+{
+    /// <summary>
+    /// Direction passed to ICryptoService.Cipher.
+    /// </summary>
+    public enum CipherOperation
+    {
+        Decrypt,
+        Encrypt
+    }
+}

@@ -1,0 +1,11 @@
+namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
+
+/// <summary>
+/// Active is the default value.
+/// </summary>
+public enum Status
+{
+    Active,
+    Replaced,
+    Deleted
+}

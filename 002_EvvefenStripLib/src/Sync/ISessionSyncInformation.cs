@@ -1,0 +1,10 @@
+using Evvefen.StripLib.Model;
+
+namespace Evvefen.StripLib.Sync
+{
+    public interface ISessionSyncInformation
+    {
+        SyncOperation SyncOperation { get; }
+        SyncServiceType SyncServiceType { get; }
+    }
+}
