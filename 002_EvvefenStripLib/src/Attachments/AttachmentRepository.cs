@@ -42,6 +42,14 @@ namespace Evvefen.StripLib.Attachments
         }
 
         /// <summary>
+        /// Hands the attachment to the application's unit of work; it is written on the next commit.
+        /// </summary>
+        public void Register(Attachment item)
+        {
+            DefaultUnitOfWork.Instance.Register(item);
+        }
+
+        /// <summary>
         /// Passes null for both timestamps.
         /// </summary>
         public void Save(ISQLiteTransaction transaction, Attachment item)
@@ -77,8 +85,8 @@ namespace Evvefen.StripLib.Attachments
                 }
 
                 var binary = item.Binary;
-                // Without a binary, the attachment is saved with no file data.
-                if (binary == null) return;
+                // Without a binary, or with an empty one, the attachment is saved with no file data.
+                if (binary?.data == null) return;
                 binary.attachment_id = item.id;
                 this.binaryRepository.Save(transaction, binary, createdAt, updatedAt);
             }

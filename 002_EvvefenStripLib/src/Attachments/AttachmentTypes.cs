@@ -16,6 +16,10 @@ namespace Evvefen.StripLib.Attachments
         Exclude,
         Failure,
         Exception,
-        Success
+        Success,
+        /// <summary>Same value as Exclude: the user left a file out for its size.</summary>
+        TooLarge = Exclude,
+        /// <summary>Same value as Failure, which a failed compression returns with its message.</summary>
+        CompressionFailed = Failure
     }
 }

@@ -32,8 +32,8 @@ namespace Evvefen.StripLib.Data
         public ApplicationSchemaManager(
             IApplicationContext applicationContext,
             ISQLCipherContext conn,
-            bool includeSampleDataDuringMigration,
-            bool supportsSessionCapture)
+            bool includeSampleDataDuringMigration = false,
+            bool supportsSessionCapture = false)
             : base(conn)
         {
             this.applicationContext = applicationContext;

@@ -116,7 +116,7 @@ namespace Evvefen.StripLib.Data
 				RequestSyncLock = true
 			});
 			// A null result or any status other than Success counts as a failed commit.
-			return result != null && result.Status == ResponseStatus.Success;
+			return result != null && result.Status == Sync.CodebookCloud.ResponseStatus.Success;
 		}
 
 		public override bool IsTrackingForDeletion(ModelBase item)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Sync.CodebookCloud;
 
 namespace Evvefen.StripLib.Data
 {
@@ -42,6 +43,7 @@ namespace Evvefen.StripLib.Data
         ISQLiteConnection DatabaseConnection { get; set; }
         bool      RunInTransaction(Action<ISQLiteTransaction> commands);
         Response<Maybe<long>> PerformWithSessionTracking(Func<bool> action, SessionTrackingOptions options);
+        Response<Maybe<long>> PerformWithSessionTracking<T>(Func<T> action, SessionTrackingOptions options);
         SessionSyncTrackingInfo GetLocalChangesetsTrackingInfo();
         /// <summary>
         /// Each StopSessionTracking overload, with no argument, an alias or a tracking info,

@@ -57,6 +57,14 @@ namespace Evvefen.StripLib.Data
 
         #region connection management
 
+        /// <summary>
+        /// Opens without a key, as for ":memory:".
+        /// </summary>
+        public virtual void Open(string filename)
+        {
+            Open(filename, null);
+        }
+
         public virtual void Open(string filename, string password)
         {
             lock (locker)

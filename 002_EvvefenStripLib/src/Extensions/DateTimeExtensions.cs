@@ -7,7 +7,7 @@ namespace Evvefen.StripLib.Extensions
         /// <summary>
         /// Converts milliseconds since the epoch to a DateTime of Kind Utc.
         /// </summary>
-        public static DateTime FromUnixTimeMillisecondsToUtc(long unixTimeMilliseconds)
+        public static DateTime FromUnixTimeMillisecondsToUtc(this long unixTimeMilliseconds)
         {
             var dto = DateTimeOffset.FromUnixTimeMilliseconds(unixTimeMilliseconds);
             return dto.ToUniversalTime().UtcDateTime;

@@ -9,6 +9,12 @@ namespace Evvefen.StripLib.Licensing
 		TrialInvalid,
 		TrialExpired,
 		TrialValid,
-		LicenseValid
+		LicenseValid,
+		/// <summary>
+		/// Other names of the same states, used by the desktop license window: Expired is
+		/// TrialExpired and Installed is LicenseValid (a license key is installed and valid).
+		/// </summary>
+		Expired = TrialExpired,
+		Installed = LicenseValid
 	}
 }

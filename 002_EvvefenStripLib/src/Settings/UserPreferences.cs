@@ -222,7 +222,7 @@ namespace Evvefen.StripLib.Settings
 
         public bool GetShouldNotifyWhenLocking()
         {
-            return this.registryRepository.GetValue<bool>("preference-notify-when-locking", true);
+            return this.registryRepository.GetValue("preference-notify-when-locking", true);
         }
 
         public void SetShouldNotifyWhenLocking(bool value)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using NLog;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.CustomTypes;
 using Evvefen.StripLib.Data;
 
 namespace Evvefen.StripLib.Sync
@@ -36,9 +35,14 @@ namespace Evvefen.StripLib.Sync
     private readonly string changesetsDatabaseFilename = "changesets.db";
 
     public DefaultSessionSyncRollbackService(IApplicationContext applicationContext, ISQLCipherContext dataContext)
+      : this(applicationContext, applicationContext.FileSystem, dataContext)
+    {
+    }
+
+    public DefaultSessionSyncRollbackService(IApplicationContext applicationContext, IFileSystem fileSystem, ISQLCipherContext dataContext)
     {
       this.applicationContext = applicationContext;
-      this.fileSystem = this.applicationContext.FileSystem;
+      this.fileSystem = fileSystem;
       this.dataContext = dataContext;
     }
 

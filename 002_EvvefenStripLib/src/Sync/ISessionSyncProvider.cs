@@ -27,8 +27,8 @@ namespace Evvefen.StripLib.Sync
         /// <summary>
         /// Progress is reported as a byte count through the callback.
         /// </summary>
-        Either<Error, Unit> DownloadFile(string remoteFilename, string destinationDirectory, ReportNetworkTransferProgress progressReporter);
-        Either<Error, Unit> UploadFile(string localFilepath, string destinationDirectory, ReportNetworkTransferProgress progressReporter);
+        Either<Error, Unit> DownloadFile(string remoteFilename, string destinationDirectory, ReportNetworkTransferProgress progressReporter = null);
+        Either<Error, Unit> UploadFile(string localFilepath, string destinationDirectory, ReportNetworkTransferProgress progressReporter = null);
         Either<Error, Unit> DeleteFile(string path);
         Either<Error, Unit> DeleteDirectory(string path);
     }

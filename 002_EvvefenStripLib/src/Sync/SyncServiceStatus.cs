@@ -19,6 +19,8 @@ namespace Evvefen.StripLib.Sync
         AutoSyncDisabled,
         AutoSyncEnabled,
         BeginProcessCodebookCloudLoginLink,
-        EndProcessCodebookCloudLoginLink
+        EndProcessCodebookCloudLoginLink,
+        Connected,
+        CheckingConnection
     }
 }

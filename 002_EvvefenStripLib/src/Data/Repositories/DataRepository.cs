@@ -54,7 +54,7 @@ namespace Evvefen.StripLib.Data.Repositories
 			if (orderOptions != null && orderOptions.Length > 0)
 			{
 				orderBy = "ORDER BY";
-				orderDirections = string.Join(", ", orderOptions.Select(t => t.Column + " " + (t.Direction == OrderByOption.OrderDirection.Ascending ? "ASC" : "DESC")));
+				orderDirections = string.Join(", ", orderOptions.Select(t => t.Column + " " + (t.Direction == System.ComponentModel.ListSortDirection.Ascending ? "ASC" : "DESC")));
 			}
 
 			// With no options the clause is left out, which returns the rows in whatever order the

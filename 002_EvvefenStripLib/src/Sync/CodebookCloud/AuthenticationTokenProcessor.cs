@@ -81,7 +81,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 // When the application is locked, nothing is attempted now. Each such call adds
                 // the handler to MainWindowDisplayed again.
-                if (applicationContext.LockState == ApplicationLockState.Unlocked)
+                if (applicationContext.LockState == LockState.Unlocked)
                 {
                     // Process the login token request
                     AuthenticateLoginToken();
@@ -110,7 +110,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             logger.Info("Entered DeferredLoginTokenHandler");
             // The handler is removed only after an unlocked run. While the application stays
             // locked it remains registered, so the next display of the main window tries again.
-            if (this.applicationContext.LockState == ApplicationLockState.Unlocked)
+            if (this.applicationContext.LockState == LockState.Unlocked)
             {
                 // Process the login token request
                 AuthenticateLoginToken();
@@ -163,7 +163,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                         // Only a Success status leads to the subscription refresh and the sync
                         // request. Any other status, or a null result, raises
                         // TokenAuthenticationFailed.
-                        if ((result is not null) && (result.Status == OAuthAuthenticationStatus.Success))
+                        if ((result is not null) && (result.Status == AuthenticationStatus.Authenticated))
                         {
                             // Refresh the subscription status
                             client.GetSubscriptionStatus();

@@ -744,6 +744,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                             FilenamePath = currentFilenameAndPath,
                             Client = payload.Client,
                             IsOverwrite = payload.IsOverwrite,
+                            IsConsolidation = payload.IsConsolidation,
+                            ReceivedAt = ParseReceivedAt(payload.ReceivedAt),
                             MaxCSN = payload.MaxCSN
                         };
                         files.Add(cf);
@@ -764,6 +766,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                             FilenamePath = nextFilenameAndPath,
                             Client = payload.Client,
                             IsOverwrite = payload.IsOverwrite,
+                            IsConsolidation = payload.IsConsolidation,
+                            ReceivedAt = ParseReceivedAt(payload.ReceivedAt),
                             MaxCSN = payload.MaxCSN
                         };
                         files.Add(cf);
@@ -995,6 +999,14 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
         {
             var url = new Uri(client.BaseUrl);
             return Response<string>.Success($"{url}user/manage-users");
+        }
+
+        /// <summary>
+        /// The server time is UTC; an unreadable value gives DateTime.MinValue.
+        /// </summary>
+        private static DateTime ParseReceivedAt(string receivedAt)
+        {
+            return DateTime.TryParse(receivedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var value) ? value : DateTime.MinValue;
         }
 
         /// <summary>

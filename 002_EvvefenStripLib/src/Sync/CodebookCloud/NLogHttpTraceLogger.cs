@@ -6,7 +6,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 	/// <summary>
 	/// A logger for <see cref="HttpTracer.HttpTraceHandler"/> that forwards output to <see cref="NLog.Logger"/>
 	/// </summary>
-	public class NLogHttpTraceLogger : ILogger
+	public class NLogHttpTraceLogger : HttpTracer.Logger.ILogger
 	{
 		/// <summary>
 		/// Set once in the constructor; a null logger fails only when Log is first called.

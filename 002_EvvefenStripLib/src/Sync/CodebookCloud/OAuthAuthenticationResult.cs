@@ -25,8 +25,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 		/// <summary>
 		/// Create a new unsuccessful authentication result
 		/// </summary>
-		/// <param name="error">The reason for the unsuccessful authentication</param>
-		public static OAuthAuthenticationResult Failure( string error ) => new OAuthAuthenticationResult( AuthenticationStatus.UnAuthenticated, error );
+		/// <param name="message">The reason for the unsuccessful authentication</param>
+		public static OAuthAuthenticationResult Failure( string message ) => new OAuthAuthenticationResult( AuthenticationStatus.UnAuthenticated, message );
 
 		/// <summary>
 		/// Create a new unsuccessful authentication result

@@ -1709,7 +1709,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
             // Always returns Success, whatever the HTTP status. Callers have to check
             // response.StatusCode.
-            return Response<RestResponse>.Success(response: PerformRequestWithAuthenticationRetrySupport(request));
+            return Response<RestResponse>.Success(PerformRequestWithAuthenticationRetrySupport(request));
         }
 
         /// <summary>
@@ -1933,7 +1933,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 return Response<bool>.Failure(result.Error);
             }
 
-            return Response<bool>.Success(result: true);
+            return Response<bool>.Success(true);
         }
     }
 }

@@ -2,7 +2,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 
 using System;
 using System.Text;
-using Extensions;
+using Evvefen.StripLib.Extensions;
 using Model;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;

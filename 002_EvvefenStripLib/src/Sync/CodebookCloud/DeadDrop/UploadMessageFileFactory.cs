@@ -54,7 +54,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
                 using (var databaseContext = new SQLCipherContext(databasePath, blobLiteralKey))
                 {
                     databaseContext.Open();
-                    databaseContext.MigrateSchemaIfNeeded((context) => new ApplicationSchemaManager(applicationContext, context, rekey: false, cancel: false));
+                    databaseContext.MigrateSchemaIfNeeded((context) => new ApplicationSchemaManager(applicationContext, context, false, false));
                 }
 
                 // Attaching with the same key lets plain INSERT ... SELECT move rows from the main

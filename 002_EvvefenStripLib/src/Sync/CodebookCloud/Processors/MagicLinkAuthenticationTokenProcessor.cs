@@ -57,7 +57,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Processors
                         // Authorize with the magic link token
                         var codebookCloudClient = ApplicationContext.GetApplicationService<ICodebookCloudClient>();
                         var result = codebookCloudClient?.AuthenticateWithMagicLinkToken(Token);
-                        if ((result != null) && (result.Status == OAuthAuthenticationStatus.Authenticated))
+                        if ((result != null) && (result.Status == AuthenticationStatus.Authenticated))
                         {
                             // The subscription is fetched before the sync request so the sync sees
                             // the current subscription.

@@ -6,5 +6,9 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
 public enum TrustType
 {
     Account,
-    Contact
+    Contact,
+    /// <summary>
+    /// A key the account already works with; it is trusted on insert.
+    /// </summary>
+    Worked
 }

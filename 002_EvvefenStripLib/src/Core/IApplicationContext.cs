@@ -1,0 +1,116 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Castle.MicroKernel;
+using Evvefen.StripLib.Data;
+using Evvefen.StripLib.Logging;
+using Evvefen.StripLib.Model;
+using Evvefen.StripLib.Services;
+using Evvefen.StripLib.Settings;
+using Evvefen.StripLib.Startup;
+using Evvefen.StripLib.Stats;
+using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Windows;
+
+namespace Evvefen.StripLib.Core
+{
+    /// <summary>
+    /// The running application as the library and the windows see it: folders, databases,
+    /// services, lock and sync state, and the events raised around them. The desktop App class
+    /// implements it. The service lookups are those of IApplicationServices without Initialize,
+    /// because the container is set up by the application itself, not through this context.
+    /// </summary>
+    public interface IApplicationContext : ICodebookCloud, ISync
+    {
+        T GetApplicationService<T>();
+        T GetApplicationService<T>(string argument);
+        T GetApplicationService<T>(Arguments arguments);
+        T[] GetAllApplicationServices<T>();
+
+        string ApplicationDataFolder { get; }
+        string ApplicationSyncFolder { get; }
+        string ApplicationCloudFolder { get; }
+        string ApplicationSyncBackupFolder { get; }
+        string ApplicationCodebookCloudFolder { get; }
+        string ApplicationMessagesFolder { get; }
+        string CrashFolder { get; }
+        string DatabaseFilename { get; }
+        string ChangesetsFilename { get; }
+        bool DatabaseExists { get; }
+        string Password { get; }
+        byte[] SyncKeyValue { get; set; }
+        LockState LockState { get; set; }
+        bool DebugMode { get; set; }
+        bool SyncLockHeld { get; }
+        bool PostNewInstallBackupSyncKeyPrompt { get; }
+        bool PostNewInstallManualSyncPrompt { get; }
+
+        ApplicationConfiguration ApplicationConfiguration { get; }
+        ISQLCipherContext Connection { get; }
+        ISQLCipherContext UserSettingsConnection { get; }
+        IUnitOfWorkQueue UnitOfWorkQueue { get; }
+        IRegistryRepository Registry { get; }
+        IRegistryPreferences RegistryPreferences { get; }
+        IInstallationService Installation { get; }
+        IOperatingSystemService OperatingSystem { get; }
+        IFileSystem FileSystem { get; }
+        IClock Clock { get; }
+        IDispatcher Dispatcher { get; }
+        IUpdateClient UpdateClient { get; }
+        IThemeService ThemeService { get; }
+        IWindowsHelloService WindowsHelloService { get; }
+        RollingLog RollingLog { get; }
+        TaskScheduler MainThreadScheduler { get; }
+        IWindowBuilder<DisplayConfiguration> MainWindowBuilder { get; }
+
+        /// <summary>
+        /// A delegate property, not an event: assigning it replaces every handler.
+        /// </summary>
+        EventHandler<bool> ModelUpdated { get; set; }
+
+        event EventHandler<EventArgs> ApplicationUnlocking;
+        event EventHandler<EventArgs> ApplicationLocking;
+        event EventHandler ApplicationExiting;
+        event EventHandler ApplicationThemeUpdated;
+        event EventHandler<EventArgs> ApplicationEditBeginning;
+        event EventHandler<EventArgs> ApplicationEditEnding;
+        event EventHandler MainWindowDisplayed;
+        event EventHandler<AttachmentDisplayStyle> AttachmentDisplayStyleChanged;
+        event EventHandler<bool> DebugModeChanged;
+        event EventHandler<byte[]> SyncKeyChanged;
+        event EventHandler<bool> SyncLockHeldChanged;
+        event EventHandler<string> SharedEntryDisplayRequested;
+        event EventHandler<SyncServiceType> SyncServiceChanged;
+        event EventArgHandler<SyncServiceStatus, MessageDetails> SyncServiceStatusChanged;
+        event EventHandler<UnitOfWork> CommitProcessStarting;
+        event EventHandler<UnitOfWork> CommitProcessEnding;
+
+        void RaiseApplicationLocking();
+        void RaiseApplicationEditBeginning();
+        void RaiseApplicationEditEnding();
+        void RaiseMainWindowDisplayed(object sender, EventArgs e);
+        void RaiseModelUpdated(object sender, bool requestModelReset);
+        void RaiseCommitProcessStarting(object sender, UnitOfWork work);
+        void RaiseCommitProcessEnding(object sender, UnitOfWork work);
+        void RaiseSyncServiceStatusChanged(object sender, SyncServiceStatus status, MessageDetails message = null);
+        void ApplicationSaveCompleted(object sender, CommitStats stats);
+        void RecordEvent(StatsEventPayloadAction action);
+
+        bool CreateApplicationSyncFoldersIfNecessary();
+        bool CreateChangesetsOutput(string filename, string key);
+        bool CreateCodebookMetadata(string filename, string key, Guid uuid);
+        void ValidateSyncKeyAccess();
+        void CloseDatabases();
+        Task ApplicationTerminating();
+        string Version();
+
+        void RunOnUiThread(Action action);
+        void RunOnUiThread(Action action, DispatcherPriority priority);
+        void DisplayCurrentWindow();
+        void CenterWindowOnActiveScreen(Window window);
+        void SetNotificationIconToolTip(string tooltip);
+        ImageSource GetApplicationIcon();
+    }
+}

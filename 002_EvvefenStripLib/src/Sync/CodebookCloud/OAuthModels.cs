@@ -1,0 +1,32 @@
+using Newtonsoft.Json;
+
+namespace Evvefen.StripLib.Sync.CodebookCloud
+{
+    /// <summary>
+    /// Body of a successful oauth2/token or rest/new_device_access_token response. ExpiresIn is in
+    /// seconds.
+    /// </summary>
+    public class OAuthTokenResponse
+    {
+        [JsonProperty("access_token")]
+        public string AccessToken { get; set; }
+
+        [JsonProperty("refresh_token")]
+        public string RefreshToken { get; set; }
+
+        [JsonProperty("expires_in")]
+        public double ExpiresIn { get; set; }
+
+        [JsonProperty("authorization_id")]
+        public string AuthorizationId { get; set; }
+    }
+
+    /// <summary>
+    /// OAuth error body; only the description is shown.
+    /// </summary>
+    public class OAuthError
+    {
+        [JsonProperty("error_description")]
+        public string ErrorDescription { get; set; }
+    }
+}
