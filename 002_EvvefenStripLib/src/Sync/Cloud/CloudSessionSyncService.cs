@@ -21,7 +21,13 @@ namespace Evvefen.StripLib.Sync.Cloud
         private readonly SyncConfiguration syncConfiguration;
         private readonly SyncServiceType syncServiceType;
 
+        /// <summary>
+        /// Progress the evaluator reports when it starts updating the remote.
+        /// </summary>
+        private const int FinalizingPercent = 75;
+
         private int runCount;
+        private int lastPercent;
         private SyncResult evaluatorResult;
         private ISessionSyncInformation evaluatorInformation;
 
@@ -102,6 +108,12 @@ namespace Evvefen.StripLib.Sync.Cloud
                 var evaluator = new CloudSessionSyncEvaluator(provider, applicationContext, this,
                     () => new CloudSessionSyncContext { RunCount = runCount }, syncConfiguration, syncServiceType);
                 evaluator.SyncNotification += RaiseStatusUpdate;
+                // Some failing steps end the run early without setting a result code, so the
+                // first error reported before the remote is being finalized decides the outcome of
+                // an otherwise clean run. Errors of the housekeeping after that do not undo it.
+                string firstError = null;
+                lastPercent = 0;
+                evaluator.ErrorOccurred += message => firstError = firstError ?? (lastPercent < FinalizingPercent ? message : null);
 
                 evaluatorResult = null;
                 SessionSyncResultCode resultCode;
@@ -120,6 +132,10 @@ namespace Evvefen.StripLib.Sync.Cloud
 
                 information = evaluatorInformation ?? evaluator;
                 var result = evaluatorResult ?? new SyncResult(SyncResultType.Error, Maybe<string>.Just(resultCode.ToLocalizedString()));
+                if (result.SyncResultType == SyncResultType.Success && firstError != null)
+                {
+                    result = ErrorResult(firstError);
+                }
 
                 if (resultCode == SessionSyncResultCode.Success && result.SyncResultType == SyncResultType.Success)
                 {
@@ -191,6 +207,12 @@ namespace Evvefen.StripLib.Sync.Cloud
         {
             evaluatorResult = result;
             evaluatorInformation = syncInformation;
+        }
+
+        void IProgressReporter.RaiseProgressUpdate(int percent, string message)
+        {
+            lastPercent = percent;
+            RaiseProgressUpdate(percent, message);
         }
 
         void IProgressReporter.RaiseConnect() => RaiseConnect();

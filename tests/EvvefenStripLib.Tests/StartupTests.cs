@@ -1,0 +1,57 @@
+using System.IO;
+using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Startup;
+using NLog;
+using Xunit;
+
+namespace Evvefen.StripLib.Tests
+{
+    public class StartupTests
+    {
+        [Fact]
+        public void CommandLineSetsOptionsAndTheConfigFileOverridesThem()
+        {
+            using var folder = new TempFolder();
+            var config = folder.File("codebook.config");
+            File.WriteAllText(config, "{ \"theme\": \"light\", \"no-login\": true }");
+            var context = TestContext.Create(("FileSystem", new FileSystem()));
+
+            var settings = ApplicationConfiguration.Build(context, config,
+                new[] { "--debug", "--Theme=Dark", "-codebook-cloud-url=http://127.0.0.1:5000", "--min-log-level=Warn" }, null);
+
+            Assert.True(settings.Debug);
+            Assert.Equal(ApplicationThemeType.Light, settings.Theme);
+            Assert.True(settings.NoLoginOnStartup);
+            Assert.Equal("http://127.0.0.1:5000", settings.CodebookCloudUrl);
+            Assert.Equal(LogLevel.Warn, settings.MinLogLevel);
+        }
+
+        [Fact]
+        public void BrokenConfigFileIsReportedAndBadUrlFallsBackToDefault()
+        {
+            using var folder = new TempFolder();
+            var config = folder.File("codebook.config");
+            File.WriteAllText(config, "{ not json");
+            string error = null;
+
+            var settings = ApplicationConfiguration.Build(TestContext.Create(("FileSystem", new FileSystem())), config,
+                new[] { "--codebook-cloud-url=ftp://127.0.0.1/", "--debug" }, e => error = e);
+
+            Assert.NotNull(error);
+            Assert.True(settings.Debug);
+            Assert.StartsWith("https://", settings.CodebookCloudUrl);
+        }
+
+        [Fact]
+        public void LaunchIdentifierMatchesItsKeyAndReadsTheValue()
+        {
+            // The keys App registers: token (magic-link sign-in), contactId, invitationCode.
+            var token = new LaunchIdentifier { Key = "token" };
+
+            Assert.True(token.Matches(new[] { "codebook:token=abc&source=mail" }));
+            Assert.Equal("abc", token.Value);
+            Assert.False(new LaunchIdentifier { Key = "contactId" }.Matches(new[] { "codebook:token=abc" }));
+            Assert.False(token.Matches(null));
+        }
+    }
+}
