@@ -16,7 +16,7 @@ namespace Google.Apis.Drive.v3
 {
     public class DriveService
     {
-        public const string FolderMimeType = "application/vnd.google-apps.folder";
+        internal const string FolderMimeType = "application/vnd.google-apps.folder";
 
         public DriveService(BaseClientService.Initializer initializer)
         {

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Castle.MicroKernel;
 using Evvefen.StripLib.Data;
+using Evvefen.StripLib.Licensing;
 using Evvefen.StripLib.Logging;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Services;
@@ -61,9 +62,19 @@ namespace Evvefen.StripLib.Core
         IUpdateClient UpdateClient { get; }
         IThemeService ThemeService { get; }
         IWindowsHelloService WindowsHelloService { get; }
+        ILicenseService LicenseService { get; }
         RollingLog RollingLog { get; }
         TaskScheduler MainThreadScheduler { get; }
         IWindowBuilder<DisplayConfiguration> MainWindowBuilder { get; }
+        IOperatingSystemEvents OperatingSystemEvents { get; }
+        ReleaseChannel CurrentReleaseChannel { get; set; }
+
+        /// <summary>
+        /// Members of System.Windows.Application, which the desktop App derives from.
+        /// </summary>
+        ResourceDictionary Resources { get; }
+        Window MainWindow { get; }
+        WindowCollection Windows { get; }
 
         /// <summary>
         /// A delegate property, not an event: assigning it replaces every handler.
@@ -98,6 +109,7 @@ namespace Evvefen.StripLib.Core
         void ApplicationSaveCompleted(object sender, CommitStats stats);
         void RecordEvent(StatsEventPayloadAction action);
 
+        void InitializeApplicationWith(NewInstallConfiguration configuration);
         bool CreateApplicationSyncFoldersIfNecessary();
         bool CreateChangesetsOutput(string filename, string key);
         bool CreateCodebookMetadata(string filename, string key, Guid uuid);

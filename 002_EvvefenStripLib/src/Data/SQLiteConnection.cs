@@ -15,7 +15,7 @@ namespace Evvefen.StripLib.Data
     /// Wraps one native SQLCipher handle. Every operation takes the same lock, and a closed handle
     /// is reopened from the cached filename and password when a password was given.
     /// </summary>
-    public class SQLiteConnection : ISQLiteConnection
+    public class SQLiteConnection : ISQLiteConnection, IDisposable
     {
         #region event definitions
 

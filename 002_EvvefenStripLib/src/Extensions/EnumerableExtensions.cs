@@ -8,18 +8,6 @@ namespace Evvefen.StripLib.Extensions
     public static class EnumerableExtensions
     {
         /// <summary>
-        /// Calls the action for each item in order with its zero-based position.
-        /// </summary>
-        public static void EachWithIndex<T>(this IEnumerable<T> items, Action<T, int> action)
-        {
-            var index = 0;
-            foreach (var item in items)
-            {
-                action(item, index++);
-            }
-        }
-
-        /// <summary>
         /// Removes every item that IsDuplicateOf an earlier kept item and reports each pair to the
         /// handler as (original, duplicate). The first item of a group is the original, so the
         /// list order decides which one is kept.

@@ -162,6 +162,14 @@ namespace Evvefen.StripLib.Stats
 
         // Web Link Sharing
         SharedEntry,
-        AddSharingContact
+        AddSharingContact,
+
+        // Main window list updates
+        EntriesUpdated,
+        SearchEntriesCompleted,
+        SearchCategoryCompleted,
+
+        // Migration of old cloud-sync accounts
+        CloudAccountsMigrationAttempt
     }
 }

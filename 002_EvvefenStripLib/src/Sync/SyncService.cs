@@ -85,6 +85,27 @@ namespace Evvefen.StripLib.Sync
             cancelled = false;
         }
 
+        /// <summary>
+        /// Without a sync key the user is asked to capture or import one; the dialog is built on
+        /// the UI thread.
+        /// </summary>
+        protected bool SyncKeyAvailable(Func<IWindowDialogPrompt> syncKeyCaptureWindowBuilder)
+        {
+            if (applicationContext.SyncKeyValue != null && applicationContext.SyncKeyValue.Length > 0)
+            {
+                return true;
+            }
+
+            if (syncKeyCaptureWindowBuilder == null)
+            {
+                return false;
+            }
+
+            IWindowDialogPrompt prompt = null;
+            applicationContext.RunOnUiThread(() => prompt = syncKeyCaptureWindowBuilder());
+            return prompt != null && prompt.Prompt() && applicationContext.SyncKeyValue != null && applicationContext.SyncKeyValue.Length > 0;
+        }
+
         public void RaiseProgressUpdate(int percent, string message)
         {
             ProgressUpdate?.Invoke(percent, message);

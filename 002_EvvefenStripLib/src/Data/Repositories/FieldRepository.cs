@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data.Mappers;
-using Evvefen.StripLib.Extensions;
+using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Model;
 
 namespace Evvefen.StripLib.Data.Repositories {

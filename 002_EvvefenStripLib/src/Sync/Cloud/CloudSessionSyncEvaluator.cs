@@ -760,6 +760,9 @@ namespace Evvefen.StripLib.Sync.Cloud
                         if (!ApplicationContext.FileSystem.FileExists(ApplicationContext.ChangesetsFilename))
                         {
                             ApplicationContext.CreateChangesetsOutput(ApplicationContext.ChangesetsFilename, syncContext.BlobLiteralSyncKey);
+                            // A cloud Restore or Overwrite detached and deleted it in Init; the
+                            // steps below and session tracking use it as "local" again.
+                            databaseContext.AttachSessionTrackingDatabase();
                         }
                         else
                         {

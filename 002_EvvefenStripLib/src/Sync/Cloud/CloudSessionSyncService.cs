@@ -76,7 +76,7 @@ namespace Evvefen.StripLib.Sync.Cloud
                 return ErrorResult(authentication.Error.Message);
             }
 
-            if (!SyncKeyAvailable())
+            if (!SyncKeyAvailable(syncKeyCaptureWindowBuilder))
             {
                 logger.Info("No sync key available, cancelling sync");
                 return new SyncResult(SyncResultType.Cancel);
@@ -163,27 +163,6 @@ namespace Evvefen.StripLib.Sync.Cloud
             {
                 applicationContext.ReleaseSyncLock();
             }
-        }
-
-        /// <summary>
-        /// Without a sync key the user is asked to capture or import one; the dialog is built on
-        /// the UI thread.
-        /// </summary>
-        private bool SyncKeyAvailable()
-        {
-            if (applicationContext.SyncKeyValue != null && applicationContext.SyncKeyValue.Length > 0)
-            {
-                return true;
-            }
-
-            if (syncKeyCaptureWindowBuilder == null)
-            {
-                return false;
-            }
-
-            IWindowDialogPrompt prompt = null;
-            applicationContext.RunOnUiThread(() => prompt = syncKeyCaptureWindowBuilder());
-            return prompt != null && prompt.Prompt() && applicationContext.SyncKeyValue != null && applicationContext.SyncKeyValue.Length > 0;
         }
 
         private void ReattachSessionTracking(bool wasAttached)

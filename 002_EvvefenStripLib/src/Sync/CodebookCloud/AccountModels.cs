@@ -9,6 +9,12 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
     {
         [JsonProperty("exists")]
         public bool Exists { get; set; }
+
+        /// <summary>
+        /// A pending invitation for this e-mail address, or null.
+        /// </summary>
+        [JsonProperty("invitation")]
+        public InvitationCard Invitation { get; set; }
     }
 
     /// <summary>
@@ -24,5 +30,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         [JsonProperty("recipientEmail")]
         public string RecipientEmail { get; set; }
+
+        /// <summary>
+        /// The invitation code that accepting the invitation sends with the new account.
+        /// </summary>
+        [JsonProperty("code")]
+        public string Code { get; set; }
     }
 }

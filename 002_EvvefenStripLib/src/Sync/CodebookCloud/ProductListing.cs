@@ -74,6 +74,12 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         [JsonIgnore]
         public int SavingsPercent { get; set; }
+
+        /// <summary>
+        /// What a year of this plan costs: twelve times the price of a monthly plan.
+        /// </summary>
+        [JsonIgnore]
+        public decimal YearlyPrice => Interval == PriceInterval.Month ? Price * 12 : Price;
     }
 
     /// <summary>

@@ -106,7 +106,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
     }
 
     /// <summary>
-    /// Response status
+    /// Response status, for the whole library (it also stood in Core, with the same members).
+    /// Success is 0, so a default-initialised ResponseStatus reads as Success.
     /// </summary>
     public enum ResponseStatus
     {

@@ -40,7 +40,9 @@ namespace Evvefen.StripLib.Sync.Dropbox
         {
             if (tokenAuthentication == null || !tokenAuthentication.Available())
             {
-                var authorizeUri = DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Code, AppKey, codeReceiver.RedirectUrl,
+                // The app has no secret, so the code is bound to this flow's PKCE verifier.
+                var flow = new PKCEOAuthFlow();
+                var authorizeUri = flow.GetAuthorizeUri(OAuthResponseType.Code, AppKey, codeReceiver.RedirectUrl,
                     Guid.NewGuid().ToString("N"), tokenAccessType: TokenAccessType.Offline);
                 var code = codeReceiver.Authenticate(authorizeUri.ToString());
                 if (string.IsNullOrEmpty(code))
@@ -48,7 +50,7 @@ namespace Evvefen.StripLib.Sync.Dropbox
                     throw new UnauthorizedAccessException("Dropbox sign-in was not completed");
                 }
 
-                var response = DropboxOAuth2Helper.ProcessCodeFlowAsync(code, AppKey, redirectUri: codeReceiver.RedirectUrl).GetAwaiter().GetResult();
+                var response = flow.ProcessCodeFlowAsync(code, AppKey, codeReceiver.RedirectUrl).GetAwaiter().GetResult();
                 tokenAuthentication = new CloudTokenAuthentication { AccessToken = response.AccessToken, RefreshToken = response.RefreshToken };
                 tokenHandler?.Invoke(tokenAuthentication);
             }

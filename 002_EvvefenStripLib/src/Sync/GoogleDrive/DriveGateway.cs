@@ -23,6 +23,7 @@ namespace Evvefen.StripLib.Sync.GoogleDrive
         private const string ApplicationName = "Evvefen Strip";
         private const string UserKey = "user";
         private const string RootId = "root";
+        private const string FolderMimeType = "application/vnd.google-apps.folder";
 
         private readonly RemoteServiceAccountHandler accountHandler;
         private readonly GoogleDriveAuthenticationDataStore dataStore;
@@ -66,7 +67,7 @@ namespace Evvefen.StripLib.Sync.GoogleDrive
             return item;
         }
 
-        public bool IsFolder(DriveFile item) => item.MimeType == DriveService.FolderMimeType;
+        public bool IsFolder(DriveFile item) => item.MimeType == FolderMimeType;
 
         /// <summary>
         /// Creates the folders of the path that do not exist yet and returns the last one.
@@ -79,7 +80,7 @@ namespace Evvefen.StripLib.Sync.GoogleDrive
                 folder = Child(folder.Id, name) ?? Service.Files.Create(new DriveFile
                 {
                     Name = name,
-                    MimeType = DriveService.FolderMimeType,
+                    MimeType = FolderMimeType,
                     Parents = new[] { folder.Id }
                 }).Execute();
             }

@@ -2,7 +2,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 
 using System;
 using System.Text;
-using Evvefen.StripLib.Extensions;
+using Evvefen.StripLib.Core.Extensions;
 using Model;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;

@@ -5,7 +5,7 @@ using NLog;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
-using Evvefen.StripLib.Extensions;
+using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Data;

@@ -1,0 +1,109 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Evvefen.StripLib.Data;
+using Evvefen.StripLib.Model;
+using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Sync.CodebookCloud;
+using Xunit;
+using Device = Evvefen.StripLib.Tests.SyncTests.Device;
+
+namespace Evvefen.StripLib.Tests
+{
+    /// <summary>
+    /// Dropbox and Google Drive sync through SyncServiceFactory, over the stand-ins of the two SDKs,
+    /// on the devices of SyncTests. The stand-ins' roots are static, so these tests run one at a time.
+    /// </summary>
+    public class RemoteSyncTests
+    {
+        /// <summary>
+        /// Dropbox sign-in redirects to a free port, so a parallel test holding the default one does not clash.
+        /// </summary>
+        public RemoteSyncTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            LocalServerCodeReceiver.port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+
+        [Fact]
+        public void TwoDevicesWithTheSameSyncKeySyncAnEntryThroughDropbox()
+        {
+            using var remote = new TempFolder();
+            Dropbox.Api.StandIn.Root = remote.Path;
+            AssertEntryTravels(SyncServiceType.Dropbox, remote.Path);
+        }
+
+        [Fact]
+        public void TwoDevicesWithTheSameSyncKeySyncAnEntryThroughGoogleDrive()
+        {
+            using var remote = new TempFolder();
+            Google.Apis.Drive.v3.StandIn.Root = remote.Path;
+            AssertEntryTravels(SyncServiceType.GoogleDrive, remote.Path);
+        }
+
+        [Fact]
+        public void RemoteAccountsListShowsALinkedAccountAndDropsAnUnlinkedOne()
+        {
+            using var remote = new TempFolder();
+            Dropbox.Api.StandIn.Root = remote.Path;
+            Dropbox.Api.StandIn.AccountEmail = "ann@example.org";
+            using var device = new Device(NewKey(), remote.Path);
+            var factory = new SyncServiceFactory(device.Context, device.Preferences);
+
+            Sync(device, SyncServiceType.Dropbox);
+            var linked = factory.GetAvailableRemoteServicesInformation();
+            Assert.Equal(SyncServiceType.Dropbox, Assert.Single(linked).AccountType);
+            Assert.Equal("ann@example.org", linked[0].AccountName);
+            // The saved tokens are used again: a second sync signs in without a new link.
+            var token = device.Preferences.GetDropboxToken();
+            Sync(device, SyncServiceType.Dropbox);
+            Assert.Equal(token, device.Preferences.GetDropboxToken());
+
+            // Unlinking as Preferences does (RemoveSelectedCredentials, then Save).
+            device.Preferences.Save(t =>
+            {
+                device.Preferences.SetDropboxToken("");
+                device.Preferences.SetDropboxSecret("");
+                device.Preferences.SetDropboxAccount("");
+            });
+            Assert.Empty(factory.GetAvailableRemoteServicesInformation());
+        }
+
+        private static void AssertEntryTravels(SyncServiceType service, string remote)
+        {
+            var key = NewKey();
+            using var first = new Device(key, remote);
+            using var second = new Device(key, remote);
+
+            first.Save(new Entry { name = "Bank" });
+            Sync(first, service);
+            Assert.True(File.Exists(Path.Combine(remote, "Evvefen", "Shards", "codebook-metadata.db")));
+            Sync(second, service);
+
+            Assert.NotNull(second.Entries.FindByName("Bank"));
+        }
+
+        private static byte[] NewKey()
+        {
+            var key = new SyncKey();
+            key.GenerateNewKey();
+            return key.RawValue;
+        }
+
+        /// <summary>
+        /// A sync as the main window starts one (MainWindowViewModel.CreateSyncService): Sync, no
+        /// conflict authority, no sync-key prompt.
+        /// </summary>
+        private static void Sync(Device device, SyncServiceType service)
+        {
+            DefaultUnitOfWork.Instance = new DefaultUnitOfWork(device.Context, device.Connection, device.Context.Clock);
+            SyncResult result = null;
+            var syncService = new SyncServiceFactory(device.Context, device.Preferences).CreateSyncService(service, new SyncConfiguration(), null);
+            syncService.Complete += (r, information) => result = r;
+            syncService.Listen();
+            Assert.True(result.SyncResultType == SyncResultType.Success, result.ErrorMessage.HasValue() ? result.ErrorMessage.Value : result.SyncResultType.ToString());
+        }
+    }
+}
