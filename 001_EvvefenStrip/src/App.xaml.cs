@@ -67,6 +67,16 @@ namespace Evvefen.Strip
 	    /// </summary>
 	    public IWindowsHelloService WindowsHelloService { get; private set;  } = new WindowsHelloService(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evvefen LLC", "Strip"));
 
+	    private StripLib.Licensing.ILicenseService licenseService;
+
+	    /// <summary>
+	    /// The licence state: a valid key stored for the App type under the licence provider's
+	    /// registry key, otherwise the trial kept in the registry. Built on first use, after Startup
+	    /// has created the registry and the clock.
+	    /// </summary>
+	    public StripLib.Licensing.ILicenseService LicenseService => licenseService ?? (licenseService = new LicenseService(
+		    () => new Licensing.PKIRegistryLicenseProvider().GetLicense(null, typeof(App), this, false), registry, Clock));
+
 		public virtual event PropertyChangedEventHandler PropertyChanged;
 	    /// <summary>
 	    /// A null target reports the change as coming from App.
@@ -174,7 +184,7 @@ namespace Evvefen.Strip
 
         public string CrashFolder { get; set; }
 
-		private AttachmentDisplayStyle attachmentDisplayStyle = AttachmentDisplayStyle.Icon;
+		private AttachmentDisplayStyle attachmentDisplayStyle = AttachmentDisplayStyle.ThumbnailPreview;
         public AttachmentDisplayStyle AttachmentDisplayStyle
         {
             get { return attachmentDisplayStyle; }
@@ -280,12 +290,12 @@ namespace Evvefen.Strip
         public void RaiseApplicationUnlocking()
         {
             ApplicationBeginUnlocking?.Invoke(this, EventArgs.Empty);
-            RaiseEventHandler(InvocationStyle.Sync, ApplicationUnlocking, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, ApplicationUnlocking, this, EventArgs.Empty);
         }
 
         public void RaiseApplicationLocking()
         {
-            RaiseEventHandler(InvocationStyle.Sync, ApplicationLocking, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, ApplicationLocking, this, EventArgs.Empty);
         }
 
         public event EventHandler ApplicationBeginUnlocking;
@@ -308,7 +318,7 @@ namespace Evvefen.Strip
 
         public void RaiseInvitationRequestProcessed()
         {
-            RaiseEventHandler(InvocationStyle.Sync, InvitationRequestProcessed, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, InvitationRequestProcessed, this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -356,42 +366,42 @@ namespace Evvefen.Strip
 
         public void RaiseContactsUpdated(object sender, ContactsRefreshedArgs e)
         {
-            RaiseEventHandler(InvocationStyle.Async, ContactsUpdated, sender, e);
+            RaiseEventHandler(InvocationStyle.Asynchronous, ContactsUpdated, sender, e);
         }
 
 		public void RaiseSyncPreFlightCheckFailure(object sender, MessageDetails message)
 		{
-			RaiseSyncEventHandler(InvocationStyle.Sync, SyncPreFlightCheckFailure, sender, message);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncPreFlightCheckFailure, sender, message);
 		}
 
 		public void RaiseSyncStarted(object sender, MessageDetails message)
 		{
-			RaiseSyncEventHandler(InvocationStyle.Sync, SyncStarted, sender, message);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncStarted, sender, message);
 		}
 
 		public void RaiseSyncProgressChanged(object sender, MessageDetails message)
 		{
-			RaiseSyncEventHandler(InvocationStyle.Sync, SyncProgressChanged, sender, message);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncProgressChanged, sender, message);
 		}
 
 		public void RaiseSyncSharedEntriesReceived(object sender, SharedEntryDetails details)
         {
-            RaiseSyncEventHandler(InvocationStyle.Sync, this.SyncSharedEntriesReceived, sender, details);
+            RaiseSyncEventHandler(InvocationStyle.Synchronous, this.SyncSharedEntriesReceived, sender, details);
         }
 
         public void RaiseSyncErrorOccurred(object sender, MessageDetails message)
 		{
-			RaiseSyncEventHandler(InvocationStyle.Sync, SyncErrorOccurred, sender, message);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncErrorOccurred, sender, message);
 		}
 
 		public void RaiseSyncCompleteSuccess(object sender, SyncCompleteSuccessArgs args)
 		{
-			RaiseSyncEventHandler(InvocationStyle.Sync, SyncCompleteSuccess, sender, args);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncCompleteSuccess, sender, args);
 		}
 
 		public void RaiseSyncDone(object sender, EventArgs args)
 		{
-			RaiseEventHandler(InvocationStyle.Sync, SyncDone, sender, args);
+			RaiseEventHandler(InvocationStyle.Synchronous, SyncDone, sender, args);
 		}
 
 		/// <summary>
@@ -407,7 +417,7 @@ namespace Evvefen.Strip
 
 				foreach (EventHandler<TArgs> handler in invocationList)
 				{
-					if (style == InvocationStyle.Sync)
+					if (style == InvocationStyle.Synchronous)
 					{
 						handler?.Invoke(sender, args);
 					}
@@ -425,7 +435,7 @@ namespace Evvefen.Strip
 
 				foreach (EventHandler<T> handler in invocationList)
 				{
-					if (style == InvocationStyle.Sync)
+					if (style == InvocationStyle.Synchronous)
 					{
 						handler?.Invoke(sender, args);
 					}
@@ -919,7 +929,7 @@ namespace Evvefen.Strip
         {
             if (applicationEditCount == 0)
             {
-                RaiseEventHandler(InvocationStyle.Sync, ApplicationEditBeginning, this, EventArgs.Empty);
+                RaiseEventHandler(InvocationStyle.Synchronous, ApplicationEditBeginning, this, EventArgs.Empty);
             }
 
             ++applicationEditCount;
@@ -931,23 +941,23 @@ namespace Evvefen.Strip
 
             if (applicationEditCount == 0)
             {
-                RaiseEventHandler(InvocationStyle.Sync, ApplicationEditEnding, this, EventArgs.Empty);
+                RaiseEventHandler(InvocationStyle.Synchronous, ApplicationEditEnding, this, EventArgs.Empty);
             }
         }
 
         public void RaiseSyncBeginning()
         {
-            RaiseEventHandler(InvocationStyle.Sync, SyncBeginning, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, SyncBeginning, this, EventArgs.Empty);
         }
 
         public void RaiseSyncEnded()
         {
-            RaiseEventHandler(InvocationStyle.Sync, SyncEnded, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, SyncEnded, this, EventArgs.Empty);
         }
 
         public void RaiseSyncTerminated()
         {
-            RaiseEventHandler(InvocationStyle.Sync, SyncTerminated, this, EventArgs.Empty);
+            RaiseEventHandler(InvocationStyle.Synchronous, SyncTerminated, this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -1073,8 +1083,8 @@ namespace Evvefen.Strip
 
 			InitializeLocalization(ApplicationConfiguration);
 
-			TaskRunner userPresenceUnavailableRunner = new TaskRunner(InvocationStyle.Async);
-			EventRaiser userPresenceUnavailableWriter = new EventRaiser(InvocationStyle.Async);
+			TaskRunner userPresenceUnavailableRunner = new TaskRunner(InvocationStyle.Asynchronous);
+			EventRaiser userPresenceUnavailableWriter = new EventRaiser(InvocationStyle.Asynchronous);
 			magicLinkAuthenticationTokenProcessor = new MagicLinkAuthenticationTokenProcessor(this, userPresenceUnavailableRunner, userPresenceUnavailableWriter);
 
 			ViewContactProcessor viewContactProcessor = new ViewContactProcessor(this);
@@ -1107,7 +1117,7 @@ namespace Evvefen.Strip
 
             Native.AllowSetForegroundWindow(Process.GetCurrentProcess().Id);
 
-            AttachmentDisplayStyle = AttachmentDisplayStyle.Icon;
+            AttachmentDisplayStyle = AttachmentDisplayStyle.ThumbnailPreview;
 
             // ApplicationBackupFolder ("backups") and ApplicationSyncBackupFolder ("backup") are
             // two different folders.
@@ -1263,12 +1273,12 @@ namespace Evvefen.Strip
 			logger.Debug($"StatsService enabled={StatsService.Enabled}");
 
 			StatsService.AppVersion = Version();
-            StatsService.Schema = SchemaManager.CurrentVersion.ToString();
+            StatsService.Schema = ApplicationSchemaManager.CURRENT_SCHEMA_VERSION.ToString();
             StatsService.Uid = userPreferences.InstallIdentifier;
 
             Installation = new InstallationService();
 
-            StatsService.RecordEvent(StatsEventPayloadAction.ApplicationOpened);
+            StatsService.RecordEvent(StatsEventPayloadAction.AppLaunched);
 
 			// A successful sync asks for a full model reset.
 			SyncCompleteSuccess += (s, a) => { ModelUpdated?.Invoke(s, true); };
@@ -1464,7 +1474,7 @@ namespace Evvefen.Strip
 
 	    public void RaiseModelUpdated(object sender, bool requestModelReset)
         {
-            RaiseEventHandler(InvocationStyle.Sync, ModelUpdated, sender, requestModelReset);
+            RaiseEventHandler(InvocationStyle.Synchronous, ModelUpdated, sender, requestModelReset);
         }
 
         public void SetCurrentHotKeyBinding(Key hotkey1, Key hotkey2, Key hotkey3)
@@ -1805,7 +1815,7 @@ namespace Evvefen.Strip
             {
                 SQLCipherContext context = new SQLCipherContext(filename, key);
                 context.Open();
-                context.MigrateSchemaIfNeeded(x => new CodebookMetadata(x, uuid, SchemaManager.CurrentVersion));
+                context.MigrateSchemaIfNeeded(x => new CodebookMetadata(x, uuid, ApplicationSchemaManager.CURRENT_SCHEMA_VERSION));
                 context.Close();
                 success = true;
             }
@@ -2294,7 +2304,7 @@ namespace Evvefen.Strip
 			SyncConfiguration syncConfiguration = new SyncConfiguration
 			{
 				ConflictAuthority = Maybe<ConflictAuthority>.Nothing(),
-				SyncOperation = SyncOperation.Default
+				SyncOperation = SyncOperation.Sync
 			};
 
 			RequestCodebookCloudSync(syncConfiguration);
@@ -2316,7 +2326,7 @@ namespace Evvefen.Strip
 	    public void RaiseInvitationRequestReceived(string invitationCode)
 	    {
 		    logger.Info("Application raising invitation request received event");
-			RaiseEventHandler(InvocationStyle.Sync, this.InvitationRequestReceived, this, invitationCode);
+			RaiseEventHandler(InvocationStyle.Synchronous, this.InvitationRequestReceived, this, invitationCode);
 		}
 
 	    /// <summary>
@@ -2358,7 +2368,7 @@ namespace Evvefen.Strip
 	            // Cleared only after the modal dialog returns, which makes the next request open a
 	            // new window.
 	            shareWithWindow = null;
-				RaiseEventHandler(InvocationStyle.Async, ContactsReviewCompleted, this, EventArgs.Empty);
+				RaiseEventHandler(InvocationStyle.Asynchronous, ContactsReviewCompleted, this, EventArgs.Empty);
 	            // Removes the contacts toasts from notification history once the user has reviewed
 	            // contacts.
 	            ToastNotificationManagerCompat.History.RemoveGroup("ContactsUpdated");

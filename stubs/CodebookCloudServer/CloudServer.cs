@@ -340,7 +340,7 @@ namespace CodebookCloudServer
                 headers["messagesExist"] = account.Messages.Count > 0 ? "1" : "0";
                 headers["contactsUpdated"] = account.ContactsUpdated ? "1" : "0";
                 return Results.Ok();
-            }, paid: true);
+            });
 
             MapUser(app, "PUT", "storage/codebook", (http, account, body) =>
             {
@@ -671,8 +671,8 @@ namespace CodebookCloudServer
         private delegate IResult RequestHandler(HttpContext http, Account account, JsonElement body);
 
         /// <summary>
-        /// An endpoint for the account a Bearer access token signs in; paid ones refuse unpaid
-        /// accounts with 403.
+        /// An endpoint for the account a Bearer access token signs in; paid ones (the synced data)
+        /// refuse unpaid accounts with 403.
         /// </summary>
         private static void MapUser(WebApplication app, string method, string pattern, RequestHandler handler, bool paid = false)
         {

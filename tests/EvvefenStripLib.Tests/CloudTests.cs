@@ -16,7 +16,6 @@ using Evvefen.StripLib.Startup;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
-using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
 using Newtonsoft.Json;
 using Xunit;
 using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
@@ -60,8 +59,7 @@ namespace Evvefen.StripLib.Tests
             Assert.True(device.Client.CreateAccount(email, Password, "Ann", "Lee", null).Value);
             Assert.True(device.Client.AccountExists(email).Value.Exists);
 
-            var refused = device.Client.AuthenticateWithLoginCredentials(email, "wrong password");
-            Assert.Equal(AuthenticationStatus.UnAuthenticated, refused.Status);
+            Assert.Equal(AuthenticationStatus.UnAuthenticated, device.Client.AuthenticateWithLoginCredentials(email, "wrong password").Status);
             Assert.False(device.Client.Authenticated());
 
             Assert.Equal(AuthenticationStatus.Authenticated, device.Client.AuthenticateWithLoginCredentials(email, Password).Status);
@@ -88,8 +86,8 @@ namespace Evvefen.StripLib.Tests
             Assert.False(device.Client.GetSubscriptionStatus().Value.IsCodebookCloudSyncAvailable());
             Assert.False(device.Availability.CodebookCloudSubscriptionPresent);
             Assert.Equal("Valid subscription unavailable, exiting syncing", device.Sync());
-            // The service refuses the account's storage as well.
-            Assert.Equal(HttpStatusCode.Forbidden, ((HttpError)device.Client.GetRemoteHighWaterMark().Error).StatusCode);
+            // The service refuses the account's synced data as well.
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpError)device.Client.GetChanges(0, null, Path.GetTempPath(), null).Error).StatusCode);
         }
 
         [Fact]

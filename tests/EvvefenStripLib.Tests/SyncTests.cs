@@ -149,8 +149,9 @@ namespace Evvefen.StripLib.Tests
 
                 var stranger = new PhoneSyncClient(phone.Connection, NewKey(), phone.Folder);
                 Assert.Equal(SessionSyncResultCode.AuthenticationError, stranger.Sync("127.0.0.1", port));
+                Assert.Equal(SessionSyncResultCode.Success, client.Sync("127.0.0.1", port));
                 Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Equal(SyncResultType.Error, results[1].SyncResultType);
+                Assert.Equal(2, results.Count);
             }
             finally
             {

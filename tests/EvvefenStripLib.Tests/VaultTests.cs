@@ -266,7 +266,7 @@ namespace Evvefen.StripLib.Tests
         }
 
         [Fact]
-        public void SearchFindsWhatWasAddedOnlyWithinTheChosenScope()
+        public void SearchFindsWhatWasAddedOnlyWithinTheChosenScopeAndRecentsFollowTouches()
         {
             using var vault = Vault.Setup();
             var category = new CategoryRepository(vault.Connection).FindByName(Resources.Passwords);
@@ -284,6 +284,13 @@ namespace Evvefen.StripLib.Tests
             Assert.Empty(Find("combination", SearchScope.Default));
             Assert.Equal(new[] { "Garden shed" }, Find("combination", SearchScope.Default | SearchScope.Labels));
             Assert.Empty(Find("zebra", SearchScope.Default | SearchScope.Labels));
+
+            // Recents: selecting an entry touches it (MainWindowViewModel.TrackEntryTouched).
+            var website = entries.FindByName(Resources.MyWebsite);
+            Assert.DoesNotContain(entries.GetRecentEntries(), e => e.id == website.id);
+            website.Touch();
+            Assert.True(vault.Commit(website));
+            Assert.Contains(entries.GetRecentEntries(), e => e.id == website.id);
         }
 
         private static Either<Error, Unit> Import(Vault vault, string csv)

@@ -147,7 +147,7 @@ namespace Evvefen.Strip.Services
             }
 
             // Recorded before the Hello prompt, so cancelled or failed attempts are counted too.
-            StatsService.RecordEvent(StatsEventPayloadAction.WindowsHelloCredentialCreated);
+            StatsService.RecordEvent(StatsEventPayloadAction.WindowsHelloCredentialStored);
 
             Task.Run(async () => {
                 // Register a new credential for the instance 
@@ -250,8 +250,8 @@ namespace Evvefen.Strip.Services
             // bruteforce attacks by an offline attacker
             // https://docs.microsoft.com/en-us/windows/uwp/security/keycredentialmanager#cryptographic-considerations
             byte[] buffer = null;
-            using var dw = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            using var challWriter = new Windows.Storage.Streams.DataWriter(dw);
+            using var dw = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+            using var challWriter = new global::Windows.Storage.Streams.DataWriter(dw);
             challWriter.WriteBytes(_challenge);
             // May show a Hello prompt. Any status other than Success yields null.
             var signResult = await key.RequestSignAsync(challWriter.DetachBuffer());
@@ -260,7 +260,7 @@ namespace Evvefen.Strip.Services
                 // Copies the signature out of the WinRT buffer into a managed array of the same
                 // length.
                 var result = new byte[signResult.Result.Length];
-                using var reader = Windows.Storage.Streams.DataReader.FromBuffer(signResult.Result);
+                using var reader = global::Windows.Storage.Streams.DataReader.FromBuffer(signResult.Result);
                 reader.ReadBytes(result);
                 buffer = result;
             }

@@ -4,7 +4,6 @@ using System.Windows;
 using Evvefen.Strip.Core;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Messages;
 
 namespace Evvefen.Strip.Windows
 {

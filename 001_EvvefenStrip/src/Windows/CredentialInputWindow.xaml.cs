@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Properties;
+using LibResources = Evvefen.StripLib.Properties.Resources;
 
 namespace Evvefen.Strip.Windows
 {
@@ -32,7 +32,7 @@ namespace Evvefen.Strip.Windows
                 // The field is cleared before the error is shown, because clearing raises
                 // PasswordChanged, whose handler would otherwise wipe the error text.
                 TextboxPassword.Clear();
-                ErrorMessage.Text = Resources.InvalidPassword;
+                ErrorMessage.Text = LibResources.InvalidPassword;
             };
 
             this.displayMessage = displayMessage;

@@ -1,6 +1,5 @@
 using System.Windows;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.View;
 
 namespace Evvefen.Strip.Windows
 {

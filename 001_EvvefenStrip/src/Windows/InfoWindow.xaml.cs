@@ -12,7 +12,7 @@ using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.Properties;
+using LibResources = Evvefen.StripLib.Properties.Resources;
 
 namespace Evvefen.Strip.Windows {
     /// <summary>
@@ -84,13 +84,13 @@ namespace Evvefen.Strip.Windows {
             Model.ConfirmDeleteFieldType =
                 (fieldType, fieldCount) => {
                     var name = fieldType.name;
-                    var message = string.Format(Resources.ConfirmDeleteFieldMessageTemplate, name, fieldCount);
+                    var message = string.Format(LibResources.ConfirmDeleteFieldMessageTemplate, name, fieldCount);
                     bool? confirmed =
-                        new MessageBoxDialog(Resources.ConfirmDelete, message, MessageBoxIcon.Question) {
+                        new MessageBoxDialog(LibResources.ConfirmDelete, message, MessageBoxIcon.Question) {
                             Owner = this,
                             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                            Yes = { Content = Resources.CapitalYes },
-                            No = { Content = Resources.CapitalNo },
+                            Yes = { Content = LibResources.CapitalYes },
+                            No = { Content = LibResources.CapitalNo },
                             Details = { Visibility = Visibility.Collapsed }
                         }.ShowDialog();
                     // A null result means the dialog was closed without an answer and counts as
@@ -112,7 +112,7 @@ namespace Evvefen.Strip.Windows {
                 // The entered password must match the stored one exactly, ordinal and
                 // case-sensitive.
                 bool? authorized =
-                    new CredentialInputWindow(applicationContext, Resources.PleaseEnterYourMasterPassword, Resources.MasterPasswordRequiredToViewSyncKey, (p) => string.CompareOrdinal(applicationContext.Password, p) == 0) {
+                    new CredentialInputWindow(applicationContext, LibResources.PleaseEnterYourMasterPassword, LibResources.MasterPasswordRequiredToViewSyncKey, (p) => string.CompareOrdinal(applicationContext.Password, p) == 0) {
                         Owner = this,
                         WindowStartupLocation = WindowStartupLocation.CenterOwner
                     }.ShowDialog();
@@ -204,13 +204,13 @@ namespace Evvefen.Strip.Windows {
             // then nothing happens.
             var remote = (ChangesetRemote)button.Tag;
             if (remote == null) return;
-            var message = string.Format(Resources.ConfirmDeleteRemoteChangesetMessage, remote.Name, remote.UUID);
+            var message = string.Format(LibResources.ConfirmDeleteRemoteChangesetMessage, remote.Name, remote.UUID);
             bool? confirmed =
-                new MessageBoxDialog(Resources.ConfirmDelete, message, MessageBoxIcon.Question) {
+                new MessageBoxDialog(LibResources.ConfirmDelete, message, MessageBoxIcon.Question) {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Yes = { Content = Resources.CapitalYes },
-                    No = { Content = Resources.CapitalNo },
+                    Yes = { Content = LibResources.CapitalYes },
+                    No = { Content = LibResources.CapitalNo },
                     Details = { Visibility = Visibility.Collapsed }
                 }.ShowDialog();
             if (confirmed != null && (bool)confirmed) {

@@ -3,7 +3,6 @@ using System.Windows.Documents;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.View;
 
 namespace Evvefen.Strip.Windows
 {

@@ -5,7 +5,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Input;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.View;
 
 namespace Evvefen.Strip.Windows
 {

@@ -1,17 +1,12 @@
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using NLog;
-using Evvefen.Strip.Attachments;
 using Evvefen.Strip.Commands;
-using Evvefen.Strip.Core.System;
-using Evvefen.Strip.Extensions;
-using Evvefen.Strip.Properties;
 using Evvefen.Strip.Startup;
 using Evvefen.Strip.Win32;
 using Evvefen.Strip.Windows;
 using Evvefen.Strip.Windows.Attachments;
 using Evvefen.Strip.Windows.CodebookCloud;
-using Evvefen.Strip.Windows.Formatters;
 using Evvefen.Strip.Windows.Pages;
 using Evvefen.Strip.Windows.Setup;
 using Evvefen.StripLib;
@@ -44,6 +39,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows
 {
@@ -256,7 +252,7 @@ namespace Evvefen.Strip.Windows
             EventHandler addEntry = (s, a) =>
             {
                 EntryName.Focus();
-                StatsService.RecordEvent(StatsEventPayloadAction.EntryAddBegin);
+                StatsService.RecordEvent(StatsEventPayloadAction.CreateEntry);
             };
             Model.AddEntry += addEntry;
 
@@ -358,16 +354,16 @@ namespace Evvefen.Strip.Windows
             Model.EditEntryCancelled += (s, a) => applicationContext.RunOnUiThread(() =>
             {
                 Core.AutoLock.Instance.EditEnd();
-                SetNoteEditorState(EditState.View);
+                SetNoteEditorState(EditState.ReadOnly);
             });
             Model.DisplayDatabaseInformation += InfoMenuItem_Click;
             Model.CustomizeLabels += Customize_Labels_Click;
 
-            Model.BeginSynchronization += (s, a) => SyncOperationSelected(this, SyncOperation.Pull);
+            Model.BeginSynchronization += (s, a) => SyncOperationSelected(this, SyncOperation.Sync);
             Model.SaveEntry += (s, a) => applicationContext.RunOnUiThread(() =>
             {
                 FieldList.Items.Refresh();
-                SetNoteEditorState(EditState.View);
+                SetNoteEditorState(EditState.ReadOnly);
                 ClearInNoteSearchForNonFocus();
                 Model.EntryViewSource.Refresh();
             });
@@ -600,7 +596,7 @@ namespace Evvefen.Strip.Windows
             NoteContent.LostFocus += (s, a) => a.Handled = true;
             InNoteSearch.KeyUp += (s, a) => SearchInNoteContent(a.Key);
 
-            SetNoteEditorState(EditState.View);
+            SetNoteEditorState(EditState.ReadOnly);
 
             Model.ViewSelected += (s, a) => EntryListBox.Focus();
 
@@ -670,10 +666,10 @@ namespace Evvefen.Strip.Windows
             // branch.
             Model.DeleteSyncKeyRequested += (s, a) => {
                 var learnMoreUrl = "https://www.vendor.example/codebook/documentation/delete-sync-key/";
-                StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeleteConfirmationPresented);
+                StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeletePrompt);
                 var proxyCommand = new ProxyCommand(Model.HyperlinkCommand);
                 proxyCommand.Executed += (cmd, args) =>
-                    StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeleteConfirmationLearnMore);
+                    StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeleteLearnMoreURL);
                 var confirm = new MessageBoxDialog(
                     StripLib.Properties.Resources.DeleteSyncKeyConfirmationTitle,
                     StripLib.Properties.Resources.DeleteSyncKeyConfirmationMessage,
@@ -703,7 +699,7 @@ namespace Evvefen.Strip.Windows
                     // deleted and recreated. Keep the detach before the folder deletion.
                     this.RunInBackground(() =>
                         {
-                            StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeleteConfirmationDelete);
+                            StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDeleted);
                             var db = applicationContext.Connection.DatabaseConnection;
                             var syncKeyRepository = new SyncKeyRepository(db);
                             if (syncKeyRepository.DeleteAll())
@@ -738,7 +734,7 @@ namespace Evvefen.Strip.Windows
                                 }
 
                                 applicationContext.ResetMonitorsToAvailable();
-                                applicationContext.RaiseSyncServiceStatusChanged(this, SyncServiceStatus.Offline, new MessageDetails(StripLib.Properties.Resources.PleaseSetupASyncKeyToSync, String.Empty));
+                                applicationContext.RaiseSyncServiceStatusChanged(this, SyncServiceStatus.SyncKeyNotPresent, new MessageDetails(StripLib.Properties.Resources.PleaseSetupASyncKeyToSync, String.Empty));
                             }
                         },  // On background task complete
                         () =>
@@ -790,7 +786,7 @@ namespace Evvefen.Strip.Windows
 
             if (!applicationContext.CodebookCloudAutoSyncEnabled)
             {
-                Model.ShowStatus(this, SyncServiceStatus.CodebookCloudAutoSyncDisabled,
+                Model.ShowStatus(this, SyncServiceStatus.AutoSyncDisabled,
                     new MessageDetails(StripLib.Properties.Resources.CodebookCloudAutoSyncDisabled));
             }
             // The button roles are swapped. No carries the disable action and returns true, and
@@ -825,11 +821,11 @@ namespace Evvefen.Strip.Windows
             {
                 Model.UpdateSyncInterface();
                 var status = applicationContext.CodebookCloudAutoSyncEnabled
-                    ? SyncServiceStatus.CodebookCloudAutoSyncEnabled
-                    : SyncServiceStatus.CodebookCloudAutoSyncDisabled;
+                    ? SyncServiceStatus.AutoSyncEnabled
+                    : SyncServiceStatus.AutoSyncDisabled;
 
                 var message = new MessageDetails(
-                    status == SyncServiceStatus.CodebookCloudAutoSyncEnabled
+                    status == SyncServiceStatus.AutoSyncEnabled
                         ? StripLib.Properties.Resources.CodebookCloudAutoSyncEnabled
                         : StripLib.Properties.Resources.CodebookCloudAutoSyncDisabled
                 );
@@ -1054,7 +1050,7 @@ namespace Evvefen.Strip.Windows
                     // editor back into view mode.
                     Core.AutoLock.Instance.EditEnd();
                     FieldList.Items.Refresh();
-                    SetNoteEditorState(EditState.View);
+                    SetNoteEditorState(EditState.ReadOnly);
                     Model.EntryViewSource.Refresh();
                     Model.Status = string.Empty;
                     Model.ActivityIndicatorVisibility = Visibility.Hidden;
@@ -1181,9 +1177,9 @@ namespace Evvefen.Strip.Windows
             Model.SyncCompleteSuccess += (s, a) =>
             {
                 String message = String.Empty;
-                // Pull completes silently. For any other operation except ResetSyncKey, Replace
-                // and Reset, the message stays empty.
-                if (a.SyncConfiguration.SyncOperation != SyncOperation.Pull)
+                // A plain sync completes silently; overwrite, restore and merge report their
+                // outcome.
+                if (a.SyncConfiguration.SyncOperation != SyncOperation.Sync)
                 {
                     var title = String.Format(StripLib.Properties.Resources.AdvancedOperationCompleteTemplate,
                         a.SyncConfiguration.SyncOperation.ToLocalizedString());
@@ -1192,11 +1188,11 @@ namespace Evvefen.Strip.Windows
 
                     switch(a.SyncConfiguration.SyncOperation)
                     {
-                        case SyncOperation.ResetSyncKey:
+                        case SyncOperation.Overwrite:
                             message = String.Format(StripLib.Properties.Resources.AdvancedOperationCompleteSuccessfulToCodebookCloudTemplate, a.SyncConfiguration.SyncOperation);
                             break;
-                        case SyncOperation.Replace:
-                        case SyncOperation.Reset:
+                        case SyncOperation.Restore:
+                        case SyncOperation.Merge:
                             message = String.Format(StripLib.Properties.Resources.AdvancedOperationCompleteSuccessfulWithCodebookCloudTemplate, a.SyncConfiguration.SyncOperation);
                             break;
                     }
@@ -1476,7 +1472,7 @@ namespace Evvefen.Strip.Windows
                 }
 
                 var invitationResponse = client.GetInvitationCard(invitationCode);
-                if (invitationResponse == null || invitationResponse.Status == ResponseStatus.Failed)
+                if (invitationResponse == null || invitationResponse.Status == ResponseStatus.Failure)
                 {
                     logger.Error("Failed to retrieve invitation card");
                     if (invitationResponse != null)
@@ -1530,7 +1526,7 @@ namespace Evvefen.Strip.Windows
                         string body = "I am currently logged into Codebook Cloud with an account under " +
                             currentAccountName + " and need assistance joining another account managed by " +
                             invitation.SenderName + " (" + invitation.SenderEmail + ")." +
-                            "\n\nMy invitation code is " + invitation.Code + ".";
+                            "\n\nMy invitation code is " + invitationCode + ".";
                         var contactSupport = new Hyperlink(new Run(StripLib.Properties.Resources.SupportEmailAddress ?? ""));
                         contactSupport.NavigateUri = new Uri("mailto:" + StripLib.Properties.Resources.SupportEmailAddress + "?subject=" + subject + "&body=" + body);
                         contactSupport.RequestNavigate += (source, arg) =>

@@ -285,7 +285,7 @@ namespace Evvefen.Strip.Windows
 
         private void SetNoteEditorState(EditState state)
         {
-            if (state == EditState.Editing)
+            if (state == EditState.Edit)
             {
                 NoteContent.IsReadOnly = false;
                 NoteContent.IsHitTestVisible = true;
@@ -299,7 +299,7 @@ namespace Evvefen.Strip.Windows
                     Keyboard.Focus(NoteContent);
                 }));
             }
-            else if (state == EditState.Locked)
+            else if (state == EditState.ReadOnly)
             {
                 NoteContent.IsReadOnly = true;
                 NoteContent.IsHitTestVisible = true;
@@ -375,7 +375,7 @@ namespace Evvefen.Strip.Windows
 
         private void ApplicationUnlocking(object sender, EventArgs e)
         {
-            if (Model.SyncServiceType == SyncServiceType.Network)
+            if (Model.SyncServiceType == SyncServiceType.WiFi)
             {
                 StartNetworkSyncService();
             }
@@ -390,7 +390,7 @@ namespace Evvefen.Strip.Windows
             }
 
             // Network sync is stopped on lock and started again by ApplicationUnlocking.
-            if (Model.SyncServiceType == SyncServiceType.Network)
+            if (Model.SyncServiceType == SyncServiceType.WiFi)
             {
                 StopNetworkSyncService();
             }
@@ -407,7 +407,7 @@ namespace Evvefen.Strip.Windows
             Model.TrackEntryTouched();
             Model.SaveSearchScope();
 
-            if (Model.SyncServiceType == SyncServiceType.Network)
+            if (Model.SyncServiceType == SyncServiceType.WiFi)
             {
                 StopNetworkSyncService();
             }
@@ -478,22 +478,22 @@ namespace Evvefen.Strip.Windows
 
             // The result starts as Cancel, so closing the dialog without a button is treated as
             // cancelling.
-            SyncRequestPendingState result = SyncRequestPendingState.Cancel;
+            SyncRequestPendingState result = SyncRequestPendingState.CancelSyncContinueEdit;
             confirmationWindow.Yes.Click += (s, a) =>
             {
-                result = SyncRequestPendingState.Save;
+                result = SyncRequestPendingState.SaveChangesContinueSync;
                 confirmationWindow.Close();
             };
 
             confirmationWindow.No.Click += (s, a) =>
             {
-                result = SyncRequestPendingState.Discard;
+                result = SyncRequestPendingState.DiscardChangesContinueSync;
                 confirmationWindow.Close();
             };
 
             confirmationWindow.Details.Click += (s, a) =>
             {
-                result = SyncRequestPendingState.Cancel;
+                result = SyncRequestPendingState.CancelSyncContinueEdit;
                 confirmationWindow.Close();
             };
 
@@ -509,11 +509,11 @@ namespace Evvefen.Strip.Windows
             this.SyncOverwriteMenuItem.Header = string.Format(StripLibResources.MenuSyncOverwrite, Model.SyncServiceType.ToLocalizedString());
             this.SyncMergeMenuItem.Header = string.Format(StripLibResources.MenuSyncMerge, Model.SyncServiceType.ToLocalizedString());
             // For Codebook the menu item toggles auto sync; every other type runs a one-off sync.
-            this.SyncMenuItem.Command = Model.SyncServiceType == SyncServiceType.Codebook ? Model.ToggleCodebookCloudAutoSyncCommand : Model.SyncCommand;
+            this.SyncMenuItem.Command = Model.SyncServiceType == SyncServiceType.CodebookCloud ? Model.ToggleCodebookCloudAutoSyncCommand : Model.SyncCommand;
             
             // Without Codebook authentication only the sync item is hidden; the operation menu
             // keeps its current visibility.
-            if(Model.SyncServiceType == SyncServiceType.Codebook && !Model.CodebookCloudAuthenticated)
+            if(Model.SyncServiceType == SyncServiceType.CodebookCloud && !Model.CodebookCloudAuthenticated)
             {
                 SyncMenuItem.Visibility = Visibility.Collapsed;
             }
@@ -521,14 +521,8 @@ namespace Evvefen.Strip.Windows
             {
                 this.SyncMenuItem.Visibility = Visibility.Visible;
                 this.OperationMenu.Visibility = Visibility.Visible;
-                // A local file hides both the sync item and the operation menu; network sync hides
-                // only the operations.
-                if (Model.SyncServiceType == SyncServiceType.LocalFile)
-                {
-                    // local file
-                    this.SyncMenuItem.Visibility = this.OperationMenu.Visibility =  Visibility.Collapsed;
-                }
-                if (Model.SyncServiceType == SyncServiceType.Network)
+                // Wi-Fi sync runs automatically, so it hides only the operations.
+                if (Model.SyncServiceType == SyncServiceType.WiFi)
                 {
                     // lan -> "automatic"
                     this.OperationMenu.Visibility = Visibility.Collapsed;
@@ -551,7 +545,7 @@ namespace Evvefen.Strip.Windows
         void StartNetworkSyncService()
         {
             var app = (App)Application.Current;
-            if (app.Installation.SupportSyncServiceType(SyncServiceType.Network))
+            if (app.Installation.SupportSyncServiceType(SyncServiceType.WiFi))
             {
                 // A network service that is already running is kept. Any other existing service is
                 // stopped before it is replaced.
@@ -582,8 +576,8 @@ namespace Evvefen.Strip.Windows
             var syncType = this.Model.SyncServiceType;
             Maybe<ConflictAuthority> selectedConflictAuthority = Maybe<ConflictAuthority>.Nothing();
 
-            // Upload goes ahead without any confirmation dialog.
-            if (operation != SyncOperation.Upload)
+            // A plain sync goes ahead without any confirmation dialog.
+            if (operation != SyncOperation.Sync)
             {
                 MessageBoxDialog confirmationWindow = null;
                 if (operation == SyncOperation.Restore)
@@ -596,7 +590,7 @@ namespace Evvefen.Strip.Windows
                 }
                 else if (operation == SyncOperation.Overwrite)
                 {
-                    if (Model.SyncServiceType == SyncServiceType.Codebook)
+                    if (Model.SyncServiceType == SyncServiceType.CodebookCloud)
                     {
                         confirmationTitle = StripLibResources.ConfirmOverwriteTitle;
                         confirmationHeader = string.Format(StripLibResources.ConfirmOverwriteSyncTemplate, syncType.ToLocalizedString());
@@ -654,7 +648,7 @@ namespace Evvefen.Strip.Windows
 
             if (operation == SyncOperation.Merge)
             {
-                if (Model.SyncServiceType == SyncServiceType.Codebook)
+                if (Model.SyncServiceType == SyncServiceType.CodebookCloud)
                 {
                     // For the Codebook service, a merge keeps the local copy on conflict without
                     // asking.
@@ -712,7 +706,7 @@ namespace Evvefen.Strip.Windows
                 ConflictAuthority = selectedConflictAuthority
             };
 
-            if (Model.SyncServiceType == SyncServiceType.Codebook)
+            if (Model.SyncServiceType == SyncServiceType.CodebookCloud)
             {
                 // The Codebook request is raised off the UI thread.
                 Task.Run(() =>
@@ -730,21 +724,21 @@ namespace Evvefen.Strip.Windows
         {
             var app = (App)Application.Current;
 
-            // Only Dropbox, Google and Box build a new service here. Network and Codebook return,
-            // because they are started elsewhere.
+            // Only Dropbox, Google Drive and a local folder build a new service here. Wi-Fi and
+            // Codebook return, because they are started elsewhere.
             switch (Model.SyncServiceType)
             {
                 case SyncServiceType.Dropbox:
                     this.syncService = Model.CreateSyncService(Model.SyncServiceType, configuration, this.syncKeyCaptureWindowBuilder, this);
                     break;
-                case SyncServiceType.Google:
+                case SyncServiceType.GoogleDrive:
                     this.syncService = Model.CreateSyncService(Model.SyncServiceType, configuration, this.syncKeyCaptureWindowBuilder, this);
                     break;
-                case SyncServiceType.Box:
+                case SyncServiceType.LocalFolder:
                     this.syncService = Model.CreateSyncService(Model.SyncServiceType, configuration, this.syncKeyCaptureWindowBuilder, this);
                     break;
-                case SyncServiceType.Network:
-                case SyncServiceType.Codebook:
+                case SyncServiceType.WiFi:
+                case SyncServiceType.CodebookCloud:
                     return;
             }
 

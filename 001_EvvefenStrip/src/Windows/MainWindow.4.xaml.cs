@@ -19,36 +19,23 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Castle.MicroKernel.Registration;
-using Hardcodet.Wpf.TaskbarNotification;
-using ModernWpf;
-using ModernWpf.Controls;
-using ModernWpf.Controls.Primitives;
-using ModernWpf.Media.Animation;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using NLog;
 using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
-using Evvefen.Controls;
 using Evvefen.Strip.Commands;
-using Evvefen.Strip.Configuration;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Extensions;
-using Evvefen.Strip.Resources;
 using Evvefen.Strip.Services;
-using Evvefen.Strip.Utils;
 using Evvefen.Strip.Win32;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
-using Evvefen.StripLib.Helpers;
-using Evvefen.StripLib.Io;
-using Evvefen.StripLib.Migration;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Security;
 using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Sync;
-using Evvefen.Strip.Services.Sync;
 
 namespace Evvefen.Strip.Windows
 {
@@ -153,13 +140,13 @@ namespace Evvefen.Strip.Windows
                         SyncRequestPendingState state = SyncRequestedWithPendingChanges();
                         // On cancel the check returns false and the save/reset branches below are
                         // skipped.
-                        if (state == SyncRequestPendingState.Cancel)
+                        if (state == SyncRequestPendingState.CancelSyncContinueEdit)
                         {
                             result = false;
                             resultWaiter.Set();
                         }
 
-                        if (state == SyncRequestPendingState.Save)
+                        if (state == SyncRequestPendingState.SaveChangesContinueSync)
                         {
                             // ContinueWith runs whether the save task completed or faulted, so
                             // result is true in both cases. The value written here is read after
@@ -170,7 +157,7 @@ namespace Evvefen.Strip.Windows
                                 resultWaiter.Set();
                             });
                         }
-                        else if (state == SyncRequestPendingState.Reset)
+                        else if (state == SyncRequestPendingState.DiscardChangesContinueSync)
                         {
                             Model.ResetCommand.ExecuteAsync().ContinueWith(t =>
                             {

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Windows.CodebookCloud;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Core.CrashLogCleanup;
+using static Evvefen.StripLib.Core.CrashLogCleanup;
 
 namespace Evvefen.Strip.Windows {
 	/// <summary>

@@ -4,28 +4,12 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Web;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Microsoft.Toolkit.Uwp.Notifications;
-using ModernWpf;
 using NLog;
-using Strip;
-using Telerik.Windows.Documents.Fixed;
-using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf;
-using Telerik.Windows.Documents.Fixed.Model;
-using Telerik.Windows.Controls.FixedDocumentViewer;
-using XamlAnimatedGif;
-using Evvefen.Strip.Platform;
-using Evvefen.Strip.Types;
-using Evvefen.Strip.Utilities;
 using Evvefen.Strip.Windows;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Win32;
-using Evvefen.Strip.Extensions;
-using Evvefen.Strip.Resources;
-using Evvefen.Strip.Windows.Dialogs;
-using Evvefen.Strip.Windows.ViewModels;
-using Evvefen.Strip.Resources.Strings;
 
 namespace Evvefen.Strip.Windows
 {

@@ -34,6 +34,12 @@ namespace Evvefen.Strip.Windows
 
         public MainWindowViewModel Model { get; set; } = default!;
 
+        // Positions of the pseudo categories in PseudoCategoryListBox, in the order its items are
+        // created in MainWindow_OnSourceInitialized.
+        public const int FavoritesIndex = 0;
+        public const int RecentsIndex = 1;
+        public const int HistoryIndex = 2;
+
         private readonly DisplayConfiguration configuration;
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -136,6 +142,13 @@ namespace Evvefen.Strip.Windows
         private void RunOnUiThread(DispatcherPriority priority, Action action)
         {
             Application.Current.Dispatcher.Invoke(action, priority);
+        }
+
+        private void RunInBackground(Action work, Action completed)
+        {
+            // The work runs on a worker thread; completed runs afterwards on the UI thread, also
+            // when the work threw.
+            Model.RunOnBackgroundThread((s, a) => work(), (s, a) => completed());
         }
 
         private void MainWindow_OnSourceInitialized(object? sender, EventArgs e)

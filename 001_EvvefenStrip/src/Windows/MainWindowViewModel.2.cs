@@ -4,25 +4,23 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
-using System.Web;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Newtonsoft.Json;
-using Evvefen.Strip.Asciidoc;
 using Evvefen.Strip.Core;
-using Evvefen.Strip.LicenseManager;
-using Evvefen.Strip.Markdown;
 using Evvefen.Strip.Win32;
 using Evvefen.Strip.Windows.CodebookCloud;
 using Evvefen.StripLib.Attachments;
 using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
+using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync;
@@ -30,15 +28,11 @@ using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Data;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
-using Evvefen.StripLib.Sync.Dropbox;
 using Evvefen.StripLib.Sync.GoogleDrive;
-using Evvefen.StripLib.Sync.LocalFolder;
 using Application = System.Windows.Application;
 using Category = Evvefen.StripLib.Model.Category;
 using Clipboard = System.Windows.Clipboard;
 using Cursors = System.Windows.Input.Cursors;
-using HandledEventArgs = Evvefen.StripLib.Core.HandledEventArgs;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Evvefen.Strip.Windows
 {
@@ -126,12 +120,12 @@ namespace Evvefen.Strip.Windows
             {
                 switch (status)
                 {
-                    case AuthenticationStatus.Failed:
+                    case AuthenticationStatus.UnAuthenticated:
                         StatusWithIconVisible = false;
-                        // A failed automatic sign-in only clears the authenticated flag and keeps
-                        // the saved sync service. Any other failure also resets the service to
-                        // None and saves that.
-                        if (source == AuthenticationChangeSource.FailedAutoAuthentication)
+                        // Signing out or a failed sign-in on this device only clears the
+                        // authenticated flag and keeps the saved sync service. A session the
+                        // server revoked also resets the service to None and saves that.
+                        if (source == AuthenticationChangeSource.Client)
                         {
                             CodebookCloudAuthenticated = false;
                         }
@@ -143,73 +137,15 @@ namespace Evvefen.Strip.Windows
                         }
 
                         break;
-                    case AuthenticationStatus.InvalidToken:
-                        SyncServiceType = SyncServiceType.None;
-                        _userPreferences.SetSyncServiceType(SyncServiceType);
-                        CodebookCloudAuthenticated = false;
-                        break;
-                    case AuthenticationStatus.Revoked:
-                        SyncServiceType = SyncServiceType.None;
-                        _userPreferences.SetSyncServiceType(SyncServiceType);
-                        CodebookCloudAuthenticated = false;
-                        break;
-                    case AuthenticationStatus.TierChange:
-                        // Auto-sync will cease to function automatically, but
-                        // we want to alert the user to allow for immediate manual sync
-                        // and explanation.
-                        SyncServiceType = SyncServiceType.None;
-                        // We don't save this preference just yet, as it would cause the trial
-                        // activation process to not work properly, because the GUI uses preference
-                        // settings to show the proper icon.
-
-                        break;
                     case AuthenticationStatus.Authenticated:
                         StatusWithIconVisible = false;
-                        codebookCloudClient.VerifyAccount();
                         SyncServiceType = SyncServiceType.CodebookCloud;
                         _userPreferences.SetSyncServiceType(SyncServiceType);
-                        if (source != AuthenticationChangeSource.AutoAuthentication)
-                        {
-                            // Only set this on startup if the registry key isn't present.  On all
-                            // successive startups, this property will get set to the value of the
-                            // registry key.
-                            codebookCloudClient.Auto = true;
-                        }
 
                         // Counts as authenticated only when a sync key is present as well as a
                         // client session.
                         CodebookCloudAuthenticated =
                             ApplicationContext.SyncKeyValue != null && codebookCloudClient.Authenticated();
-                        break;
-                    case AuthenticationStatus.Timeout:
-                        StatusWithIconVisible = false;
-                        // An abandoned attempt only clears the flag. A timeout at startup also
-                        // resets and saves the service as None. Timeouts from any other source
-                        // change nothing here.
-                        if (source == AuthenticationChangeSource.AbandonedAuthenticationAttempt)
-                        {
-                            CodebookCloudAuthenticated = false;
-                        }
-                        else
-                        {
-                            if (source == AuthenticationChangeSource.ApplicationStartup)
-                            {
-                                SyncServiceType = SyncServiceType.None;
-                                _userPreferences.SetSyncServiceType(SyncServiceType);
-                                CodebookCloudAuthenticated = false;
-                            }
-                        }
-
-                        break;
-                    case AuthenticationStatus.InProgress:
-                        StatusWithIconVisible = true;
-                        // Automatic sign-in in progress leaves the service type untouched. Only
-                        // user-started sign-in switches it to CodebookCloud early.
-                        if (source != AuthenticationChangeSource.AutoAuthentication) SyncServiceType = SyncServiceType.CodebookCloud;
-                        break;
-                    case AuthenticationStatus.Canceled:
-                        StatusWithIconVisible = false;
-                        Status = string.Empty;
                         break;
                     default:
                         // Any status not listed throws.
@@ -219,117 +155,28 @@ namespace Evvefen.Strip.Windows
 
             codebookCloudClient.AuthenticationCompleted += (sender, result) =>
             {
-                ApplicationContext.RunOnUiThread(delegate
+                // A device signed in to an account but holding no sync key yet needs one before
+                // it can sync, so the sync key setup is offered. When trial activation occurs the
+                // license window is showing and this is left to it.
+                if (result.Status == AuthenticationStatus.Authenticated && IsDeviceWithoutSyncKey())
                 {
-                    string emailAddress;
-                    if (result.IdToken != null)
+                    ApplicationContext.RunOnUiThread(() =>
                     {
-                        emailAddress = result.IdToken.EmailAddress;
-                    }
-                    else
-                    {
-                        // Falls back to the identity token claims. SingleOrDefault throws if more
-                        // than one "email_address" claim is present, and a missing claim yields an
-                        // empty string.
-                        emailAddress = result.IdentityTokenClaims.Claims
-                                            .SingleOrDefault(claim => claim.Item1.CompareTo("email_address") == 0)?.Item2 ??
-                                       string.Empty;
-                    }
-
-                    if (string.IsNullOrEmpty(emailAddress))
-                    {
-                        // Logged with the detail text, then a modal dialog is shown.
-                        // UserEmailIdentity is left unchanged.
-                        var error = GetString("CannotDetermineCbcUserIdentity_DetailMessage");
-                        var ex = new Exception(error);
-
-                        ApplicationContext.LogException("Error", error, ex);
-
-                        var dialog = new ErrorDialog(
-                            GetString("CannotDetermineEmailIdentity_SummaryMessage"),
-                            GetString("CannotDetermineEmailIdentity_DetailMessage"), string.Empty)
-                        {
-                            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                            Owner = Application.Current.MainWindow
-                        };
-
-                        dialog.ShowDialog();
-
-                        return;
-                    }
-
-                    // Set before the required-operation switch so registration and key creation
-                    // run under this identity.
-                    ApplicationContext.UserEmailIdentity = emailAddress;
-
-                    // If the enciphermentPublicKey is not populated, this indicates
-                    // that the account isn't configured and a registration of the
-                    // enclipherment key happens at this point and the user needs to choose
-                    // a password to protect his sync key
-                    switch (result.TokenAuthenticationUserRequiredOperation)
-                    {
-                        case TokenAuthenticationUserRequiredOperation.AccountRegistration:
+                        if (!IsDisplayingLicenseActivationFrame)
                         {
                             PerformAccountRegistration();
                         }
-                            break;
-                        case TokenAuthenticationUserRequiredOperation.None:
-                        {
-                            // When trial activation occurs, this event isn't raised, as we'll be in the process of
-                            // activating one of our specific licenses.
-                            if (IsDeviceWithoutSyncKey() &&
-                                !IsDisplayingLicenseActivationFrame)
-                            {
-                                ConfigureContributorSelfAssessmentPrompt(perform =>
-                                {
-                                    if (perform)
-                                    {
-                                        var client = ContributorSelfAssessmentService.BuildClient();
-                                        client.PerformContributorSelfAssessment();
-                                        HealthResultsVisibility = Visibility.Visible;
-                                        HealthService = client.HealthService;
-                                    }
-                                });
-                                // Do not attempt a resync, this scenario is most likely one where the account has
-                                // been migrated to another KDF Algorith, so we simply download the sync key for 
-                                // the device, and ask for the CBC account password in order to prime the pump.
-                                if (Application.Current.MainWindow != null)
-                                    Application.Current.MainWindow.Activate();
-                            }
-                        }
-                            break;
-                        case TokenAuthenticationUserRequiredOperation.MessagingKeyRegistration:
-                        {
-                            // Key creation needs the main window. Without it the user only gets a
-                            // message box.
-                            if (MainWindow == null)
-                            {
-                                MessageBox.Show("The main window must be open to create a password");
-                            }
-                            else
-                            {
-                                MainWindow.PerformMessagingKeyCreationProcess();
-                            }
-                        }
-                            break;
-                        // A null required operation throws from inside the UI-thread delegate.
-                        case null:
-                            throw new ArgumentOutOfRangeException();
-                    }
-                });
+                    });
+                }
 
-                // All settings must be complete and available at this point, so there's no reason to do the
-                // following in another thread -- it isn't necessary and will only lead to UI locking after CBC
-                // token authentication has completed successfully.
+                // The sharing contacts are refreshed once the sign-in has completed.
                 LoadContactsListAsync(null);
             };
 
             ApplicationContext.SyncKeyChanged += (sender, syncKey) =>
             {
-                if (syncKey != null && (SyncServiceType == SyncServiceType.LocalFolder) | 
-                    (codebookCloudClient.Authenticated() && codebookCloudClient.Auto))
-                    if (ApplicationContext.SyncManager != null)
-                        ApplicationContext.SyncManager.RequestSync("SyncKeyChanged");
+                if (syncKey != null && codebookCloudClient.Authenticated() && ApplicationContext.CodebookCloudAutoSyncEnabled)
+                    ApplicationContext.RequestCodebookCloudSync();
             };
 
             ApplicationContext.SyncStarted += (sender, message) =>
@@ -341,7 +188,7 @@ namespace Evvefen.Strip.Windows
                 // this case, we wait until we have made progress in order to show the message.
                 if (ActivityIndicatorVisibility != Visibility.Visible)
                 {
-                    ShowStatus(this, SyncServiceStatus.Started, message);
+                    ShowStatus(this, SyncServiceStatus.SyncStarted, message);
                 }
             };
 
@@ -349,7 +196,7 @@ namespace Evvefen.Strip.Windows
             {
                 if (SyncServiceType == SyncServiceType.None) return;
 
-                ShowStatus(this, SyncServiceStatus.Progress, message);
+                ShowStatus(this, SyncServiceStatus.InProgress, message);
             };
 
             ApplicationContext.SyncErrorOccurred += (sender, message) =>
@@ -358,7 +205,7 @@ namespace Evvefen.Strip.Windows
 
                 // Connection-unavailable errors are neither stored nor shown. The match is on
                 // message text, so it depends on that exact wording.
-                if (message.Value.Contains("Internet connection is unavailable")) return;
+                if (message.Message?.Contains("Internet connection is unavailable") == true) return;
 
                 StoreCodebookCloudError(ApplicationContext, message);
 
@@ -369,73 +216,14 @@ namespace Evvefen.Strip.Windows
             {
                 if (SyncServiceType == SyncServiceType.None) return;
 
-                // No-change results are reported with the fixed response text.
-                if (e.ResponseStatus == CodebookCloudSyncResult.SuccessNoChange)
+                // The application raises ModelUpdated for every completed sync, which reloads the
+                // lists; here the status bar and the window's completion message are updated, on
+                // the UI thread since the sync reports from its own.
+                ApplicationContext.RunOnUiThread(() =>
                 {
-                    ShowStatus(this, SyncServiceStatus.Complete, CodebookCloudManager.NoChangesReceivedResponse);
-                }
-                else if (e.MessageCountProcessed > 0)
-                {
-                    // Builds a summary such as 3 messages with DaoCountProcessed {2, 1}, giving "3
-                    // Messages Received: 2 Entries: 1 FieldType". Only indexes 0 and 1 have
-                    // labels. The plural is used only for counts above 1, so 0 reads "0 Entry".
-                    var message = $"{e.MessageCountProcessed} Messages Received";
-                    if (e.DaoCountProcessed != null)
-                        for (var i = 0; i < e.DaoCountProcessed.Length; i++)
-                        {
-                            message += ": ";
-                            switch (i)
-                            {
-                                // Entry Count
-                                case 0:
-                                {
-                                    message += e.DaoCountProcessed[i] + (e.DaoCountProcessed[i] > 1
-                                        ? " Entries"
-                                        : " Entry");
-                                }
-                                    break;
-                                // FieldType Count
-                                case 1:
-                                {
-                                    message += e.DaoCountProcessed[i] + (e.DaoCountProcessed[i] > 1
-                                        ? " FieldTypes"
-                                        : " FieldType");
-                                }
-                                    break;
-                            }
-                        }
-
-                    ShowStatus(this, SyncServiceStatus.Complete, message);
-
-                    ApplicationContext.StatusBarUpdateTimer.Stop();
-                    // Local-folder and Google Drive syncs rebuild the whole model through Reset on
-                    // the UI thread, and the registry flag records that an update is pending. The
-                    // InsideReset check stops a sync that completes during Reset from starting a
-                    // nested Reset. Other services only raise ModelUpdated.
-                    if ((SyncServiceType == SyncServiceType.LocalFolder || SyncServiceType == SyncServiceType.GoogleDrive) && InsideReset == false)
-                    {
-                        ApplicationContext.RegistryPreferences.SetSyncModelUpdateNeeded(true);
-                        ApplicationContext.RunOnUiThread(Reset);
-                    }
-                    else
-                    {
-                        ModelUpdated(this, true);
-                        NotifyPropertyChanged();
-                    }
-                }
-                else
-                {
-                    // Only show the message when complete and no messages need to be received, otherwise, it will obscure what's going on.
-                    if (e.ResponseStatus == CodebookCloudSyncResult.SuccessNoChange)
-                    {
-                        ShowStatus(this, SyncServiceStatus.Complete, GetString("SyncCompleteMessage"));
-
-                        // The configured value is in seconds.
-                        ApplicationContext.RemoteStateChangeProcessTimer.Interval =
-                            TimeSpan.FromSeconds(configuration.GetLong("SyncCompleteResetInterval"));
-                        ApplicationContext.RemoteStateChangeProcessTimerElapsedWithoutChange = true;
-                    }
-                }
+                    ShowStatus(this, SyncServiceStatus.SyncCompleted, new MessageDetails(e.Message, e.Details));
+                    SyncCompleteSuccess?.Invoke(sender, e);
+                }, DispatcherPriority.Send);
             };
 
             ApplicationContext.TokenAuthenticationProcessBeginning += (sender, message) =>
@@ -444,7 +232,7 @@ namespace Evvefen.Strip.Windows
                 // CBC.
                 if (SyncServiceType != SyncServiceType.CodebookCloud) return;
 
-                ShowStatus(this, SyncServiceStatus.Started, message);
+                ShowStatus(this, SyncServiceStatus.SyncStarted, message);
             };
 
             ApplicationContext.TokenAuthenticationProcessEnded += (sender, message) =>
@@ -453,27 +241,19 @@ namespace Evvefen.Strip.Windows
 
                 // The same message is shown as an error or as completion depending on whether sync
                 // is ready.
-                if (!ApplicationContext.IsSyncReady())
+                if (!ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud())
                     ShowStatus(this, SyncServiceStatus.Error, message);
                 else
-                    ShowStatus(this, SyncServiceStatus.Complete, message);
+                    ShowStatus(this, SyncServiceStatus.SyncCompleted, message);
             };
 
             ApplicationContext.CodebookCloudAutoSyncToggled += (sender, auto) =>
             {
-                if (codebookCloudClient.Authenticated() && ApplicationContext.SyncKeyValue != null)
+                // Turning auto-sync on catches up with the account at once; with it off no sync
+                // is requested.
+                if (auto && codebookCloudClient.Authenticated() && ApplicationContext.SyncKeyValue != null)
                 {
-                    if (!auto)
-                    {
-                        // Marks the current sync-check request as auto-sync off before the sync
-                        // below is requested, so that request runs with auto-sync recorded as off.
-                        codebookCloudClient.CurrentSyncCheckRequest()
-                            .Result = SyncCheckPreExecutionResult.AutoSyncOff;
-                    }
-
-                    if (ApplicationContext.SyncManager != null)
-                        ApplicationContext.SyncManager.RequestSync(
-                            "RestoreInProgress");
+                    ApplicationContext.RequestCodebookCloudSync();
                 }
             };
 
@@ -483,8 +263,8 @@ namespace Evvefen.Strip.Windows
 
                 // Do not display this error. This is a request to reauth with dropbox, and not relevant to the user.
                 if (SyncServiceType == SyncServiceType.Dropbox &&
-                    message.Value.Contains(
-                        "The Dropbox authentication state has been verified, but must be resynchronized"))
+                    message.Message?.Contains(
+                        "The Dropbox authentication state has been verified, but must be resynchronized") == true)
                     return;
 
                 ShowStatus(this, SyncServiceStatus.Error, message);
@@ -525,87 +305,86 @@ namespace Evvefen.Strip.Windows
             // WireUp Event Handlers
             EditEntryCancelled += delegate
             {
-                // Delete entries which do not have an id if they are newly created and not persisted.
-                var currentEntry = (Entry)EntryViewSource.CurrentItem;
-                // An entry with no id was never persisted, so cancelling the edit just drops it
-                // from the list.
-                if (currentEntry?.id == null)
-                    Entries.Remove(currentEntry);
-
-                // Categories with no identifiers should just be removed from the list.  This group is categories
-                // which are newly added for the purposes of collecting initial data.
-                if (Categories != null)
+                // Raised from the reset command's worker thread; the lists are bound, so they
+                // change on the UI thread.
+                ApplicationContext.RunOnUiThread(() =>
                 {
-                    // Copied to an array so Categories can be changed while looping.
-                    var categoriesNotPersisted = Categories.Where(category => category.id == null).ToArray();
+                    // Pending unit-of-work changes are discarded; the reload below reverts what
+                    // the edit changed in memory.
+                    DefaultUnitOfWork.Instance.Reset();
 
-                    foreach (var category in categoriesNotPersisted)
-                        Categories.Remove(category);
-                }
+                    // Delete entries which do not have an id if they are newly created and not persisted.
+                    var currentEntry = (Entry)EntryViewSource.CurrentItem;
+                    // An entry with no id was never persisted, so cancelling the edit just drops it
+                    // from the list.
+                    if (currentEntry != null && currentEntry.id == null)
+                        Entries.Remove(currentEntry);
+
+                    // Categories with no identifiers should just be removed from the list.  This group is categories
+                    // which are newly added for the purposes of collecting initial data.
+                    if (Categories != null)
+                    {
+                        // Copied to an array so Categories can be changed while looping.
+                        var categoriesNotPersisted = Categories.Where(category => category.id == null).ToArray();
+
+                        foreach (var category in categoriesNotPersisted)
+                            Categories.Remove(category);
+                    }
+
+                    ApplicationContext.RaiseModelUpdated(this, true);
+                    StatsService.RecordEvent(StatsEventPayloadAction.EditEntryCancelChanges);
+                    CancelEditCompleted?.Invoke(this, EventArgs.Empty);
+                });
             };
 
-            SaveEntry += delegate { ApplicationContext.Connection.Commit(); };
-
-            ToggleFavoriteEntry += delegate(object o, IList e)
+            SaveEntry += delegate
             {
-                // All toggled entries are registered in one unit of work and committed together.
-                var entries = e.Cast<Entry>().ToList();
-                var unitOfWork = new UnitOfWork(ApplicationContext, ApplicationContext.Connection,
-                    ApplicationContext.Clock);
-                foreach (var entry in entries)
+                ApplicationContext.RunOnUiThread(() => SaveStarted?.Invoke(this, new LongRunningOperationArgs
                 {
-                    entry.is_favorite = !entry.is_favorite;
-                    unitOfWork.Register(entry);
+                    Title = Resources.Saving,
+                    ConcurrentEditsAllowed = false
+                }));
+
+                // ContinueWith runs on the main thread scheduler after Commit finishes, whether it
+                // completed or faulted, so SaveEnded and the model update always follow the commit.
+                DefaultUnitOfWork.Instance.Commit().ContinueWith(t =>
+                {
+                    // The selection is registered again after the commit, so that later edits
+                    // are tracked by the unit of work.
+                    DefaultUnitOfWork.Instance.Register(SelectedEntry);
+                    DefaultUnitOfWork.Instance.Register(SelectedField);
+                    SelectedEntryId = SelectedEntry?.id;
+                    StatsService.RecordEvent(StatsEventPayloadAction.EditEntrySaveChanges);
+                    SaveEnded?.Invoke(this, EventArgs.Empty);
+                    ApplicationContext.RaiseModelUpdated(this, false);
+                    CommandManager.InvalidateRequerySuggested();
+                }, ApplicationContext.MainThreadScheduler);
+            };
+
+            ToggleFavoriteEntry += delegate
+            {
+                // The command registered the toggled entries. Outside edit mode they are committed
+                // at once; in edit mode they are stored with the next save.
+                if (!AllowEdit)
+                {
+                    DefaultUnitOfWork.Instance.Commit().ContinueWith(t => ApplicationContext.RaiseModelUpdated(this, false),
+                        ApplicationContext.MainThreadScheduler);
                 }
 
-                ApplicationContext.Connection.Commit(unitOfWork);
+                StatsService.RecordEvent(StatsEventPayloadAction.EntryFavoriteToggled);
             };
 
             SelectedEntryChanged += delegate(object o, Entry e)
             {
-                if (e == null) return;
+                // Selecting an entry touches it, which orders the recents list and reselects it
+                // after a restart; edits and resets leave the touch to the save.
+                if (e == null || AllowEdit || InsideReset) return;
 
-                // Stored in the registry so the same entry can be reselected after a restart.
-                ApplicationContext.RegistryPreferences.SetCurrentStateEntryId(e.id);
+                // Under search sort, selecting the first result does not count as touching the
+                // entry.
+                if (EntrySort == EntrySortType.Search && Entries != null && Entries.IndexOf(e) == 0) return;
 
-                // The entry id is persisted even while editing, but the last-touched flags are
-                // left alone during edits.
-                if (AllowEdit) return;
-
-                var lastTouchedEntry = entryRepository.GetLastTouched();
-                // The previous last-touched entry is cleared only when the newly selected id
-                // differs from the view's current item. Entry ids are compared ordinally.
-                if (lastTouchedEntry != null && string.CompareOrdinal(e.id,
-                        ((ModelBase)((Entry)EntryViewSource.CurrentItem)).id) != 0)
-                {
-                    var currentLastTouched = lastTouchedEntry;
-                    var unitOfWork = new UnitOfWork(ApplicationContext, ApplicationContext.Connection,
-                        ApplicationContext.Clock);
-                    currentLastTouched.last_touched = false;
-                    unitOfWork.Register(lastTouchedEntry);
-                    ApplicationContext.Connection.Commit(unitOfWork);
-                }
-
-                var entry = entryRepository.FirstOrDefault(currentEntry => currentEntry.id.Equals(e.id));
-
-                if (entry != null)
-                {
-                    // Already marked, so no write is needed.
-                    if (entry.last_touched) return;
-
-                    entry.last_touched = true;
-
-                    var unitOfWork = new UnitOfWork(ApplicationContext, ApplicationContext.Connection,
-                        ApplicationContext.Clock);
-                    unitOfWork.Register(entry);
-                    ApplicationContext.Connection.Commit(unitOfWork);
-                }
-            };
-
-            SelectedCategoryChanged += delegate(object o, Category category)
-            {
-                // A null category stores a null id.
-                ApplicationContext.RegistryPreferences.SetCurrentStateCategoryId(category?.id);
+                TrackEntryTouched();
             };
 
             FieldSelected += delegate
@@ -613,29 +392,32 @@ namespace Evvefen.Strip.Windows
                 OnPropertyChanged(this, nameof(SelectedFieldValue));
             };
 
-            // Registers every listed entry with the repository. Nothing is committed here.
-            EntryMoved += delegate { Entries.ToList().ForEach(entryRepository.Register); };
-            PastedEntry += o => { ModelUpdated?.Invoke(o, EmptyEventArgs); };
+            EntryMoved += (sender, movedEntries) =>
+            {
+                // Move only changed each entry's category in memory, so the entries are registered
+                // here. Outside edit mode they are committed at once and the lists reloaded, so
+                // the entries leave the category they were dragged from.
+                foreach (var entry in movedEntries)
+                {
+                    DefaultUnitOfWork.Instance.Register(entry);
+                }
+
+                if (!AllowEdit)
+                {
+                    DefaultUnitOfWork.Instance.Commit().ContinueWith(t => ApplicationContext.RaiseModelUpdated(this, true),
+                        ApplicationContext.MainThreadScheduler);
+                }
+
+                StatsService.RecordEvent(StatsEventPayloadAction.MovedEntry);
+            };
+            PastedEntry += (entry, e) => { ApplicationContext.RaiseModelUpdated(entry, false); };
             DeleteEntry += delegate
             {
-                var size = Entries.Count;
-
-                // An unsaved entry has no id, so it is only removed from the list and nothing is
-                // committed.
-                if (SelectedEntry.id != null)
-                {
-                    entryRepository.Delete(SelectedEntry.id);
-                    Entries.Remove(SelectedEntry);
-                    ApplicationContext.Connection.Commit();
-                }
-                else
-                {
-                    Entries.Remove(SelectedEntry);
-                }
-
-                // Falls back to the first entry when the view has no current item after removal.
-                SelectedEntry = (Entry)EntryViewSource.View.CurrentItem ??
-                                (Entry)EntryViewSource.View.MoveCurrentToFirst();
+                // The command has already removed the deleted entries from the list, so the view's
+                // current entry, or else its first one, becomes the selection.
+                if (EntryViewSource.CurrentItem == null)
+                    EntryViewSource.MoveCurrentToFirst();
+                SelectedEntry = (Entry)EntryViewSource.CurrentItem;
 
                 if (Fields != null)
                 {
@@ -648,68 +430,38 @@ namespace Evvefen.Strip.Windows
                 {
                     Fields = new ObservableCollection<Field>();
                 }
-
-                // If the size doesn't increment or decrement, there's a case where the selection changed isn't 
-                // bubbled up to the masterdata source.
-                if (Entries.Count == size)
-                    SelectedEntry = SelectedEntry;
             };
-            // Both exit handlers run in subscription order: the crash log report closes before
-            // AutoLock shuts down.
-            ApplicationContext.ApplicationExiting += delegate { ApplicationContext.CloseCrashLogReport(this); };
 
             EditEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.EditEntry); };
-            AddNoteEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.AddNote); };
-            AddCategory += delegate { StatsService.RecordEvent(StatsEventPayloadAction.AddCategory); };
+            AddNoteEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CreateNote); };
+            AddCategory += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CreateCategory); };
             DeleteCategory += delegate
             {
-                if (Entries != null)
-                {
-                    if (Entries.Count > 0)
-                    {
-                        // The category's entries are deleted and committed before the category
-                        // itself.
-                        entryRepository.Delete(Entries);
-                        ApplicationContext.Connection.Commit();
-                        Entries.Clear();
-                    }
-                }
-
-                var size = categoryRepository.GetAll().Count();
-                // Deletions started by a trigger are not counted in usage statistics.
+                // The command has committed the deletion, which removes the categories' entries
+                // with them, and taken the categories off the list. Deletions started by a
+                // trigger are not counted in usage statistics.
                 if (!TriggerGeneratedCategoryDeletion)
                 {
-                    StatsService.RecordEvent(StatsEventPayloadAction.DelCategory);
+                    StatsService.RecordEvent(StatsEventPayloadAction.DeleteCategory);
                 }
-
-                categoryRepository.Delete(SelectedCategory, ApplicationContext.Connection.DatabaseConnection);
-                Categories.Remove(SelectedCategory);
-                ApplicationContext.Connection.Commit();
-
-                var newSize = categoryRepository.GetAll().Count();
-
-                // An unchanged count means the removal did not register. Reassigning
-                // SelectedCategory re-raises the selection change.
-                if (newSize == size)
-                    SelectedCategory = SelectedCategory;
             };
             EditCategory += delegate { StatsService.RecordEvent(StatsEventPayloadAction.EditCategory); };
-            AddField += delegate { StatsService.RecordEvent(StatsEventPayloadAction.AddField); };
+            AddField += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CreateField); };
             DeleteField += delegate { StatsService.RecordEvent(StatsEventPayloadAction.DeleteField); };
             // Subscribed after the statistics handlers, so re-indexing runs after the event is
             // recorded.
             AddField += ReIndexFields;
             DeleteField += ReIndexFields;
             SearchComplete += opportunisticCacheRefreshSwitch;
-            FavoritesAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.FavoritesAccess); };
-            RecentsAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.RecentsAccess); };
-            HistoryAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.HistoryAccess); };
-            CopiedEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.SecretCopyGlobalShortcut); };
+            FavoritesAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.FavoritesAccessed); };
+            RecentsAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.RecentsAccessed); };
+            HistoryAccessed += delegate { StatsService.RecordEvent(StatsEventPayloadAction.HistoryAccessed); };
+            CopiedEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CopiedEntry); };
             SyncKeyPresence += delegate(object o, bool syncKeyPresence)
             {
                 // Losing the sync key also removes any pending backup reminder.
-                if (!syncKeyPresence && ApplicationContext.RegistryPreferences.SyncKeyBackupReminderExists())
-                    ApplicationContext.RegistryPreferences.DeleteSyncKeyBackupReminder();
+                if (!syncKeyPresence && _userPreferences.SyncKeyBackupReminderExists())
+                    _userPreferences.DeleteSyncKeyBackupReminder();
 
                 // Display the travel prep UI.
                 if (syncKeyPresence)
@@ -727,22 +479,14 @@ namespace Evvefen.Strip.Windows
 
             AttachmentsImported += (sender, attachments) =>
             {
-                String commaSeparatedAttachmentIds = "";
-                foreach (Attachment attachment in attachments)
+                // The import registered each attachment with the unit of work. It joins the shown
+                // list now; outside edit mode it is stored at once, in edit mode with the save.
+                Attachments = new ObservableCollection<Attachment>((Attachments ?? new List<Attachment>()).Concat(attachments));
+
+                if (!AllowEdit)
                 {
-                    // Requires a selected entry with an id. Every imported attachment is linked to
-                    // it before the single commit.
-                    attachment.entry_id = SelectedEntry.id;
-                    if (commaSeparatedAttachmentIds.Length > 0) commaSeparatedAttachmentIds += ", ";
-                    commaSeparatedAttachmentIds += attachment.id;
-                    attachmentRepository.Register(attachment);
+                    DefaultUnitOfWork.Instance.Commit();
                 }
-
-                ApplicationContext.Connection.Commit();
-
-                // Setting the selected entry id to the same id will cause a re-enumeration of all of the attachments 
-                // for the purposes of update/use.
-                SelectedEntryId = SelectedEntry.id;
             };
 
             var needsToSeeNewOfferNotification = !ApplicationContext.RegistryPreferences.GetCodebookCloudUpgradePitchDisplayed();
@@ -772,14 +516,34 @@ namespace Evvefen.Strip.Windows
 
             ApplicationContext.ModelUpdated += (sender, e) => { UpdateVisibility(Visibility.Visible); };
 
-            ApplicationContext.SharedEntryDisplayRequested += (sender, text) =>
+            ApplicationContext.SharedEntryDisplayRequested += (sender, entryId) =>
             {
-                // Three version parts, such as "2.5.1". The shared text is URL-encoded into the
-                // query string.
-                var versionTag = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
-                var encodedText = HttpUtility.UrlEncode(text);
-                Uri url = new Uri($@"http://share.example/v/{versionTag}/?t={encodedText}");
-                Process.Start(url.ToString());
+                ApplicationContext.RunOnUiThread(() =>
+                {
+                    // A null or empty id means no single entry was named, so the Shared Entries
+                    // category is opened instead. The name match is ordinal and case-sensitive.
+                    if (string.IsNullOrEmpty(entryId))
+                    {
+                        var sharedEntries = Categories?.FirstOrDefault(c => string.CompareOrdinal(c.name, "Shared Entries") == 0);
+                        if (sharedEntries != null)
+                        {
+                            SelectedCategory = sharedEntries;
+                        }
+                    }
+                    else
+                    {
+                        var entry = entryRepository.FindById(entryId);
+                        var category = entry == null ? null : Categories?.FirstOrDefault(c => string.CompareOrdinal(c.id, entry.category_id) == 0);
+                        if (category != null)
+                        {
+                            SelectedCategory = category;
+                            SelectedEntry = Entries?.FirstOrDefault(e => string.CompareOrdinal(e.id, entryId) == 0) ?? SelectedEntry;
+                        }
+                    }
+
+                    // Cleared whether or not the entry or category was found.
+                    SharedEntryReceived = false;
+                });
             };
 
             StatusBarStyle = (Style)ApplicationContext.Resources["CodebookDefaultTextBlockStyle"];
@@ -794,6 +558,76 @@ namespace Evvefen.Strip.Windows
         protected void SetPublicKeyRepository(IPublicKeyRepository publicKeyRepository)
         {
             this.publicKeyRepository = publicKeyRepository;
+        }
+
+        /// <summary>
+        /// Forwarded from the application: a unit of work starts or ends being written. While one
+        /// is being written CommitProcessCompleted is false.
+        /// </summary>
+        public event EventHandler<UnitOfWork> CommitProcessStarting;
+        public event EventHandler<UnitOfWork> CommitProcessEnding;
+        public bool CommitProcessCompleted { get; private set; } = true;
+
+        /// <summary>
+        /// Set while categories are deleted by a trigger rather than by the user, so the deletion
+        /// is not counted in usage statistics.
+        /// </summary>
+        private bool TriggerGeneratedCategoryDeletion { get; set; }
+
+        /// <summary>
+        /// The search scope can be changed once at least one area is searched.
+        /// </summary>
+        public bool CanChangeScope => SearchScope != SearchScope.None;
+
+        public string SelectedFieldValue => SelectedField?.value;
+
+        private bool IsDeviceWithoutSyncKey() => !syncKeyRepository.GetSyncKeyExists();
+
+        /// <summary>
+        /// True while the license window is open, in which a license or trial is being activated.
+        /// </summary>
+        private bool IsDisplayingLicenseActivationFrame => Application.Current.Windows.OfType<LicenseWindow>().Any();
+
+        /// <summary>
+        /// An account that has no sync key on this device registers one through the sync key setup.
+        /// </summary>
+        private void PerformAccountRegistration() => SetupSyncKeyCommand.Execute(null);
+
+        /// <summary>
+        /// Refreshes the sharing contacts from Codebook Cloud off the calling thread, then shows
+        /// the verified ones.
+        /// </summary>
+        private void LoadContactsListAsync(object state)
+        {
+            Task.Run(() =>
+            {
+                messageCoordinator.RefreshPublicKeys(codebookCloudClient);
+                PublicKeys = messageCoordinator.GetAllVerifiedPublicKeys();
+                ContactsReviewRequested = publicKeyRepository.HasPendingPublicKeys();
+            }).FireAndForgetSafeAsync(ex => logger.Error(ex, "Failed to load the contacts list"));
+        }
+
+        /// <summary>
+        /// After a search the recent sharing messages are read again, since the search may follow
+        /// a sync that received some.
+        /// </summary>
+        private void opportunisticCacheRefreshSwitch(object sender, EventArgs args)
+        {
+            MessageLogEntries = messageLogRepository.GetRecentMessagesLog();
+        }
+
+        private bool fieldIsMarkedForDeletion(Field field) => DefaultUnitOfWork.Instance.GetDeletedItems<Field>().Contains(field);
+
+        /// <summary>
+        /// Called when the application reports changed data. While the main view is visible, the
+        /// application unlocked and no edit open, the lists are reloaded so they match storage.
+        /// </summary>
+        private void UpdateVisibility(Visibility visibility)
+        {
+            if (visibility == Visibility.Visible && ApplicationContext.LockState == LockState.Unlocked && !AllowEdit && !InsideReset)
+            {
+                ApplicationContext.RunOnUiThread(Reset);
+            }
         }
 
         /// <summary>
@@ -904,7 +738,7 @@ namespace Evvefen.Strip.Windows
 
                 FieldTypes = fieldTypeRepository.GetAll();
 
-                if (LabelSortPreference == LabelSortType.Ranked)
+                if (LabelSortPreference == LabelSortType.FrequencyOfUse)
                 {
                     foreach (var fieldTypeIndex in GetFieldTypesFrequencyIndex())
                     {

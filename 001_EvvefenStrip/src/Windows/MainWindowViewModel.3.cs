@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,25 +11,14 @@ using Evvefen.Strip.Commands;
 using Evvefen.StripLib.Attachments;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
-using Evvefen.StripLib.Managers;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.Models;
-using Evvefen.StripLib.Service;
 using s = Evvefen.StripLib.Sync;
-using sn = Evvefen.StripLib.Sync.SyncNotifications;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Sync.Ftp;
 using System.Windows.Input;
-using Evvefen.Strip.SyncerPlus;
-using Evvefen.StripLib.Service.Notification;
 using Evvefen.StripLib.Sync.CodebookCloud;
-using Evvefen.StripLib.Sync.CodebookCloud.Credentials;
-using Evvefen.StripLib.Core.Authentication;
 using System.Windows.Controls;
-using Evvefen.StripLib.Sync.CodebookCloud.FileTransfer;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
-using Evvefen.StripLib.Sync.CredentialServices;
 using Evvefen.StripLib.Properties;
 
 namespace Evvefen.Strip.Windows
@@ -89,15 +77,15 @@ namespace Evvefen.Strip.Windows
                     }
                     , x => 
                     {
-                        // LAN, Wormhole and FTP are always allowed; Direct depends on the trigger;
-                        // any other service type disables the command.
+                        // The file services are always allowed; Codebook Cloud depends on its
+                        // direct request trigger; any other service type disables the command.
                         switch(SyncServiceType)
                         {
-                            case s.SyncServiceType.LAN:
-                            case s.SyncServiceType.Wormhole:
-                            case s.SyncServiceType.FTP:
+                            case s.SyncServiceType.Dropbox:
+                            case s.SyncServiceType.GoogleDrive:
+                            case s.SyncServiceType.LocalFolder:
                                 return true;
-                            case s.SyncServiceType.Direct:
+                            case s.SyncServiceType.CodebookCloud:
                                 return directRequestTrigger.Available();
                             default:
                                 return false;

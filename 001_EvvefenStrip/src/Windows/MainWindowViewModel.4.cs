@@ -10,38 +10,36 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Runtime.CompilerServices;
-using Evvefen.Strip.Behaviors;
 using Evvefen.Strip.Commands;
 using Evvefen.Strip.Core;
 using Evvefen.StripLib.Attachments;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Core.Extensions;
-using Evvefen.StripLib.Core.Native;
 using Evvefen.StripLib.Data;
-using Evvefen.StripLib.Data.Entities;
-using Evvefen.StripLib.Messaging.Json;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.Net;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
 using Evvefen.StripLib.Sync.GoogleDrive;
-using Evvefen.StripLib.Sync.Local;
-using Evvefen.StripLib.Web;
-using Evvefen.StripLib.Web.JSInterception;
-using Format = Evvefen.StripLib.Model.Format;
 using StashCategory = Evvefen.StripLib.Model.Category;
 using ICommand = System.Windows.Input.ICommand;
-using Evvefen.StripLib.Net.Dropbox;
 using Path = System.IO.Path;
-using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model.Json;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows
 {
     public partial class MainWindowViewModel : ViewModelBase
     {
+        /// <summary>
+        /// Raises PropertyChanged for the property whose setter calls it.
+        /// </summary>
+        private void OnPropertyChanged(MainWindowViewModel target, [CallerMemberName] string propertyName = null)
+        {
+            base.OnPropertyChanged(target, propertyName);
+        }
+
         public event EventArgHandler<GridLength> EntryListColumnWidthChanged;
 
         public GridLength EntryListColumnWidth {
@@ -482,7 +480,7 @@ namespace Evvefen.Strip.Windows
                                 var user = codebookCloudClient.GetUser();
                                 // A failed user lookup ends the operation with that error, and the
                                 // key is not replaced.
-                                if (user.Status == ResponseStatus.Failed)
+                                if (user.Status == ResponseStatus.Failure)
                                     return Response<IList<long>>.Failure(user.Error);
 
                                 // The lock was already taken above, so the session must not
@@ -493,7 +491,7 @@ namespace Evvefen.Strip.Windows
                                     DisableSyncTriggerMonitor = true,
                                 };
                                 return messageCoordinator.ReplaceSharingKey(user.Value, options);
-                            }).ContinueWith(rp);
+                            }).ContinueWith(HandleReplaceSharingKeyResponse);
                         }
                     });
                 }
@@ -594,7 +592,7 @@ namespace Evvefen.Strip.Windows
                         CodebookCloudSyncErrorExists = !ApplicationContext.RegistryPreferences.DeleteCodebookCloudSyncError();
                         CodebookCloudSyncError = null;
 
-                        ShowStatus(this, SyncServiceStatus.Idle, null);
+                        ShowStatus(this, SyncServiceStatus.Initializing, null);
 
                         // Monitors are made available again only after the error state and status
                         // are cleared.

@@ -5,9 +5,7 @@ namespace Evvefen.Strip.Windows
     using Core;
     using Data;
     using Images;
-    using Import;
     using Microsoft.Win32;
-    using Model;
     using StripLib.Properties;
     using StripLib.Core;
     using StripLib.Core.Extensions;
@@ -32,7 +30,6 @@ namespace Evvefen.Strip.Windows
     using System.Windows.Controls;
     using System.Windows.Data;
     using System.Windows.Input;
-    using Write;
 
     public partial class MainWindowViewModel : ViewModelBase
     {
@@ -159,7 +156,7 @@ namespace Evvefen.Strip.Windows
                     // LongRunningOperationEnded is always raised once the commit task finishes.
                     DefaultUnitOfWork.Instance.Commit().ContinueWith(t =>
                     {
-                        sw(categories);
+                        RemoveCategories(categories);
     
                         DeleteCategory?.Invoke(this, EventArgs.Empty);
                         LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
@@ -615,7 +612,7 @@ namespace Evvefen.Strip.Windows
                                 Status = Resources.ImportComplete;
                             }
 
-                            StatsService.RecordEvent(StatsEventPayloadAction.EntriesImported);
+                            StatsService.RecordEvent(StatsEventPayloadAction.Import);
                     },
                     e => {
                             Status = string.Empty;
@@ -693,7 +690,7 @@ namespace Evvefen.Strip.Windows
                 {
                     LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
                     Status = Resources.ExportCompleted;
-                    StatsService.RecordEvent(StatsEventPayloadAction.EntriesExported);
+                    StatsService.RecordEvent(StatsEventPayloadAction.Export);
                 },
                 e =>
                 {
@@ -736,7 +733,7 @@ namespace Evvefen.Strip.Windows
                 {
                     LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
                     Status = Resources.ExportCompleted;
-                    StatsService.RecordEvent(StatsEventPayloadAction.FavoritesExported);
+                    StatsService.RecordEvent(StatsEventPayloadAction.ExportFavorites);
                 },
                 e =>
                 {
@@ -796,7 +793,7 @@ namespace Evvefen.Strip.Windows
                     {
                         LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
                         Status = Resources.ExportCompleted;
-                        Evvefen.StripLib.Stats.StatsService.RecordEvent(StatsEventPayloadAction.FavoritesExported);
+                        Evvefen.StripLib.Stats.StatsService.RecordEvent(StatsEventPayloadAction.ExportFavorites);
                     },
                     e =>
                     {

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using Evvefen.Strip;
 using Evvefen.Strip.Commands;
 using Evvefen.Strip.Core;
-using Evvefen.Strip.Platform;
 using Evvefen.Strip.Windows;
 using Evvefen.StripLib.Attachments;
 using Evvefen.StripLib.Core;
@@ -18,15 +17,12 @@ using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.Model.Factories;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Sync;
-using Evvefen.StripLib.Sync.Dropbox;
-using Evvefen.StripLib.Utility;
-using static Evvefen.StripLib.Data.Repositories.InNoteSearchQueryBuilder;
+using Evvefen.StripLib.Sync.CodebookCloud;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Windows.UI.Notifications;
 using System.Windows.Controls;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 namespace Evvefen.Strip.Windows
 {
 	public partial class MainWindowViewModel : ViewModelBase
@@ -401,25 +397,23 @@ namespace Evvefen.Strip.Windows
 		}
 
 		/// <summary>
-		/// Only MobileDevice starts the network sync service. Every other defined service stops it,
-		/// and Undefined leaves both the labels and the service untouched.
+		/// Only Wi-Fi sync with a mobile device starts the network sync service; every other
+		/// service stops it.
 		/// </summary>
 		public void UpdateSyncInterface()
 		{
 			var syncService = SyncServiceType;
 			switch (syncService)
 			{
-				case SyncServiceType.Undefined:
-					return;
 				// This case only disables the sync operation. It leaves the text, tooltip and menu
 				// labels as they were.
-				case SyncServiceType.Evvefen:
+				case SyncServiceType.None:
 					{
 						SyncOperationEnabled = false;
 						NetworkSyncServiceChangeRequested.RaiseEvent(this, NetworkSyncServiceRequest.Stop);
 						break;
 					}
-				case SyncServiceType.MobileDevice:
+				case SyncServiceType.WiFi:
 					{
 						SyncOperationEnabled = false;
 						SyncUserControlText = Resources.SyncInitiateFromMobileDevice;
@@ -437,8 +431,8 @@ namespace Evvefen.Strip.Windows
 						var syncIsEnabledInPreferences = !AllowEdit;
 
 						var syncDisabledTooltip = Resources.SyncDisabledWhileEditing;
-						var syncEnabledText = Resources.SyncOperationWithCloudTemplate.FormatWith(SyncOperation.PushSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						var syncEnabledTooltip = Resources.SyncOperationWithCloudDescriptionTemplate.FormatWith(SyncOperation.PushSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						var syncEnabledText = Resources.SyncOperationWithCloudTemplate.FormatWith(SyncOperation.Sync.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						var syncEnabledTooltip = Resources.SyncOperationWithCloudDescriptionTemplate.FormatWith(SyncOperation.Sync.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 						SyncOperationEnabled = syncIsEnabledInPreferences;
 						SyncUserControlText = syncIsEnabledInPreferences ? syncEnabledText : syncDisabledTooltip;
@@ -449,15 +443,15 @@ namespace Evvefen.Strip.Windows
 						var pushOperationToCloudTemplate = Resources.SyncOperationToCloudDescriptionTemplate;
 						var mergeOperationTemplate = Resources.SyncOperationMergeTemplate;
 
-						RestoreOperationText = restoreOperationFromCloudTemplate.FormatWith(SyncOperation.PullSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						OverwriteOperationText = pushOperationToCloudTemplate.FormatWith(SyncOperation.OverwriteSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						MergeOperationText = mergeOperationTemplate.FormatWith(SyncOperation.MergeSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						RestoreOperationText = restoreOperationFromCloudTemplate.FormatWith(SyncOperation.Restore.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						OverwriteOperationText = pushOperationToCloudTemplate.FormatWith(SyncOperation.Overwrite.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						MergeOperationText = mergeOperationTemplate.FormatWith(SyncOperation.Merge.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 						NetworkSyncServiceChangeRequested.RaiseEvent(this, NetworkSyncServiceRequest.Stop);
 
 						break;
 					}
-				case SyncServiceType.LocalDirectory:
+				case SyncServiceType.LocalFolder:
 					{
 						// The disabled message says which condition failed. A missing directory
 						// takes precedence over editing.
@@ -470,8 +464,8 @@ namespace Evvefen.Strip.Windows
 
 						// The leading underscore makes WPF treat the next character as the access
 						// key for this label.
-						var syncEnabledText = "_" + Resources.SyncOperationWithCloudTemplate.FormatWith(SyncOperation.PushSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						var syncEnabledTooltip = Resources.SyncOperationWithCloudDescriptionTemplate.FormatWith(SyncOperation.PushSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						var syncEnabledText = "_" + Resources.SyncOperationWithCloudTemplate.FormatWith(SyncOperation.Sync.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						var syncEnabledTooltip = Resources.SyncOperationWithCloudDescriptionTemplate.FormatWith(SyncOperation.Sync.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 						SyncOperationEnabled = syncIsEnabledInPreferences;
 						SyncUserControlText = syncIsEnabledInPreferences ? syncEnabledText : syncDirectoryNotSpecified;
@@ -482,9 +476,9 @@ namespace Evvefen.Strip.Windows
 						var pushOperationToCloudTemplate = Resources.SyncOperationToCloudDescriptionTemplate;
 						var mergeOperationTemplate = Resources.SyncOperationMergeTemplate;
 
-						RestoreOperationText = restoreOperationFromCloudTemplate.FormatWith(SyncOperation.PullSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						OverwriteOperationText = pushOperationToCloudTemplate.FormatWith(SyncOperation.OverwriteSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
-						MergeOperationText = mergeOperationTemplate.FormatWith(SyncOperation.MergeSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						RestoreOperationText = restoreOperationFromCloudTemplate.FormatWith(SyncOperation.Restore.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						OverwriteOperationText = pushOperationToCloudTemplate.FormatWith(SyncOperation.Overwrite.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+						MergeOperationText = mergeOperationTemplate.FormatWith(SyncOperation.Merge.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 						NetworkSyncServiceChangeRequested.RaiseEvent(this, NetworkSyncServiceRequest.Stop);
 
@@ -511,13 +505,13 @@ namespace Evvefen.Strip.Windows
 							var mergeOperationTemplate = Resources.SyncOperationMergeTemplate;
 
 							RestoreOperationText = 
-								restoreOperationFromCloudTemplate.FormatWith(SyncOperation.PullSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+								restoreOperationFromCloudTemplate.FormatWith(SyncOperation.Restore.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 							OverwriteOperationText = 
-								pushOperationToCloudTemplate.FormatWith(SyncOperation.OverwriteSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+								pushOperationToCloudTemplate.FormatWith(SyncOperation.Overwrite.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 
 							MergeOperationText = 
-								mergeOperationTemplate.FormatWith(SyncOperation.MergeSyncFile.ToLocalizedString(), SyncServiceType.ToLocalizedString());
+								mergeOperationTemplate.FormatWith(SyncOperation.Merge.ToLocalizedString(), SyncServiceType.ToLocalizedString());
 						}
 						else
 						{
@@ -600,17 +594,17 @@ namespace Evvefen.Strip.Windows
 		{
 			get
 			{
-				return (SearchScope & SearchScope.Images) == SearchScope.Images;
+				return (SearchScope & SearchScope.Attachments) == SearchScope.Attachments;
 			}
 			set
 			{
-				if (value && !SearchScope.HasFlag(SearchScope.Images))
+				if (value && !SearchScope.HasFlag(SearchScope.Attachments))
 				{
-					SearchScope |= SearchScope.Images;
+					SearchScope |= SearchScope.Attachments;
 				}
-				else if (!value && SearchScope.HasFlag(SearchScope.Images))
+				else if (!value && SearchScope.HasFlag(SearchScope.Attachments))
 				{
-					SearchScope &= ~SearchScope.Images;
+					SearchScope &= ~SearchScope.Attachments;
 				}
 				OnPropertyChanged(this, "SearchScopeImagesSelected");
 			}
@@ -655,7 +649,7 @@ namespace Evvefen.Strip.Windows
 							this.SearchScope =
 								 SearchScope.Entries |
 								 SearchScope.Fields |
-								 SearchScope.Images;
+								 SearchScope.Attachments;
 
 							this.SearchScopeResetDefault.RaiseEvent(this, EventArgs.Empty);
 						}
@@ -949,7 +943,7 @@ namespace Evvefen.Strip.Windows
 				ReplaceSharingKeyCompleted.RaiseEvent(this, EventArgs.Empty);
 
 				var autoPushConfiguration =
-					new SyncConfiguration(SyncOperation.PushSyncFile, Maybe<ConflictAuthority>.Nothing());
+					new SyncConfiguration(SyncOperation.Sync, Maybe<ConflictAuthority>.Nothing());
 
 				RaiseCodebookCloudSyncRequest(autoPushConfiguration);
 			}

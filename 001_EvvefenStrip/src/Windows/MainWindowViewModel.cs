@@ -4,91 +4,44 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Forms;
-using Evvefen.Strip.Menu;
-using Evvefen.Strip.Search;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Model;
-using Clipboard = Evvefen.StripLib.Core.Clipboard;
 using DataFormats = System.Windows.DataFormats;
 using Application = System.Windows.Application;
 using Cursor = System.Windows.Input.Cursor;
 using Cursors = System.Windows.Input.Cursors;
 using System.ComponentModel;
-using Evvefen.Strip.Cloud;
 using Evvefen.StripLib.Sync;
 using System.Windows.Controls;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Properties;
 using System.Diagnostics;
 using Evvefen.StripLib.Data;
-using Evvefen.StripLib.Helpers;
-using Evvefen.StripLib.Network;
-using Evvefen.StripLib.Network.NetworkSync;
-using Evvefen.StripLib.Print;
 using Evvefen.StripLib.Sync.CodebookCloud;
-using Evvefen.StripLib.Sync.File;
 using Evvefen.StripLib.Settings;
-using Evvefen.Strip.Esoteric;
 using System.Linq;
-using Evvefen.Strip.ExceptionParsers;
-using Evvefen.StripLib.Search;
-using Evvefen.Strip.Locks;
 using Evvefen.Strip.Commands;
-using Evvefen.StripLib.Model.Contacts;
-using Evvefen.Strip.Main;
 using System.Windows.Threading;
-using Evvefen.StripLib.Print.DocumentSources;
-using Evvefen.Strip.Events;
-using Evvefen.StripLib.ExportImport;
-using Evvefen.StripLib.Helpers.Extensions;
-using Evvefen.StripLib.Uri;
-using Evvefen.Strip.Scanner;
-using Evvefen.Strip.Scanner.States;
-using Evvefen.Strip.Types;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Data;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
-using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Views;
-using Evvefen.StripLib.Sync.CodebookCloud.Views;
-using Evvefen.StripLib.Telemetry;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using MessageBox = System.Windows.MessageBox;
 using ListBox = System.Windows.Controls.ListBox;
 using ListBoxItem = System.Windows.Controls.ListBoxItem;
 using TextBox = System.Windows.Controls.TextBox;
-using Strip.Mobile.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Evvefen.StripLib.Shares;
-using Evvefen.StripLib.Sync.CodebookCloud.Sharing;
-using Evvefen.StripLib.Sync.CodebookCloud.Sharing.Model;
-using Evvefen.Strip.Windows.ImportClinic;
 using Evvefen.Strip.Windows;
 using Evvefen.Strip.Windows.CodebookCloud;
-using Evvefen.Strip.Windows.Sharing;
-using Evvefen.Strip.Windows.Toast;
-using Evvefen.Strip.Windows.Updater;
 using Evvefen.StripLib.Import;
-using Evvefen.StripLib.MobileSupport;
-using Evvefen.StripLib.Model.EntryDates;
-using Evvefen.StripLib.Model.EntryFavorite;
-using Evvefen.StripLib.Model.EntryLock;
-using Evvefen.StripLib.Print.Previews;
-using Evvefen.StripLib.Sync.FileSharesServer;
-using Evvefen.Win32;
 using NLog;
-using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Utility;
-using Evvefen.StripLib.SyncService;
-using Evvefen.Strip.Windows.InitialActions;
 using Microsoft.Win32;
-using Evvefen.Strip.Windows.Attachments;
 using Evvefen.Strip.Win32;
 using Evvefen.Strip.Windows.Preferences;
 using Evvefen.StripLib.Attachments;
-using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Messaging;
 using MessageLogEntry = Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model.MessageLogEntry;
 using PublicKey = Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model.PublicKey;
-using Evvefen.Strip.Windows.ResetAccount;
 
 namespace Evvefen.Strip.Windows
 {
@@ -312,7 +265,7 @@ namespace Evvefen.Strip.Windows
 		/// <summary>
 		/// The note entry edit state, is the current edit operation adding or editing?
 		/// </summary>
-		private EditState _noteEditState = EditState.None;
+		private EditState _noteEditState = EditState.ReadOnly;
 
 		/// <summary>
 		/// The current category/entry view source, this is a collected view source for the application. Needs filtering based on the current entry type
@@ -987,7 +940,7 @@ namespace Evvefen.Strip.Windows
 				return;
 			}
 
-			if ( changeType == SyncStatusChangeType.SyncKeyBackupIntervalChange && SyncServiceType != SyncServiceType.CodebookCloud )
+			if ( changeType == SyncStatusChangeType.SyncKeyPresence && SyncServiceType != SyncServiceType.CodebookCloud )
 
 			{
 				if ( ApplicationContext.CurrentSyncStatusAvailability.SyncKeyPresent.HasValue )
@@ -1085,17 +1038,18 @@ namespace Evvefen.Strip.Windows
 			}
 
 			// The positive state shows in two cases. The first is when syncing is possible, no
-			// sync is running and no Codebook Cloud error is pending. The second is right after a
-			// save to the database with auto-sync explicitly on; that path ignores both the
-			// running flag and the error flag. "== true" treats a null AutoSyncEnabled as off.
+			// sync is running and no Codebook Cloud error is pending. The second is right after
+			// auto-sync was switched on; that path ignores both the running flag and the error
+			// flag. "== true" treats a null AutoSyncEnabled as off.
 			if ( (ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud()
 			      && !syncOperationInitiated
 			      && !CodebookCloudSyncErrorExists)
-			    || (changeType == SyncStatusChangeType.SavedToDatabase && ApplicationContext.CurrentSyncStatusAvailability.AutoSyncEnabled == true)
+			    || (changeType == SyncStatusChangeType.AutoSyncToggle && ApplicationContext.CurrentSyncStatusAvailability.AutoSyncEnabled == true)
 			)
 			{
-				// A null server availability means neither ServerAvailable nor ServerUnavailable
-				// has been received yet. An "initializing" state is shown instead of a checkmark.
+				// A null server availability means neither RemoteServerAvailable nor
+				// RemoteServerUnavailable has been received yet. An "initializing" state is shown
+				// instead of a checkmark.
 				if ( ApplicationContext.CurrentSyncStatusAvailability.CodebookCloudServerAvailable.HasValue == false )
 				{
 					Status = string.Empty;
@@ -1151,7 +1105,7 @@ namespace Evvefen.Strip.Windows
 			// Maps a sync service status onto the status bar and the sync flags. Every branch
 			// except Error and SyncCompleted reads message without a null check, so callers must
 			// pass a message for those statuses. Error also reads it directly, as do
-			// BeginProcessCodebookCloudLoginLink, SyncStarted and SyncInProgress.
+			// BeginProcessCodebookCloudLoginLink, SyncStarted and InProgress.
 			logger.Trace( $"Entered ShowStatus: status:{status} message:{message} sender:{sender}" );
 			
 			// There is no return after this branch. Control continues to the error-flag check, and
@@ -1170,8 +1124,8 @@ namespace Evvefen.Strip.Windows
 			}
 
 			// While the error flag is set, every later status is dropped. That includes
-			// ServerAvailable and ServerUnavailable, so server availability is not recorded during
-			// that time. This method never clears the flag.
+			// RemoteServerAvailable and RemoteServerUnavailable, so server availability is not
+			// recorded during that time. This method never clears the flag.
 			if ( CodebookCloudSyncErrorExists )
 			{
 				logger.Debug( $"Ignoring other status messages while Codebook Cloud sync error exists" );
@@ -1194,19 +1148,19 @@ namespace Evvefen.Strip.Windows
 			{
 				logger.Debug( $"MainWindowViewModel received {nameof( SyncServiceStatus )}.{nameof( SyncServiceStatus.EndProcessCodebookCloudLoginLink )}" );
 			}
-			else if ( status == SyncServiceStatus.AuthenticationRequired )
+			else if ( status == SyncServiceStatus.Unauthenticated )
 			{
 				// Only the flag changes; the status bar is not refreshed here.
 				CodebookCloudServerAuthenticationRequired = true;
 			}
-			else if ( status == SyncServiceStatus.ServerUnavailable )
+			else if ( status == SyncServiceStatus.RemoteServerUnavailable )
 			{
 				// Only the shared availability value changes. The bar is not refreshed here; the
 				// next ShowLocalSystemState call reads this value and shows the server-unavailable
 				// state.
 				ApplicationContext.CurrentSyncStatusAvailability.CodebookCloudServerAvailable = false;
 			}
-			else if ( status == SyncServiceStatus.ServerAvailable )
+			else if ( status == SyncServiceStatus.RemoteServerAvailable )
 			{
 				// A non-null value also ends the "initializing" state in ShowLocalSystemState.
 				ApplicationContext.CurrentSyncStatusAvailability.CodebookCloudServerAvailable = true;
@@ -1234,7 +1188,7 @@ namespace Evvefen.Strip.Windows
 				// state in ShowLocalSystemState ends the animation.
 				SyncAnimationBegin?.Invoke( this, EventArgs.Empty );
 			}
-			else if ( status == SyncServiceStatus.SyncInProgress )
+			else if ( status == SyncServiceStatus.InProgress )
 			{
 				// Status shows only Details. When Details is empty, Status is blank and the
 				// Message appears only in StatusDetails.
@@ -1284,7 +1238,7 @@ namespace Evvefen.Strip.Windows
 				// sender is replaced by this.
 				if ( ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud() == false )
 				{
-					ShowLocalSystemState( this, SyncStatusChangeType.None );
+					ShowLocalSystemState( this, SyncStatusChangeType.Unknown );
 				}
 			}
 		}

@@ -2,7 +2,6 @@ using System.Windows;
 using Evvefen.Strip.Commands;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.View;
 
 
 namespace Evvefen.Strip.Windows

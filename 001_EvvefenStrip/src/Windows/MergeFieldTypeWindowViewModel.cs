@@ -7,7 +7,6 @@ using Evvefen.Strip.Commands;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
-using Evvefen.StripLib.View;
 using ISQLiteConnection = Evvefen.StripLib.Data.ISQLiteConnection;
 using SQLiteTransactionMode = Evvefen.StripLib.Data.SQLiteTransactionMode;
 

@@ -16,7 +16,6 @@ using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Stats;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Thread = System.Threading.Thread;
-using Evvefen.StripLib.SecretAgent;
 using Screen = System.Windows.Forms.Screen;
 
 namespace Evvefen.Strip.Windows
@@ -74,7 +73,7 @@ namespace Evvefen.Strip.Windows
 
             OmniWindowDisplayed += (sender, args) =>
             {
-                StatsService.RecordEvent(StatsEventPayloadAction.SecretAgentInvoke);
+                StatsService.RecordEvent(StatsEventPayloadAction.SecretAgentAccessed);
 
                 // After a default action, the previous query is selected so the next typing
                 // replaces it.

@@ -19,7 +19,6 @@ using Evvefen.Strip.Win32;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Core.Extensions;
-using Evvefen.StripLib.Core.Views;
 using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
 using ComboBox = System.Windows.Controls.ComboBox;

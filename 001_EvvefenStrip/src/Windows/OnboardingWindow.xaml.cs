@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Evvefen.Strip.Core;
-using Evvefen.Strip.Types;
 using Evvefen.Strip.Windows.Pages;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Model;

@@ -6,7 +6,7 @@ using Evvefen.Strip.Extensions;
 using Evvefen.Strip.Win32;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
-using Evvefen.StripLib.Properties;
+using LibResources = Evvefen.StripLib.Properties.Resources;
 using Evvefen.StripLib.Settings;
 
 namespace Evvefen.Strip.Windows
@@ -80,7 +80,7 @@ namespace Evvefen.Strip.Windows
                             {
                                 this.applicationContext.RunOnUiThread(() =>
                                 {
-                                    Status.Text = Resources.AwaitingBackgroundSyncCompletionElipsis;
+                                    Status.Text = LibResources.AwaitingBackgroundSyncCompletionElipsis;
                                 }, System.Windows.Threading.DispatcherPriority.Input);
                             }
                             else
@@ -102,7 +102,7 @@ namespace Evvefen.Strip.Windows
                                 {
                                     this.applicationContext.RunOnUiThread(() =>
                                     {
-                                        Status.Text = Resources.ChangingMasterPassword;
+                                        Status.Text = LibResources.ChangingMasterPassword;
                                     });
                                     // Both stores are rekeyed with the same new password, the
                                     // vault first and then the settings store.
@@ -128,7 +128,7 @@ namespace Evvefen.Strip.Windows
                             // no password stays in the closed window.
                             worker.RunWorkerCompleted += (object o, System.ComponentModel.RunWorkerCompletedEventArgs args) =>
                             {
-                                Status.Text = Resources.MasterPasswordChanged;
+                                Status.Text = LibResources.MasterPasswordChanged;
                                 ActivityIndicator.Visibility = Visibility.Collapsed;
                                 TextboxCurrentPassword.Password = TextboxPassword.Password = TextboxPasswordConfirm.Password = null;
                                 Close();
@@ -138,7 +138,7 @@ namespace Evvefen.Strip.Windows
                         }
                         else
                         {
-                            Status.Text = Resources.NewMasterPasswordsDoNotMatch;
+                            Status.Text = LibResources.NewMasterPasswordsDoNotMatch;
                         }
                     }
                     else
@@ -148,12 +148,12 @@ namespace Evvefen.Strip.Windows
                 }
                 else
                 {
-                    Status.Text = Resources.InvalidCurrentMasterPassword;
+                    Status.Text = LibResources.InvalidCurrentMasterPassword;
                 }
             }
             else
             {
-                Status.Text = Resources.PopulateAllFields;
+                Status.Text = LibResources.PopulateAllFields;
             }
         }
         private void Close_Click(object sender, RoutedEventArgs e)

@@ -10,7 +10,6 @@ using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Data.Repositories;
-using Evvefen.StripLib.Helpers;
 using Evvefen.StripLib.Logging;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Settings;
@@ -116,13 +115,13 @@ namespace Evvefen.Strip.Windows
             // Each URL is assigned only on an OK response. Otherwise the property keeps its
             // previous value, which is null on first load.
             var dataManagementUrl = CodebookCloudClient.GetManageDataUrl();
-            if (dataManagementUrl.Status == ResponseStatus.OK)
+            if (dataManagementUrl.Status == ResponseStatus.Success)
             {
                 CodebookCloudDataManagementUrl = dataManagementUrl.Value;
             }
             
             var accountManagementUrl = CodebookCloudClient.GetManageAccountUrl();
-            if (accountManagementUrl.Status == ResponseStatus.OK)
+            if (accountManagementUrl.Status == ResponseStatus.Success)
             {
                 CodebookCloudAccountManagementUrl = accountManagementUrl.Value;
             }
@@ -182,8 +181,8 @@ namespace Evvefen.Strip.Windows
 
                 new SyncServiceOption(
                     Resources.DesktopWiFi, 
-                    SyncServiceType.Desktop, 
-                    application.Installation.SupportSyncServiceType(SyncServiceType.Desktop)),
+                    SyncServiceType.WiFi, 
+                    application.Installation.SupportSyncServiceType(SyncServiceType.WiFi)),
 
                 new SyncServiceOption(
                     Resources.LocalFolderSync, 
@@ -253,7 +252,7 @@ namespace Evvefen.Strip.Windows
             RequestCodebookCloudUsername(CodebookCloudClient);
             // This must be set before AccountPathText is raised, because that getter reads it for
             // Codebook Cloud. The username is requested before the status is checked.
-            CodebookCloudAuthenticated = a.Status == AuthenticationStatus.Success;
+            CodebookCloudAuthenticated = a.Status == AuthenticationStatus.Authenticated;
             SyncDisplayMessage = CodebookCloudUsername;
             SyncButtonEnabled = true;
             SyncButtonText = Resources.SignOut;
@@ -816,7 +815,7 @@ namespace Evvefen.Strip.Windows
                     case SyncServiceType.Dropbox:
                     case SyncServiceType.GoogleDrive:
                         return Resources.AccountColon;
-                    case SyncServiceType.Desktop:
+                    case SyncServiceType.WiFi:
                     case SyncServiceType.None:
                         return string.Empty;
                     case SyncServiceType.LocalFolder:

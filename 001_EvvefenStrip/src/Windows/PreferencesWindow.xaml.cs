@@ -204,12 +204,12 @@ namespace Evvefen.Strip.Windows
             
             Model.SyncButtonClicked += (s, a) =>
             {
-                // The action depends on the selected service type. Unknown and None do nothing,
-                // since UpdateInterface disables the button for them.
+                // The action depends on the selected service type. None does nothing,
+                // since UpdateInterface disables the button for it.
                 if (Model.SelectedSyncServiceType == SyncServiceType.Dropbox ||
                     Model.SelectedSyncServiceType == SyncServiceType.GoogleDrive)
                     UnlinkButtonClick(s, null);
-                else if (Model.SelectedSyncServiceType == SyncServiceType.FileSystem)
+                else if (Model.SelectedSyncServiceType == SyncServiceType.LocalFolder)
                     ChooseLocalSyncFolder(s, null);
                 else if (Model.SelectedSyncServiceType == SyncServiceType.CodebookCloud)
                     if (Model.CodebookCloudAuthenticated)
@@ -304,7 +304,7 @@ namespace Evvefen.Strip.Windows
                 Model.SyncButtonEnabled = !string.IsNullOrEmpty(Model.DropboxToken);
                 Model.SyncDisplayMessage = Model.DropboxAccount;
             }
-            else if (Model.SelectedSyncServiceType == SyncServiceType.FileSystem)
+            else if (Model.SelectedSyncServiceType == SyncServiceType.LocalFolder)
             {
                 Model.SyncButtonText = Strings.Choose;
                 Model.SyncButtonEnabled = true;
@@ -312,8 +312,7 @@ namespace Evvefen.Strip.Windows
                     "Please select a directory to sync to" : 
                     Model.LocalFolderSyncDirectory;
             }
-            else if (Model.SelectedSyncServiceType == SyncServiceType.Unknown ||
-                        Model.SelectedSyncServiceType == SyncServiceType.None)
+            else if (Model.SelectedSyncServiceType == SyncServiceType.None)
             {
                 Model.SyncDisplayMessage = string.Empty;
                 Model.SyncButtonEnabled = false;

@@ -12,7 +12,6 @@ using Evvefen.Strip.Controls;
 using Evvefen.Strip.Windows;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Helpers;
 using Application = System.Windows.Application;
 
 

@@ -8,7 +8,6 @@ using Evvefen.StripLib.Sync;
 
 namespace Evvefen.Strip.Windows
 {
-    using static Evvefen.StripLib.Core.Preconditions;
 
     public partial class SyncKeyCaptureWindow : Window, IWindowDialogPrompt
     {
@@ -42,6 +41,14 @@ namespace Evvefen.Strip.Windows
             this.applicationContext = applicationContext;
 
             WebcamViewbox.Visibility = Visibility.Collapsed;
+            // The webcam watch selects an attached webcam, which starts the scan, or reports that
+            // none is attached.
+            Loaded += (s, a) => Model.StartScanForWebcam();
+            Closed += (s, a) =>
+            {
+                StopWebcamScan();
+                Model.StopScanForWebcam();
+            };
             Model.SyncKeyAcquired += (s, a) => this.SyncKeyAcquired?.Invoke(s, a);
             Model.RequestQRCodePassword += (s, a) =>
             {

@@ -23,7 +23,6 @@ using Evvefen.Strip.Controls;
 using Evvefen.Strip.Windows;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Helpers;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Security;
 using Evvefen.StripLib.Stats;
@@ -544,12 +543,12 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
 
                                 if (taskResult.ErrorExists())
                                 {
-                                    StatsService.RecordEvent(StatsEventPayloadAction.ScanQrCodeCommandFailure);
+                                    StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyDecryptionFailed);
                                     InvalidSyncKeyFormat?.Invoke(this, taskResult.Error);
                                 }
                                 else
                                 {
-                                    StatsService.RecordEvent(StatsEventPayloadAction.ScanQrCodeCommandSuccess);
+                                    StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyScanned);
                                     ValidSyncKeyFormat?.Invoke(this, EventArgs.Empty);
                                 }
 
@@ -739,6 +738,11 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
             }
         }
     }
+
+    /// <summary>
+    /// The webcam the capture window opens: the one the webcam watch selected.
+    /// </summary>
+    public string WebcamName => SelectedWebCamName;
 
     public Visibility ComboBoxVisibility
     {

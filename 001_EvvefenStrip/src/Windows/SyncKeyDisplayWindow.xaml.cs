@@ -12,10 +12,12 @@ public partial class
     SyncKeyDisplayWindow : Window
 {
     /// <summary>
-    /// Loads the window's XAML layout, which declares no content.
+    /// Shows the sync key's two QR codes through a SyncKeyDisplayPage, which encodes the key
+    /// when it loads.
     /// </summary>
     public SyncKeyDisplayWindow(IApplicationContext applicationContext)
     {
         InitializeComponent();
+        Content = new Pages.SyncKeyDisplayPage(this, false);
     }
 }

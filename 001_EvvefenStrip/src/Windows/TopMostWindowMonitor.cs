@@ -126,7 +126,7 @@ namespace Evvefen.Strip.Windows
                         IntPtr windowHandle = new WindowInteropHelper(window).Handle;
                         logger.Trace($"Checking Window({windowHandle}) for WS_EX_TOPMOST style");
 
-                        IntPtr exStyles = Native.GetWindowLong(windowHandle, Native.GWL_EXSTYLE);
+                        uint exStyles = Native.GetWindowLong(windowHandle, Native.GWL_EXSTYLE);
                         if ((((uint)exStyles & (uint)Native.WS_EX_TOPMOST) == (uint)Native.WS_EX_TOPMOST))
                         {
                             // Attempt to remove the top most style flag

@@ -273,7 +273,7 @@ namespace Evvefen.Strip.Windows
 					if (x is ICodebookCloudClient codebookCloudClient)
 					{
                         ApplicationContext.RegistryPreferences.DeleteCodebookCloudSyncError();
-                        codebookCloudClient.SignOut(AuthenticationChangeSource.User);
+                        codebookCloudClient.SignOut(AuthenticationChangeSource.Client);
                         ((ICodebookCloud)ApplicationContext).CurrentSubscriptionStatus =
                             StripLib.Sync.CodebookCloud.Subscriptions.SubscriptionStatus.NoSubscription;
                         // Reads the state back from the client instead of assuming false. The

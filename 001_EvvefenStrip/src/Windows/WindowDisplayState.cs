@@ -10,15 +10,12 @@ using System.Windows.Interop;
 using Evvefen.Strip.Win32;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using System.Net;
-using Evvefen.StripLib.Sync.CodebookCloud.Models;
 using Evvefen.StripLib.Properties;
 using System.Net.Cache;
 using Newtonsoft.Json;
 using Evvefen.Strip.Core;
 using System.Windows;
 using System.Windows.Threading;
-using Evvefen.Strip.CrashHandler.DataLibrary;
-using Evvefen.Strip.Crashes;
 using Evvefen.Strip.Extensions;
 
 namespace Evvefen.Strip.Windows
@@ -242,7 +239,7 @@ namespace Evvefen.Strip.Windows
 
                     loginWindow.Visibility = Visibility.Hidden;
 
-                    StatsService.RecordEvent(StatsEventPayloadAction.AccessMemberLogin);
+                    StatsService.RecordEvent(StatsEventPayloadAction.PasswordAccepted);
                     // true forces a restore of the main window even if it was not minimized.
                     DisplayMainWindow(true);
                 });
@@ -322,7 +319,7 @@ namespace Evvefen.Strip.Windows
                 mainWindowShouldRecenterActiveScreen = false;
             }
 
-            ((App)App.Current).ShowAndSetForegroundWindow(mainWindow, Native.GetForegroundWindow());
+            ((App)App.Current).ShowAndSetForegroundWindow(mainWindow, Native.GetForegroundWindow(), false);
             Keyboard.Focus(mainWindow);
 
             // Order: the lock flag is cleared and the timer restarted before Unlocking is raised.
@@ -411,7 +408,7 @@ namespace Evvefen.Strip.Windows
                         invitationCard = response.Value;
                         email = invitationCard.RecipientEmail;
                         flow = DisplayFlow.NewInstallWithInvitationCode;
-                    } else if(response.Status == ResponseStatus.Failed){
+                    } else if(response.Status == ResponseStatus.Failure){
                         logger.Debug("Recevied invitation card error");
                         var httpError = response.Error as HttpError;
                         if(httpError != null) {

@@ -164,11 +164,6 @@ namespace Evvefen.StripLib.Stats
         SharedEntry,
         AddSharingContact,
 
-        // Main window list updates
-        EntriesUpdated,
-        SearchEntriesCompleted,
-        SearchCategoryCompleted,
-
         // Migration of old cloud-sync accounts
         CloudAccountsMigrationAttempt
     }

@@ -6,7 +6,7 @@ using NLog;
 using Evvefen.Strip.Extensions;
 using Evvefen.Strip.Windows.Setup;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Properties;
+using LibResources = Evvefen.StripLib.Properties.Resources;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using ModernWpf.Controls;
@@ -79,7 +79,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud
                     // RunOnUiThread.
                     if(t.Result.Status == ResponseStatus.Success && t.Result.Value.Exists) {
                         var authenticationResult = client.AuthenticateWithLoginCredentials(Model.EmailAddress, CodebookCloudPassword.Password);
-                        if(authenticationResult.Status == AuthenticationStatus.Success) {
+                        if(authenticationResult.Status == AuthenticationStatus.Authenticated) {
                             // The sync service type and subscription status are set only on
                             // success, before the setup window for choosing a subscription opens.
                             applicationContext.RegistryPreferences.SetSyncServiceType(SyncServiceType.CodebookCloud);
@@ -87,7 +87,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud
                         }
 
                         ShowBusyStatus (false);
-                        if (authenticationResult.Status == AuthenticationStatus.Success)
+                        if (authenticationResult.Status == AuthenticationStatus.Authenticated)
                             DisplayCodebookCloudActivated ();
                         else
                             Model.ErrorMessage = authenticationResult.Error.Message;                
@@ -95,8 +95,8 @@ namespace Evvefen.Strip.Windows.CodebookCloud
                     } else {
                         ShowBusyStatus (false);
                         // A check that succeeds but finds no account shows
-                        // Resources.BadCredentials. A failed check shows the response's own error.
-                        Model.ErrorMessage = t.Result.Status == ResponseStatus.Success ? Resources.BadCredentials : t.Result.Error.Message;
+                        // LibResources.BadCredentials. A failed check shows the response's own error.
+                        Model.ErrorMessage = t.Result.Status == ResponseStatus.Success ? LibResources.BadCredentials : t.Result.Error.Message;
                     }
                 });
         }

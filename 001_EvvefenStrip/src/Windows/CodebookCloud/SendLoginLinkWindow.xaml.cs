@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Sync.CodebookCloud;
 using ModernWpf.Controls;
 
 namespace Evvefen.Strip.Windows.CodebookCloud

@@ -57,7 +57,7 @@ namespace Evvefen.Strip.Windows.Pages
                     UnregisterUserClosingEventHandler(this, EventArgs.Empty);
                     if (PrintRescueCode.IsChecked ?? false)
                     {
-                        StatsService.RecordEvent(StatsEventPayloadAction.FinishOnboardingSelectedPrintingRescueCode);
+                        StatsService.RecordEvent(StatsEventPayloadAction.BackupSyncKeyPrinted);
                         // Hide Next and show the "Preparing rescue code" overlay while the key is
                         // encoded.
                         HostModel.NextButtonEnabled = false;
@@ -100,7 +100,7 @@ namespace Evvefen.Strip.Windows.Pages
                     }
                     else if (WriteDownRescueWordList.IsChecked ?? false)
                     {
-                        StatsService.RecordEvent(StatsEventPayloadAction.FinishOnboardingSelectedWriteDownRescueCode);
+                        StatsService.RecordEvent(StatsEventPayloadAction.BackupSyncKeyWordList);
                         RemoveSyncKeyBackupReminder();
                         Either<WordListError, string[]> wordResult = new WordList().GetWords(ApplicationContext.SyncKeyValue);
                         RescueWordListDisplayPage page = new RescueWordListDisplayPage(Host, new OnboardingPageViewModel(), wordResult.Value, closeAfterBackupComplete);
@@ -164,7 +164,7 @@ namespace Evvefen.Strip.Windows.Pages
                     }
                     else if (RemindMeLater.IsChecked ?? false)
                     {
-                        StatsService.RecordEvent(StatsEventPayloadAction.FinishOnboardingSelectedRemindMeLater);
+                        StatsService.RecordEvent(StatsEventPayloadAction.BackupSyncKeyRemindLater);
                         ScheduleRemindMeLater();
                         DisplayNextPage();
                     }

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Evvefen.Strip.Commands;
-using Evvefen.Strip.Platform;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Properties;
@@ -92,9 +90,9 @@ namespace Evvefen.Strip.Windows.Pages
 
                             logger.Info($"Sync Key contained Codebook Cloud material, authentication result:{result.Status}");
 
-                            if (result.Status == AuthenticationStatus.OK) {
+                            if (result.Status == AuthenticationStatus.Authenticated) {
                                 var status = Model.CodebookCloudClient?.GetSubscriptionStatus();
-                                if (status.Status == ResponseStatus.OK) {
+                                if (status.Status == ResponseStatus.Success) {
                                     logger.Info($"Retrieved subscription status:{status.Value}");
                                 }
                                 else {

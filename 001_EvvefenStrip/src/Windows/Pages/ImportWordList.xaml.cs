@@ -119,7 +119,7 @@ namespace Evvefen.Strip.Windows.Pages
                     // navigate.
                     if (Model.StoreSyncKeyCommand.CanExecute(keyResult.Value))
                     {
-                        StatsService.RecordEvent(StatsEventPayloadAction.SetupLoadedFromBackup);
+                        StatsService.RecordEvent(StatsEventPayloadAction.SyncKeyWordListEntered);
                         Model.StoreSyncKeyCommand.Execute(keyResult.Value);
                         NavigateTo(new SyncKeyAvailablePage(Host, Model, StripLib.Properties.Resources.SyncKeyImported, StripLib.Properties.Resources.SyncKeyImportedIsReady));
                     }

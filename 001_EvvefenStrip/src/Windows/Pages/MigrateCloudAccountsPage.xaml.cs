@@ -7,7 +7,6 @@ using Evvefen.StripLib.Sync;
 
 namespace Evvefen.Strip.Windows.Pages
 {
-    using static Evvefen.StripLib.Core.Preconditions;
 
     public partial class MigrateCloudAccountsPage : OnboardingPageFunction<OnboardingPageViewModel, OnboardingWindowViewModel>, IProgressReporter
     {

@@ -3,13 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using NLog;
-using Strip;
-using Evvefen.Strip.Platform;
-using Evvefen.Strip.Repository;
-using Evvefen.Strip.Resources;
-using Evvefen.Strip.Resources.Strings;
-using Evvefen.Strip.Utilities;
-using Evvefen.Strip.Windows.ViewModels;
 
 namespace Evvefen.Strip.Windows.Preferences
 {

@@ -9,7 +9,6 @@ using Evvefen.Strip.Core;
 using Evvefen.StripLib;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Sync.CodebookCloud;
-using Evvefen.StripLib.Sync.CodebookCloud.API;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
 using StripLibResources = Evvefen.StripLib.Properties.Resources;
 
@@ -147,7 +146,7 @@ namespace Evvefen.Strip.Windows.Setup
                     // here.
                     var response = t.Result;
 
-                    if (response.Status == ResponseStatus.OK)
+                    if (response.Status == ResponseStatus.Success)
                     {
                         var status = response.Value;
                         applicationContext.CurrentSubscriptionStatus = status;

@@ -13,7 +13,7 @@ using System.Windows.Markup;
 using StripLib.Core;
 using Evvefen.Strip.Core;
 
-public partial class CodebookCloudLogin : Page, IComponentConnector
+public partial class CodebookCloudLogin : System.Windows.Controls.Page, IComponentConnector
 {
     /// <summary>
     /// Read by the Next command's CanExecute so a second login cannot start while one is in
@@ -91,15 +91,15 @@ public partial class CodebookCloudLogin : Page, IComponentConnector
                             // glyph, and DisplayError then shows it again.
                             this.ResetDisplay();
 
-                            // Any status other than Success or Error leaves the page reset with no
+                            // Any status other than Authenticated or UnAuthenticated leaves the page reset with no
                             // message.
                             switch (result.Status)
                             {
-                                case StripLib.Sync.CodebookCloud.AuthenticationStatus.Success:
+                                case StripLib.Sync.CodebookCloud.AuthenticationStatus.Authenticated:
                                     this.pageHostWindow.NavigateToPage(Page.CodebookCloudActivated); // navigation to "success" screen
                                     break;
 
-                                case StripLib.Sync.CodebookCloud.AuthenticationStatus.Error:
+                                case StripLib.Sync.CodebookCloud.AuthenticationStatus.UnAuthenticated:
                                     this.DisplayError(result);
                                     break;
                             }

@@ -19,6 +19,7 @@ using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Services;
 using Evvefen.StripLib.Stats;
+using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
 using Control = System.Windows.Controls.Control;
@@ -53,7 +54,7 @@ namespace Evvefen.Strip.Windows.Setup
             this.pageHostWindow = pageHostWindow;
             this.flow = flow;
             // The generated password is always 20 ASCII characters.
-            this.passwordFormatType = PasswordFormatType.Ascii;
+            this.passwordFormatType = PasswordFormatType.Random;
             this.passwordLength = 20;
 
             // The page shares the host window's view model, so values entered on other setup pages
@@ -76,8 +77,8 @@ namespace Evvefen.Strip.Windows.Setup
                             // monthly figure, e.g. 119.88 / 12 = 9.99. With no products,
                             // FirstOrDefault gives null and the NullReferenceException lands in
                             // the catch below.
-                            var mostExpensiveMonthlyPrice = productListingResponse.Value.Products
-                                .OrderBy(x => x.YearlyPrice).FirstOrDefault().LocalizedPrice.NumericPrice / 12d;
+                            var mostExpensiveMonthlyPrice = (double)productListingResponse.Value.Products
+                                .OrderBy(x => x.YearlyPrice).FirstOrDefault().Price / 12d;
                             var format = CultureInfo.CurrentCulture;
                             var iso = CultureInfo.CurrentUICulture;
                             // CurrentCulture's NumberFormat is read-only, so a writable copy is
@@ -183,7 +184,7 @@ namespace Evvefen.Strip.Windows.Setup
                                              Value = "account"
                                          }
                                      };
-                    StatsService.RecordEvent(StatsEventPayloadAction.DeclineSyncProviderCodebookCloud, properties);
+                    StatsService.RecordEvent(StatsEventPayloadAction.AbortSyncSetup, properties);
                     pageHostWindow.NavigateToPage(Windows.Setup.Page.SetupMasterPassword);
                 });
 
@@ -325,7 +326,7 @@ namespace Evvefen.Strip.Windows.Setup
             {
                 // Signs in straight away with the credentials just used to create the account.
                 var authResult = Model.CodebookCloudAuthenticateWithLoginCredentials(emailAddress, password);
-                if(authResult.Status == AuthenticationStatus.Success)
+                if(authResult.Status == AuthenticationStatus.Authenticated)
                 {
                     // Retrieve the user's ID
                     var userResponse = Model.RequestCodebookCloudUser();

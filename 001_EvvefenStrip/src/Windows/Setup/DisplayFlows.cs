@@ -6,7 +6,8 @@ namespace Evvefen.Strip.Windows.Setup
         CreateAccount = 1,
         SelectSubscription = 2,
         SelectSubscriptionDirect = 3,
-        NewInstallWithInvitationCode = 4
+        NewInstallWithInvitationCode = 4,
+        Setup = 5
     }
 
     /// <summary>
@@ -21,7 +22,12 @@ namespace Evvefen.Strip.Windows.Setup
         CodebookCloudActivated = 4,
         ScanSyncKey = 5,
         Preferences = 6,
-        CodebookCloudLogin = 7
+        CodebookCloudLogin = 7,
+        Confirm = 8,
+        RemoteSync = 9,
+        ApplicationReady = 10,
+        Success = 11,
+        Backup = 12
     }
 
 }

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using StripLib.Core;
 using Evvefen.Strip.Core;
 
-public partial class PreferencesPage : Page, IComponentConnector
+public partial class PreferencesPage : System.Windows.Controls.Page, IComponentConnector
 {
     private SetupWindowViewModel Model { get; set; }
 

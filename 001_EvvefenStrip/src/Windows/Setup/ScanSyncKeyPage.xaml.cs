@@ -156,17 +156,17 @@ namespace Evvefen.Strip.Windows.Setup {
 
                                     var authenticationResult = Model.CodebookCloudAuthenticateWithAuthenticationId(Model.CodebookCloudAuthorizationId);
 
-                                    Model.CredentialsRestoredFromAuthorizationId = authenticationResult.Status == AuthenticationStatus.Success;
+                                    Model.CredentialsRestoredFromAuthorizationId = authenticationResult.Status == AuthenticationStatus.Authenticated;
 
                                     logger.Info($"Sync Key contained Codebook Cloud material, authentication result:{authenticationResult.Status}");
 
                                     // Success leads to ApplicationReady after fetching the
                                     // subscription status. Any other status falls back to
                                     // SetupMasterPassword.
-                                    var nextPage = authenticationResult.Status == AuthenticationStatus.Success ?
+                                    var nextPage = authenticationResult.Status == AuthenticationStatus.Authenticated ?
                                         Page.ApplicationReady : Page.SetupMasterPassword;
 
-                                    if(authenticationResult.Status == AuthenticationStatus.Success)
+                                    if(authenticationResult.Status == AuthenticationStatus.Authenticated)
                                     {
                                         Model.GetSubscriptionStatus();
                                     }
@@ -238,7 +238,7 @@ namespace Evvefen.Strip.Windows.Setup {
                             new PayloadExtra { Key = "step", Value = "intro" }
                         };
 
-                        StatsService.RecordEvent(StatsEventPayloadAction.ACTION_SETUP_LATER, payloads);
+                        StatsService.RecordEvent(StatsEventPayloadAction.AbortSyncSetup, payloads);
 
                         pageHostWindow.NavigateToPage(Page.SetupMasterPassword);
                     });

@@ -7,10 +7,10 @@ using System.Windows.Controls;
 using NLog;
 using Evvefen.Strip.Core;
 using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
-using Page = Evvefen.Strip.Core.Page;
 using StripResources = Evvefen.StripLib.Properties.Resources;
 
 namespace Evvefen.Strip.Windows.Setup
@@ -20,12 +20,12 @@ namespace Evvefen.Strip.Windows.Setup
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         private readonly IApplicationContext applicationContext;
-        private readonly IPageHostWindow<System.Windows.Controls.Page> pageHostWindow;
+        private readonly IPageHostWindow<Page> pageHostWindow;
         private readonly DisplayFlow flow;
 
         private SetupWindowViewModel Model { get; set; }
 
-        public SelectSubscription(IApplicationContext applicationContext, IPageHostWindow<System.Windows.Controls.Page> pageHostWindow, DisplayFlow flow)
+        public SelectSubscription(IApplicationContext applicationContext, IPageHostWindow<Page> pageHostWindow, DisplayFlow flow)
         {
             this.applicationContext = applicationContext;
             this.pageHostWindow = pageHostWindow;
@@ -112,7 +112,7 @@ namespace Evvefen.Strip.Windows.Setup
                         {
                             new PayloadExtra() { Key = "step", Value="subscription"}
                         }.ToList();
-                        Evvefen.StripLib.Stats.StatsService.RecordEvent(StatsEventPayloadAction.Skipped_SubscriptionStep_Setup, payLoadExtras);
+                        Evvefen.StripLib.Stats.StatsService.RecordEvent(StatsEventPayloadAction.AbortSyncSetup, payLoadExtras);
                         // Confirm is reached only when a sync key was imported and a master
                         // password is set; otherwise the user still has to set up remote sync.
                         var page = Model.ImportedSyncKey && (!String.IsNullOrEmpty(Model.MasterPassword)) ? Page.Confirm : Page.RemoteSync;
@@ -138,7 +138,7 @@ namespace Evvefen.Strip.Windows.Setup
         /// Callers are the listener and a background thread, so the status refresh and the
         /// navigation are marshalled to the UI thread.
         /// </summary>
-        private void HandleSubscriptionAcquired(IApplicationContext applicationContext, IPageHostWindow<System.Windows.Controls.Page> pageHostWindow)
+        private void HandleSubscriptionAcquired(IApplicationContext applicationContext, IPageHostWindow<Page> pageHostWindow)
         {
             applicationContext.RunOnUiThread(() =>
             {
@@ -222,12 +222,12 @@ namespace Evvefen.Strip.Windows.Setup
         /// </summary>
         private void AnnualBilling_OnChecked(object sender, RoutedEventArgs e)
         {
-            Model.PreferredPriceInterval = PriceInterval.YEAR;
+            Model.PreferredPriceInterval = PriceInterval.Year;
         }
 
         private void MonthlyBilling_OnChecked(object sender, RoutedEventArgs e)
         {
-            Model.PreferredPriceInterval = PriceInterval.MONTH;
+            Model.PreferredPriceInterval = PriceInterval.Month;
         }
     }
 }

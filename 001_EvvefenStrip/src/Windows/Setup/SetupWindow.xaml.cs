@@ -7,10 +7,8 @@ using Castle.Windsor;
 using Microsoft.Win32;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Extensions;
-using Evvefen.Strip.Windows.Main;
 using Evvefen.Strip.Win32;
 using Evvefen.StripLib.Core;
-using Evvefen.StripLib.Platform;
 
 namespace Evvefen.Strip.Windows.Setup;
 
@@ -128,6 +126,21 @@ public partial class SetupWindow : Window, IPageHostWindow<Page>
         break;
         case Page.CodebookCloudLogin:
           NavigateToPage(codebookCloudLogin);
+          break;
+        // The finishing steps have no pages of their own here: a cloud sign-in from a scanned key
+        // shows the activation page, a known master password goes on to the preferences (Finish),
+        // and otherwise the master password is set first. A generated key's backup is offered
+        // after setup (PostNewInstallBackupSyncKeyPrompt).
+        case Page.ApplicationReady:
+          NavigateToPage(codebookCloudActivated);
+          break;
+        case Page.Success:
+        case Page.Confirm:
+          NavigateToPage(preferences);
+          break;
+        case Page.Backup:
+        case Page.RemoteSync:
+          NavigateToPage(masterPassword);
           break;
         default:
           // An unmapped page value only shows an error and leaves the current page displayed.

@@ -123,7 +123,7 @@ namespace Evvefen.Strip.Windows.Setup
 
             HelloLoginOptions = HelloLoginOption.DefaultHelloLoginOptions;
             HelloPasswordReminderPeriods = HelloPasswordReminderPeriod.DefaultHelloPasswordReminderPeriods;
-            PreferredPriceInterval = PriceInterval.Annually;
+            PreferredPriceInterval = PriceInterval.Year;
 
             // Without Windows Hello the Hello fields keep their defaults: unlock off, the enum's
             // default option and a reminder period of 0.
@@ -1032,7 +1032,7 @@ namespace Evvefen.Strip.Windows.Setup
             var response = client.CreateAccount(ccEmail, ccPassword, firstName, lastName, invitationCode);
             // This is overwritten on every call. It is true only when the status is Ok and the
             // server returned true, so a failed retry resets it to false.
-            CreatedCodebookCloudAccount = response.Status == ResponseStatus.Ok && response.Value;
+            CreatedCodebookCloudAccount = response.Status == ResponseStatus.Success && response.Value;
             return response;
         }
 

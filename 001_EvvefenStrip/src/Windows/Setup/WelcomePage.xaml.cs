@@ -10,6 +10,7 @@ using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Sync.CodebookCloud;
 using StatsService = Evvefen.StripLib.Stats.StatsService;
 
 namespace Evvefen.Strip.Windows.Setup
@@ -59,7 +60,7 @@ namespace Evvefen.Strip.Windows.Setup
                         new PayloadExtra { Key = "step", Value = "intro" }
                     };
 
-                    StatsService.RecordEvent(StatsEventPayloadAction.ACTION_SETUP_LATER, payloads);
+                    StatsService.RecordEvent(StatsEventPayloadAction.AbortSyncSetup, payloads);
 
                     pageHostWindow.NavigateToPage(Page.SetupMasterPassword);
                 });

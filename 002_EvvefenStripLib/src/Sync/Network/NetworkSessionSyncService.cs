@@ -60,6 +60,7 @@ namespace Evvefen.StripLib.Sync.Network
         private SyncConfiguration configuration;
         private SyncResult serverSyncResult;
         private ISessionSyncInformation serverSyncInformation;
+        private bool sessionAnnounced;
 
         public NetworkSessionSyncService(IApplicationContext applicationContext, Func<IWindowDialogPrompt> syncKeyCaptureWindowBuilder)
             : base(applicationContext, applicationContext.Connection)
@@ -84,7 +85,16 @@ namespace Evvefen.StripLib.Sync.Network
         {
             applicationContext.FileSystem.CreateDirectory(directoryLocator.GetSynchronizationRootDirectoryPath());
             listener = new TcpListener(IPAddress.Any, Port);
-            listener.Start();
+            try
+            {
+                listener.Start();
+            }
+            catch (SocketException e)
+            {
+                logger.Error(e, $"Unable to listen for Wi-Fi syncs on port {Port}");
+                return;
+            }
+
             var discovery = Advertise();
             logger.Info($"Listening for Wi-Fi syncs on port {Port}");
 
@@ -172,10 +182,7 @@ namespace Evvefen.StripLib.Sync.Network
                 serverSyncInformation = information;
             };
 
-            RaiseAuthenticating();
-            RaiseConnect();
-            RaiseBeginSync();
-
+            sessionAnnounced = false;
             var state = NetworkSessionSyncState.ReadProtocol;
             while (state != NetworkSessionSyncState.End && !IsCancelled())
             {
@@ -192,6 +199,12 @@ namespace Evvefen.StripLib.Sync.Network
             }
 
             serverSync = null;
+            // A connection that never proved the sync key is only logged: it shows the user nothing.
+            if (!sessionAnnounced)
+            {
+                return;
+            }
+
             RaiseComplete(IsCancelled() ? new SyncResult(SyncResultType.Cancel)
                 : context.ResultCode == SessionSyncResultCode.Success ? new SyncResult(SyncResultType.Success)
                 : serverSyncResult != null && serverSyncResult.SyncResultType == SyncResultType.Error ? serverSyncResult
@@ -250,6 +263,10 @@ namespace Evvefen.StripLib.Sync.Network
                     return CryptographicOperations.FixedTimeEquals(context.RemoteMac, ComputeMac(applicationContext.SyncKeyValue, PhoneRole, context.LocalMessage, context.RemoteMessage))
                         ? NetworkSessionSyncState.FirstServerSync : Fail(context, SessionSyncResultCode.AuthenticationError);
                 case NetworkSessionSyncState.FirstServerSync:
+                    sessionAnnounced = true;
+                    RaiseAuthenticating();
+                    RaiseConnect();
+                    RaiseBeginSync();
                     return ServerSync() ? NetworkSessionSyncState.SendMetaFileSize : Fail(context, SessionSyncResultCode.ReplicationDatabaseOperationFailed);
                 case NetworkSessionSyncState.SendMetaFileSize:
                     stream.WriteLong(applicationContext.FileSystem.GetFileSize(HostedMetadataPath));

@@ -342,7 +342,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
 
                                     // Even if we don't specifically have a view implementation for the error,
                                     //  we can always communicate with as a general error occurrence.
-                                    if (result != null && result.Status == ResponseStatus.Error)
+                                    if (result != null && result.Status == ResponseStatus.Failure)
                                     {
                                         var displayError = new DisplayError {
                                             Title = Resources.FailureToAddContact,
@@ -436,7 +436,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                                         {
                                             Reset();
                                             
-                                            if (result != null && result.Status == ResponseStatus.Error)
+                                            if (result != null && result.Status == ResponseStatus.Failure)
                                             {
                                                 var displayError = new DisplayError {
                                                     Title = Resources.FailureToApprovePendingContact,
@@ -485,7 +485,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                                         {
                                             Reset();
                                             var result = t.Result;
-                                            if (result != null && result.Status == ResponseStatus.Error)
+                                            if (result != null && result.Status == ResponseStatus.Failure)
                                             {
                                                 var displayError = new DisplayError {
                                                     Title = Resources.FailureToRejectPendingContact,
@@ -537,7 +537,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                                         {
                                             Reset();
                                             var result = t.Result;
-                                            if (result != null && result.Status == ResponseStatus.Error)
+                                            if (result != null && result.Status == ResponseStatus.Failure)
                                             {
                                                 var displayError = new DisplayError {
                                                     Title = Resources.FailureToTrustPendingContact,
@@ -600,7 +600,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                                         {
                                             Reset();
                                             var result = t.Result;
-                                            if (result != null && result.Status == ResponseStatus.Error)
+                                            if (result != null && result.Status == ResponseStatus.Failure)
                                             {
                                                 var displayError = new DisplayError {
                                                     Title = Resources.FailureToUntrustPendingContact,
@@ -665,7 +665,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                                             {
                                                 Reset();
                                                 var result = t.Result;
-                                                if (result != null && result.Status == ResponseStatus.Error)
+                                                if (result != null && result.Status == ResponseStatus.Failure)
                                                 {
                                                     var displayError = new DisplayError {
                                                         Title = Resources.FailureToRemoveApprovedContact,
@@ -837,7 +837,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                 menuItems.Add(doNotTrustMenuItem);
                 menuItems.Add(viewDetailsMenuItem);
             }
-            else if (publicKey.TrustType == TrustType.Approved)
+            else if (publicKey.ContactApproval == ContactApproval.Approved)
             {
                 menuItems.Add(new MenuItem
                 {
@@ -849,7 +849,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
 
                 menuItems.Add(viewDetailsMenuItem);
             }
-            else if (publicKey.TrustType == TrustType.Undefined)
+            else if (publicKey.ContactApproval == ContactApproval.Implicit)
             {
                 menuItems.Add(viewDetailsMenuItem);
             }
