@@ -226,7 +226,7 @@ namespace Evvefen.Strip.Licensing {
       get {
         if (purchaseLicenseWindowCommand == null) {
           purchaseLicenseWindowCommand = new Strip.Commands.RelayCommand(x => {
-            System.Diagnostics.Process.Start(Evvefen.StripLib.Properties.Resources.CodebookStorePurchaseURL);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Evvefen.StripLib.Properties.Resources.CodebookStorePurchaseURL) { UseShellExecute = true });
             PurchaseLicenseStoreURLLaunched?.Invoke(this, EventArgs.Empty);
           });
         }

@@ -59,7 +59,8 @@ namespace Evvefen.Strip.Windows {
         }
 
         private void GeneratePassword(object sender, EventArgs args) {
-            Model.GeneratePasswordCommand.Execute(null);
+            // Queued, so the control's binding has passed the new value to the model first.
+            Dispatcher.BeginInvoke(new Action(() => Model.GeneratePasswordCommand.Execute(null)));
             shouldSave = true;
         }
 

@@ -763,12 +763,12 @@ namespace Evvefen.Strip.Windows
         }
 
         /// <summary>
-        /// This is visible only when Hello unlock is on and SelectedTimeoutPeriod is exactly 1. For
-        /// example, period 5 with unlock on gives Collapsed.
+        /// Visible only when Hello unlock is on and the master password is stored under a Hello
+        /// key (FirstLoginAndUnlock), the same condition under which RetrievePasswordCommand runs.
         /// </summary>
         public Visibility EnableRetrievePassword
         {
-            get => !EnableWindowsHelloUnlock || SelectedTimeoutPeriod != 1
+            get => !EnableWindowsHelloUnlock || SelectedWindowsHelloOption != HelloLoginType.FirstLoginAndUnlock
                 ? Visibility.Collapsed
                 : Visibility.Visible;
         }

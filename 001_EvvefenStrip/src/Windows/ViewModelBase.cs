@@ -117,7 +117,7 @@ namespace Evvefen.Strip.Windows
 							{
 								// Only Win32Exception is caught here. Any other exception from
 								// starting the process propagates to the caller.
-								Process.Start(new ProcessStartInfo(o.ToString()));
+								Process.Start(new ProcessStartInfo(o.ToString()) { UseShellExecute = true });
 							}
 							catch (System.ComponentModel.Win32Exception)
 							{

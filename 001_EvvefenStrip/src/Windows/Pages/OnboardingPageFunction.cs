@@ -91,7 +91,7 @@ namespace Evvefen.Strip.Windows.Pages
                     // With .NET Framework's default shell execute, a URL string opens in the
                     // default browser. Only Win32Exception is swallowed; any other exception still
                     // propagates to the caller.
-                    Process.Start(new ProcessStartInfo(o.ToString()));
+                    Process.Start(new ProcessStartInfo(o.ToString()) { UseShellExecute = true });
                 }
                 catch (Win32Exception)
                 {

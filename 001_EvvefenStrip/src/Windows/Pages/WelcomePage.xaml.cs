@@ -55,7 +55,7 @@ namespace Evvefen.Strip.Windows.Pages
 			}
 			else if (Model.GenerateNewSyncKeyCommand.CanExecute(null))
 			{
-				StatsService.RecordEvent(StatsEventPayloadAction.NoteCreate);
+				StatsService.RecordEvent(StatsEventPayloadAction.CreateNote);
 			
 				Model.GenerateNewSyncKeyCommand.Execute(null);
 				// Set only after generation has run. SyncKeyAvailablePage receives this same

@@ -21,9 +21,8 @@ namespace Evvefen.Strip.Windows.Preferences
 
         private void HelloLearnMore_OnClick(object sender, RoutedEventArgs e)
         {
-            // On .NET Framework Process.Start uses the shell by default, so the address opens in
-            // the default browser.
-            Process.Start("http://docs.example/app/documentation/preferences/?platform=windows#general-win");
+            // UseShellExecute hands the address to the shell, which opens the default browser.
+            Process.Start(new ProcessStartInfo("http://docs.example/app/documentation/preferences/?platform=windows#general-win") { UseShellExecute = true });
         }
     }
 }

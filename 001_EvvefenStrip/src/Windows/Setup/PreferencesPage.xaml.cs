@@ -71,14 +71,14 @@ public partial class PreferencesPage : System.Windows.Controls.Page, IComponentC
 
     private void AnonymousStatsInformation_Click(object sender, RoutedEventArgs e)
     {
-        Process.Start("https://www.vendor.example/codebook/statistics/");
+        Process.Start(new ProcessStartInfo("https://www.vendor.example/codebook/statistics/") { UseShellExecute = true });
     }
     private void LabelSort_Click(object sender, RoutedEventArgs e)
     {
-        Process.Start("https://www.vendor.example/codebook/documentation/customize-labels/");
+        Process.Start(new ProcessStartInfo("https://www.vendor.example/codebook/documentation/customize-labels/") { UseShellExecute = true });
     }
     private void HelloLearnMore_OnClick(object sender, RoutedEventArgs e)
     {
-        Process.Start("http://vendor.example/codebook/documentation/preferences/?platform=windows#general-win");
+        Process.Start(new ProcessStartInfo("http://vendor.example/codebook/documentation/preferences/?platform=windows#general-win") { UseShellExecute = true });
     }
 }

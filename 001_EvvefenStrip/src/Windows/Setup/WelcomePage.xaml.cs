@@ -212,7 +212,7 @@ namespace Evvefen.Strip.Windows.Setup
         {
             // Opens the link in the default browser. Marking the event handled stops the Hyperlink
             // from also navigating inside the page's frame.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
     }

@@ -133,7 +133,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
                             string body = Uri.EscapeDataString(osInfo ?? string.Empty) + newline + newline + Uri.EscapeDataString(error.Error.Message ?? string.Empty) + newline + newline;
                             // If no mail handler is registered, Start throws. The failure is only
                             // logged, and the dialog stays open because Close comes after Start.
-                            Process.Start("mailto:" + email + "?subject=" + subject + "&body=" + body);
+                            Process.Start(new ProcessStartInfo("mailto:" + email + "?subject=" + subject + "&body=" + body) { UseShellExecute = true });
                             dialog.Close();
                         }
                         catch (Exception ex)
