@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using CodebookCloudServer;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
@@ -167,32 +166,6 @@ namespace Evvefen.StripLib.Tests
         private static string NewEmail() => $"user-{Guid.NewGuid():N}@example.org";
 
         /// <summary>
-        /// TestContext whose setters keep their value, as App's properties do.
-        /// </summary>
-        public class CloudContext : TestContext
-        {
-            public static new IApplicationContext Create(params (string name, object value)[] values)
-            {
-                var context = Create<IApplicationContext, CloudContext>();
-                foreach (var (name, value) in values)
-                {
-                    ((TestContext)(object)context).Values[name] = value;
-                }
-                return context;
-            }
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                if (method.Name.StartsWith("set_"))
-                {
-                    Values[method.Name.Substring(4)] = args[0];
-                    return null;
-                }
-                return base.Invoke(method, args);
-            }
-        }
-
-        /// <summary>
         /// One installation of the program signed in to Codebook Cloud: its folders, databases,
         /// user preferences (the client's credential store) and sync key.
         /// </summary>
@@ -210,7 +183,7 @@ namespace Evvefen.StripLib.Tests
                 var configuration = ApplicationConfiguration.Build(TestContext.Create(("FileSystem", new FileSystem())), folder.File("codebook.config"),
                     new[] { "--codebook-cloud-url=" + url }, _ => { });
                 Availability = new SyncStatusAvailability();
-                Context = CloudContext.Create(
+                Context = SyncTests.AppContext.Create(
                     ("ApplicationConfiguration", configuration), ("OperatingSystem", new OperatingSystemService()),
                     ("FileSystem", new FileSystem()), ("Clock", new SystemClock()), ("Registry", new MemoryRegistry()),
                     ("ApplicationSyncFolder", folder.Path), ("ApplicationCodebookCloudFolder", Directory.CreateDirectory(folder.File("cloud")).FullName),
