@@ -14,6 +14,7 @@ using Evvefen.StripLib.Threading;
 using Action = System.Action;
 using BackgroundWorker = System.ComponentModel.BackgroundWorker;
 using MessageBox = System.Windows.MessageBox;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 using Native = Evvefen.Strip.Win32.Native;
 
 namespace Evvefen.Strip.Windows

@@ -17,6 +17,7 @@ using Evvefen.Strip.Core;
 using System.Windows;
 using System.Windows.Threading;
 using Evvefen.Strip.Extensions;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows
 {

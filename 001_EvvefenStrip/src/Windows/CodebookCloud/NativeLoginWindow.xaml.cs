@@ -10,6 +10,7 @@ using LibResources = Evvefen.StripLib.Properties.Resources;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using ModernWpf.Controls;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.CodebookCloud
 {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using ModernWpf.Controls;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.CodebookCloud
 {

@@ -13,6 +13,7 @@ using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Pages
 {

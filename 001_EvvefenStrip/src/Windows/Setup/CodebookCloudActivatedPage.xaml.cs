@@ -11,6 +11,7 @@ using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
 using StripLibResources = Evvefen.StripLib.Properties.Resources;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Setup
 {

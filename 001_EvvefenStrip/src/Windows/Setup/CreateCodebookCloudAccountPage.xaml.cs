@@ -31,6 +31,7 @@ using TabControl = System.Windows.Controls.TabControl;
 using Thickness = System.Windows.Thickness;
 using UserControl = System.Windows.Controls.UserControl;
 using Visibility = System.Windows.Visibility;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Setup
 {

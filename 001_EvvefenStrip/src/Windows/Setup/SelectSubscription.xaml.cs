@@ -12,6 +12,7 @@ using Evvefen.StripLib.Core.Extensions;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
 using StripResources = Evvefen.StripLib.Properties.Resources;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Setup
 {

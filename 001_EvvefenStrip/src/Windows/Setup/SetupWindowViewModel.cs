@@ -17,6 +17,7 @@ using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.Subscriptions;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Setup
 {

@@ -12,6 +12,7 @@ using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using StatsService = Evvefen.StripLib.Stats.StatsService;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.Setup
 {

@@ -19,6 +19,7 @@ using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
+using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
 namespace Evvefen.Strip.Windows.CodebookCloud.DeadDrop
 {
