@@ -168,12 +168,14 @@ namespace Evvefen.Strip.Windows
         }
 
         /// <summary>
-        /// Keeps the sort direction and commits the label edits made so far.
+        /// Keeps the sort direction and commits the label edits made so far, then reloads the
+        /// labels so later edits are tracked from their saved values.
         /// </summary>
         public void Save()
         {
             application.Registry.SetValue(SortDirectionKey, FieldTypeSortDirection);
             DefaultUnitOfWork.Instance.Commit();
+            Reset();
         }
 
         private void RegisterChange(object sender, PropertyChangedEventArgs e)
