@@ -382,6 +382,7 @@ namespace Evvefen.Strip
 		public void RaiseSyncProgressChanged(object sender, MessageDetails message)
 		{
 			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncProgressChanged, sender, message);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SynchronizationProcessing, sender, message);
 		}
 
 		public void RaiseSyncSharedEntriesReceived(object sender, SharedEntryDetails details)
@@ -397,6 +398,7 @@ namespace Evvefen.Strip
 		public void RaiseSyncCompleteSuccess(object sender, SyncCompleteSuccessArgs args)
 		{
 			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncCompleteSuccess, sender, args);
+			RaiseSyncEventHandler(InvocationStyle.Synchronous, SyncCompleted, sender, args);
 		}
 
 		public void RaiseSyncDone(object sender, EventArgs args)
@@ -407,7 +409,7 @@ namespace Evvefen.Strip
 		/// <summary>
 		/// Handlers are walked one by one from the invocation list. With Sync, an exception in one
 		/// handler stops the ones after it. With Async, each handler goes to the thread pool
-		/// through BeginInvoke and the caller does not wait.
+		/// through Task.Run and the caller does not wait.
 		/// </summary>
 		private void RaiseSyncEventHandler<TArgs>(InvocationStyle style, EventHandler<TArgs> eventToRaise, object sender, TArgs args)
 		{
@@ -422,7 +424,7 @@ namespace Evvefen.Strip
 						handler?.Invoke(sender, args);
 					}
 					else
-						handler?.BeginInvoke(sender, args, null, null);
+						Task.Run(() => handler?.Invoke(sender, args));
 				}
 			}
 		}
@@ -440,7 +442,7 @@ namespace Evvefen.Strip
 						handler?.Invoke(sender, args);
 					}
 					else
-						handler?.BeginInvoke(sender, args, null, null);
+						Task.Run(() => handler?.Invoke(sender, args));
 				}
 			}
 		}
@@ -467,12 +469,14 @@ namespace Evvefen.Strip
                     Delegate[] invocationList = handler.GetInvocationList();
                     foreach (EventHandler<bool> singleHandler in invocationList)
                     {
-                        // Each handler runs through BeginInvoke on the thread pool, so the
+                        // Each handler runs through Task.Run on the thread pool, so the
                         // registry write in the handler added at startup does not block the
                         // setter's caller.
-                        singleHandler.BeginInvoke(this, value, null, null);
+                        Task.Run(() => singleHandler(this, value));
                     }
                 }
+
+                AutoSyncStatusDetected?.Invoke(this, value);
             }
         }
 
@@ -599,6 +603,7 @@ namespace Evvefen.Strip
 			if (!SyncAccessEvent.WaitOne(millisecondTimeout))
 			{
 				logger.Debug("RequestSyncLock failed to acquire sync lock");
+				SyncRequestTimedOut?.Invoke(this, new MessageDetails("Unable to acquire the sync lock", $"Gave up after {millisecondTimeout} ms"));
 				return false;
 			}
 
@@ -915,9 +920,19 @@ namespace Evvefen.Strip
 
                 foreach (EventHandler<CommitStats> handler in invocationList)
                 {
-                    handler?.BeginInvoke(sender, stats, null, null);
+                    Task.Run(() => handler?.Invoke(sender, stats));
                 }
             }
+
+            // The sender is the unit of work the queue committed, the one AsyncSaveEntryRequested
+            // named.
+            if (sender is UnitOfWork work)
+            {
+                AsyncSaveEntryCompleted?.Invoke(this, work);
+            }
+
+            // Posted to the UI thread without waiting, since the save queue's thread calls this.
+            Task.Run(() => RunOnUiThread(() => CurrentSyncStatusAvailability.RaiseLocalSystemStateChanged(SyncStatusChangeType.SavedToDatabase)));
         }
 
         /// <summary>
@@ -975,9 +990,11 @@ namespace Evvefen.Strip
 
                 foreach (EventArgHandler<SyncServiceStatus, MessageDetails> handler in invocationList)
                 {
-                    handler.BeginInvoke(sender, status, message, null, null);
+                    Task.Run(() => handler(sender, status, message));
                 }
             }
+
+            SynchronizationProcessingComplete?.Invoke(sender, status, message);
         }
 
 		public void RaiseSyncServiceChanged(object sender, SyncServiceType serviceType)
@@ -1015,6 +1032,9 @@ namespace Evvefen.Strip
         {
             OperatingSystem = new OperatingSystemService();
             CurrentSyncStatusAvailability = new SyncStatusAvailability();
+            // Sharing with contacts goes through Codebook Cloud, so it is available exactly when
+            // Codebook Cloud sync is.
+            CurrentSyncStatusAvailability.CanSyncWithCodebookCloudChanged += (s, available) => ShareWithStatusAvailabilityChanged?.Invoke(this, available);
         }
 
 		private void Application_Startup(object sender, StartupEventArgs e)
@@ -1286,6 +1306,14 @@ namespace Evvefen.Strip
 	        ApplicationBeginUnlocking += delegate
 	        {
 		        InitializeApplicationServices();
+
+		        // Every unlock builds a new Codebook Cloud client, whose sign-in events are passed on.
+		        ICodebookCloudClient client = GetApplicationService<ICodebookCloudClient>();
+		        if (client != null)
+		        {
+			        client.AuthenticationChanged += (s, status, source) => SyncAuthenticationChanged?.Invoke(s, status, source);
+			        client.AuthenticationCompleted += (s, result) => SyncAuthenticationStatusDetected?.Invoke(s, result);
+		        }
 	        };
 
 			// Timestamps are saved only when set. The null-conditional covers the case where no
@@ -1521,6 +1549,12 @@ namespace Evvefen.Strip
         public void RaiseCommitProcessStarting(object sender, UnitOfWork work)
         {
             CommitProcessStarting?.Invoke(sender, work);
+
+            // The queue commits, and so reports completed, only a unit of work that holds changes.
+            if (work.GetNewItems<ModelBase>().Count + work.GetExistingItems<ModelBase>().Count + work.GetDeletedItems<ModelBase>().Count > 0)
+            {
+                AsyncSaveEntryRequested?.Invoke(sender, work);
+            }
         }
 
         public void RaiseCommitProcessEnding(object sender, UnitOfWork work)
@@ -1613,6 +1647,52 @@ namespace Evvefen.Strip
         public event EventHandler<UnitOfWork> CommitProcessStarting;
 
         public event EventHandler<UnitOfWork> CommitProcessEnding;
+
+        public event EventHandler<UnitOfWork> AsyncSaveEntryRequested;
+        public event EventHandler<UnitOfWork> AsyncSaveEntryCompleted;
+        public event EventHandler<bool> ShareWithStatusAvailabilityChanged;
+        public event EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> SyncAuthenticationChanged;
+        public event EventHandler<OAuthAuthenticationResult> SyncAuthenticationStatusDetected;
+        public event EventHandler<MessageDetails> SyncRequestCompleted;
+        public event EventHandler<MessageDetails> SyncRequestTimedOut;
+        public event EventHandler<MessageDetails> SyncToServerFailed;
+        public event EventHandler<MessageDetails> SyncUploadCompleted;
+        public event EventHandler<MessageDetails> SyncDownloadCompleted;
+        public event EventHandler<SyncCompleteSuccessArgs> SyncCompleted;
+        public event EventHandler<MessageDetails> SynchronizationProcessing;
+        public event EventArgHandler<SyncServiceStatus, MessageDetails> SynchronizationProcessingComplete;
+        public event EventHandler<bool> AutoSyncStatusDetected;
+        public event EventHandler<bool> MigrationResetRequested;
+        public event EventHandler StrongPasswordChanged;
+
+        public string UserEmailIdentity { get; set; }
+
+        public void RaiseSyncRequestCompleted(object sender, MessageDetails message) => SyncRequestCompleted?.Invoke(sender, message);
+
+        public void RaiseSyncToServerFailed(object sender, MessageDetails message) => SyncToServerFailed?.Invoke(sender, message);
+
+        public void RaiseSyncUploadCompleted(object sender, MessageDetails message) => SyncUploadCompleted?.Invoke(sender, message);
+
+        public void RaiseSyncDownloadCompleted(object sender, MessageDetails message) => SyncDownloadCompleted?.Invoke(sender, message);
+
+        public void RaiseMigrationResetRequested(object sender, bool requestModelReset) => MigrationResetRequested?.Invoke(sender, requestModelReset);
+
+        public void RaiseStrongPasswordChanged(object sender) => StrongPasswordChanged?.Invoke(sender, EventArgs.Empty);
+
+        public bool IsSyncReady() => CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud();
+
+        public void LogException(string title, string message, Exception exception)
+        {
+            logger.Error(exception, $"{title}: {message}");
+        }
+
+        /// <summary>
+        /// The crash log report is the window listing crash logs with sensitive lines.
+        /// </summary>
+        public void CloseCrashLogReport(object sender)
+        {
+            RunOnUiThread(() => Windows.OfType<CrashLogCleanupWindow>().ToList().ForEach(window => window.Close()));
+        }
 
         public void DismissLockNotification()
         {

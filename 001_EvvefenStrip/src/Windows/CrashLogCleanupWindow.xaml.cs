@@ -70,7 +70,7 @@ namespace Evvefen.Strip.Windows
         {
             // Opens the link with the shell's default handler. Handled stops the Hyperlink from
             // navigating on its own.
-            Process.Start(e.Uri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
 

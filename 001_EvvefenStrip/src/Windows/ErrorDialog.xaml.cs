@@ -49,7 +49,7 @@ namespace Evvefen.Strip.Windows
         {
             // Opens the link with the system's default handler for its scheme. Marking the event
             // handled stops WPF from trying to navigate itself.
-            System.Diagnostics.Process.Start(e.Uri.AbsoluteUri);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
     }

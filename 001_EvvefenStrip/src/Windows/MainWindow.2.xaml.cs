@@ -2,6 +2,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using NLog;
 using Evvefen.Strip.Commands;
+using Evvefen.Strip.Extensions;
 using Evvefen.Strip.Startup;
 using Evvefen.Strip.Win32;
 using Evvefen.Strip.Windows;
@@ -734,7 +735,7 @@ namespace Evvefen.Strip.Windows
                                 }
 
                                 applicationContext.ResetMonitorsToAvailable();
-                                applicationContext.RaiseSyncServiceStatusChanged(this, SyncServiceStatus.SyncKeyNotPresent, new MessageDetails(StripLib.Properties.Resources.PleaseSetupASyncKeyToSync, String.Empty));
+                                applicationContext.RaiseSyncServiceStatusChanged(this, SyncServiceStatus.Offline, new MessageDetails(StripLib.Properties.Resources.PleaseSetupASyncKeyToSync, String.Empty));
                             }
                         },  // On background task complete
                         () =>
@@ -1526,7 +1527,7 @@ namespace Evvefen.Strip.Windows
                         string body = "I am currently logged into Codebook Cloud with an account under " +
                             currentAccountName + " and need assistance joining another account managed by " +
                             invitation.SenderName + " (" + invitation.SenderEmail + ")." +
-                            "\n\nMy invitation code is " + invitationCode + ".";
+                            "\n\nMy invitation code is " + invitation.Code + ".";
                         var contactSupport = new Hyperlink(new Run(StripLib.Properties.Resources.SupportEmailAddress ?? ""));
                         contactSupport.NavigateUri = new Uri("mailto:" + StripLib.Properties.Resources.SupportEmailAddress + "?subject=" + subject + "&body=" + body);
                         contactSupport.RequestNavigate += (source, arg) =>

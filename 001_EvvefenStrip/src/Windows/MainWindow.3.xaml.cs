@@ -143,9 +143,9 @@ namespace Evvefen.Strip.Windows
                     
                     // If the mail client cannot be started, the exception is logged and swallowed
                     // and the error dialog stays open.
-                    Process.Start($"mailto:{supportAddress}" +
+                    Process.Start(new ProcessStartInfo($"mailto:{supportAddress}" +
                                           $"?subject={subjEncoded}" +
-                                          $"&body={osInfoEncoded}{detailsEncoded}");
+                                          $"&body={osInfoEncoded}{detailsEncoded}") { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -521,7 +521,13 @@ namespace Evvefen.Strip.Windows
             {
                 this.SyncMenuItem.Visibility = Visibility.Visible;
                 this.OperationMenu.Visibility = Visibility.Visible;
-                // Wi-Fi sync runs automatically, so it hides only the operations.
+                // A local file hides both the sync item and the operation menu; network sync hides
+                // only the operations.
+                if (Model.SyncServiceType == SyncServiceType.LocalFile)
+                {
+                    // local file
+                    this.SyncMenuItem.Visibility = this.OperationMenu.Visibility =  Visibility.Collapsed;
+                }
                 if (Model.SyncServiceType == SyncServiceType.WiFi)
                 {
                     // lan -> "automatic"

@@ -12,6 +12,8 @@ using Newtonsoft.Json;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Windows.CodebookCloud;
 using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Data;
+using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using static Evvefen.StripLib.Core.CrashLogCleanup;
 
 namespace Evvefen.Strip.Windows {
@@ -243,6 +245,19 @@ namespace Evvefen.Strip.Windows {
 
 		private void ViewSharedEntry_Click (object sender, RoutedEventArgs e) {
 			((ICodebookCloud) applicationContext).RaiseSharedEntryDisplayRequested (Model.SharedEntryIdToDisplay);
+		}
+
+		/// <summary>
+		/// Creates the signed-in account's messaging (sharing) key pair and registers it with
+		/// Codebook Cloud, which has none for the account yet; a failure is logged.
+		/// </summary>
+		public void PerformMessagingKeyCreationProcess () {
+			var messageCoordinator = applicationContext.GetApplicationService<IMessageCoordinator> ();
+			messageCoordinator?.InitializeKeyPairAsync (new SessionTrackingOptions { RequestSyncLock = true, DisableSyncTriggerMonitor = true })
+				.ContinueWith (t => {
+					if (t.IsFaulted || t.Result.Status != StripLib.Sync.CodebookCloud.ResponseStatus.Success)
+						logger.Error (t.Exception, "Failed to create the messaging key: " + (t.IsFaulted ? null : t.Result.Error?.Message));
+				});
 		}
 	}
 }

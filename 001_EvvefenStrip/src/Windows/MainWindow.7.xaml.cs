@@ -4,12 +4,19 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Web;
+using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Microsoft.Toolkit.Uwp.Notifications;
+using ModernWpf;
 using NLog;
+using Telerik.Windows.Documents.Fixed;
+using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf;
+using Telerik.Windows.Documents.Fixed.Model;
+using XamlAnimatedGif;
 using Evvefen.Strip.Windows;
 using Evvefen.Strip.Core;
 using Evvefen.Strip.Win32;
+using Evvefen.Strip.Extensions;
 
 namespace Evvefen.Strip.Windows
 {

@@ -4,9 +4,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -28,11 +31,13 @@ using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Data;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Model;
+using Evvefen.StripLib.Sync.Dropbox;
 using Evvefen.StripLib.Sync.GoogleDrive;
 using Application = System.Windows.Application;
 using Category = Evvefen.StripLib.Model.Category;
 using Clipboard = System.Windows.Clipboard;
 using Cursors = System.Windows.Input.Cursors;
+using MessageBox = System.Windows.MessageBox;
 
 namespace Evvefen.Strip.Windows
 {
@@ -120,12 +125,12 @@ namespace Evvefen.Strip.Windows
             {
                 switch (status)
                 {
-                    case AuthenticationStatus.UnAuthenticated:
+                    case AuthenticationStatus.Failed:
                         StatusWithIconVisible = false;
-                        // Signing out or a failed sign-in on this device only clears the
-                        // authenticated flag and keeps the saved sync service. A session the
-                        // server revoked also resets the service to None and saves that.
-                        if (source == AuthenticationChangeSource.Client)
+                        // A failed automatic sign-in only clears the authenticated flag and keeps
+                        // the saved sync service. Any other failure also resets the service to
+                        // None and saves that.
+                        if (source == AuthenticationChangeSource.FailedAutoAuthentication)
                         {
                             CodebookCloudAuthenticated = false;
                         }
@@ -137,15 +142,79 @@ namespace Evvefen.Strip.Windows
                         }
 
                         break;
+                    case AuthenticationStatus.InvalidToken:
+                        SyncServiceType = SyncServiceType.None;
+                        _userPreferences.SetSyncServiceType(SyncServiceType);
+                        CodebookCloudAuthenticated = false;
+                        break;
+                    case AuthenticationStatus.Revoked:
+                        SyncServiceType = SyncServiceType.None;
+                        _userPreferences.SetSyncServiceType(SyncServiceType);
+                        CodebookCloudAuthenticated = false;
+                        break;
+                    case AuthenticationStatus.TierChange:
+                        // Auto-sync will cease to function automatically, but
+                        // we want to alert the user to allow for immediate manual sync
+                        // and explanation.
+                        SyncServiceType = SyncServiceType.None;
+                        // We don't save this preference just yet, as it would cause the trial
+                        // activation process to not work properly, because the GUI uses preference
+                        // settings to show the proper icon.
+
+                        break;
                     case AuthenticationStatus.Authenticated:
                         StatusWithIconVisible = false;
+                        codebookCloudClient.VerifyAccount();
                         SyncServiceType = SyncServiceType.CodebookCloud;
                         _userPreferences.SetSyncServiceType(SyncServiceType);
+                        if (source != AuthenticationChangeSource.AutoAuthentication)
+                        {
+                            // Only set this on startup if the registry key isn't present.  On all
+                            // successive startups, this property will get set to the value of the
+                            // registry key.
+                            codebookCloudClient.Auto = true;
+                        }
 
                         // Counts as authenticated only when a sync key is present as well as a
                         // client session.
                         CodebookCloudAuthenticated =
                             ApplicationContext.SyncKeyValue != null && codebookCloudClient.Authenticated();
+                        break;
+                    case AuthenticationStatus.Timeout:
+                        StatusWithIconVisible = false;
+                        // An abandoned attempt only clears the flag. A timeout at startup also
+                        // resets and saves the service as None. Timeouts from any other source
+                        // change nothing here.
+                        if (source == AuthenticationChangeSource.AbandonedAuthenticationAttempt)
+                        {
+                            CodebookCloudAuthenticated = false;
+                        }
+                        else
+                        {
+                            if (source == AuthenticationChangeSource.ApplicationStartup)
+                            {
+                                SyncServiceType = SyncServiceType.None;
+                                _userPreferences.SetSyncServiceType(SyncServiceType);
+                                CodebookCloudAuthenticated = false;
+                            }
+                        }
+
+                        break;
+                    case AuthenticationStatus.InProgress:
+                        StatusWithIconVisible = true;
+                        // Automatic sign-in in progress leaves the service type untouched. Only
+                        // user-started sign-in switches it to CodebookCloud early.
+                        if (source != AuthenticationChangeSource.AutoAuthentication) SyncServiceType = SyncServiceType.CodebookCloud;
+                        break;
+                    case AuthenticationStatus.Canceled:
+                        StatusWithIconVisible = false;
+                        Status = string.Empty;
+                        break;
+                    case AuthenticationStatus.UnAuthenticated:
+                        // Signed out on this device: only the flag is cleared and the saved sync
+                        // service stays, so the status bar offers signing in again.
+                        StatusWithIconVisible = false;
+                        CodebookCloudAuthenticated = false;
                         break;
                     default:
                         // Any status not listed throws.
@@ -155,28 +224,114 @@ namespace Evvefen.Strip.Windows
 
             codebookCloudClient.AuthenticationCompleted += (sender, result) =>
             {
-                // A device signed in to an account but holding no sync key yet needs one before
-                // it can sync, so the sync key setup is offered. When trial activation occurs the
-                // license window is showing and this is left to it.
-                if (result.Status == AuthenticationStatus.Authenticated && IsDeviceWithoutSyncKey())
+                ApplicationContext.RunOnUiThread(delegate
                 {
-                    ApplicationContext.RunOnUiThread(() =>
+                    // Only a sign-in that succeeded has an identity to determine.
+                    if (result.Status != AuthenticationStatus.Authenticated) return;
+
+                    string emailAddress;
+                    if (result.IdToken != null)
                     {
-                        if (!IsDisplayingLicenseActivationFrame)
+                        emailAddress = result.IdToken.EmailAddress;
+                    }
+                    else
+                    {
+                        // Falls back to the identity token claims. SingleOrDefault throws if more
+                        // than one "email_address" claim is present, and a missing claim yields an
+                        // empty string.
+                        emailAddress = result.IdentityTokenClaims.Claims
+                                            .SingleOrDefault(claim => claim.Item1.CompareTo("email_address") == 0)?.Item2 ??
+                                       string.Empty;
+                    }
+
+                    if (string.IsNullOrEmpty(emailAddress))
+                    {
+                        // Logged with the detail text, then a modal dialog is shown.
+                        // UserEmailIdentity is left unchanged.
+                        var error = GetString("CannotDetermineCbcUserIdentity_DetailMessage");
+                        var ex = new Exception(error);
+
+                        ApplicationContext.LogException("Error", error, ex);
+
+                        var dialog = new ErrorDialog(
+                            GetString("CannotDetermineEmailIdentity_SummaryMessage"),
+                            GetString("CannotDetermineEmailIdentity_DetailMessage"), string.Empty)
+                        {
+                            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                            Owner = Application.Current.MainWindow
+                        };
+
+                        dialog.ShowDialog();
+
+                        return;
+                    }
+
+                    // Set before the required-operation switch so registration and key creation
+                    // run under this identity.
+                    ApplicationContext.UserEmailIdentity = emailAddress;
+
+                    // If the enciphermentPublicKey is not populated, this indicates
+                    // that the account isn't configured and a registration of the
+                    // enclipherment key happens at this point and the user needs to choose
+                    // a password to protect his sync key
+                    switch (result.TokenAuthenticationUserRequiredOperation)
+                    {
+                        case TokenAuthenticationUserRequiredOperation.AccountRegistration:
                         {
                             PerformAccountRegistration();
                         }
-                    });
-                }
+                            break;
+                        case TokenAuthenticationUserRequiredOperation.None:
+                        {
+                            // When trial activation occurs, this event isn't raised, as we'll be in the process of
+                            // activating one of our specific licenses.
+                            if (IsDeviceWithoutSyncKey() &&
+                                !IsDisplayingLicenseActivationFrame)
+                            {
+                                // The device gets its sync key through the sync key setup.
+                                SetupSyncKeyCommand.Execute(null);
+                                // Do not attempt a resync, this scenario is most likely one where the account has
+                                // been migrated to another KDF Algorith, so we simply download the sync key for 
+                                // the device, and ask for the CBC account password in order to prime the pump.
+                                if (Application.Current.MainWindow != null)
+                                    Application.Current.MainWindow.Activate();
+                            }
+                        }
+                            break;
+                        case TokenAuthenticationUserRequiredOperation.MessagingKeyRegistration:
+                        {
+                            // Key creation needs the main window. Without it the user only gets a
+                            // message box.
+                            if (MainWindow == null)
+                            {
+                                MessageBox.Show("The main window must be open to create a password");
+                            }
+                            else
+                            {
+                                MainWindow.PerformMessagingKeyCreationProcess();
+                            }
+                        }
+                            break;
+                        // A null required operation throws from inside the UI-thread delegate.
+                        case null:
+                            throw new ArgumentOutOfRangeException();
+                    }
+                });
 
-                // The sharing contacts are refreshed once the sign-in has completed.
+                // All settings must be complete and available at this point, so there's no reason to do the
+                // following in another thread -- it isn't necessary and will only lead to UI locking after CBC
+                // token authentication has completed successfully.
                 LoadContactsListAsync(null);
             };
 
             ApplicationContext.SyncKeyChanged += (sender, syncKey) =>
             {
-                if (syncKey != null && codebookCloudClient.Authenticated() && ApplicationContext.CodebookCloudAutoSyncEnabled)
+                if (syncKey != null && (SyncServiceType == SyncServiceType.LocalFolder) | 
+                    (codebookCloudClient.Authenticated() && codebookCloudClient.Auto))
                     ApplicationContext.RequestCodebookCloudSync();
+
+                // A sync key was imported (or removed), which the sync method needs.
+                methodCompatibleImported?.Invoke(this, syncKey != null);
             };
 
             ApplicationContext.SyncStarted += (sender, message) =>
@@ -205,7 +360,7 @@ namespace Evvefen.Strip.Windows
 
                 // Connection-unavailable errors are neither stored nor shown. The match is on
                 // message text, so it depends on that exact wording.
-                if (message.Message?.Contains("Internet connection is unavailable") == true) return;
+                if (message.Value.Contains("Internet connection is unavailable")) return;
 
                 StoreCodebookCloudError(ApplicationContext, message);
 
@@ -216,14 +371,67 @@ namespace Evvefen.Strip.Windows
             {
                 if (SyncServiceType == SyncServiceType.None) return;
 
-                // The application raises ModelUpdated for every completed sync, which reloads the
-                // lists; here the status bar and the window's completion message are updated, on
-                // the UI thread since the sync reports from its own.
-                ApplicationContext.RunOnUiThread(() =>
+                // No-change results are reported with the fixed response text.
+                if (e.ResponseStatus == CodebookCloudSyncResult.SuccessNoChange)
                 {
-                    ShowStatus(this, SyncServiceStatus.SyncCompleted, new MessageDetails(e.Message, e.Details));
-                    SyncCompleteSuccess?.Invoke(sender, e);
-                }, DispatcherPriority.Send);
+                    ShowStatus(this, SyncServiceStatus.SyncCompleted, Resources.NoChangesReceivedResponse);
+                }
+                else if (e.MessageCountProcessed > 0)
+                {
+                    // Builds a summary such as 3 messages with DaoCountProcessed {2, 1}, giving "3
+                    // Messages Received: 2 Entries: 1 FieldType". Only indexes 0 and 1 have
+                    // labels. The plural is used only for counts above 1, so 0 reads "0 Entry".
+                    var message = $"{e.MessageCountProcessed} Messages Received";
+                    if (e.DaoCountProcessed != null)
+                        for (var i = 0; i < e.DaoCountProcessed.Length; i++)
+                        {
+                            message += ": ";
+                            switch (i)
+                            {
+                                // Entry Count
+                                case 0:
+                                {
+                                    message += e.DaoCountProcessed[i] + (e.DaoCountProcessed[i] > 1
+                                        ? " Entries"
+                                        : " Entry");
+                                }
+                                    break;
+                                // FieldType Count
+                                case 1:
+                                {
+                                    message += e.DaoCountProcessed[i] + (e.DaoCountProcessed[i] > 1
+                                        ? " FieldTypes"
+                                        : " FieldType");
+                                }
+                                    break;
+                            }
+                        }
+
+                    ShowStatus(this, SyncServiceStatus.SyncCompleted, message);
+
+                    // Local-folder and Google Drive syncs rebuild the whole model through Reset on
+                    // the UI thread, and the registry flag records that an update is pending. The
+                    // InsideReset check stops a sync that completes during Reset from starting a
+                    // nested Reset. Other services only raise ModelUpdated.
+                    if ((SyncServiceType == SyncServiceType.LocalFolder || SyncServiceType == SyncServiceType.GoogleDrive) && InsideReset == false)
+                    {
+                        ApplicationContext.RegistryPreferences.SetSyncModelUpdateNeeded(true);
+                        ApplicationContext.RunOnUiThread(Reset);
+                    }
+                    else
+                    {
+                        ModelUpdated(this, true);
+                        NotifyPropertyChanged();
+                    }
+                }
+                else
+                {
+                    // Only show the message when complete and no messages need to be received, otherwise, it will obscure what's going on.
+                    if (e.ResponseStatus == CodebookCloudSyncResult.SuccessNoChange)
+                    {
+                        ShowStatus(this, SyncServiceStatus.SyncCompleted, GetString("SyncCompleteMessage"));
+                    }
+                }
             };
 
             ApplicationContext.TokenAuthenticationProcessBeginning += (sender, message) =>
@@ -241,7 +449,7 @@ namespace Evvefen.Strip.Windows
 
                 // The same message is shown as an error or as completion depending on whether sync
                 // is ready.
-                if (!ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud())
+                if (!ApplicationContext.IsSyncReady())
                     ShowStatus(this, SyncServiceStatus.Error, message);
                 else
                     ShowStatus(this, SyncServiceStatus.SyncCompleted, message);
@@ -249,10 +457,10 @@ namespace Evvefen.Strip.Windows
 
             ApplicationContext.CodebookCloudAutoSyncToggled += (sender, auto) =>
             {
-                // Turning auto-sync on catches up with the account at once; with it off no sync
-                // is requested.
-                if (auto && codebookCloudClient.Authenticated() && ApplicationContext.SyncKeyValue != null)
+                if (codebookCloudClient.Authenticated() && ApplicationContext.SyncKeyValue != null)
                 {
+                    // Auto-sync is already recorded as off (or on) in the application setting
+                    // when this is raised, so the requested sync runs with that state.
                     ApplicationContext.RequestCodebookCloudSync();
                 }
             };
@@ -263,8 +471,8 @@ namespace Evvefen.Strip.Windows
 
                 // Do not display this error. This is a request to reauth with dropbox, and not relevant to the user.
                 if (SyncServiceType == SyncServiceType.Dropbox &&
-                    message.Message?.Contains(
-                        "The Dropbox authentication state has been verified, but must be resynchronized") == true)
+                    message.Value.Contains(
+                        "The Dropbox authentication state has been verified, but must be resynchronized"))
                     return;
 
                 ShowStatus(this, SyncServiceStatus.Error, message);
@@ -303,88 +511,59 @@ namespace Evvefen.Strip.Windows
             StatusWithIconVisible = _userPreferences.GetSyncServiceType() == SyncServiceType.CodebookCloud;
 
             // WireUp Event Handlers
-            EditEntryCancelled += delegate
+            // Raised from the reset command's pool task; the lists are bound, so they change on
+            // the UI thread.
+            EditEntryCancelled += (s, a) => ApplicationContext.RunOnUiThread(delegate
             {
-                // Raised from the reset command's worker thread; the lists are bound, so they
-                // change on the UI thread.
-                ApplicationContext.RunOnUiThread(() =>
+                // Delete entries which do not have an id if they are newly created and not persisted.
+                var currentEntry = (Entry)EntryViewSource.CurrentItem;
+                // An entry with no id was never persisted, so cancelling the edit just drops it
+                // from the list.
+                if (currentEntry?.id == null)
+                    Entries.Remove(currentEntry);
+
+                // Categories with no identifiers should just be removed from the list.  This group is categories
+                // which are newly added for the purposes of collecting initial data.
+                if (Categories != null)
                 {
-                    // Pending unit-of-work changes are discarded; the reload below reverts what
-                    // the edit changed in memory.
-                    DefaultUnitOfWork.Instance.Reset();
+                    // Copied to an array so Categories can be changed while looping.
+                    var categoriesNotPersisted = Categories.Where(category => category.id == null).ToArray();
 
-                    // Delete entries which do not have an id if they are newly created and not persisted.
-                    var currentEntry = (Entry)EntryViewSource.CurrentItem;
-                    // An entry with no id was never persisted, so cancelling the edit just drops it
-                    // from the list.
-                    if (currentEntry != null && currentEntry.id == null)
-                        Entries.Remove(currentEntry);
-
-                    // Categories with no identifiers should just be removed from the list.  This group is categories
-                    // which are newly added for the purposes of collecting initial data.
-                    if (Categories != null)
-                    {
-                        // Copied to an array so Categories can be changed while looping.
-                        var categoriesNotPersisted = Categories.Where(category => category.id == null).ToArray();
-
-                        foreach (var category in categoriesNotPersisted)
-                            Categories.Remove(category);
-                    }
-
-                    ApplicationContext.RaiseModelUpdated(this, true);
-                    StatsService.RecordEvent(StatsEventPayloadAction.EditEntryCancelChanges);
-                    CancelEditCompleted?.Invoke(this, EventArgs.Empty);
-                });
-            };
-
-            SaveEntry += delegate
-            {
-                ApplicationContext.RunOnUiThread(() => SaveStarted?.Invoke(this, new LongRunningOperationArgs
-                {
-                    Title = Resources.Saving,
-                    ConcurrentEditsAllowed = false
-                }));
-
-                // ContinueWith runs on the main thread scheduler after Commit finishes, whether it
-                // completed or faulted, so SaveEnded and the model update always follow the commit.
-                DefaultUnitOfWork.Instance.Commit().ContinueWith(t =>
-                {
-                    // The selection is registered again after the commit, so that later edits
-                    // are tracked by the unit of work.
-                    DefaultUnitOfWork.Instance.Register(SelectedEntry);
-                    DefaultUnitOfWork.Instance.Register(SelectedField);
-                    SelectedEntryId = SelectedEntry?.id;
-                    StatsService.RecordEvent(StatsEventPayloadAction.EditEntrySaveChanges);
-                    SaveEnded?.Invoke(this, EventArgs.Empty);
-                    ApplicationContext.RaiseModelUpdated(this, false);
-                    CommandManager.InvalidateRequerySuggested();
-                }, ApplicationContext.MainThreadScheduler);
-            };
-
-            ToggleFavoriteEntry += delegate
-            {
-                // The command registered the toggled entries. Outside edit mode they are committed
-                // at once; in edit mode they are stored with the next save.
-                if (!AllowEdit)
-                {
-                    DefaultUnitOfWork.Instance.Commit().ContinueWith(t => ApplicationContext.RaiseModelUpdated(this, false),
-                        ApplicationContext.MainThreadScheduler);
+                    foreach (var category in categoriesNotPersisted)
+                        Categories.Remove(category);
                 }
+            });
 
-                StatsService.RecordEvent(StatsEventPayloadAction.EntryFavoriteToggled);
+            SaveEntry += delegate { saveStarted?.Invoke(this, EventArgs.Empty); };
+
+            ToggleFavoriteEntry += delegate(object o, IList e)
+            {
+                // All toggled entries are registered in one unit of work and committed together.
+                var entries = e.Cast<Entry>().ToList();
+                // The command has flipped each flag and registered the entries with the
+                // application's unit of work, which entriesUpdated commits.
+                entriesUpdated?.Invoke(o, entries);
             };
 
             SelectedEntryChanged += delegate(object o, Entry e)
             {
-                // Selecting an entry touches it, which orders the recents list and reselects it
-                // after a restart; edits and resets leave the touch to the save.
-                if (e == null || AllowEdit || InsideReset) return;
+                if (e == null) return;
 
-                // Under search sort, selecting the first result does not count as touching the
-                // entry.
-                if (EntrySort == EntrySortType.Search && Entries != null && Entries.IndexOf(e) == 0) return;
+                // Stored in the registry so the same entry can be reselected after a restart.
+                ApplicationContext.RegistryPreferences.SetCurrentStateEntryId(e.id);
 
-                TrackEntryTouched();
+                // The entry id is persisted even while editing, but the last-touched flags are
+                // left alone during edits.
+                if (AllowEdit) return;
+
+                // Outside edits the entrySelected handler marks the entry as the last touched one
+                // (its touched_at) through TrackEntryTouched.
+            };
+
+            SelectedCategoryChanged += delegate(object o, Category category)
+            {
+                // A null category stores a null id.
+                ApplicationContext.RegistryPreferences.SetCurrentStateCategoryId(category?.id);
             };
 
             FieldSelected += delegate
@@ -392,32 +571,19 @@ namespace Evvefen.Strip.Windows
                 OnPropertyChanged(this, nameof(SelectedFieldValue));
             };
 
-            EntryMoved += (sender, movedEntries) =>
-            {
-                // Move only changed each entry's category in memory, so the entries are registered
-                // here. Outside edit mode they are committed at once and the lists reloaded, so
-                // the entries leave the category they were dragged from.
-                foreach (var entry in movedEntries)
-                {
-                    DefaultUnitOfWork.Instance.Register(entry);
-                }
-
-                if (!AllowEdit)
-                {
-                    DefaultUnitOfWork.Instance.Commit().ContinueWith(t => ApplicationContext.RaiseModelUpdated(this, true),
-                        ApplicationContext.MainThreadScheduler);
-                }
-
-                StatsService.RecordEvent(StatsEventPayloadAction.MovedEntry);
-            };
-            PastedEntry += (entry, e) => { ApplicationContext.RaiseModelUpdated(entry, false); };
+            // Registers every listed entry with the repository. Nothing is committed here.
+            EntryMoved += delegate { Entries.ToList().ForEach(entryRepository.Register); };
+            PastedEntry += (o, e) => { ModelUpdated?.Invoke(o, EmptyEventArgs); };
             DeleteEntry += delegate
             {
-                // The command has already removed the deleted entries from the list, so the view's
-                // current entry, or else its first one, becomes the selection.
-                if (EntryViewSource.CurrentItem == null)
-                    EntryViewSource.MoveCurrentToFirst();
-                SelectedEntry = (Entry)EntryViewSource.CurrentItem;
+                var size = Entries.Count;
+
+                // The command has already deleted the entries (committed, or registered during an
+                // edit) and taken them off the list, so the selection is now another entry.
+
+                // Falls back to the first entry when the view has no current item after removal.
+                SelectedEntry = (Entry)EntryViewSource.CurrentItem ??
+                                (EntryViewSource.MoveCurrentToFirst() ? (Entry)EntryViewSource.CurrentItem : null);
 
                 if (Fields != null)
                 {
@@ -430,7 +596,15 @@ namespace Evvefen.Strip.Windows
                 {
                     Fields = new ObservableCollection<Field>();
                 }
+
+                // If the size doesn't increment or decrement, there's a case where the selection changed isn't 
+                // bubbled up to the masterdata source.
+                if (Entries.Count == size)
+                    SelectedEntry = SelectedEntry;
             };
+            // Both exit handlers run in subscription order: the crash log report closes before
+            // AutoLock shuts down.
+            ApplicationContext.ApplicationExiting += delegate { ApplicationContext.CloseCrashLogReport(this); };
 
             EditEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.EditEntry); };
             AddNoteEntry += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CreateNote); };
@@ -438,12 +612,20 @@ namespace Evvefen.Strip.Windows
             DeleteCategory += delegate
             {
                 // The command has committed the deletion, which removes the categories' entries
-                // with them, and taken the categories off the list. Deletions started by a
-                // trigger are not counted in usage statistics.
+                // with them, and taken the categories off the list.
+                var size = categoryRepository.GetAll().Count();
+                // Deletions started by a trigger are not counted in usage statistics.
                 if (!TriggerGeneratedCategoryDeletion)
                 {
                     StatsService.RecordEvent(StatsEventPayloadAction.DeleteCategory);
                 }
+
+                var newSize = categoryRepository.GetAll().Count();
+
+                // An unchanged count means the removal did not register. Reassigning
+                // SelectedCategory re-raises the selection change.
+                if (newSize == size)
+                    SelectedCategory = SelectedCategory;
             };
             EditCategory += delegate { StatsService.RecordEvent(StatsEventPayloadAction.EditCategory); };
             AddField += delegate { StatsService.RecordEvent(StatsEventPayloadAction.CreateField); };
@@ -474,19 +656,30 @@ namespace Evvefen.Strip.Windows
             SearchScopeChanged += delegate { OnPropertyChanged(this, nameof(CanChangeScope)); };
 
             ApplicationContext.DebugModeChanged += (sender, debugMode) => { BindDebugMode(debugMode); };
+            ApplicationContext.DebugModeChanged += (sender, debugMode) => debugModeChanged?.Invoke(sender, debugMode);
 
             BindDebugMode(ApplicationContext.DebugMode);
 
             AttachmentsImported += (sender, attachments) =>
             {
-                // The import registered each attachment with the unit of work. It joins the shown
-                // list now; outside edit mode it is stored at once, in edit mode with the save.
-                Attachments = new ObservableCollection<Attachment>((Attachments ?? new List<Attachment>()).Concat(attachments));
-
-                if (!AllowEdit)
+                String commaSeparatedAttachmentIds = "";
+                foreach (Attachment attachment in attachments)
                 {
-                    DefaultUnitOfWork.Instance.Commit();
+                    // Requires a selected entry with an id. Every imported attachment is linked to
+                    // it before the single commit.
+                    attachment.entry_id = SelectedEntry.id;
+                    if (commaSeparatedAttachmentIds.Length > 0) commaSeparatedAttachmentIds += ", ";
+                    commaSeparatedAttachmentIds += attachment.id;
+                    attachmentRepository.Register(attachment);
                 }
+
+                // Stored at once outside an edit; during an edit the save commits them with the
+                // entry.
+                if (!AllowEdit) DefaultUnitOfWork.Instance.Commit();
+
+                // Setting the selected entry id to the same id will cause a re-enumeration of all of the attachments 
+                // for the purposes of update/use.
+                SelectedEntryId = SelectedEntry.id;
             };
 
             var needsToSeeNewOfferNotification = !ApplicationContext.RegistryPreferences.GetCodebookCloudUpgradePitchDisplayed();
@@ -516,40 +709,22 @@ namespace Evvefen.Strip.Windows
 
             ApplicationContext.ModelUpdated += (sender, e) => { UpdateVisibility(Visibility.Visible); };
 
-            ApplicationContext.SharedEntryDisplayRequested += (sender, entryId) =>
+            ApplicationContext.SharedEntryDisplayRequested += (sender, text) =>
             {
-                ApplicationContext.RunOnUiThread(() =>
-                {
-                    // A null or empty id means no single entry was named, so the Shared Entries
-                    // category is opened instead. The name match is ordinal and case-sensitive.
-                    if (string.IsNullOrEmpty(entryId))
-                    {
-                        var sharedEntries = Categories?.FirstOrDefault(c => string.CompareOrdinal(c.name, "Shared Entries") == 0);
-                        if (sharedEntries != null)
-                        {
-                            SelectedCategory = sharedEntries;
-                        }
-                    }
-                    else
-                    {
-                        var entry = entryRepository.FindById(entryId);
-                        var category = entry == null ? null : Categories?.FirstOrDefault(c => string.CompareOrdinal(c.id, entry.category_id) == 0);
-                        if (category != null)
-                        {
-                            SelectedCategory = category;
-                            SelectedEntry = Entries?.FirstOrDefault(e => string.CompareOrdinal(e.id, entryId) == 0) ?? SelectedEntry;
-                        }
-                    }
-
-                    // Cleared whether or not the entry or category was found.
-                    SharedEntryReceived = false;
-                });
+                // Three version parts, such as "2.5.1". The shared text is URL-encoded into the
+                // query string.
+                var versionTag = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+                var encodedText = HttpUtility.UrlEncode(text);
+                Uri url = new Uri($@"http://share.example/v/{versionTag}/?t={encodedText}");
+                Process.Start(new ProcessStartInfo(url.ToString()) { UseShellExecute = true });
             };
 
             StatusBarStyle = (Style)ApplicationContext.Resources["CodebookDefaultTextBlockStyle"];
 
             PublicKeys = new List<PublicKey>();
             ContactsReviewRequested = publicKeyRepository.HasPendingPublicKeys();
+
+            AssignApplicationDelegates(ApplicationContext);
 
             // Runs last, after every handler is wired, so events raised while loading reach them.
             Reset();
@@ -616,15 +791,59 @@ namespace Evvefen.Strip.Windows
             MessageLogEntries = messageLogRepository.GetRecentMessagesLog();
         }
 
+        /// <summary>
+        /// Raised next to the public events of the same actions (ResetCommand, SaveEntry,
+        /// ToggleFavoriteEntry, the selections, Move, Search, the sync key and debug mode) for the
+        /// handlers AssignApplicationDelegates wires.
+        /// </summary>
+        private event EventHandler editCancelledRequested;
+        private event EventHandler saveStarted;
+        private event EventHandler<IList<Entry>> entriesUpdated;
+        private event EventHandler<Entry> entrySelected;
+        private event EventHandler<Category> categorySelected;
+        private event EventHandler entryFieldSelected;
+        private event EventHandler<Entry[]> entriesMovedCategory;
+        private event ModelBaseHandler<Entry> entryMoved;
+        private event EventHandler categoriesSearchCompleted;
+        private event EventHandler searchCompleted;
+        private event EventHandler searchStarted;
+        private event EventHandler entriesSearchCompleted;
+        private event EventHandler<bool> methodCompatibleImported;
+        private event EventHandler<bool> debugModeChanged;
+
+        /// <summary>
+        /// The application's model-updated handlers; EmptyEventArgs is an update that asks for no
+        /// full reset.
+        /// </summary>
+        private EventHandler<bool> ModelUpdated => ApplicationContext.ModelUpdated;
+        private const bool EmptyEventArgs = false;
+
+        /// <summary>
+        /// Tells the bindings that every property may have changed.
+        /// </summary>
+        private void NotifyPropertyChanged() => OnPropertyChanged(this, string.Empty);
+
+        /// <summary>
+        /// A resource text by its name, in the current UI culture.
+        /// </summary>
+        private string GetString(string key) => Resources.ResourceManager.GetString(key, Resources.Culture);
+
+        /// <summary>
+        /// The application's main window while it is open, else null.
+        /// </summary>
+        private MainWindow MainWindow => Application.Current.MainWindow as MainWindow;
+
         private bool fieldIsMarkedForDeletion(Field field) => DefaultUnitOfWork.Instance.GetDeletedItems<Field>().Contains(field);
 
         /// <summary>
         /// Called when the application reports changed data. While the main view is visible, the
-        /// application unlocked and no edit open, the lists are reloaded so they match storage.
+        /// application unlocked and no edit open, the lists are reloaded so they match storage;
+        /// search results are left as they are.
         /// </summary>
         private void UpdateVisibility(Visibility visibility)
         {
-            if (visibility == Visibility.Visible && ApplicationContext.LockState == LockState.Unlocked && !AllowEdit && !InsideReset)
+            if (visibility == Visibility.Visible && ApplicationContext.LockState == LockState.Unlocked && !AllowEdit && !InsideReset
+                && EntrySort != EntrySortType.Search)
             {
                 ApplicationContext.RunOnUiThread(Reset);
             }

@@ -1,3 +1,4 @@
+using Hardcodet.Wpf.TaskbarNotification;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -412,6 +413,7 @@ namespace Evvefen.Strip.Windows
                 if (raiseSelectedCategoryChanged)
                 {
                     SelectedCategoryChanged?.Invoke(this, SelectedCategory);
+                    categorySelected?.Invoke(this, SelectedCategory);
                 }
             }
         }
@@ -620,6 +622,7 @@ namespace Evvefen.Strip.Windows
                 if (raiseSelectedEntryChanged)
                 {
                     SelectedEntryChanged?.Invoke(this, value);
+                    entrySelected?.Invoke(this, value);
                 }
             }
         }

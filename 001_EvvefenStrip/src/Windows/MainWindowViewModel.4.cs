@@ -260,12 +260,15 @@ namespace Evvefen.Strip.Windows
         /// </summary>
         public void Search(string text)
         {
+            searchStarted?.Invoke(this, EventArgs.Empty);
+
             if (string.IsNullOrEmpty(text)) {
                 RunOnUiThread(() => {
                     EntrySort = EntrySortType.Search;
                     Entries = new ObservableCollection<Evvefen.StripLib.Model.Entry>();
                     SelectedCategory = null;
                     SearchComplete?.Invoke(this, EventArgs.Empty);
+                    categoriesSearchCompleted?.Invoke(this, EventArgs.Empty);
                 });
                 return;
             }
@@ -273,6 +276,8 @@ namespace Evvefen.Strip.Windows
             // The search text and SearchScope go straight to the repository; matching is not
             // filtered further here.
             var results = entryRepository.FindByTerm(text, SearchScope);
+            // On the calling thread, since its handler waits for a commit.
+            searchCompleted?.Invoke(this, EventArgs.Empty);
 
             // Search results are not tied to a category, so the category, entry selection and
             // pseudo-category index are all cleared before SearchComplete is raised.
@@ -284,6 +289,7 @@ namespace Evvefen.Strip.Windows
                 PseudoCategorySelectedIndex = -1;
 
                 SearchComplete?.Invoke(this, EventArgs.Empty);
+                entriesSearchCompleted?.Invoke(this, EventArgs.Empty);
             });
         }
 
@@ -592,7 +598,7 @@ namespace Evvefen.Strip.Windows
                         CodebookCloudSyncErrorExists = !ApplicationContext.RegistryPreferences.DeleteCodebookCloudSyncError();
                         CodebookCloudSyncError = null;
 
-                        ShowStatus(this, SyncServiceStatus.Initializing, null);
+                        ShowStatus(this, SyncServiceStatus.Idle, null);
 
                         // Monitors are made available again only after the error state and status
                         // are cleared.
@@ -895,6 +901,7 @@ namespace Evvefen.Strip.Windows
                 if (fieldSelectedCommand == null) {
                     fieldSelectedCommand = new RelayCommand(x => {
                         FieldSelected?.Invoke(this, EventArgs.Empty);
+                        entryFieldSelected?.Invoke(this, EventArgs.Empty);
                     });
                 }
 

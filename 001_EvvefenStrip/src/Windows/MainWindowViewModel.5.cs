@@ -500,6 +500,7 @@ namespace Evvefen.Strip.Windows
                             // handlers.
                             AllowEdit = false;
                             EditEntryCancelled?.Invoke(this, EventArgs.Empty);
+                            editCancelledRequested?.Invoke(this, EventArgs.Empty);
                         });
                     },
                     () => SelectedEntry != null && AllowEdit));

@@ -19,6 +19,7 @@ using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Properties;
 using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Sync.Dropbox;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System.Windows.Controls;
@@ -397,14 +398,16 @@ namespace Evvefen.Strip.Windows
 		}
 
 		/// <summary>
-		/// Only Wi-Fi sync with a mobile device starts the network sync service; every other
-		/// service stops it.
+		/// Only MobileDevice starts the network sync service. Every other defined service stops it,
+		/// and Undefined leaves both the labels and the service untouched.
 		/// </summary>
 		public void UpdateSyncInterface()
 		{
 			var syncService = SyncServiceType;
 			switch (syncService)
 			{
+				case SyncServiceType.Undefined:
+					return;
 				// This case only disables the sync operation. It leaves the text, tooltip and menu
 				// labels as they were.
 				case SyncServiceType.None:
@@ -829,9 +832,11 @@ namespace Evvefen.Strip.Windows
 			foreach (var entry in entriesToMove)
 			{
 				entry.Category = targetCategory;
+				entryMoved?.Invoke(entry, EventArgs.Empty);
 			}
 
 			this.EntryMoved.RaiseEvent(this, entriesToMove);
+			entriesMovedCategory?.Invoke(this, entriesToMove);
 		}
 				
 		#endregion

@@ -37,6 +37,7 @@ using Evvefen.Strip.Windows.CodebookCloud;
 using Evvefen.StripLib.Import;
 using NLog;
 using Microsoft.Win32;
+using Evvefen.Strip.Windows.Attachments;
 using Evvefen.Strip.Win32;
 using Evvefen.Strip.Windows.Preferences;
 using Evvefen.StripLib.Attachments;
@@ -265,7 +266,7 @@ namespace Evvefen.Strip.Windows
 		/// <summary>
 		/// The note entry edit state, is the current edit operation adding or editing?
 		/// </summary>
-		private EditState _noteEditState = EditState.ReadOnly;
+		private EditState _noteEditState = EditState.None;
 
 		/// <summary>
 		/// The current category/entry view source, this is a collected view source for the application. Needs filtering based on the current entry type
@@ -940,7 +941,7 @@ namespace Evvefen.Strip.Windows
 				return;
 			}
 
-			if ( changeType == SyncStatusChangeType.SyncKeyPresence && SyncServiceType != SyncServiceType.CodebookCloud )
+			if ( changeType == SyncStatusChangeType.SyncKeyBackupIntervalChange && SyncServiceType != SyncServiceType.CodebookCloud )
 
 			{
 				if ( ApplicationContext.CurrentSyncStatusAvailability.SyncKeyPresent.HasValue )
@@ -1038,18 +1039,17 @@ namespace Evvefen.Strip.Windows
 			}
 
 			// The positive state shows in two cases. The first is when syncing is possible, no
-			// sync is running and no Codebook Cloud error is pending. The second is right after
-			// auto-sync was switched on; that path ignores both the running flag and the error
-			// flag. "== true" treats a null AutoSyncEnabled as off.
+			// sync is running and no Codebook Cloud error is pending. The second is right after a
+			// save to the database with auto-sync explicitly on; that path ignores both the
+			// running flag and the error flag. "== true" treats a null AutoSyncEnabled as off.
 			if ( (ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud()
 			      && !syncOperationInitiated
 			      && !CodebookCloudSyncErrorExists)
-			    || (changeType == SyncStatusChangeType.AutoSyncToggle && ApplicationContext.CurrentSyncStatusAvailability.AutoSyncEnabled == true)
+			    || (changeType == SyncStatusChangeType.SavedToDatabase && ApplicationContext.CurrentSyncStatusAvailability.AutoSyncEnabled == true)
 			)
 			{
-				// A null server availability means neither RemoteServerAvailable nor
-				// RemoteServerUnavailable has been received yet. An "initializing" state is shown
-				// instead of a checkmark.
+				// A null server availability means neither ServerAvailable nor ServerUnavailable
+				// has been received yet. An "initializing" state is shown instead of a checkmark.
 				if ( ApplicationContext.CurrentSyncStatusAvailability.CodebookCloudServerAvailable.HasValue == false )
 				{
 					Status = string.Empty;
@@ -1105,7 +1105,7 @@ namespace Evvefen.Strip.Windows
 			// Maps a sync service status onto the status bar and the sync flags. Every branch
 			// except Error and SyncCompleted reads message without a null check, so callers must
 			// pass a message for those statuses. Error also reads it directly, as do
-			// BeginProcessCodebookCloudLoginLink, SyncStarted and InProgress.
+			// BeginProcessCodebookCloudLoginLink, SyncStarted and SyncInProgress.
 			logger.Trace( $"Entered ShowStatus: status:{status} message:{message} sender:{sender}" );
 			
 			// There is no return after this branch. Control continues to the error-flag check, and
@@ -1124,8 +1124,8 @@ namespace Evvefen.Strip.Windows
 			}
 
 			// While the error flag is set, every later status is dropped. That includes
-			// RemoteServerAvailable and RemoteServerUnavailable, so server availability is not
-			// recorded during that time. This method never clears the flag.
+			// ServerAvailable and ServerUnavailable, so server availability is not recorded during
+			// that time. This method never clears the flag.
 			if ( CodebookCloudSyncErrorExists )
 			{
 				logger.Debug( $"Ignoring other status messages while Codebook Cloud sync error exists" );
@@ -1238,7 +1238,7 @@ namespace Evvefen.Strip.Windows
 				// sender is replaced by this.
 				if ( ApplicationContext.CurrentSyncStatusAvailability.CanSyncSyncWithCodebookCloud() == false )
 				{
-					ShowLocalSystemState( this, SyncStatusChangeType.Unknown );
+					ShowLocalSystemState( this, SyncStatusChangeType.None );
 				}
 			}
 		}

@@ -13,6 +13,7 @@ using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Startup;
 using Evvefen.StripLib.Stats;
 using Evvefen.StripLib.Sync;
+using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Windows;
 
 namespace Evvefen.StripLib.Core
@@ -68,6 +69,10 @@ namespace Evvefen.StripLib.Core
         IWindowBuilder<DisplayConfiguration> MainWindowBuilder { get; }
         IOperatingSystemEvents OperatingSystemEvents { get; }
         ReleaseChannel CurrentReleaseChannel { get; set; }
+        /// <summary>
+        /// The email address of the signed-in Codebook Cloud account, set once sign-in tells it.
+        /// </summary>
+        string UserEmailIdentity { get; set; }
 
         /// <summary>
         /// Members of System.Windows.Application, which the desktop App derives from.
@@ -97,16 +102,78 @@ namespace Evvefen.StripLib.Core
         event EventArgHandler<SyncServiceStatus, MessageDetails> SyncServiceStatusChanged;
         event EventHandler<UnitOfWork> CommitProcessStarting;
         event EventHandler<UnitOfWork> CommitProcessEnding;
+        /// <summary>
+        /// A unit of work is handed to the save queue, and later its commit has run (whether or
+        /// not it succeeded); the same unit of work is passed to both.
+        /// </summary>
+        event EventHandler<UnitOfWork> AsyncSaveEntryRequested;
+        event EventHandler<UnitOfWork> AsyncSaveEntryCompleted;
+        /// <summary>
+        /// Whether sharing with contacts is possible, that is whether Codebook Cloud sync is.
+        /// </summary>
+        event EventHandler<bool> ShareWithStatusAvailabilityChanged;
+        /// <summary>
+        /// Forwarded from the Codebook Cloud client of the unlocked application: a change of the
+        /// sign-in state, and the result of every sign-in or session check.
+        /// </summary>
+        event EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> SyncAuthenticationChanged;
+        event EventHandler<OAuthAuthenticationResult> SyncAuthenticationStatusDetected;
+        /// <summary>
+        /// A requested Codebook Cloud sync has run, or a request for the sync lock gave up.
+        /// </summary>
+        event EventHandler<MessageDetails> SyncRequestCompleted;
+        event EventHandler<MessageDetails> SyncRequestTimedOut;
+        /// <summary>
+        /// Changes could not be sent to the server, were sent, or were received and applied.
+        /// </summary>
+        event EventHandler<MessageDetails> SyncToServerFailed;
+        event EventHandler<MessageDetails> SyncUploadCompleted;
+        event EventHandler<MessageDetails> SyncDownloadCompleted;
+        /// <summary>
+        /// Raised with SyncCompleteSuccess, SyncProgressChanged and SyncServiceStatusChanged
+        /// respectively.
+        /// </summary>
+        event EventHandler<SyncCompleteSuccessArgs> SyncCompleted;
+        event EventHandler<MessageDetails> SynchronizationProcessing;
+        event EventArgHandler<SyncServiceStatus, MessageDetails> SynchronizationProcessingComplete;
+        /// <summary>
+        /// The Codebook Cloud auto-sync setting as it is set.
+        /// </summary>
+        event EventHandler<bool> AutoSyncStatusDetected;
+        /// <summary>
+        /// Migrated data was written to the vault; true asks the views for a full reload.
+        /// </summary>
+        event EventHandler<bool> MigrationResetRequested;
+        /// <summary>
+        /// The master password, which keys the databases, was changed.
+        /// </summary>
+        event EventHandler StrongPasswordChanged;
 
         void RaiseApplicationLocking();
         void RaiseApplicationEditBeginning();
         void RaiseApplicationEditEnding();
         void RaiseMainWindowDisplayed(object sender, EventArgs e);
-        void RaiseModelUpdated(object sender, bool requestModelReset);
+        void RaiseModelUpdated(object sender, bool requestModelReset = false);
         void RaiseCommitProcessStarting(object sender, UnitOfWork work);
         void RaiseCommitProcessEnding(object sender, UnitOfWork work);
         void RaiseSyncServiceStatusChanged(object sender, SyncServiceStatus status, MessageDetails message = null);
         void ApplicationSaveCompleted(object sender, CommitStats stats);
+        void RaiseSyncRequestCompleted(object sender, MessageDetails message);
+        void RaiseSyncToServerFailed(object sender, MessageDetails message);
+        void RaiseSyncUploadCompleted(object sender, MessageDetails message);
+        void RaiseSyncDownloadCompleted(object sender, MessageDetails message);
+        void RaiseMigrationResetRequested(object sender, bool requestModelReset);
+        void RaiseStrongPasswordChanged(object sender);
+        /// <summary>
+        /// True when Codebook Cloud sync can run: signed in, sync key present, auto-sync on and a
+        /// subscription that allows it.
+        /// </summary>
+        bool IsSyncReady();
+        void LogException(string title, string message, Exception exception);
+        /// <summary>
+        /// Closes the crash log report window if one is open.
+        /// </summary>
+        void CloseCrashLogReport(object sender);
         void RecordEvent(StatsEventPayloadAction action);
 
         void InitializeApplicationWith(NewInstallConfiguration configuration);

@@ -25,5 +25,15 @@ namespace Evvefen.StripLib.Core
         }
 
         public string Details { get; set; }
+
+        /// <summary>
+        /// The short message as text.
+        /// </summary>
+        public string Value => Message;
+
+        /// <summary>
+        /// A bare text is a message without details.
+        /// </summary>
+        public static implicit operator MessageDetails(string message) => new MessageDetails(message);
     }
 }

@@ -24,7 +24,8 @@ namespace Evvefen.StripLib.Core
     public enum EditState
     {
         Edit,
-        ReadOnly
+        ReadOnly,
+        None
     }
     
 }

@@ -166,6 +166,8 @@ namespace Evvefen.StripLib.Data
         {
             DatabaseConnection.ChangePassword(password);
             Password = password;
+            // The application's own vault now opens with the new master password.
+            if (ReferenceEquals(ApplicationContext?.Connection, this)) ApplicationContext.RaiseStrongPasswordChanged(this);
         }
 
         /// <summary>

@@ -44,5 +44,16 @@ namespace Evvefen.StripLib.Settings
         /// </summary>
         long GetRemoteMessagePublishDate();
         void SetRemoteMessagePublishDate(long value);
+
+        /// <summary>
+        /// The entry and category last selected in the main window; null clears the value.
+        /// </summary>
+        void SetCurrentStateEntryId(string entryId);
+        void SetCurrentStateCategoryId(string categoryId);
+
+        /// <summary>
+        /// Records that a sync changed the vault and the main window reloads its lists.
+        /// </summary>
+        void SetSyncModelUpdateNeeded(bool value);
     }
 }

@@ -284,5 +284,20 @@ namespace Evvefen.StripLib.Settings
         {
             registry.SetValue(UserPreferenceKey.CodebookRemoteMessagePublishDate, value);
         }
+
+        public void SetCurrentStateEntryId(string entryId)
+        {
+            registry.SetValue(UserPreferenceKey.CurrentStateEntryId, entryId ?? string.Empty);
+        }
+
+        public void SetCurrentStateCategoryId(string categoryId)
+        {
+            registry.SetValue(UserPreferenceKey.CurrentStateCategoryId, categoryId ?? string.Empty);
+        }
+
+        public void SetSyncModelUpdateNeeded(bool value)
+        {
+            registry.SetValue(UserPreferenceKey.SyncModelUpdateNeeded, value);
+        }
     }
 }

@@ -77,5 +77,8 @@ namespace Evvefen.StripLib.Settings
         public const string WindowsHelloUnlockEnabled = "codebook-windows-hello-unlock-enabled";
         public const string LastPasswordAuthenticationDate = "last-password-authentication-date";
         public const string HelloPasswordReminderPeriod = "hello-password-reminder-period";
+        public const string CurrentStateEntryId = "current-state-entry-id";
+        public const string CurrentStateCategoryId = "current-state-category-id";
+        public const string SyncModelUpdateNeeded = "sync-model-update-needed";
     }
 }

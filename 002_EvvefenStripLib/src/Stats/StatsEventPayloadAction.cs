@@ -165,6 +165,12 @@ namespace Evvefen.StripLib.Stats
         AddSharingContact,
 
         // Migration of old cloud-sync accounts
-        CloudAccountsMigrationAttempt
+        CloudAccountsMigrationAttempt,
+
+        // Main window list updates and search
+        EntriesUpdated,
+        SearchStarted,
+        SearchCategoryCompleted,
+        SearchEntriesCompleted
     }
 }

@@ -117,6 +117,14 @@ namespace Evvefen.StripLib.Sync
     public event EventHandler<SyncStatusChangeType> LocalSystemStateChanged;
 
     /// <summary>
+    /// Reports a change that no flag above records, such as local changes saved to the database.
+    /// </summary>
+    public void RaiseLocalSystemStateChanged(SyncStatusChangeType changeType)
+    {
+      LocalSystemStateChanged?.Invoke(this, changeType);
+    }
+
+    /// <summary>
     /// True only when authentication, sync key and auto sync are all true and the subscription flag
     /// is true; server availability is not checked.
     /// </summary>

@@ -87,6 +87,9 @@ namespace Evvefen.StripLib.Sync
                     syncService.Listen();
                 }
             }
+
+            // The migrated accounts' entries are now in the vault, so the views reload.
+            applicationContext.RaiseMigrationResetRequested(this, availableAccounts.Length > 0);
         }
 
         public ISyncService CreateSyncService(SyncServiceType syncServiceType, SyncConfiguration syncConfiguration, Func<IWindowDialogPrompt> syncKeyCaptureWindowBuilder)

@@ -21,6 +21,14 @@ namespace Evvefen.StripLib.Sync
         BeginProcessCodebookCloudLoginLink,
         EndProcessCodebookCloudLoginLink,
         Connected,
-        CheckingConnection
+        CheckingConnection,
+        Idle,
+        Offline,
+        Working,
+        UploadCompleted,
+        DownloadCompleted,
+        CodebookCloudSyncRequestCompleted,
+        CodebookCloudSyncRequestTimedOut,
+        CodebookCloudSyncToServerFailed
     }
 }

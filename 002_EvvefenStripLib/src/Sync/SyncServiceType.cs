@@ -19,6 +19,8 @@ namespace Evvefen.StripLib.Sync
         [LocalizedDescription(nameof(Resources.LocalFolder), typeof(Resources))]
         LocalFolder,
         [LocalizedDescription(nameof(Resources.CodebookCloud), typeof(Resources))]
-        CodebookCloud
+        CodebookCloud,
+        Undefined,
+        LocalFile
     }
 }

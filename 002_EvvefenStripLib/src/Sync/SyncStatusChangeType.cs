@@ -10,6 +10,9 @@ namespace Evvefen.StripLib.Sync
         SyncKeyPresence,
         AutoSyncToggle,
         CodebookCloudSubscriptionPresence,
-        CodebookCloudServerAvailability
+        CodebookCloudServerAvailability,
+        None,
+        SyncKeyBackupIntervalChange,
+        SavedToDatabase
     }
 }

@@ -228,6 +228,13 @@ namespace Evvefen.StripLib.Data.Repositories {
             return GetInt32(ExecuteRawQuery(SQL, categoryId));
         }
 
+        /// <summary>
+        /// Hands the entry to the application's unit of work; it is written on the next commit.
+        /// </summary>
+        public void Register(Entry entry) {
+            DefaultUnitOfWork.Instance.Register(entry);
+        }
+
         public void Save(Entry entry) {
             Save(null, entry);
         }

@@ -1,10 +1,19 @@
 namespace Evvefen.StripLib.Sync.CodebookCloud;
 
 /// <summary>
-/// Only two values exist, with no pending or unknown state.
+/// Authenticated and UnAuthenticated are the settled states; the others tell a sign-in under
+/// way or why one ended without a session.
 /// </summary>
 public enum AuthenticationStatus
 {
     Authenticated,
-    UnAuthenticated
+    UnAuthenticated,
+    Failed,
+    InvalidToken,
+    Revoked,
+    TierChange,
+    Timeout,
+    InProgress,
+    Canceled,
+    ConfirmationRequired
 }

@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Extensions;
@@ -88,7 +89,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         /// <summary>
         /// This method and the three authenticate methods below publish in the same way. Each
-        /// handler is started separately with BeginInvoke and runs on the thread pool, so the
+        /// handler is started separately with Task.Run and runs on the thread pool, so the
         /// result is returned before any handler has run. The order in which the two events finish
         /// is not fixed.
         /// </summary>
@@ -98,12 +99,13 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
             if (AuthenticationChanged != null)
             {
-                // Delegate BeginInvoke accepts only a single-target delegate, which is why the
-                // invocation list is walked. EndInvoke is never called, so an exception thrown in
-                // a handler is not seen here.
+                // Each handler gets its own pool task, which is why the invocation list is
+                // walked. The tasks are not awaited, so an exception thrown in a handler is not
+                // seen here. A refresh signs in with the stored session, without the user.
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result.Status, AuthenticationChangeSource.Client, null, null);
+                    Task.Run(() => invocation(this, result.Status == AuthenticationStatus.Authenticated ? AuthenticationStatus.Authenticated : AuthenticationStatus.Failed,
+                        result.Status == AuthenticationStatus.Authenticated ? AuthenticationChangeSource.AutoAuthentication : AuthenticationChangeSource.FailedAutoAuthentication));
                 }
             }
 
@@ -111,7 +113,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventHandler<OAuthAuthenticationResult> invocation in AuthenticationCompleted.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result, null, null);
+                    Task.Run(() => invocation(this, result));
                 }
             }
 
@@ -120,13 +122,15 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         public OAuthAuthenticationResult AuthenticateWithAuthorizationId(string authorizationId)
         {
+            AuthenticationChanged?.Invoke(this, AuthenticationStatus.InProgress, AuthenticationChangeSource.Client);
             var result = client.AuthenticateWithAuthorizationId(authorizationId);
+            Identify(result, null);
 
             if (AuthenticationChanged != null)
             {
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result.Status, AuthenticationChangeSource.Client, null, null);
+                    Task.Run(() => invocation(this, SignInStatus(result), SignInSource(result)));
                 }
             }
 
@@ -134,7 +138,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventHandler<OAuthAuthenticationResult> invocation in AuthenticationCompleted.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result, null, null);
+                    Task.Run(() => invocation(this, result));
                 }
             }
 
@@ -143,13 +147,15 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         public OAuthAuthenticationResult AuthenticateWithLoginCredentials(string ccEmail, string ccPassword)
         {
+            AuthenticationChanged?.Invoke(this, AuthenticationStatus.InProgress, AuthenticationChangeSource.Client);
             var result = client.AuthenticateWithLoginCredentials(ccEmail, ccPassword);
+            Identify(result, ccEmail);
 
             if (AuthenticationChanged != null)
             {
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result.Status, AuthenticationChangeSource.Client, null, null);
+                    Task.Run(() => invocation(this, SignInStatus(result), SignInSource(result)));
                 }
             }
 
@@ -157,7 +163,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventHandler<OAuthAuthenticationResult> invocation in AuthenticationCompleted.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result, null, null);
+                    Task.Run(() => invocation(this, result));
                 }
             }
 
@@ -166,13 +172,15 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         public OAuthAuthenticationResult AuthenticateWithMagicLinkToken(string token)
         {
+            AuthenticationChanged?.Invoke(this, AuthenticationStatus.InProgress, AuthenticationChangeSource.Client);
             var result = client.AuthenticateWithCodebookCloudLoginLinkToken(token);
+            Identify(result, null);
 
             if (AuthenticationChanged != null)
             {
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result.Status, AuthenticationChangeSource.Client, null, null);
+                    Task.Run(() => invocation(this, SignInStatus(result), SignInSource(result)));
                 }
             }
 
@@ -180,7 +188,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventHandler<OAuthAuthenticationResult> invocation in AuthenticationCompleted.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result, null, null);
+                    Task.Run(() => invocation(this, result));
                 }
             }
 
@@ -295,13 +303,14 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             // check it for null, unlike the constructor's handler.
             applicationContext.CurrentSyncStatusAvailability.SignOut();
 
-            // Handlers receive UnAuthenticated together with the caller's source. They run
-            // asynchronously, so SignOut returns before the UI reacts.
+            // Handlers receive UnAuthenticated together with the caller's source, or Revoked when
+            // the server ended the session. They run asynchronously, so SignOut returns before the
+            // UI reacts.
             if (AuthenticationChanged != null)
             {
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, AuthenticationStatus.UnAuthenticated, source, null, null);
+                    Task.Run(() => invocation(this, source == AuthenticationChangeSource.Server ? AuthenticationStatus.Revoked : AuthenticationStatus.UnAuthenticated, source));
                 }
             }
         }
@@ -1033,6 +1042,57 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
         }
 
         /// <summary>
+        /// Sign-in by the user: a request that timed out ends as Timeout, any other failure as
+        /// Failed; the timed-out attempt counts as abandoned.
+        /// </summary>
+        private static AuthenticationStatus SignInStatus(OAuthAuthenticationResult result) =>
+            result.Status == AuthenticationStatus.Authenticated ? AuthenticationStatus.Authenticated
+            : (result.Error as HttpError)?.Response?.ResponseStatus == RestSharp.ResponseStatus.TimedOut ? AuthenticationStatus.Timeout : AuthenticationStatus.Failed;
+
+        private static AuthenticationChangeSource SignInSource(OAuthAuthenticationResult result) =>
+            SignInStatus(result) == AuthenticationStatus.Timeout ? AuthenticationChangeSource.AbandonedAuthenticationAttempt : AuthenticationChangeSource.Client;
+
+        /// <summary>
+        /// Tells the listeners of a successful sign-in who signed in (the address typed in, and
+        /// the account profile's) and whether the account still lacks its sharing (messaging) key
+        /// on the server, which then has to be created and registered.
+        /// </summary>
+        private void Identify(OAuthAuthenticationResult result, string emailAddress)
+        {
+            if (result.Status != AuthenticationStatus.Authenticated) return;
+
+            result.IdToken = string.IsNullOrEmpty(emailAddress) ? null : new IdToken { EmailAddress = emailAddress };
+            var user = GetUser();
+            if (user.Status == ResponseStatus.Success && !string.IsNullOrEmpty(user.Value?.Email))
+            {
+                result.IdentityTokenClaims.Claims.Add(Tuple.Create("email_address", user.Value.Email));
+            }
+
+            result.TokenAuthenticationUserRequiredOperation = GetPublicKeyRegisteredOnServer()
+                ? TokenAuthenticationUserRequiredOperation.None
+                : TokenAuthenticationUserRequiredOperation.MessagingKeyRegistration;
+        }
+
+        /// <summary>
+        /// Whether Codebook Cloud syncs automatically: the application's auto-sync setting.
+        /// </summary>
+        public bool Auto
+        {
+            get => applicationContext.CodebookCloudAutoSyncEnabled;
+            set => applicationContext.CodebookCloudAutoSyncEnabled = value;
+        }
+
+        /// <summary>
+        /// Reads the signed-in account's profile and subscription again, so the cached user and
+        /// the subscription flag match the account that signed in.
+        /// </summary>
+        public void VerifyAccount()
+        {
+            GetUser();
+            GetSubscriptionStatus();
+        }
+
+        /// <summary>
         /// Publishes in the same way as the authenticate methods above, with source Client.
         /// </summary>
         private void PublishAuthenticationResult(OAuthAuthenticationResult result)
@@ -1041,7 +1101,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventArgHandler<AuthenticationStatus, AuthenticationChangeSource> invocation in AuthenticationChanged.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result.Status, AuthenticationChangeSource.Client, null, null);
+                    Task.Run(() => invocation(this, result.Status, AuthenticationChangeSource.Client));
                 }
             }
 
@@ -1049,7 +1109,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 foreach (EventHandler<OAuthAuthenticationResult> invocation in AuthenticationCompleted.GetInvocationList())
                 {
-                    invocation.BeginInvoke(this, result, null, null);
+                    Task.Run(() => invocation(this, result));
                 }
             }
         }
@@ -1072,7 +1132,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 }
                 else
                 {
-                    invocation?.BeginInvoke(sender, args, null, null);
+                    Task.Run(() => invocation?.Invoke(sender, args));
                 }
             }
         }

@@ -564,7 +564,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
             StatsService.RecordEvent(StatsEventPayloadAction.SyncCompletedTimespan, payloadExtras);
 
-            RaiseSyncCompleted("Sync completed with Codebook Cloud", "Sync completed with Codebook Cloud on " + applicationContext.Clock.GetCurrentDateTimestamp() + ".", configuration);                
+            RaiseSyncCompleted("Sync completed with Codebook Cloud", "Sync completed with Codebook Cloud on " + applicationContext.Clock.GetCurrentDateTimestamp() + ".", configuration, environment);                
         }
 
         public virtual ISQLCipherContext CreateDatabaseContextFromFileAndKey(string file, string password)
@@ -642,6 +642,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 if (response.Status == ResponseStatus.Success)
                 {
                     logger.Info("Successfully uploaded changeset file " + fi.Name);
+                    environment.ChangesSent = true;
+                    applicationContext.RaiseSyncUploadCompleted(this, new MessageDetails("Uploaded changeset file " + fi.Name, Displayable.GetFileSize(fileSize)));
                     // The file is deleted only after a successful upload, so a failed upload
                     // leaves it in place to be rebuilt next sync.
                     applicationContext.FileSystem.DeleteFile(environment.ChangesetFileToUpload);
@@ -675,6 +677,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 else
                 {
                     logger.Info("Failed to send changeset to server, error:" + response.Error.Message);
+                    applicationContext.RaiseSyncToServerFailed(this, new MessageDetails(Resources.ASyncErrorOccurredWithCodebookCloud, response.Error));
 
                     var httpError = response.Error as HttpError;
 
@@ -835,6 +838,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                                 }
 
                                 dbContext.StopSessionTracking();
+                                environment.ChangesetsReceived += changesetFiles.Count;
+                                applicationContext.RaiseSyncDownloadCompleted(this, new MessageDetails($"Applied {changesetFiles.Count} changeset file(s) from Codebook Cloud", string.Empty));
                             }
                             else
                             {
@@ -943,6 +948,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                         }
                         else
                         {
+                            environment.MessagesReceived += messageResult.Value.Count;
                             foreach (var capturedChangesetCSN in messageResult.Value)
                                 MoveCapturedSessionIntoChangesetFile(dbContext, environment.SyncKey, capturedChangesetCSN, environment.ChangesetFileToUpload);
                         }
@@ -1858,13 +1864,16 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             RaiseEvent(SyncProgressChanged, this, new MessageDetails(message, details));
         }
 
-        private void RaiseSyncCompleted(string message, string details, SyncConfiguration configuration)
+        private void RaiseSyncCompleted(string message, string details, SyncConfiguration configuration, SyncEnvironment environment)
         {
             RaiseEvent(SyncCompleteSuccess, this, new SyncCompleteSuccessArgs
             {
                 Message = message,
                 Details = details,
-                SyncConfiguration = configuration
+                SyncConfiguration = configuration,
+                ResponseStatus = environment.ChangesetsReceived == 0 && environment.MessagesReceived == 0 && !environment.ChangesSent
+                    ? CodebookCloudSyncResult.SuccessNoChange : CodebookCloudSyncResult.Success,
+                MessageCountProcessed = environment.MessagesReceived
             });
         }
 

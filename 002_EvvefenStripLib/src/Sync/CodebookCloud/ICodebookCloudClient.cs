@@ -56,6 +56,16 @@ public interface ICodebookCloudClient : IMessageService
 
     bool Authenticated();
 
+    /// <summary>
+    /// Whether Codebook Cloud syncs automatically.
+    /// </summary>
+    bool Auto { get; set; }
+
+    /// <summary>
+    /// Reads the signed-in account's profile and subscription from the server.
+    /// </summary>
+    void VerifyAccount();
+
     OAuthAuthenticationResult RefreshAuthentication();
 
     OAuthAuthenticationResult AuthenticateWithAuthorizationId(string authorizationId);

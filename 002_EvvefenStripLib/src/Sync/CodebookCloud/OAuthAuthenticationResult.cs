@@ -18,6 +18,21 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 		public Error Error { get; }
 
 		/// <summary>
+		/// Who signed in: set on a successful sign-in, when the account's email address is known.
+		/// </summary>
+		public IdToken IdToken { get; set; }
+
+		/// <summary>
+		/// Claims about the signed-in account as name and value pairs; empty when none are known.
+		/// </summary>
+		public IdentityTokenClaims IdentityTokenClaims { get; set; } = new IdentityTokenClaims();
+
+		/// <summary>
+		/// What the user still has to do after a successful sign-in; null when not signed in.
+		/// </summary>
+		public TokenAuthenticationUserRequiredOperation? TokenAuthenticationUserRequiredOperation { get; set; }
+
+		/// <summary>
 		/// Create a new successful authentication result
 		/// </summary>
 		public static OAuthAuthenticationResult Success() => new OAuthAuthenticationResult( AuthenticationStatus.Authenticated );

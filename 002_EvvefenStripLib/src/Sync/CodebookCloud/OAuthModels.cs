@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace Evvefen.StripLib.Sync.CodebookCloud
@@ -28,5 +30,21 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
     {
         [JsonProperty("error_description")]
         public string ErrorDescription { get; set; }
+    }
+
+    /// <summary>
+    /// The identity of the signed-in account.
+    /// </summary>
+    public class IdToken
+    {
+        public string EmailAddress { get; set; }
+    }
+
+    /// <summary>
+    /// Claims about the signed-in account, each a name and a value such as ("email_address", ...).
+    /// </summary>
+    public class IdentityTokenClaims
+    {
+        public IList<Tuple<string, string>> Claims { get; set; } = new List<Tuple<string, string>>();
     }
 }

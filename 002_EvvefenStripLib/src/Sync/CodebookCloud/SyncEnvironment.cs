@@ -46,6 +46,14 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
         public bool AdditionalClientSyncAfterRefresh { get; set; }
         public bool FirstChangesetIsOverwrite { get; set; }
 
+        /// <summary>
+        /// What this sync moved: changeset files applied from the server, shared-entry messages
+        /// received, and whether local changes were sent.
+        /// </summary>
+        public int ChangesetsReceived { get; set; }
+        public int MessagesReceived { get; set; }
+        public bool ChangesSent { get; set; }
+
         public bool MergeOperation => Configuration.SyncOperation == SyncOperation.Merge;
         public bool OverwriteOperation => Configuration.SyncOperation == SyncOperation.Overwrite;
         public bool RestoreOperation => Configuration.SyncOperation == SyncOperation.Restore;

@@ -12,5 +12,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
         [JsonProperty("name")]
         public string Name { get; set; }
+
+        [JsonProperty("email")]
+        public string Email { get; set; }
     }
 }

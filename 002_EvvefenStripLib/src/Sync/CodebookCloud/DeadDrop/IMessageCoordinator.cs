@@ -15,6 +15,10 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
 public interface IMessageCoordinator
 {
     event EventHandler PublicKeysChanged;
+    /// <summary>
+    /// This account's own sharing key pair was created and saved.
+    /// </summary>
+    event EventHandler VerificationKeyCreated;
 
     event EventHandler SendMessageStarted;
     event EventHandler SendMessageCompleted;

@@ -62,6 +62,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
 
         public event EventHandler PublicKeysChanged;
 
+        public event EventHandler VerificationKeyCreated;
+
         public event EventHandler SendMessageStarted;
 
         public event EventHandler SendMessageCompleted;
@@ -271,6 +273,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
                     }
 
                     logger.Debug("Saved share with key pair");
+                    VerificationKeyCreated?.Invoke(this, EventArgs.Empty);
 
                     initializeResponse = RegisterPublicKey(newKeyPair, options, capturedCsnValues);
                 } else {
@@ -671,6 +674,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
                     if (saveResponse != null && saveResponse.Status == ResponseStatus.Success && saveResponse.Value.HasValue()) {
                         result.Add(saveResponse.Value.Value);
                     }
+
+                    VerificationKeyCreated?.Invoke(this, EventArgs.Empty);
 
                     return Response<IList<long>>.Success(result);
                 }

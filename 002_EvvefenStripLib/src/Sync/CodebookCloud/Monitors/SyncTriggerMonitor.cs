@@ -165,6 +165,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
 
             var syncService = (CodebookCloudSyncService)this.syncServiceFactory.CreateSyncService(SyncServiceType.CodebookCloud, null, null);
             syncService.PerformSync(sender, configuration);
+            applicationContext.RaiseSyncRequestCompleted(this, new MessageDetails(info, string.Empty));
         }
 
         /// <summary>
