@@ -111,6 +111,7 @@ namespace Evvefen.Strip
 		private CommandClient commandClient;
 		private UserPreferences userPreferences;
 		private RollingLog rollingLog;
+		private ICodebookCloudClient forwardedCodebookCloudClient;
 		private byte[] mainDatabaseSalt;
 		private IRegistryPreferences registryPreferences;
 		public SplashScreen _splash;
@@ -1307,10 +1308,12 @@ namespace Evvefen.Strip
 	        {
 		        InitializeApplicationServices();
 
-		        // Every unlock builds a new Codebook Cloud client, whose sign-in events are passed on.
+		        // The Codebook Cloud client's sign-in events are passed on; the client lives as long
+		        // as the services, so its events are hooked once.
 		        ICodebookCloudClient client = GetApplicationService<ICodebookCloudClient>();
-		        if (client != null)
+		        if (client != null && client != forwardedCodebookCloudClient)
 		        {
+			        forwardedCodebookCloudClient = client;
 			        client.AuthenticationChanged += (s, status, source) => SyncAuthenticationChanged?.Invoke(s, status, source);
 			        client.AuthenticationCompleted += (s, result) => SyncAuthenticationStatusDetected?.Invoke(s, result);
 		        }

@@ -33,13 +33,10 @@ namespace CommandLineParser.Arguments
     {
         public SwitchArgument(string longName, bool defaultValue) : base(longName)
         {
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
-        public bool DefaultValue { get; set; }
-
-        public bool Value { get; set; }
+        public bool Value { get; private set; }
 
         internal override bool TakesValue => false;
 
@@ -68,12 +65,12 @@ namespace CommandLineParser.Arguments
         public Func<string, T> ConvertValueHandler { get; set; }
 
         /// <summary>
-        /// DefaultValue until a value is parsed or set.
+        /// DefaultValue until a value is parsed.
         /// </summary>
         public T Value
         {
             get => hasValue ? value : DefaultValue;
-            set
+            private set
             {
                 this.value = value;
                 hasValue = true;

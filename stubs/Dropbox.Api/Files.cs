@@ -8,25 +8,17 @@ namespace Dropbox.Api.Files
 {
     public abstract class Metadata
     {
-        public string Name { get; protected set; }
-        public string PathDisplay { get; protected set; }
         public bool IsFile => this is FileMetadata;
         public bool IsFolder => this is FolderMetadata;
         public FileMetadata AsFile => this as FileMetadata;
-        public FolderMetadata AsFolder => this as FolderMetadata;
     }
 
     public class FileMetadata : Metadata
     {
-        internal FileMetadata(string path, FileInfo info)
+        internal FileMetadata(FileInfo info)
         {
-            Name = info.Name;
-            PathDisplay = path;
-            Size = (ulong)info.Length;
             ServerModified = info.LastWriteTimeUtc;
         }
-
-        public ulong Size { get; }
 
         /// <summary>
         /// UTC.
@@ -36,23 +28,20 @@ namespace Dropbox.Api.Files
 
     public class FolderMetadata : Metadata
     {
-        internal FolderMetadata(string path, DirectoryInfo info)
-        {
-            Name = info.Name;
-            PathDisplay = path;
-        }
     }
 
+    /// <summary>
+    /// Result of create_folder_v2; the provider reads nothing from it.
+    /// </summary>
     public class CreateFolderResult
     {
-        internal CreateFolderResult(FolderMetadata metadata) => Metadata = metadata;
-        public FolderMetadata Metadata { get; }
     }
 
+    /// <summary>
+    /// Result of delete_v2; the provider reads nothing from it.
+    /// </summary>
     public class DeleteResult
     {
-        internal DeleteResult(Metadata metadata) => Metadata = metadata;
-        public Metadata Metadata { get; }
     }
 
     /// <summary>
@@ -73,7 +62,6 @@ namespace Dropbox.Api.Files
 
     public interface IDownloadResponse<out T> : IDisposable
     {
-        T Response { get; }
         Task<Stream> GetContentAsStreamAsync();
     }
 
@@ -88,12 +76,12 @@ namespace Dropbox.Api.Files
             var local = StandIn.Local(path);
             if (File.Exists(local))
             {
-                return Task.FromResult<Metadata>(new FileMetadata(path, new FileInfo(local)));
+                return Task.FromResult<Metadata>(new FileMetadata(new FileInfo(local)));
             }
 
             if (Directory.Exists(local))
             {
-                return Task.FromResult<Metadata>(new FolderMetadata(path, new DirectoryInfo(local)));
+                return Task.FromResult<Metadata>(new FolderMetadata());
             }
 
             throw new ApiException<GetMetadataError>(new GetMetadataError(), $"path/not_found/ {path}");
@@ -110,7 +98,8 @@ namespace Dropbox.Api.Files
                 throw new ApiException<string>("path/conflict", $"path/conflict/folder {path}");
             }
 
-            return Task.FromResult(new CreateFolderResult(new FolderMetadata(path, Directory.CreateDirectory(local))));
+            Directory.CreateDirectory(local);
+            return Task.FromResult(new CreateFolderResult());
         }
 
         /// <summary>
@@ -133,7 +122,7 @@ namespace Dropbox.Api.Files
                 }
             }
 
-            return new FileMetadata(path, new FileInfo(local));
+            return new FileMetadata(new FileInfo(local));
         }
 
         public Task<IDownloadResponse<FileMetadata>> DownloadAsync(string path)
@@ -144,7 +133,7 @@ namespace Dropbox.Api.Files
                 throw new ApiException<string>("path/not_found", $"path/not_found/ {path}");
             }
 
-            return Task.FromResult<IDownloadResponse<FileMetadata>>(new DownloadResponse(new FileMetadata(path, new FileInfo(local)), local));
+            return Task.FromResult<IDownloadResponse<FileMetadata>>(new DownloadResponse(local));
         }
 
         /// <summary>
@@ -163,7 +152,7 @@ namespace Dropbox.Api.Files
                 File.Delete(local);
             }
 
-            return Task.FromResult(new DeleteResult(metadata));
+            return Task.FromResult(new DeleteResult());
         }
 
         private sealed class DownloadResponse : IDownloadResponse<FileMetadata>
@@ -171,13 +160,10 @@ namespace Dropbox.Api.Files
             private readonly string local;
             private Stream content;
 
-            public DownloadResponse(FileMetadata response, string local)
+            public DownloadResponse(string local)
             {
-                Response = response;
                 this.local = local;
             }
-
-            public FileMetadata Response { get; }
 
             public Task<Stream> GetContentAsStreamAsync()
             {

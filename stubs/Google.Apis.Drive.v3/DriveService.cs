@@ -1,7 +1,7 @@
 // Stands in for Google.Apis.Drive.v3.DriveService, its Files and About resources and the
 // Google.Apis.Drive.v3.Data models (Google.Apis.Drive.v3 package), on the local folder StandIn.Root.
-// List understands the query forms the provider sends: name = '...', '<id>' in parents,
-// mimeType = / != '...' and trashed = false (the stand-in has no trash).
+// List understands the query forms the provider sends: name = '...', '<id>' in parents and
+// trashed = false (the stand-in has no trash).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,12 +25,9 @@ namespace Google.Apis.Drive.v3
                 throw new ArgumentException("The Drive service needs a credential", nameof(initializer));
             }
 
-            ApplicationName = initializer.ApplicationName;
             Files = new FilesResource();
             About = new AboutResource();
         }
-
-        public string ApplicationName { get; }
 
         public FilesResource Files { get; }
 
@@ -101,7 +98,6 @@ namespace Google.Apis.Drive.v3
         {
             private static readonly Regex NameClause = new Regex(@"name\s*=\s*'((?:[^'\\]|\\.)*)'");
             private static readonly Regex ParentClause = new Regex(@"'((?:[^'\\]|\\.)*)'\s+in\s+parents");
-            private static readonly Regex MimeTypeClause = new Regex(@"mimeType\s*(!?=)\s*'([^']*)'");
 
             public string Q { get; set; }
             public string Spaces { get; set; }
@@ -127,13 +123,6 @@ namespace Google.Apis.Drive.v3
                     files = files.Where(f => f.Name == Unescape(name.Groups[1].Value));
                 }
 
-                var mimeType = MimeTypeClause.Match(query);
-                if (mimeType.Success)
-                {
-                    var equal = mimeType.Groups[1].Value == "=";
-                    files = files.Where(f => (f.MimeType == mimeType.Groups[2].Value) == equal);
-                }
-
                 return new Data.FileList { Files = files.ToList() };
             }
 
@@ -145,8 +134,6 @@ namespace Google.Apis.Drive.v3
             private readonly Data.File body;
 
             internal CreateRequest(Data.File body) => this.body = body;
-
-            public string Fields { get; set; }
 
             public Data.File Execute()
             {
@@ -184,10 +171,6 @@ namespace Google.Apis.Drive.v3
 
             protected MediaUpload(Stream stream) => this.stream = stream;
 
-            public string Fields { get; set; }
-
-            public Data.File ResponseBody { get; private set; }
-
             protected abstract string TargetId();
 
             /// <summary>
@@ -203,8 +186,7 @@ namespace Google.Apis.Drive.v3
                         stream.CopyTo(file);
                     }
 
-                    ResponseBody = DriveService.Describe(id);
-                    return new Progress(UploadStatus.Completed, ResponseBody.Size ?? 0, null);
+                    return new Progress(UploadStatus.Completed, DriveService.Describe(id).Size ?? 0, null);
                 }
                 catch (Exception e)
                 {
@@ -250,8 +232,6 @@ namespace Google.Apis.Drive.v3
             private readonly string fileId;
 
             internal GetRequest(string fileId) => this.fileId = fileId;
-
-            public string Fields { get; set; }
 
             public Data.File Execute() => DriveService.Describe(fileId);
 

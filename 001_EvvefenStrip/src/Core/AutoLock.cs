@@ -73,6 +73,10 @@ namespace Evvefen.Strip.Core {
             // this one runs.
             this.Stop();
             this.application.RaiseApplicationLocking();
+            // Taken before the lock state changes: setting it to Locked puts a fresh queue in
+            // place for after the unlock, and it is this one, with the work queued so far, that
+            // is drained and shut down below.
+            var unitOfWorkQueue = this.application.UnitOfWorkQueue;
             this.RunOnUiThread(() => {
                 logger.Info("Locking event invoking");
                 this.Locking?.Invoke(this, EventArgs.Empty);
@@ -97,7 +101,7 @@ namespace Evvefen.Strip.Core {
             // Runs on a pool thread so the sync wait and database closing never block the UI
             // thread. The databases close only in the queue's Shutdown callback.
             System.Threading.Tasks.Task.Run(() => {
-                this.application.UnitOfWorkQueue.Shutdown(() => {
+                unitOfWorkQueue.Shutdown(() => {
                     logger.Info("UnitOfWorkQueue shutdown invoked from AutoLock");
                     var syncComplete = new System.Threading.AutoResetEvent(false);
                     bool inspect = false;

@@ -21,9 +21,11 @@ namespace Evvefen.Strip.Services
     /// <summary>
     /// The services that need the unlocked databases: preferences, the Codebook Cloud client and
     /// sync pipeline (triggers, monitors, sync service) and the contact sharing messages.
-    /// Initialize runs on every unlock and builds a fresh container over the newly opened
-    /// connection; the previous one is disposed, which stops its started components. Until the
-    /// first unlock, and for anything not registered, the lookups return null or nothing.
+    /// Initialize runs on every unlock; the first call builds the container and later calls keep
+    /// it, because the windows hold the services they resolved for the life of the process and the
+    /// application's connection objects stay the same across a lock (they are closed and opened
+    /// again, not replaced). Until the first unlock, and for anything not registered, the lookups
+    /// return null or nothing.
     /// Startable components (triggers, monitors) start once all are registered; the sync service
     /// change monitor then starts or stops the others as the sync settings and lock state change.
     /// The application's own objects (connection, clock, file system, registry) are only lent to
@@ -43,6 +45,11 @@ namespace Evvefen.Strip.Services
 
         public void Initialize()
         {
+            if (container != null)
+            {
+                return;
+            }
+
             logger.Info("Initializing application services");
             var services = new WindsorContainer();
             services.Kernel.Resolver.AddSubResolver(new CollectionResolver(services.Kernel));
@@ -75,9 +82,7 @@ namespace Evvefen.Strip.Services
                 Component.For<IUploadMessageFileFactory>().ImplementedBy<UploadMessageFileFactory>(),
                 Component.For<IDownloadMessageFileProcessor>().ImplementedBy<DownloadMessageFileProcessor>());
 
-            var previous = container;
             container = services;
-            previous?.Dispose();
         }
 
         public T GetApplicationService<T>()

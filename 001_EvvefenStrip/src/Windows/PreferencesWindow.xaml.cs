@@ -72,10 +72,10 @@ namespace Evvefen.Strip.Windows
                 e.Cancel = true;
                 base.OnClosing(e);
 
-                // The delegate's BeginInvoke runs the prompt asynchronously, so this OnClosing
-                // returns with the close already cancelled before the prompt opens. The handler
-                // may run off the UI thread, which is why ConfirmCloseWithChanges marshals back.
-                this.ConfirmClose?.BeginInvoke(this, EventArgs.Empty, null, null);
+                // The prompt runs asynchronously on a pool thread (delegate BeginInvoke is not
+                // supported on .NET), so this OnClosing returns with the close already cancelled
+                // before the prompt opens. ConfirmCloseWithChanges marshals back to the UI thread.
+                System.Threading.Tasks.Task.Run(() => this.ConfirmClose?.Invoke(this, EventArgs.Empty));
             }
             else
             {

@@ -35,8 +35,9 @@ namespace Evvefen.Strip.Windows
             Model.WebcamStop += (s, a) => StopWebcamScan();
             Model.WebcamUnavailable += (s, a) => StopWebcamScan();
             // Setting DialogResult closes the modal dialog with a true result. This handler is
-            // attached before the one forwarding SyncKeyAcquired, so it runs first.
-            Model.SyncKeyAcquired += (s, a) => DialogResult = true;
+            // attached before the one forwarding SyncKeyAcquired, so it runs first. A scanned key is
+            // stored on a worker thread, so the result is set on the window's own thread.
+            Model.SyncKeyAcquired += (s, a) => Dispatcher.Invoke(() => DialogResult = true);
 
             this.applicationContext = applicationContext;
 

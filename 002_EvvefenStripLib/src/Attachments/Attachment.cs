@@ -58,28 +58,5 @@ namespace Evvefen.StripLib.Attachments
         public string EntryTrackingId { get; set; }
 
         #endregion
-
-        #region Database
-
-        public static class Columns
-        {
-            public const string id = "id";
-            public const string entry_id = "entry_id";
-            public const string name = "name";
-            public const string created_at = "created_at";
-            public const string updated_at = "updated_at";
-            public const string idx = "idx";
-            public const string size = "size";
-            public const string mime_type = "mime_type";
-            /// <summary>Holds attachment_type</summary>
-            public const string type = "type";
-        }
-
-        public static class Table
-        {
-            public const string Name = "attachments";
-        }
-
-        #endregion
     }
 }

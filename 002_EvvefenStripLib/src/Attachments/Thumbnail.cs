@@ -31,11 +31,6 @@ namespace Evvefen.StripLib.Attachments
             public const string updated_at = "updated_at";
         }
 
-        public static class Table
-        {
-            public const string Name = "thumbnails";
-        }
-
         #endregion
     }
 }

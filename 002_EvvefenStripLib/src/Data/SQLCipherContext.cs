@@ -762,20 +762,28 @@ namespace Evvefen.StripLib.Data
         }
 
         /// <summary>
-        /// An open context on a changesets file with the changeset_queue schema in place.
+        /// An open context on a changesets file with the changeset_queue schema in place. On a
+        /// failure (a key that cannot read the file, a failed migration) the file is closed again.
         /// </summary>
         private SQLCipherContext PrepareChangesetsDatabase(string path, string key)
         {
             var changesets = new SQLCipherContext(path, key);
-            changesets.Open();
+            try
+            {
+                changesets.Open();
 
-            if (!changesets.MigrateSchemaIfNeeded(x => new ChangesetsOutput(x)))
+                if (!changesets.MigrateSchemaIfNeeded(x => new ChangesetsOutput(x)))
+                {
+                    throw new SQLiteException($"Unable to prepare changesets database {Path.GetFileName(path)}");
+                }
+
+                return changesets;
+            }
+            catch
             {
                 changesets.Close();
-                throw new SQLiteException($"Unable to prepare changesets database {Path.GetFileName(path)}");
+                throw;
             }
-
-            return changesets;
         }
 
         private ISyncTriggerMonitor GetSyncTriggerMonitor()

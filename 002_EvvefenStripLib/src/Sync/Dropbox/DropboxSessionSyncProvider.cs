@@ -15,7 +15,7 @@ namespace Evvefen.StripLib.Sync.Dropbox
     /// </summary>
     public class DropboxSessionSyncProvider : RemoteSessionSyncProvider
     {
-        public const string AppKey = "YOUR_DROPBOX_APP_KEY";
+        private const string AppKey = "YOUR_DROPBOX_APP_KEY";
 
         private readonly LocalServerCodeReceiver codeReceiver;
         private readonly RemoteAuthenticationTokenHandler tokenHandler;

@@ -42,10 +42,10 @@ namespace Evvefen.StripLib.Sync.Network
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         public const int ProtocolVersion = 1;
-        public const int DefaultPort = 51515;
-        public const string ServiceName = "_strip-sync._tcp";
-        public const byte DesktopRole = 1;
-        public const byte PhoneRole = 2;
+        private const int DefaultPort = 51515;
+        private const string ServiceName = "_strip-sync._tcp";
+        private const byte DesktopRole = 1;
+        private const byte PhoneRole = 2;
 
         private const int MaxNameLength = 1024;
         private const int MaxDownloadListSize = 100000;
