@@ -1068,9 +1068,12 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 result.IdentityTokenClaims.Claims.Add(Tuple.Create("email_address", user.Value.Email));
             }
 
-            result.TokenAuthenticationUserRequiredOperation = GetPublicKeyRegisteredOnServer()
-                ? TokenAuthenticationUserRequiredOperation.None
-                : TokenAuthenticationUserRequiredOperation.MessagingKeyRegistration;
+            // Only the server's "no key" answer (404) asks for a sharing key; a failed check
+            // asks for nothing.
+            var keyCheck = client.GetPublicKeyRegisteredOnServer();
+            result.TokenAuthenticationUserRequiredOperation = keyCheck.Status == ResponseStatus.Success && keyCheck.Value.StatusCode == HttpStatusCode.NotFound
+                ? TokenAuthenticationUserRequiredOperation.MessagingKeyRegistration
+                : TokenAuthenticationUserRequiredOperation.None;
         }
 
         /// <summary>
