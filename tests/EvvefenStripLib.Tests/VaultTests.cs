@@ -459,6 +459,32 @@ namespace Evvefen.StripLib.Tests
         }
 
         [Fact]
+        public void CrashLogCleanupRemovesLinesHoldingAMaskedValueAndKeepsThemInTheReport()
+        {
+            using var vault = Vault.Setup();
+            var settings = new SQLCipherContext(vault.Folder.File("settings.db"), Password, vault.App);
+            settings.Open();
+            Assert.True(settings.MigrateSchemaIfNeeded(x => new UserSettingsSchemaManager(x)));
+            var crashes = Directory.CreateDirectory(vault.Folder.File("crashes")).FullName;
+            var values = (TestContext)(object)vault.App;
+            values.Values["CrashFolder"] = crashes;
+            values.Values["UserSettingsConnection"] = settings;
+            values.Values["Clock"] = new TestClock();
+            var secret = vault.Context.QueryScalar<string>("SELECT fields.value FROM fields JOIN types ON fields.type_id = types.id WHERE types.is_masked AND length(fields.value) >= 4 LIMIT 1;");
+            Assert.NotNull(secret);
+            var log = Path.Combine(crashes, "crash.log");
+            File.WriteAllLines(log, new[] { "started", "saving " + secret, "stopped" });
+            var preferences = new UserPreferences(vault.App, new MemoryRegistry());
+
+            new CrashLogCleanup(vault.App, preferences).Run();
+
+            Assert.Equal(new[] { "started", "stopped" }, File.ReadAllLines(log));
+            Assert.Contains("saving " + secret, preferences.CrashLogCleanupReport);
+            Assert.True(preferences.CrashLogCleanupRun);
+            settings.Close();
+        }
+
+        [Fact]
         public void CompactShrinksTheFileAndKeepsTheData()
         {
             using var vault = Vault.Setup();
