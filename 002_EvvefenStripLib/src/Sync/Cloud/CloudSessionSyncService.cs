@@ -42,7 +42,6 @@ namespace Evvefen.StripLib.Sync.Cloud
 
         public override void Listen()
         {
-            ResetCancellation();
             SyncResult result;
             ISessionSyncInformation information = null;
 
