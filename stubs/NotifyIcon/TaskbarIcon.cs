@@ -18,9 +18,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon
     {
-        None,
         Info,
-        Warning,
         Error
     }
 

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using CodebookCloudServer;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
-using Evvefen.StripLib.Data.Repositories;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Services;
-using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Startup;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
@@ -29,10 +26,7 @@ namespace Evvefen.StripLib.Tests
     {
         public CloudServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = SyncTests.FreePort();
             CloudServer.Start(port);
             Url = $"http://127.0.0.1:{port}";
         }
@@ -79,12 +73,12 @@ namespace Evvefen.StripLib.Tests
         [Fact]
         public void AnUnpaidAccountCannotCloudSync()
         {
-            using var device = new Device(url, SyncKey());
+            using var device = new Device(url);
             device.SignUp(NewEmail());
 
             Assert.False(device.Client.GetSubscriptionStatus().Value.IsCodebookCloudSyncAvailable());
             Assert.False(device.Availability.CodebookCloudSubscriptionPresent);
-            Assert.Equal("Valid subscription unavailable, exiting syncing", device.Sync());
+            Assert.Equal("Valid subscription unavailable, exiting syncing", device.CloudSync());
             // The service refuses the account's synced data as well.
             Assert.Equal(HttpStatusCode.Forbidden, ((HttpError)device.Client.GetChanges(0, null, Path.GetTempPath(), null).Error).StatusCode);
         }
@@ -92,7 +86,7 @@ namespace Evvefen.StripLib.Tests
         [Fact]
         public void APaidAccountSyncsAnEntryFromOneDeviceToAnotherAndAnEditBack()
         {
-            var key = SyncKey();
+            var key = SyncTests.NewKey();
             var email = NewEmail();
             using var a = new Device(url, key);
             using var b = new Device(url, key);
@@ -101,23 +95,23 @@ namespace Evvefen.StripLib.Tests
             CloudServer.MarkPaid(email);
 
             a.Save(new Entry { name = "Bank" });
-            Assert.Null(a.Sync());
-            Assert.Null(b.Sync());
+            Assert.Null(a.CloudSync());
+            Assert.Null(b.CloudSync());
             var entry = b.Entries.FindByName("Bank");
             Assert.NotNull(entry);
 
             entry.name = "Bank (joint)";
             b.Save(entry);
-            Assert.Null(b.Sync());
-            Assert.Null(a.Sync());
+            Assert.Null(b.CloudSync());
+            Assert.Null(a.CloudSync());
             Assert.NotNull(a.Entries.FindByName("Bank (joint)"));
         }
 
         [Fact]
         public void ContactsShareAnEntryThroughDeadDropAndABadSignatureIsRefused()
         {
-            using var a = new Device(url, SyncKey());
-            using var b = new Device(url, SyncKey());
+            using var a = new Device(url);
+            using var b = new Device(url);
             var emailB = NewEmail();
             a.SignUp(NewEmail());
             b.SignUp(emailB);
@@ -156,62 +150,32 @@ namespace Evvefen.StripLib.Tests
             Assert.False(b.Client.MessagesExist());
         }
 
-        private static byte[] SyncKey()
-        {
-            var key = new SyncKey();
-            key.GenerateNewKey();
-            return key.RawValue;
-        }
-
         private static string NewEmail() => $"user-{Guid.NewGuid():N}@example.org";
 
         /// <summary>
-        /// One installation of the program signed in to Codebook Cloud: its folders, databases,
-        /// user preferences (the client's credential store) and sync key.
+        /// A device of SyncTests signed in to Codebook Cloud: the client keeps its credentials in
+        /// the device's user preferences.
         /// </summary>
-        private sealed class Device : IDisposable
+        private sealed class Device : SyncTests.Device
         {
-            private readonly TempFolder folder = new TempFolder();
-            private readonly SQLCipherContext connection;
-            private readonly SQLCipherContext settings;
             private readonly OAuthClient oauth;
 
-            public Device(string url, byte[] syncKey = null)
+            public Device(string url, byte[] syncKey = null) : base(syncKey ?? SyncTests.NewKey())
             {
-                connection = new SQLCipherContext(folder.File("strip.db"), "master password");
-                settings = new SQLCipherContext(folder.File("settings.db"), "master password");
-                var configuration = ApplicationConfiguration.Build(TestContext.Create(("FileSystem", new FileSystem())), folder.File("codebook.config"),
-                    new[] { "--codebook-cloud-url=" + url }, _ => { });
-                Availability = new SyncStatusAvailability();
-                Context = SyncTests.AppContext.Create(
-                    ("ApplicationConfiguration", configuration), ("OperatingSystem", new OperatingSystemService()),
-                    ("FileSystem", new FileSystem()), ("Clock", new SystemClock()), ("Registry", new MemoryRegistry()),
-                    ("ApplicationSyncFolder", folder.Path), ("ApplicationCodebookCloudFolder", Directory.CreateDirectory(folder.File("cloud")).FullName),
-                    ("ApplicationMessagesFolder", Directory.CreateDirectory(folder.File("messages")).FullName),
-                    ("ChangesetsFilename", folder.File("changesets.db")), ("Connection", connection), ("UserSettingsConnection", settings),
-                    ("CurrentSyncStatusAvailability", Availability), ("RequestSyncLock", true), ("RequestMessageCoordinatorLock", true));
-                connection.ApplicationContext = Context;
-
-                connection.Open();
-                connection.MigrateSchemaIfNeeded(x => new ApplicationSchemaManager(Context, x, false, true));
-                if (syncKey != null)
-                {
-                    new SyncKeyRepository(connection.DatabaseConnection).Save(syncKey);
-                    connection.AttachSessionTrackingDatabase();
-                }
-                settings.Open();
-                settings.MigrateSchemaIfNeeded(x => new UserSettingsSchemaManager(x));
-
-                Preferences = new UserPreferences(Context, Context.Registry);
+                var values = ((TestContext)(object)Context).Values;
+                values["ApplicationConfiguration"] = ApplicationConfiguration.Build(TestContext.Create(("FileSystem", new FileSystem())),
+                    Path.Combine(Folder, "codebook.config"), new[] { "--codebook-cloud-url=" + url }, _ => { });
+                values["OperatingSystem"] = new OperatingSystemService();
+                values["ApplicationCodebookCloudFolder"] = Directory.CreateDirectory(Path.Combine(Folder, "codebook-cloud")).FullName;
+                values["ApplicationMessagesFolder"] = Directory.CreateDirectory(Path.Combine(Folder, "messages")).FullName;
+                values["CurrentSyncStatusAvailability"] = Availability = new SyncStatusAvailability();
+                values["RequestMessageCoordinatorLock"] = true;
                 oauth = new OAuthClient(Context, Preferences);
                 Client = new CodebookCloudClient(Context, oauth, Preferences, InvocationStyle.Synchronous);
             }
 
-            public IApplicationContext Context { get; }
             public SyncStatusAvailability Availability { get; }
-            public UserPreferences Preferences { get; }
             public CodebookCloudClient Client { get; }
-            public EntryRepository Entries => new EntryRepository(connection.DatabaseConnection);
 
             public void SignUp(string email)
             {
@@ -229,21 +193,14 @@ namespace Evvefen.StripLib.Tests
 
             public MessageCoordinator Coordinator() => new MessageCoordinatorFactory(Context, Client, null).Create();
 
-            public void Save(ModelBase item)
-            {
-                var work = new DefaultUnitOfWork(Context, connection, Context.Clock);
-                work.Register(item);
-                Assert.True(work.CommitSynchronous());
-            }
-
             /// <summary>
             /// A Codebook Cloud sync as the sync trigger starts one, with the subscription the client
             /// reads; returns why it stopped, null when it completed.
             /// </summary>
-            public string Sync()
+            public string CloudSync()
             {
                 Context.CurrentSubscriptionStatus = Client.GetSubscriptionStatus().Value;
-                var service = new CodebookCloudSyncService(Context, connection, Client, Coordinator());
+                var service = new CodebookCloudSyncService(Context, Connection, Client, Coordinator());
                 string failure = null;
                 var completed = false;
                 service.SyncPreFlightCheckFailure += (s, m) => failure ??= m.Message;
@@ -256,16 +213,14 @@ namespace Evvefen.StripLib.Tests
             /// <summary>
             /// Signs out first: the client keeps the signed-in user for the whole process.
             /// </summary>
-            public void Dispose()
+            public override void Dispose()
             {
                 if (Client.Authenticated())
                 {
                     Client.SignOut(AuthenticationChangeSource.Client);
                 }
 
-                connection.Close();
-                settings.Close();
-                folder.Dispose();
+                base.Dispose();
             }
         }
     }

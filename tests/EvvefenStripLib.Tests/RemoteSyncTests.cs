@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Sync;
@@ -14,18 +12,13 @@ namespace Evvefen.StripLib.Tests
     /// Dropbox and Google Drive sync through SyncServiceFactory, over the stand-ins of the two SDKs,
     /// on the devices of SyncTests. The stand-ins' roots are static, so these tests run one at a time.
     /// </summary>
+    [Collection(nameof(DefaultUnitOfWork))]
     public class RemoteSyncTests
     {
         /// <summary>
         /// Dropbox sign-in redirects to a free port, so a parallel test holding the default one does not clash.
         /// </summary>
-        public RemoteSyncTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            LocalServerCodeReceiver.port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+        public RemoteSyncTests() => LocalServerCodeReceiver.port = SyncTests.FreePort();
 
         [Fact]
         public void TwoDevicesWithTheSameSyncKeySyncAnEntryThroughDropbox()
@@ -49,7 +42,7 @@ namespace Evvefen.StripLib.Tests
             using var remote = new TempFolder();
             Dropbox.Api.StandIn.Root = remote.Path;
             Dropbox.Api.StandIn.AccountEmail = "ann@example.org";
-            using var device = new Device(NewKey(), remote.Path);
+            using var device = new Device(SyncTests.NewKey(), remote.Path);
             var factory = new SyncServiceFactory(device.Context, device.Preferences);
 
             Sync(device, SyncServiceType.Dropbox);
@@ -73,7 +66,7 @@ namespace Evvefen.StripLib.Tests
 
         private static void AssertEntryTravels(SyncServiceType service, string remote)
         {
-            var key = NewKey();
+            var key = SyncTests.NewKey();
             using var first = new Device(key, remote);
             using var second = new Device(key, remote);
 
@@ -85,25 +78,7 @@ namespace Evvefen.StripLib.Tests
             Assert.NotNull(second.Entries.FindByName("Bank"));
         }
 
-        private static byte[] NewKey()
-        {
-            var key = new SyncKey();
-            key.GenerateNewKey();
-            return key.RawValue;
-        }
-
-        /// <summary>
-        /// A sync as the main window starts one (MainWindowViewModel.CreateSyncService): Sync, no
-        /// conflict authority, no sync-key prompt.
-        /// </summary>
-        private static void Sync(Device device, SyncServiceType service)
-        {
-            DefaultUnitOfWork.Instance = new DefaultUnitOfWork(device.Context, device.Connection, device.Context.Clock);
-            SyncResult result = null;
-            var syncService = new SyncServiceFactory(device.Context, device.Preferences).CreateSyncService(service, new SyncConfiguration(), null);
-            syncService.Complete += (r, information) => result = r;
-            syncService.Listen();
-            Assert.True(result.SyncResultType == SyncResultType.Success, result.ErrorMessage.HasValue() ? result.ErrorMessage.Value : result.SyncResultType.ToString());
-        }
+        private static void Sync(Device device, SyncServiceType service) =>
+            Assert.Equal(SyncResultType.Success, device.Sync(type: service).SyncResultType);
     }
 }

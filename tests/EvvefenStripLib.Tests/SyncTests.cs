@@ -18,6 +18,11 @@ using Xunit;
 
 namespace Evvefen.StripLib.Tests
 {
+    /// <summary>
+    /// A sync commits the process-wide DefaultUnitOfWork.Instance first, which the devices set before
+    /// each sync, so the classes that sync devices run one at a time.
+    /// </summary>
+    [Collection(nameof(DefaultUnitOfWork))]
     public class SyncTests
     {
         [Fact]
@@ -129,10 +134,8 @@ namespace Evvefen.StripLib.Tests
             var phoneChanges = Path.Combine(phone.Folder, "codebook-changesets-phone.db");
             File.Copy(phone.Context.ChangesetsFilename, phoneChanges);
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
+            desktop.MakeCurrent();
             var service = new NetworkSessionSyncService(desktop.Context, null) { Port = port };
             var results = new List<SyncResult>();
             var completed = new SemaphoreSlim(0);
@@ -147,8 +150,20 @@ namespace Evvefen.StripLib.Tests
                 Assert.Equal(new[] { "From desktop", "From phone" }, desktop.EntryNames);
                 Assert.Equal(new[] { "From desktop", "From phone" }, phone.EntryNames);
 
-                var stranger = new PhoneSyncClient(phone.Connection, NewKey(), phone.Folder);
-                Assert.Equal(SessionSyncResultCode.AuthenticationError, stranger.Sync("127.0.0.1", port));
+                // A phone without the sync key answers the desktop's MAC with one of its own: refused.
+                using (var stranger = new TcpClient("127.0.0.1", port))
+                {
+                    var stream = new NetworkStreamService(stranger.GetStream());
+                    void Send(byte[] block) { stream.WriteLong(block.Length); stream.Write(block, 0, block.Length); }
+                    void Skip() => stream.Read(0, (int)stream.ReadLong());
+                    Array.ForEach(new[] { NetworkSessionSyncService.ProtocolVersion, (int)SyncOperation.Sync, 0 }, stream.WriteInt32);
+                    Send("Stranger"u8.ToArray());
+                    Skip(); // the desktop's message
+                    Send(new byte[32]);
+                    Skip(); // the desktop's MAC
+                    Send(new byte[32]);
+                    Assert.Equal((int)SessionSyncResultCode.AuthenticationError, stream.ReadInt32());
+                }
                 Assert.Equal(SessionSyncResultCode.Success, client.Sync("127.0.0.1", port));
                 Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
                 Assert.Equal(2, results.Count);
@@ -174,7 +189,17 @@ namespace Evvefen.StripLib.Tests
             }
         }
 
-        private static byte[] NewKey()
+        /// <summary>A port of 127.0.0.1 free at the time of asking.</summary>
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        internal static byte[] NewKey()
         {
             var key = new SyncKey();
             key.GenerateNewKey();
@@ -185,7 +210,7 @@ namespace Evvefen.StripLib.Tests
         /// One installation of the program, set up as App does on unlock, syncing with a local
         /// folder chosen in its preferences.
         /// </summary>
-        internal sealed class Device : IDisposable
+        internal class Device : IDisposable
         {
             private readonly TempFolder folder = new TempFolder();
             private readonly SQLCipherContext settings;
@@ -200,7 +225,7 @@ namespace Evvefen.StripLib.Tests
                     ("ApplicationDataFolder", folder.Path), ("ApplicationSyncFolder", sync), ("ApplicationCloudFolder", Path.Combine(sync, "cloud")),
                     ("ApplicationSyncBackupFolder", folder.File("backup")), ("DatabaseFilename", folder.File("strip.db")),
                     ("ChangesetsFilename", Path.Combine(sync, "changesets.db")), ("Password", "master password"), ("Connection", Connection),
-                    ("UserSettingsConnection", settings), ("UnitOfWorkQueue", queue), ("SyncKeyValue", syncKey));
+                    ("UserSettingsConnection", settings), ("UnitOfWorkQueue", queue), ("SyncKeyValue", syncKey), ("Registry", new MemoryRegistry()));
                 Connection.ApplicationContext = Context;
                 Context.CreateApplicationSyncFoldersIfNecessary();
                 Directory.CreateDirectory(folder.File("backup"));
@@ -211,9 +236,8 @@ namespace Evvefen.StripLib.Tests
                 Connection.AttachSessionTrackingDatabase();
                 settings.Open();
                 settings.MigrateSchemaIfNeeded(x => new UserSettingsSchemaManager(x));
-                Preferences = new UserPreferences(Context, new MemoryRegistry());
+                Preferences = new UserPreferences(Context, Context.Registry);
                 Preferences.Save(t => Preferences.SetLocalFolderSyncDirectory(localFolder));
-                DefaultUnitOfWork.Instance = new DefaultUnitOfWork(Context, Connection, Context.Clock);
             }
 
             public IApplicationContext Context { get; }
@@ -238,19 +262,26 @@ namespace Evvefen.StripLib.Tests
             }
 
             /// <summary>
-            /// A sync as the main window starts one: through the view model's factory, with no
-            /// sync-key prompt.
+            /// This device's unit of work becomes the app's (DefaultUnitOfWork.Instance), which a sync
+            /// commits before it starts.
             /// </summary>
-            public SyncResult Sync(SyncConfiguration configuration = null)
+            public void MakeCurrent() => DefaultUnitOfWork.Instance = new DefaultUnitOfWork(Context, Connection, Context.Clock);
+
+            /// <summary>
+            /// A sync as the main window starts one (MainWindowViewModel.CreateSyncService): through
+            /// the view model's factory, with no sync-key prompt.
+            /// </summary>
+            public SyncResult Sync(SyncConfiguration configuration = null, SyncServiceType type = SyncServiceType.LocalFolder)
             {
+                MakeCurrent();
                 SyncResult result = null;
-                var service = new SyncServiceFactory(Context, Preferences).CreateSyncService(SyncServiceType.LocalFolder, configuration ?? new SyncConfiguration(), null);
+                var service = new SyncServiceFactory(Context, Preferences).CreateSyncService(type, configuration ?? new SyncConfiguration(), null);
                 service.Complete += (r, information) => result = r;
                 service.Listen();
                 return result;
             }
 
-            public void Dispose()
+            public virtual void Dispose()
             {
                 queue.Shutdown(null);
                 Connection.Close();

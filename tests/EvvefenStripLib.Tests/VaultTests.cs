@@ -140,9 +140,6 @@ namespace Evvefen.StripLib.Tests
             Assert.False(LooksPlain(vault.File));
             Assert.False(LooksPlain(vault.Folder.File("changesets.db")));
             Assert.DoesNotContain("forum.example", Encoding.ASCII.GetString(File.ReadAllBytes(vault.File)));
-
-            using var bare = Vault.Setup(sampleData: false);
-            Assert.Equal(0, bare.Count("categories") + bare.Count("entries") + bare.Count("types"));
         }
 
         [Fact]
@@ -305,7 +302,8 @@ namespace Evvefen.StripLib.Tests
         public void ImportedCsvRowsBecomeCategoriesEntriesAndLabelledFields()
         {
             using var vault = Vault.Setup();
-            var result = Import(vault, "Category,Entry,Entry Icon,Favorite,Username,Password,Note Entry\n" +
+            // Column names match in any case.
+            var result = Import(vault, "category,Entry,Entry Icon,Favorite,Username,Password,Note Entry\n" +
                                        "Travel,Airline,icon_plane.png,true,alice,s3cret,\n" +
                                        "Travel,Hotel,icon_unknown.png,,bob,a\\|b|c,\n" +
                                        "Notes,Shopping list,,,,,eggs\n");

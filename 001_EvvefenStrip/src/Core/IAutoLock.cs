@@ -9,7 +9,6 @@ namespace Evvefen.Strip.Core {
     public interface IAutoLock {
         event EventHandler Locking;
         event EventHandler Unlocking;
-        event EventHandler EditBeginning;
         event EventHandler EditEnded;
 
         bool Locked { get; set; }

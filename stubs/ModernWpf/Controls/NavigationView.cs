@@ -1,5 +1,5 @@
 // Stands in for ModernWpf.Controls.NavigationView and its items, enums and event args (ModernWpfUI package):
-// a menu of NavigationViewItems beside (Left) or above (Top) the content; clicking an item selects it and raises ItemInvoked.
+// a menu of NavigationViewItems beside the content (above it with PaneDisplayMode Top); clicking an item selects it and raises ItemInvoked.
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,14 +12,12 @@ namespace ModernWpf.Controls
     public enum NavigationViewPaneDisplayMode
     {
         Auto,
-        Left,
         Top
     }
 
     public enum NavigationViewBackButtonVisible
     {
         Collapsed,
-        Visible,
         Auto
     }
 

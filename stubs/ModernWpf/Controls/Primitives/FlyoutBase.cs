@@ -10,8 +10,6 @@ namespace ModernWpf.Controls.Primitives
         public static readonly DependencyProperty AttachedFlyoutProperty = DependencyProperty.RegisterAttached(
             "AttachedFlyout", typeof(FlyoutBase), typeof(FlyoutBase));
 
-        private FrameworkElement owner;
-
         /// <summary>
         /// Raised before the flyout opens, so its content can be filled in.
         /// </summary>
@@ -32,22 +30,8 @@ namespace ModernWpf.Controls.Primitives
             GetAttachedFlyout(flyoutOwner)?.ShowAt(flyoutOwner);
         }
 
-        /// <summary>
-        /// The element the flyout belongs to: the one it was last shown at, or the one given to SetOwner.
-        /// </summary>
-        public FrameworkElement GetOwner()
+        internal void ShowAt(FrameworkElement placementTarget)
         {
-            return owner;
-        }
-
-        public void SetOwner(FrameworkElement element)
-        {
-            owner = element;
-        }
-
-        public void ShowAt(FrameworkElement placementTarget)
-        {
-            owner = placementTarget;
             Opening?.Invoke(this, EventArgs.Empty);
             Open(placementTarget);
         }

@@ -13,11 +13,6 @@ namespace ModernWpf.Controls.Primitives
         public static readonly DependencyProperty UseModernWindowStyleProperty = DependencyProperty.RegisterAttached(
             "UseModernWindowStyle", typeof(bool), typeof(WindowHelper), new PropertyMetadata(false, OnUseModernWindowStyleChanged));
 
-        public static bool GetUseModernWindowStyle(Window window)
-        {
-            return (bool) window.GetValue(UseModernWindowStyleProperty);
-        }
-
         public static void SetUseModernWindowStyle(Window window, bool value)
         {
             window.SetValue(UseModernWindowStyleProperty, value);
