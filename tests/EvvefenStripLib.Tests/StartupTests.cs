@@ -1,5 +1,6 @@
 using System.IO;
 using Evvefen.StripLib.Core;
+using Evvefen.StripLib.Logging;
 using Evvefen.StripLib.Startup;
 using NLog;
 using Xunit;
@@ -40,6 +41,23 @@ namespace Evvefen.StripLib.Tests
             Assert.NotNull(error);
             Assert.True(settings.Debug);
             Assert.StartsWith("https://", settings.CodebookCloudUrl);
+        }
+
+        [Fact]
+        public void ShippedLoggingSettingsLoadAndTheRollingLogKeepsEventsFromTheChosenLevel()
+        {
+            // The program's NLog.config, copied beside the tests as beside Evvefen.Strip.exe; App's start-up lines.
+            LogManager.Configuration.Install(new NLog.Config.InstallationContext());
+            var settings = new ApplicationConfiguration();
+            var log = new RollingLog(settings);
+            var logger = LogManager.GetLogger("StartupTests");
+
+            logger.Info("opened");
+            settings.MinLogLevel = LogLevel.Warn;
+            logger.Info("hidden");
+            logger.Warn("warned");
+
+            Assert.Equal(new[] { "opened", "warned" }, log.GetAll().FindAll(e => e.LoggerName == "StartupTests").ConvertAll(e => e.Message));
         }
 
         [Fact]
