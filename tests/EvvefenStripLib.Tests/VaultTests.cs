@@ -182,6 +182,15 @@ namespace Evvefen.StripLib.Tests
             // deletes left tombstones.
             Assert.Equal(3, vault.Count("local.changeset_queue"));
             Assert.Equal(1, vault.Context.QueryScalar<long>("SELECT count(*) FROM tombstone_deletes WHERE id = ?;", website.id));
+
+            // New Category with an entry selected: the entry moves into the category saved with it.
+            var entries = new EntryRepository(vault.Connection);
+            var note = entries.FindByCategoryId(categories.FindByName(Resources.Notes).id).First();
+            var travel = new Category { name = "Travel" };
+            vault.Work.Register(note);
+            note.Category = travel;
+            Assert.True(vault.Commit(travel));
+            Assert.Equal(travel.id, entries.FindById(note.id).category_id);
         }
 
         [Fact]
@@ -203,6 +212,8 @@ namespace Evvefen.StripLib.Tests
             var storedFields = fields.FindByEntryId(stored.id);
             Assert.Equal(new[] { "alice", "1234" }, storedFields.Select(f => f.value));
             Assert.Equal(FieldType.DefaultDisplayName.Pin, storedFields[1].FieldType.name);
+            // A field's value box suggests the values stored under its label.
+            Assert.Contains("alice", fields.FindFieldValuesByFieldTypeId(user.FieldType.id));
 
             // Edit: rename, favourite, drop the first field, change the other and re-index it
             // (ReIndexFields); then drag onto Notes.
@@ -540,6 +551,15 @@ namespace Evvefen.StripLib.Tests
             Assert.Equal(scanBytes, binaries.FindByAttachmentId(stored[0].id).data);
             Assert.Equal(photoBytes, binaries.FindByAttachmentId(stored[1].id).data);
             Assert.Equal(new[] { Resources.MyWebsite }, new EntryRepository(vault.Connection).FindByTerm("photo", SearchScope.Attachments).Select(e => e.name));
+
+            // Renaming (ApplyAttachmentNameEdit) registers the entry with the attachment; twice in a row.
+            foreach (var name in new[] { "front.webp", "back.webp" })
+            {
+                vault.Work.Register(entry, stored[0]);
+                stored[0].name = name;
+                Assert.True(vault.Work.Commit().Result);
+            }
+            Assert.Equal(new[] { "back.webp", "photo.png" }, attachments.FindByEntryId(entry.id).Select(a => a.name));
 
             // Deleting the large one frees enough pages for the commit's clean-up to compact the file.
             var before = vault.Context.FileSize();

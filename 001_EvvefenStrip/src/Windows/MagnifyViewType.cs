@@ -6,9 +6,7 @@ namespace Evvefen.Strip.Windows
     /// </summary>
     public enum MagnifyViewType
     {
-        Default,
         Text,
-        TOTP,
         TotpSecret,
         Fingerprint
     }

@@ -145,11 +145,15 @@ namespace Evvefen.Strip.Windows
             EventHandler editCategory = (object target, EventArgs data) =>
             {
                 Core.AutoLock.Instance.EditBegin();
-                if (Model.SelectedEntry != null)
+                var entry = Model.SelectedEntry;
+                var entryCategory = entry?.Category;
+                var entryCategoryId = entry?.category_id;
+                if (entry != null)
                 {
                     // The selected entry is moved into the selected category before the dialog
-                    // opens.
-                    Model.SelectedEntry.Category = Model.SelectedCategory;
+                    // opens; a new category's id reaches it when the category is saved.
+                    DefaultUnitOfWork.Instance.Register(entry);
+                    entry.Category = Model.SelectedCategory;
                 }
 
                 var selectedCategory = Model.SelectedCategory;
@@ -157,6 +161,12 @@ namespace Evvefen.Strip.Windows
                 window.Owner = this;
                 window.Closing += (s, a) => Core.AutoLock.Instance.EditEnd();
                 window.ShowDialog();
+                if (entry != null && !selectedCategory.Exists())
+                {
+                    // The new category was not saved: the entry keeps the category it had.
+                    entry.Category = entryCategory;
+                    entry.category_id = entryCategoryId;
+                }
             };
             Model.AddCategory += editCategory;
             Model.EditCategory += editCategory;
@@ -604,7 +614,7 @@ namespace Evvefen.Strip.Windows
             Model.MagnifySelectedField += (s, a) =>
             {
                 var request = new MagnifyRequest(
-                    Model.SelectedField.FieldType.IsTotp() ? MagnifyViewType.TOTP : MagnifyViewType.Default,
+                    Model.SelectedField.FieldType.IsTotp() ? MagnifyViewType.TotpSecret : MagnifyViewType.Text,
                     Model.SelectedField.value
                 );
 

@@ -311,8 +311,8 @@ namespace Evvefen.Strip.Windows
             if (string.CompareOrdinal(Model.SelectedAttachment.name, edit) != 0)
             {
                 // The attachment is registered before it is modified so the unit of work tracks
-                // the rename.
-                DefaultUnitOfWork.Instance.Register(Model.SelectedAttachment);
+                // the rename; existing attachments are saved through their registered entry.
+                DefaultUnitOfWork.Instance.Register(Model.SelectedEntry, Model.SelectedAttachment);
                 Model.SelectedAttachment.name = edit;
                 // Outside edit mode the rename is committed at once, and edit mode ends on the
                 // main thread after the commit. In edit mode the change stays pending with the

@@ -166,6 +166,12 @@ namespace Evvefen.StripLib.Data
 				category.updated_at = timestamp;
 				categoryRepository.Save(transaction, category);
 			});
+			// An existing entry moved into one of these new categories takes its id the same way.
+			this.GetItems<Entry>(existingObjects).Where(entry => string.IsNullOrEmpty(entry.category_id) && entry.Category != null && !string.IsNullOrEmpty(entry.Category.id)).ToList().ForEach(entry =>
+			{
+				entry.category_id = entry.Category.id;
+				entryRepository.Save(transaction, entry);
+			});
 			entries.ForEach(entry =>
 			{
 				if(string.IsNullOrEmpty(entry.category_id) && entry.Category!=null && !string.IsNullOrEmpty(entry.Category.id))

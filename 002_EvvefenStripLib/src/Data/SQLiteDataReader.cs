@@ -206,7 +206,7 @@ namespace Evvefen.StripLib.Data
 
         public override int Depth => throw new NotSupportedException();
         public override int GetValues(object[] values) => throw new NotSupportedException();
-        public override bool IsDBNull(int ordinal) => throw new NotSupportedException();
+        public override bool IsDBNull(int ordinal) => raw.sqlite3_column_type(statement, ordinal) == raw.SQLITE_NULL;
         public override bool HasRows => throw new NotSupportedException();
         public override bool IsClosed => throw new NotSupportedException();
         public override int RecordsAffected => throw new NotSupportedException();
