@@ -1,5 +1,5 @@
 // Stands in for the Codebook Cloud service the library's OAuthClient/CodebookCloudClient call: the
-// account, OAuth sign-in (login form with CSRF, e-mailed login link, consent, token), profile,
+// account, invitation, OAuth sign-in (login form with CSRF, e-mailed login link, consent, token), profile,
 // subscription, product, cloud sync storage, Dead Drop key, contact and message endpoints, bound
 // to 127.0.0.1. Sign-in is not rebuilt beyond accepting the registered e-mail and password (or a
 // login link the stand-in prints instead of mailing), and billing is not rebuilt: every account is
@@ -94,7 +94,10 @@ namespace CodebookCloudServer
         private static void MapAccounts(WebApplication app)
         {
             app.MapPost("rest/account_exists_v2", async (HttpContext http) =>
-                !IsClient(http) ? Results.Unauthorized() : Results.Json(new { exists = Store.Find(Str(await Json(http), "emailAddress")) != null }));
+            {
+                var email = Str(await Json(http), "emailAddress");
+                return !IsClient(http) ? Results.Unauthorized() : Results.Json(new { exists = Store.Find(email) != null, invitation = Card(Store.PendingInvitation(email)) });
+            });
 
             app.MapPost("rest/registration", async (HttpContext http) =>
             {
@@ -111,9 +114,52 @@ namespace CodebookCloudServer
                     return Results.BadRequest("An e-mail address and a password are required.");
                 }
 
-                return Store.Register(email, password, Str(body, "firstName"), Str(body, "lastName"))
+                // An invitation code must name one still pending for this address.
+                var code = Str(body, "invitationCode");
+                var invitation = string.IsNullOrEmpty(code) ? null : Store.PendingInvitation(email, code);
+                if (!string.IsNullOrEmpty(code) && invitation == null)
+                {
+                    return Results.NotFound("The invitation is no longer available.");
+                }
+
+                return Store.Register(email, password, Str(body, "firstName"), Str(body, "lastName"), invitation)
                     ? Results.Ok()
                     : Results.Conflict("An account with this e-mail address already exists.");
+            });
+
+            app.MapGet("rest/invitation/{code}", (HttpContext http) =>
+            {
+                var invitation = Store.FindInvitation((string)http.Request.RouteValues["code"]);
+                return !IsClient(http) ? Results.Unauthorized()
+                    : invitation == null ? Results.NotFound()
+                    : invitation.Accepted ? Results.Conflict()
+                    : Results.Json(Card(invitation));
+            });
+
+            // The account holder signs in on the page itself; the invitation link is printed, not mailed.
+            app.MapGet("user/manage-users", (HttpContext http) =>
+                Page(http, "Invite someone to your Codebook Cloud account", "user/manage-users", NewSession(http, null, null).Csrf,
+                    "<input name=\"username\"><input name=\"password\" type=\"password\"><input name=\"email\">"));
+
+            app.MapPost("user/manage-users", async (HttpContext http) =>
+            {
+                var form = await http.Request.ReadFormAsync();
+                var session = CsrfSession(http, form);
+                var account = Store.SignIn(form["username"], form["password"]);
+                var email = form["email"].ToString().Trim();
+                if (session == null || account == null)
+                {
+                    return LoginError(http, session == null ? "Your sign-in page expired, please try again." : "Invalid e-mail address or password.");
+                }
+
+                if (!email.Contains('@') || Store.Find(email) != null)
+                {
+                    return Results.BadRequest("Only an e-mail address without an account can be invited.");
+                }
+
+                var invitation = Store.Invite(account, email);
+                Console.WriteLine($"Invitation for {email} from {account.Email} (not mailed): codebook:invitationCode={invitation.Code}");
+                return Results.Text($"{email} is invited.");
             });
 
             MapUser(app, "GET", "profile", (http, account, body) =>
@@ -134,6 +180,17 @@ namespace CodebookCloudServer
             MapUser(app, "POST", "purchaseProduct", (http, account, body) =>
                 Results.Text("Purchases are not available on the Codebook Cloud stand-in.", statusCode: StatusCodes.Status501NotImplemented));
         }
+
+        /// <summary>
+        /// An invitation as the client's InvitationCard reads it; null for none.
+        /// </summary>
+        private static object Card(Invitation invitation) => invitation == null ? null : new
+        {
+            senderName = $"{invitation.Sender.FirstName} {invitation.Sender.LastName}".Trim(),
+            senderEmail = invitation.Sender.Email,
+            recipientEmail = invitation.RecipientEmail,
+            code = invitation.Code
+        };
 
         /// <summary>
         /// The catalog comes from products.json next to the stand-in; no trial or promotion is offered.

@@ -1,6 +1,7 @@
-// Stands in for the Codebook Cloud service's data: accounts, sign-in grants, the changesets each
-// account syncs, sharing keys, contacts and Dead Drop messages. Everything lives in memory for as
-// long as the stand-in runs. Billing is not rebuilt: an account is paid only through MarkPaid.
+// Stands in for the Codebook Cloud service's data: accounts, invitations, sign-in grants, the
+// changesets each account syncs, sharing keys, contacts and Dead Drop messages. Everything lives in
+// memory for as long as the stand-in runs. Billing is not rebuilt: an account is paid only through
+// MarkPaid.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,6 +49,14 @@ namespace CodebookCloudServer
         public long RemoteCsn;
     }
 
+    /// <summary>An account holder's invitation of an e-mail address, accepted once by registering it.</summary>
+    public class Invitation
+    {
+        public string Code, RecipientEmail;
+        public Account Sender;
+        public bool Accepted;
+    }
+
     /// <summary>A sign-in page session, kept by cookie between the form and the consent.</summary>
     public class LoginSession
     {
@@ -88,19 +97,28 @@ namespace CodebookCloudServer
         private readonly Dictionary<string, Upload> partialUploads = new Dictionary<string, Upload>();
         private readonly List<SharingKey> keys = new List<SharingKey>();
         private readonly List<Contact> contacts = new List<Contact>();
+        private readonly List<Invitation> invitations = new List<Invitation>();
 
         public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         public static long NowMs => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
         #region accounts
 
-        public bool Register(string email, string password, string firstName, string lastName)
+        /// <summary>
+        /// Registers the address; a pending invitation given with it is accepted.
+        /// </summary>
+        public bool Register(string email, string password, string firstName, string lastName, Invitation invitation)
         {
             lock (this)
             {
                 if (accounts.ContainsKey(email))
                 {
                     return false;
+                }
+
+                if (invitation != null)
+                {
+                    invitation.Accepted = true;
                 }
 
                 var salt = RandomNumberGenerator.GetBytes(16);
@@ -137,6 +155,35 @@ namespace CodebookCloudServer
 
         private static byte[] Hash(string password, byte[] salt) =>
             Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, 100_000, HashAlgorithmName.SHA256, 32);
+
+        public Invitation Invite(Account sender, string email)
+        {
+            lock (this)
+            {
+                var invitation = new Invitation { Code = NewToken(), RecipientEmail = email, Sender = sender };
+                invitations.Add(invitation);
+                return invitation;
+            }
+        }
+
+        public Invitation FindInvitation(string code)
+        {
+            lock (this)
+            {
+                return invitations.FirstOrDefault(i => i.Code == code);
+            }
+        }
+
+        /// <summary>
+        /// The newest invitation of the address not accepted yet, or with a code only that one.
+        /// </summary>
+        public Invitation PendingInvitation(string email, string code = null)
+        {
+            lock (this)
+            {
+                return invitations.LastOrDefault(i => !i.Accepted && string.Equals(i.RecipientEmail, email, StringComparison.OrdinalIgnoreCase) && (code == null || i.Code == code));
+            }
+        }
 
         #endregion
 

@@ -3,16 +3,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using CodebookCloudServer;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Services;
+using Evvefen.StripLib.Settings;
 using Evvefen.StripLib.Startup;
 using Evvefen.StripLib.Sync;
 using Evvefen.StripLib.Sync.CodebookCloud;
 using Evvefen.StripLib.Sync.CodebookCloud.DeadDrop;
+using Evvefen.StripLib.Sync.CodebookCloud.Monitors;
 using Newtonsoft.Json;
+using RestSharp;
 using Xunit;
 using ResponseStatus = Evvefen.StripLib.Sync.CodebookCloud.ResponseStatus;
 
@@ -68,6 +72,20 @@ namespace Evvefen.StripLib.Tests
             var link = CloudServer.LoginLink(email);
             Assert.Equal(AuthenticationStatus.Authenticated, device.Client.AuthenticateWithMagicLinkToken(link).Status);
             Assert.Equal(AuthenticationStatus.UnAuthenticated, device.Client.AuthenticateWithMagicLinkToken(link).Status);
+
+            // The holder invites an address on the service's page; the client reads the invitation,
+            // and creating the account with its code accepts it.
+            var invitee = NewEmail();
+            using var browser = new HttpClient { BaseAddress = new Uri(url + "/") };
+            var csrf = browser.GetAsync("user/manage-users").Result.Headers.GetValues("X-CSRF-TOKEN").Single();
+            var form = new Dictionary<string, string> { ["_csrf"] = csrf, ["username"] = email, ["password"] = Password, ["email"] = invitee };
+            browser.PostAsync("user/manage-users", new FormUrlEncodedContent(form)).Result.EnsureSuccessStatusCode();
+            var code = device.Client.AccountExists(invitee).Value.Invitation.Code;
+            var card = device.Client.GetInvitationCard(code).Value;
+            Assert.Equal(("Ann Lee", email, invitee), (card.SenderName, card.SenderEmail, card.RecipientEmail));
+            Assert.True(device.Client.CreateAccount(invitee, Password, "Bo", "Ng", code).Value);
+            Assert.Equal(Properties.Resources.TheInvitationWasAlreadyAccepted, device.Client.GetInvitationCard(code).Error.Message);
+            Assert.Equal(Properties.Resources.TheInvitationIsNoLongerAvailable, device.Client.GetInvitationCard("unknown").Error.Message);
         }
 
         [Fact]
@@ -105,6 +123,21 @@ namespace Evvefen.StripLib.Tests
             Assert.Null(b.CloudSync());
             Assert.Null(a.CloudSync());
             Assert.NotNull(a.Entries.FindByName("Bank (joint)"));
+
+            // A sync requested while the server cannot be reached waits, and runs once a poll
+            // reaches the server again.
+            var poll = new Poll(a.Context, a.Client);
+            var request = new Request();
+            var triggers = new SyncTriggerMonitor(a.Context, a, request);
+            a.Save(new Entry { name = "Offline" });
+            a.Unreachable = true;
+            poll.Check();
+            request.RaiseSyncRequest(this, new SyncConfiguration());
+            Assert.Equal(SyncTriggerMonitorState.Off, triggers.CurrentState);
+            a.Unreachable = false;
+            poll.Check();
+            Assert.Null(b.CloudSync());
+            Assert.NotNull(b.Entries.FindByName("Offline"));
         }
 
         [Fact]
@@ -156,9 +189,9 @@ namespace Evvefen.StripLib.Tests
         /// A device of SyncTests signed in to Codebook Cloud: the client keeps its credentials in
         /// the device's user preferences.
         /// </summary>
-        private sealed class Device : SyncTests.Device
+        private sealed class Device : SyncTests.Device, ISyncServiceFactory
         {
-            private readonly OAuthClient oauth;
+            private readonly Link oauth;
 
             public Device(string url, byte[] syncKey = null) : base(syncKey ?? SyncTests.NewKey())
             {
@@ -170,12 +203,14 @@ namespace Evvefen.StripLib.Tests
                 values["ApplicationMessagesFolder"] = Directory.CreateDirectory(Path.Combine(Folder, "messages")).FullName;
                 values["CurrentSyncStatusAvailability"] = Availability = new SyncStatusAvailability();
                 values["RequestMessageCoordinatorLock"] = true;
-                oauth = new OAuthClient(Context, Preferences);
+                values["RegistryPreferences"] = new RegistryPreferences(Context, Context.Registry);
+                oauth = new Link(Context, Preferences);
                 Client = new CodebookCloudClient(Context, oauth, Preferences, InvocationStyle.Synchronous);
             }
 
             public SyncStatusAvailability Availability { get; }
             public CodebookCloudClient Client { get; }
+            public bool Unreachable { set => oauth.Unreachable = value; }
 
             public void SignUp(string email)
             {
@@ -210,6 +245,10 @@ namespace Evvefen.StripLib.Tests
                 return failure ?? (completed ? null : "no outcome");
             }
 
+            /// <summary>The sync service the app's sync trigger monitor runs.</summary>
+            public ISyncService CreateSyncService(SyncServiceType type, SyncConfiguration configuration, Func<IWindowDialogPrompt> prompt) =>
+                new CodebookCloudSyncService(Context, Connection, Client, Coordinator());
+
             /// <summary>
             /// Signs out first: the client keeps the signed-in user for the whole process.
             /// </summary>
@@ -222,6 +261,48 @@ namespace Evvefen.StripLib.Tests
 
                 base.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The device's calls to the service; while Unreachable is set its server polls go to a port
+        /// where nothing listens.
+        /// </summary>
+        private sealed class Link : OAuthClient
+        {
+            public Link(IApplicationContext context, IOAuthCredentialStore store) : base(context, store) { }
+
+            public bool Unreachable { get; set; }
+
+            public override Response<RestResponse> GetRemoteHighWaterMark() => !Unreachable ? base.GetRemoteHighWaterMark() :
+                Response<RestResponse>.Failure(new HttpError(new RestClient($"http://127.0.0.1:{SyncTests.FreePort()}").Execute(new RestRequest("storage/codebook", Method.Head))));
+        }
+
+        /// <summary>The app's server monitor, polling once per Check and raising its events at once.</summary>
+        private sealed class Poll : RemoteServerMonitor
+        {
+            private bool polled;
+
+            public Poll(IApplicationContext context, ICodebookCloudClient client) : base(context, client)
+            {
+                Invoker = new DelegateInvoker(InvocationStyle.Synchronous);
+                CodebookCloudSyncServiceSelected = true;
+            }
+
+            /// <summary>Check loops until cancelled: the first call lets one poll run, the next ends the loop.</summary>
+            public override bool Cancelled() => !(polled = !polled);
+
+            public override void Sleep(TimeSpan timeSpan) { }
+        }
+
+        /// <summary>A sync trigger fired by hand.</summary>
+        private sealed class Request : ISyncTrigger
+        {
+            public event EventHandler<SyncConfiguration> SyncRequested;
+            public void RaiseSyncRequest(object sender, SyncConfiguration configuration) => SyncRequested?.Invoke(sender, configuration);
+            public void Listen(ISyncTriggerMonitor monitor) { }
+            public bool Available() => true;
+            public void Start() { }
+            public void Stop() { }
         }
     }
 }

@@ -330,6 +330,12 @@ namespace Evvefen.StripLib.Tests
                         return Create((string)args[0], (string)args[1], x => new ChangesetsOutput(x));
                     case "CreateCodebookMetadata":
                         return Create((string)args[0], (string)args[1], x => new CodebookMetadata(x, (Guid)args[2], ApplicationSchemaManager.CURRENT_SCHEMA_VERSION));
+                    case "add_SyncServiceStatusChanged":
+                        Values["SyncServiceStatusChanged"] = Delegate.Combine(Values.GetValueOrDefault("SyncServiceStatusChanged") as Delegate, (Delegate)args[0]);
+                        return null;
+                    case "RaiseSyncServiceStatusChanged":
+                        (Values.GetValueOrDefault("SyncServiceStatusChanged") as Delegate)?.DynamicInvoke(args);
+                        return null;
                 }
                 if (method.Name.StartsWith("set_"))
                 {

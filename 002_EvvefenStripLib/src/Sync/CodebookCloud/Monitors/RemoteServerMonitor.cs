@@ -29,6 +29,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
         private bool running;
         public IDelegateInvoker Invoker;
         private bool firstTimeHWMCheck;
+        private bool serverUnavailable;
 
         public event EventHandler<Response<HighWaterMarkStatus>> RemoteHighWaterMarkAvailable;
         public event EventHandler<HttpError> RemoteServerRevokedClient;
@@ -64,10 +65,19 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
                                                              }
                                                          };
 
+            // Unavailability is noted whoever reports it (this monitor or a sync), and the next
+            // successful poll reports the server available again.
+            applicationContext.SyncServiceStatusChanged += (s, status, m) => serverUnavailable |= status == SyncServiceStatus.RemoteServerUnavailable;
+
             RemoteHighWaterMarkAvailable += (s, a) =>
                                             {
                                                 var status = (a.Status == ResponseStatus.Success) ? SyncServiceStatus.Connected : SyncServiceStatus.CheckingConnection;
                                                 applicationContext.RaiseSyncServiceStatusChanged(s, status);
+                                                if (a.Status == ResponseStatus.Success && serverUnavailable)
+                                                {
+                                                    serverUnavailable = false;
+                                                    applicationContext.RaiseSyncServiceStatusChanged(s, SyncServiceStatus.RemoteServerAvailable);
+                                                }
                                             };
 
             RemoteServerRevokedClient += (s, e) =>
