@@ -18,13 +18,14 @@ namespace Evvefen.StripLib.Tests
             var context = TestContext.Create(("FileSystem", new FileSystem()));
 
             var settings = ApplicationConfiguration.Build(context, config,
-                new[] { "--debug", "--Theme=Dark", "-codebook-cloud-url=http://127.0.0.1:5000", "--min-log-level=Warn" }, null);
+                new[] { "--debug", "--Theme=Dark", "-codebook-cloud-url=http://127.0.0.1:5000", "--min-log-level=Warn", "--culture=fr-FR" }, null);
 
             Assert.True(settings.Debug);
             Assert.Equal(ApplicationThemeType.Light, settings.Theme);
             Assert.True(settings.NoLoginOnStartup);
             Assert.Equal("http://127.0.0.1:5000", settings.CodebookCloudUrl);
             Assert.Equal(LogLevel.Warn, settings.MinLogLevel);
+            Assert.Equal("fr-FR", settings.Culture.Name);
         }
 
         [Fact]

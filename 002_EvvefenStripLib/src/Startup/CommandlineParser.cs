@@ -76,8 +76,7 @@ namespace Evvefen.StripLib.Startup
                                                     }
                           };
 
-            // Only arguments in this list are recognised by the parser; the Culture argument is
-            // built above but not included here.
+            // Only arguments in this list are recognised by the parser.
             parser.Arguments = new List<Argument>
                                    {
                                        Debug,
@@ -85,7 +84,8 @@ namespace Evvefen.StripLib.Startup
                                        NoLoginOnStartup,
                                        LocalReleaseChannel,
                                        CodebookCloudUrl,
-                                       MinLogLevel
+                                       MinLogLevel,
+                                       Culture
                                    };
 
             // With these options, "--Debug", "-debug" and "--min-log-level=Warn" are all accepted.

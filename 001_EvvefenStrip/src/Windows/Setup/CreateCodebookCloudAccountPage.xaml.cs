@@ -63,7 +63,7 @@ namespace Evvefen.Strip.Windows.Setup
             this.DataContext = this.Model = pageHostWindow.Window.DataContext as SetupWindowViewModel;
             Model.PublicPricingDisclaimer = Evvefen.StripLib.Properties.Resources.RetrievingPricingInformationForCodebookCloud;
             
-            if(Model.InvitationOfferResponse != default(InvitationOfferResponse))
+            if(Model.InvitationOfferResponse == default(InvitationOfferResponse))
             {
                 Model.GetPublicProductsAsync().ContinueWith(t =>
                 {
