@@ -506,8 +506,8 @@ namespace Evvefen.Strip
 					
 					void OnSyncLockHeldChanged(object sender, bool held)
 					{
-						// Releases that happen while nobody is waiting are ignored. The event is
-						// set only after the code has decided to wait.
+						// Releases that happen before the handler is armed are ignored. It is
+						// armed right after it is subscribed, before the held check.
 						if (!inspect)
 						{
 							return;
@@ -523,6 +523,7 @@ namespace Evvefen.Strip
 					// the check is observed. If Set lands before WaitOne, the AutoResetEvent keeps
 					// the signal and WaitOne returns at once.
 					SyncLockHeldChanged += OnSyncLockHeldChanged;
+					inspect = true;
 
 					if (SyncLockHeld)
 					{
@@ -1957,8 +1958,13 @@ namespace Evvefen.Strip
             }
         }
 
+        private UpdateClient updateAvailableSubscriber;
+
         private void CheckForUpdates()
         {
+            if (updateAvailableSubscriber != updater)
+            {
+            updateAvailableSubscriber = updater;
             updater.UpdateAvailable += o =>
             {
                 Dispatcher.Invoke(new Action(() =>
@@ -1984,6 +1990,7 @@ namespace Evvefen.Strip
                     CenterWindowOnActiveScreen(uw);
                 }));
             };
+            }
 
             updater.Start();
         }
@@ -2161,7 +2168,7 @@ namespace Evvefen.Strip
                 double windowWidth = screenPixelDensityX / 96 * window.Width;
                 double windowHeight = screenPixelDensityY / 96 * window.Height;
                 int windowPositionX = screenBounds.Left + (int)((screenBounds.Width / 2d) - (windowWidth / 2d));
-                int windowPositionY = (int)((screenBounds.Height / 2d) - (windowHeight / 2d));
+                int windowPositionY = screenBounds.Top + (int)((screenBounds.Height / 2d) - (windowHeight / 2d));
 
                 Native.SetWindowPos(new WindowInteropHelper(window).Handle, Native.HWND_TOP, windowPositionX, windowPositionY, 0, 0, 0x0041);
             }
@@ -2170,7 +2177,8 @@ namespace Evvefen.Strip
                 // Falls back to the current foreground window when the given handle is no longer
                 // usable.
                 logger.Info(e, "problem occurred centering window on screen with specific window (possibly closed), attempting with current foreground");
-                CenterWindowOnActiveScreen(window);
+                if (hPtr != Native.GetForegroundWindow())
+                    CenterWindowOnActiveScreen(window);
             }
         }
 
@@ -2271,7 +2279,7 @@ namespace Evvefen.Strip
 					logger.Debug("Last error was {0}", Marshal.GetLastWin32Error());
 				}
 
-				bool detached = Native.AttachThreadInput(Native.GetCurrentThreadId(), foregroundThreadProcessId, false);
+				bool detached = Native.AttachThreadInput(foregroundThreadProcessId, Native.GetCurrentThreadId(), false);
 				logger.Debug("AttachThreadInput({0}, {1}, false) returned {2}", foregroundThreadProcessId, Native.GetCurrentThreadId(), detached);
 				if (!attached)
 				{
