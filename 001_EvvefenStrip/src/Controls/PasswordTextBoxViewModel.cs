@@ -109,6 +109,7 @@ namespace Evvefen.Strip.Controls
                         CurrentControlZIndex = topControlZIndex;
                         CurrentPasswordState = PasswordDisplayState.Masked;
                         PasswordDisplayToggled?.Invoke(this, null);
+                        OnPropertyChanged(this, nameof( PasswordStateAccessibilityString ));
                     });
                 }
                 return resetCommand;
