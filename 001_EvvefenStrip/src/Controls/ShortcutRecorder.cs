@@ -14,9 +14,17 @@ namespace Evvefen.Strip.Controls
     /// </summary>
     public class ShortcutRecorder : TextBox
     {
-        public static readonly DependencyProperty Key1Property = DependencyProperty.Register("Key1", typeof(Key), typeof(ShortcutRecorder));
-        public static readonly DependencyProperty Key2Property = DependencyProperty.Register("Key2", typeof(Key), typeof(ShortcutRecorder));
-        public static readonly DependencyProperty Key3Property = DependencyProperty.Register("Key3", typeof(Key), typeof(ShortcutRecorder));
+        public static readonly DependencyProperty Key1Property = DependencyProperty.Register("Key1", typeof(Key), typeof(ShortcutRecorder), new PropertyMetadata(Key.None, OnKeyPropertyChanged));
+        public static readonly DependencyProperty Key2Property = DependencyProperty.Register("Key2", typeof(Key), typeof(ShortcutRecorder), new PropertyMetadata(Key.None, OnKeyPropertyChanged));
+        public static readonly DependencyProperty Key3Property = DependencyProperty.Register("Key3", typeof(Key), typeof(ShortcutRecorder), new PropertyMetadata(Key.None, OnKeyPropertyChanged));
+
+        private static void OnKeyPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var recorder = (ShortcutRecorder)d;
+            var index = e.Property == Key1Property ? 0 : e.Property == Key2Property ? 1 : 2;
+            recorder.keyState[index] = (Key)e.NewValue;
+            recorder.UpdateInterface();
+        }
 
         /// <summary>
         /// Display names for digit and OEM keys. Any key not listed prints its enum name.
@@ -94,6 +102,7 @@ namespace Evvefen.Strip.Controls
 
         private void ShortcutRecorder_OnKeyDown(object sender, KeyEventArgs e)
         {
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
             if (e.Key == Key.Tab)
             {
                 // Tab arrives already marked handled by the preview step, so focus has to be moved
@@ -109,20 +118,20 @@ namespace Evvefen.Strip.Controls
                 // The key that triggers this is discarded, not recorded as a new first key.
                 ResetHotKeyState();
             }
-            else if ((keyStateCount < KeyStateSize) && !DuplicateExists(e.Key) && FirstKeyIsModifier(e.Key))
+            else if ((keyStateCount < KeyStateSize) && !DuplicateExists(key) && FirstKeyIsModifier(key))
             {
                 switch (keyStateCount)
                 {
                     case 0:
-                        Key1 = e.Key;
+                        Key1 = key;
                         keyStateCount++;
                         break;
                     case 1:
-                        Key2 = e.Key;
+                        Key2 = key;
                         keyStateCount++;
                         break;
                     case 2:
-                        Key3 = e.Key;
+                        Key3 = key;
                         keyStateCount++;
                         break;
                 }
