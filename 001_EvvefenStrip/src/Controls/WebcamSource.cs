@@ -66,7 +66,10 @@ namespace Evvefen.Strip.Controls
         {
             // Codes from an earlier session are dropped so completion is judged only on this
             // session's scans.
-            this.capturedQrCodes.Clear();
+            lock (this.capturedQrCodes)
+            {
+                this.capturedQrCodes.Clear();
+            }
 
             // Each tick is marshalled to the UI thread, where the capture element is also
             // configured when a camera is attached.
@@ -82,7 +85,10 @@ namespace Evvefen.Strip.Controls
 
         public void Stop()
         {
-            this.capturedQrCodes.Clear();
+            lock (this.capturedQrCodes)
+            {
+                this.capturedQrCodes.Clear();
+            }
 
             this.StopWebCamScan();
 
@@ -207,15 +213,18 @@ namespace Evvefen.Strip.Controls
             {
                 InvalidateWebCamSourceList();
 
-                // Clearing first makes the comparison below differ whenever a non-empty name is
-                // chosen, so each call re-selects the camera and raises WebCamUnavailable followed
-                // by WebCamAttached.
-                this.SelectedWebCamName = string.Empty;
+                // The selection is cleared only when its camera is no longer listed, so a camera
+                // still attached stays selected.
+                if (!String.IsNullOrEmpty(this.SelectedWebCamName) &&
+                    (WebCamNames == null || !WebCamNames.Contains(this.SelectedWebCamName, StringComparer.CurrentCultureIgnoreCase)))
+                {
+                    this.SelectedWebCamName = string.Empty;
+                }
                 var cams = WebCamNames;
                 if (cams != null && cams.Length > 0)
                 {
-                    // An explicit name wins; otherwise the first listed camera is used, since the
-                    // selection was just cleared.
+                    // An explicit name wins; otherwise the current selection is kept, or the first
+                    // listed camera is used when none is selected.
                     var index = String.IsNullOrEmpty(webcamName)? 
                         (String.IsNullOrEmpty(SelectedWebCamName)? WebCamNames[0]:SelectedWebCamName) 
                         : webcamName;
@@ -226,7 +235,7 @@ namespace Evvefen.Strip.Controls
                 }
                 else
                 {
-                    // Raises WebCamUnavailable a second time, as the setter fires on every
+                    // Raises WebCamUnavailable on each call, as the setter fires on every
                     // assignment.
                     SelectedWebCamName = string.Empty;
                 }
@@ -416,7 +425,15 @@ namespace Evvefen.Strip.Controls
 
                                                                     // Returns null, not an empty array, when no code is
                                                                     // found.
-                                                                    var result = barcodeReader.DecodeMultiple(bitmap);
+                                                                    Result[] result;
+                                                                    try
+                                                                    {
+                                                                        result = barcodeReader.DecodeMultiple(bitmap);
+                                                                    }
+                                                                    finally
+                                                                    {
+                                                                        bitmap.Dispose();
+                                                                    }
                                                                     if (result == null)
                                                                     {
                                                                         logger.Debug("No scan results from webcam");
@@ -427,11 +444,18 @@ namespace Evvefen.Strip.Controls
                                                                     {
                                                                         // The set keeps each text once, but QRCodeIdentified
                                                                         // fires for every sighting.
-                                                                        this.capturedQrCodes.Add(r.Text);
+                                                                        lock (this.capturedQrCodes)
+                                                                        {
+                                                                            this.capturedQrCodes.Add(r.Text);
+                                                                        }
                                                                         this.QRCodeIdentified?.Invoke(this, r.Text);
                                                                     }
 
-                                                                    var done = ShouldStopScanning(this.capturedQrCodes);
+                                                                    bool done;
+                                                                    lock (this.capturedQrCodes)
+                                                                    {
+                                                                        done = ShouldStopScanning(this.capturedQrCodes);
+                                                                    }
                                                                     logger.Debug($"ShouldStopScanning returned {done}");
                                                                     if (done)
                                                                     {
