@@ -105,8 +105,8 @@ namespace Evvefen.Strip.Core {
                     logger.Info("UnitOfWorkQueue shutdown invoked from AutoLock");
                     var syncComplete = new System.Threading.AutoResetEvent(false);
                     bool inspect = false;
-                    // Only signals once inspect is set, i.e. after SyncLockHeld was seen true and
-                    // this thread is about to wait. An AutoResetEvent set before WaitOne still
+                    // Only signals once inspect is set, i.e. just before SyncLockHeld is read; the
+                    // loop re-reads it after each wake. An AutoResetEvent set before WaitOne still
                     // releases that wait.
                     void cdw(object sender, bool held) {
                         if(!inspect) return;
@@ -118,8 +118,8 @@ namespace Evvefen.Strip.Core {
                     // Attached before SyncLockHeld is read, so a release after the check reaches
                     // the handler. If no sync holds the lock, the databases close at once.
                     this.application.SyncLockHeldChanged += cdw;
-                    if(this.application.SyncLockHeld) {
-                        inspect = true;
+                    inspect = true;
+                    while(this.application.SyncLockHeld) {
                         logger.Info("Waiting for current sync to complete");
                         syncComplete.WaitOne();
                         logger.Info("Sync has completed");
