@@ -73,13 +73,14 @@ namespace Evvefen.Strip.Windows.CodebookCloud
         void AttemptLogin ()
         {
             ShowBusyStatus (true);
+            var password = CodebookCloudPassword.Password;
             CodebookCloudAccountExists(Model.EmailAddress)
                 .ContinueWith (t => {
                     // The password is sent only after the account is confirmed to exist. The
                     // continuation runs off the UI thread, so all UI changes go through
                     // RunOnUiThread.
                     if(t.Result.Status == ResponseStatus.Success && t.Result.Value.Exists) {
-                        var authenticationResult = client.AuthenticateWithLoginCredentials(Model.EmailAddress, CodebookCloudPassword.Password);
+                        var authenticationResult = client.AuthenticateWithLoginCredentials(Model.EmailAddress, password);
                         if(authenticationResult.Status == AuthenticationStatus.Authenticated) {
                             // The sync service type and subscription status are set only on
                             // success, before the setup window for choosing a subscription opens.
