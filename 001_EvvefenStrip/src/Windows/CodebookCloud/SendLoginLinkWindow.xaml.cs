@@ -13,6 +13,8 @@ namespace Evvefen.Strip.Windows.CodebookCloud
     {
         readonly IApplicationContext applicationContext;
 
+        bool closed;
+
         SendMagicLinkWindowViewModel Model { get; set; }
 
         public SendLoginLinkWindow (IApplicationContext applicationContext)
@@ -22,6 +24,7 @@ namespace Evvefen.Strip.Windows.CodebookCloud
 
             InitializeComponent ();
             SendMagicLinkButton.Click += (s, a) => AttemptLogin ();
+            Closed += (s, a) => closed = true;
             CodebookCloudEmailAddress.TextChanged += (s, a) => SetSignInState ();
             CodebookCloudEmailAddress.KeyDown += (s, a) => HandleKeyPress (a);
 
@@ -59,7 +62,8 @@ namespace Evvefen.Strip.Windows.CodebookCloud
                         ShowBusyStatus (false);
                         var r = t.Result;
                         if(r.Status == ResponseStatus.Success) {
-                            DialogResult = true;
+                            if (!closed)
+                                DialogResult = true;
                         } else {
                             Model.ErrorMessage = r.Error.Message;
                         }
