@@ -79,7 +79,7 @@ namespace Evvefen.Strip.Windows
             // Copies full paths, not the bare names in the tree, and every sensitive line whatever
             // its masking. Example: "C:\logs\a.log\n\tsecret\n".
             var clippy = new StringBuilder();
-            foreach (CrashLogCleanup.CrashLogEvaluation result in results)
+            foreach (CrashLogCleanup.CrashLogEvaluation result in results ?? Enumerable.Empty<CrashLogCleanup.CrashLogEvaluation>())
             {
                 clippy.Append(result.CrashLogData.Filename + "\n");
                 foreach (string s in result.CrashLogData.SensitiveLines)
