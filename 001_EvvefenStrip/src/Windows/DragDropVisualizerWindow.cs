@@ -191,8 +191,8 @@ namespace Evvefen.Strip.Windows
                 return;
             }
 
-            this.Left = (cursorPos.X / this.xDisplayScale) - (this.offset.X / this.xDisplayScale);
-            this.Top = (cursorPos.Y / this.yDisplayScale) - (this.offset.Y / this.yDisplayScale);
+            this.Left = (cursorPos.X / this.xDisplayScale) - this.offset.X;
+            this.Top = (cursorPos.Y / this.yDisplayScale) - this.offset.Y;
         }
     }
 }
