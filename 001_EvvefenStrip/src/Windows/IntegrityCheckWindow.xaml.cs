@@ -73,6 +73,18 @@ namespace Evvefen.Strip.Windows
 
             }).ContinueWith((t) =>
             {
+                if (t.IsFaulted)
+                {
+                    logger.Error("Integrity check failed: {0}", t.Exception);
+                    applicationContext.RunOnUiThread(() =>
+                    {
+                        Progress.IsIndeterminate = false;
+                        Results.Visibility = Visibility.Visible;
+                        Results.Items.Add(LibResources.InternalIntegrityCheckFailureMessage);
+                        ViewLog.Visibility = Visibility.Visible;
+                    });
+                    return;
+                }
                 applicationContext.RunOnUiThread(() => {
                     Progress.IsIndeterminate = false;
                     Progress.Value = 100;
