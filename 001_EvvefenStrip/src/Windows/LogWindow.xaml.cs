@@ -28,7 +28,7 @@ using DebounceDispatcher = Evvefen.StripLib.Core.DebounceDispatcher;
 namespace Evvefen.Strip.Windows
 {
     // ReSharper disable once RedundantExtendsListEntry
-    public partial class LogWindow : Window
+    public partial class LogWindow : Window, INotifyPropertyChanged
     {
         private readonly IApplicationContext applicationContext;
         private ScrollViewer scrollViewer;
@@ -218,6 +218,7 @@ namespace Evvefen.Strip.Windows
                         tokenSource?.Cancel();
                         tokenSource = new CancellationTokenSource();
                         token = tokenSource.Token;
+                        var scanToken = token;
 
                         var filterValue = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToLower();
                         Task.Run(() =>
@@ -228,7 +229,7 @@ namespace Evvefen.Strip.Windows
                             // matching ones itself.
                             foreach (var record in records)
                             {
-                                if (token.IsCancellationRequested)
+                                if (scanToken.IsCancellationRequested)
                                 {
                                     return;
                                 }
@@ -241,9 +242,15 @@ namespace Evvefen.Strip.Windows
 
                             // Swaps the whole shown list in one range operation rather than
                             // clearing it and adding items one by one.
-                            applicationContext.RunOnUiThread(() => { FilteredLogEvents.ReplaceRange(0, FilteredLogEvents.Count, items); });
+                            applicationContext.RunOnUiThread(() =>
+                            {
+                                if (!scanToken.IsCancellationRequested)
+                                {
+                                    FilteredLogEvents.ReplaceRange(0, FilteredLogEvents.Count, items);
+                                }
+                            });
                             
-                        }, token).FireAndForgetSafeAsync();
+                        }, scanToken).FireAndForgetSafeAsync();
                     }
                     catch (Exception e)
                     {
@@ -517,7 +524,7 @@ namespace Evvefen.Strip.Windows
             };
         }
 
-        private event PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
 
         private void OnPropertyChanged(object target, string propertyName)
         {
