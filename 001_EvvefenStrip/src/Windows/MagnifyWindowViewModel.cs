@@ -190,7 +190,8 @@ namespace Evvefen.Strip.Windows
                     closeCommand = new RelayCommand(
                         (x) =>
                         {
-                            // This only raises Close. Whoever subscribed has to close the window.
+                            // This stops the code timer and raises Close. Whoever subscribed has to close the window.
+                            timer?.Dispose();
                             Close?.Invoke(this, EventArgs.Empty);
                         });
                 }
