@@ -679,11 +679,13 @@ namespace Evvefen.Strip.Windows
                     identifyConflictAuthority.No.Command = new RelayCommand(x =>
                     {
                         selectedConflictAuthority = Maybe<ConflictAuthority>.Just(ConflictAuthority.Remote);
+                        cancelled = false;
                         identifyConflictAuthority.Close();
                     });
                     identifyConflictAuthority.Yes.Command = new RelayCommand(x =>
                     {
                         selectedConflictAuthority = Maybe<ConflictAuthority>.Just(ConflictAuthority.Local);
+                        cancelled = false;
                         identifyConflictAuthority.Close();
                     });
                     identifyConflictAuthority.Details.Command = new RelayCommand(x =>
@@ -691,6 +693,7 @@ namespace Evvefen.Strip.Windows
                         cancelled = true;
                         identifyConflictAuthority.Close();
                     });
+                    cancelled = true;
                     identifyConflictAuthority.ShowDialog();
                 }
             }
