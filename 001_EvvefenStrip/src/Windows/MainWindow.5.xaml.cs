@@ -26,6 +26,11 @@ namespace Evvefen.Strip.Windows
                 ? VisualTree.FindChildOfTypeByName<TextBox>(autoCompleteBox, "Text")
                 : (TextBox)sender;
 
+            if (textField == null)
+            {
+                return;
+            }
+
             if (sender is AutoCompleteBox)
             {
                 // An AutoCompleteBox is restyled through its inner TextBox, found by its template
@@ -40,11 +45,6 @@ namespace Evvefen.Strip.Windows
                     (SolidColorBrush)Application.Current.Resources["TextBackgroundColor"];
                 textField.Foreground =
                     (SolidColorBrush)Application.Current.Resources["TextForegroundColor"];
-            }
-
-            if (textField == null)
-            {
-                return;
             }
 
             textField.PreviewDragLeave += (s, a) =>
@@ -599,7 +599,7 @@ namespace Evvefen.Strip.Windows
                                     listBoxAutoComplete.PreviewMouseDown += (s, a) =>
                                     {
                                         var clickedItem = listBoxAutoComplete.ContainerFromElement(a.OriginalSource as DependencyObject) as ListBoxItem;
-                                        autocomplete.SelectedItem = clickedItem;
+                                        autocomplete.SelectedItem = clickedItem?.Content;
                                         autocomplete.Text = clickedItem?.Content.ToString();
                                     };
                                 }
