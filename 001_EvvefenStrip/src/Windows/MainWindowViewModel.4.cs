@@ -381,7 +381,7 @@ namespace Evvefen.Strip.Windows
             get { return codebookCloudSyncError; }
             set {
                 codebookCloudSyncError = value;
-                OnPropertyChanged(this, nameof(codebookCloudSyncError));
+                OnPropertyChanged(this, nameof(CodebookCloudSyncError));
             }
         }
 
@@ -548,6 +548,9 @@ namespace Evvefen.Strip.Windows
                                             logger.Info($"Failure: {response}");
                                             MessageSentError?.Invoke(this, response.Error);
                                         }
+                                    } else {
+                                        logger.Info($"Failure: {userResult}");
+                                        MessageSentError?.Invoke(this, userResult.Error);
                                     }
                                 }
                             } catch (Exception ex) {
