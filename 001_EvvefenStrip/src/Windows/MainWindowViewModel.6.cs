@@ -177,6 +177,12 @@ namespace Evvefen.Strip.Windows
 
 								return newEntry;
 							}).ContinueWith(t => {
+								if (t.Exception != null)
+								{
+									logger.Error(t.Exception, "Pasting entry failed.");
+									LongRunningOperationEnded.RaiseEvent(this, EventArgs.Empty);
+									return;
+								}
 								var newEntry = t.Result;
 								Entries.Add(newEntry);
 								LongRunningOperationEnded.RaiseEvent(this, EventArgs.Empty);
