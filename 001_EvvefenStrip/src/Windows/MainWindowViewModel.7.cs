@@ -384,12 +384,10 @@ namespace Evvefen.Strip.Windows
 				{
 					// Under search sort, selecting the first result does not count as touching the
 					// entry. Registration with the unit of work below still happens.
-					if (EntrySort == EntrySortType.Search && Entries != null && Entries.IndexOf(entryMoved) == 0)
+					if (!(EntrySort == EntrySortType.Search && Entries != null && Entries.IndexOf(entryMoved) == 0))
 					{
-						return;
+						TrackEntryTouched();
 					}
-
-					TrackEntryTouched();
 				}
 
 				DefaultUnitOfWork.Instance.Register(SelectedEntry);
