@@ -89,6 +89,7 @@ namespace Evvefen.Strip.Windows
                     {
                         // On any exception, both steps are undone together.
                         transaction.Rollback();
+                        throw;
                     }
 
                     FieldTypeMerged?.Invoke(this, null);
