@@ -56,7 +56,9 @@ namespace Evvefen.Strip.Windows.Pages
 
                 // Reading, decoding and cloud sign-in run off the UI thread; every control update
                 // goes back through RunOnUiThread.
+                string password = SyncKeyPassword.Password;
                 Task.Run(() => {
+                    try {
                     byte[] fileBytes = ApplicationContext.FileSystem.ReadAllBytes(SyncKeyFile);
                     // Splits on the platform newline and on a bare "\n" so either line ending
                     // works, dropping blank lines: "a\r\n\r\nb\n" gives ["a", "b"].
@@ -70,7 +72,7 @@ namespace Evvefen.Strip.Windows.Pages
                     }
 
                     
-                    SyncKeyDecodingRequest request = new SyncKeyDecodingRequest(SyncKeyPassword.Password, linesSet);
+                    SyncKeyDecodingRequest request = new SyncKeyDecodingRequest(password, linesSet);
 
                     var s = new SyncKeyURLEncoder();
                     var response = s.Decode(request);
@@ -119,6 +121,15 @@ namespace Evvefen.Strip.Windows.Pages
                             ProcessingGrid.Visibility = Visibility.Collapsed;
                             ErrorMessage.Text = response.Error.Message;
                             SyncKeyPassword.Focus();
+                        });
+                    }
+                    } catch (Exception ex) {
+                        logger.Error(ex, "Sync Key import failed");
+                        ApplicationContext.RunOnUiThread(() => {
+                            HostModel.NextButtonEnabled = true;
+                            MainGrid.Visibility = Visibility.Visible;
+                            ProcessingGrid.Visibility = Visibility.Collapsed;
+                            ErrorMessage.Text = ex.Message;
                         });
                     }
                 });
