@@ -105,12 +105,17 @@ namespace Evvefen.Strip.Windows
 		/// </summary>
 		private void LimitInputToDicewareWords(object sender, TextCompositionEventArgs e)
 		{
-			// The existing text plus the new characters must be a case-insensitive prefix of some
-			// list word; a character that leads nowhere is swallowed without notice.
+			// The existing text, with the new characters in place of the selection at the caret, must
+			// be a case-insensitive prefix of some list word; a character that leads nowhere is
+			// swallowed without notice.
 			if (sender is AutoCompleteBox box)
 			{
+				var textBox = VisualTree.FindChildOfTypeByName<TextBox>(box, "Text");
+				var newText = textBox != null
+					? textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text)
+					: box.Text + e.Text;
 				//check if the current input is the beginning of any diceware word
-				if (!DicewareData.WORDS.Any(x => x.StartsWith(box.Text + e.Text, true, CultureInfo.CurrentCulture)))
+				if (!DicewareData.WORDS.Any(x => x.StartsWith(newText, true, CultureInfo.CurrentCulture)))
 				{
 					//if not, the new character cannot matter, so we don't let the user know that it was typed
 					e.Handled = true;
