@@ -31,6 +31,9 @@ public partial class PreferencesPage : System.Windows.Controls.Page, IComponentC
 
             this.Model.SetNext(Visibility, StripLib.Properties.Resources.Finish, () => this.available, () =>
             {
+                var progressBarVisibility = this.ProgressBar.Visibility;
+                var headerSeparatorVisibility = this.HeaderSeparator.Visibility;
+                var mainPanelVisibility = this.MainPanel.Visibility;
                 Task.Run(() =>
                 {
                     // Send priority applies the busy state before other queued UI work. While
@@ -60,7 +63,17 @@ public partial class PreferencesPage : System.Windows.Controls.Page, IComponentC
                         applicationContext.MainWindowBuilder.RegisterConfiguration(displayConfiguration);
                         applicationContext.DisplayCurrentWindow();
                     });
-                });
+                }).ContinueWith(t =>
+                {
+                    Trace.TraceError(t.Exception.ToString());
+                    applicationContext.RunOnUiThread(() =>
+                    {
+                        this.ProgressBar.Visibility = progressBarVisibility;
+                        this.HeaderSeparator.Visibility = headerSeparatorVisibility;
+                        this.MainPanel.Visibility = mainPanelVisibility;
+                        this.available = true;
+                    });
+                }, TaskContinuationOptions.OnlyOnFaulted);
             });
 
             // Puts focus on the Finish button so Enter completes setup.
