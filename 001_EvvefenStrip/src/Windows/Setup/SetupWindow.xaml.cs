@@ -34,6 +34,7 @@ public partial class SetupWindow : Window, IPageHostWindow<Page>
   private readonly CodebookCloudActivatedPage codebookCloudActivated;
   private readonly CodebookCloudLogin codebookCloudLogin;
   public Page? CustomDefaultPage { get; set; }
+  private bool navigationHandlersAttached;
 
   public SetupWindow(IApplicationContext applicationContext, DisplayFlow flow)
 	{
@@ -175,6 +176,11 @@ public partial class SetupWindow : Window, IPageHostWindow<Page>
 		}
 		SetControlDefaults();
 		navigator.Navigate(page);
+    if (navigationHandlersAttached)
+    {
+      return;
+    }
+    navigationHandlersAttached = true;
     navigator.Navigating += (s, e) =>
     {
 			var page = NavigationView.Content as System.Windows.Controls.Page;
