@@ -108,6 +108,11 @@ namespace Evvefen.Strip.Windows
             // way.
             DialogResult = DialogResult.GetValueOrDefault();
             base.OnClosing(e);
+            if (!e.Cancel)
+            {
+                timer?.Dispose();
+                timer = null;
+            }
         }
 
         private void QRCodeLaunch_OnClick(object sender, RoutedEventArgs e)
