@@ -57,6 +57,7 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
     private string qrCodePassword;
     private Brush qrCodeImageColor;
     private HashSet<string> qrCodeUrls;
+    private readonly object qrCodeUrlsLock = new object();
     private Visibility qrCodeProcessingVisibility = Visibility.Collapsed;
 
     private ICommand generateNewSyncKeyCommand;
@@ -147,7 +148,8 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
     public void StartScanForWebcam()
     {
         // A new scan session starts with no codes left over from a previous one.
-        qrCodeUrls.Clear();
+        lock (qrCodeUrlsLock)
+            qrCodeUrls.Clear();
         // Due time 0 makes the first check run at once, and then it repeats every 1000 ms.
         // checkForWebcam sets bound properties and raises events that the view handles, so each
         // tick runs it on the UI thread.
@@ -161,7 +163,8 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
 
     public void StopScanForWebcam()
     {
-        qrCodeUrls.Clear();
+        lock (qrCodeUrlsLock)
+            qrCodeUrls.Clear();
         // Precondition: StartScanForWebcam was called first, otherwise webcamMonitor is null here.
         webcamMonitor.Dispose();
         webcamMonitor = null;
@@ -444,7 +447,7 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
                             using (var ms = new MemoryStream())
                             {
                                 bitmapEncoder.Save(ms);
-                                var images = new System.Drawing.Bitmap(ms);
+                                using var images = new System.Drawing.Bitmap(ms);
                                 // Only QR codes are searched. TryInverted also accepts
                                 // light-on-dark codes, and AutoRotate handles codes held at an
                                 // angle. DecodeMultiple returns null rather than an empty array
@@ -473,14 +476,17 @@ public class SyncKeyCaptureWindowViewModel : ViewModelBase
                                     // cleared only by StartScanForWebcam and StopScanForWebcam.
                                     // QRCodeIdentified is raised here on the worker thread, not
                                     // the UI thread.
-                                    QrCodeUrls.Add(r.Text);
+                                    lock (qrCodeUrlsLock)
+                                        QrCodeUrls.Add(r.Text);
                                     QRCodeIdentified?.Invoke(this, r.Text);
                                 }
 
                                 // The decision is made on the whole set gathered so far, not on
                                 // this frame alone. Stopping the webcam and asking for the
                                 // password touch the UI, so they are moved onto the UI thread.
-                                var shouldStopScanning = Evvefen.Strip.Controls.WebcamSource.ShouldStopScanning(QrCodeUrls);
+                                bool shouldStopScanning;
+                                lock (qrCodeUrlsLock)
+                                    shouldStopScanning = Evvefen.Strip.Controls.WebcamSource.ShouldStopScanning(QrCodeUrls);
                                 logger.Info($"ShouldStopScanning returned {shouldStopScanning}");
                                 if (shouldStopScanning)
                                     ApplicationContext.RunOnUiThread(() =>
