@@ -153,6 +153,15 @@ namespace Evvefen.Strip.Windows
                             })
                             .ContinueWith((Task<SyncKeyEncodingResponse> a) =>
                             {
+                                if (a.Exception != null)
+                                {
+                                    this.applicationContext.RunOnUiThread(() =>
+                                    {
+                                        this.QRCodePreparingVisibility = Visibility.Collapsed;
+                                    });
+                                    return;
+                                }
+
                                 // The result is raised on the UI thread so subscribers can update
                                 // controls directly.
                                 this.applicationContext.RunOnUiThread(() =>
