@@ -168,6 +168,7 @@ namespace Evvefen.Strip.Windows
             catch (Exception ex)
             {
                 logger.Error(ex, "An error occurred in DisplayCurrentWindow");
+                displayWindowInProcess = false;
                 // Any failure is shown in a modal dialog with the full exception text and reported
                 // as Unhandled.
                 DisplayErrorWith(ex);
