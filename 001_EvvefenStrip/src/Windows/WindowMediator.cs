@@ -156,7 +156,7 @@ namespace Evvefen.Strip.Windows
 
         public void ShowNotificationError(string message)
         {
-            notifyIcon.ShowBalloonTip(StripLib.Properties.Resources.Codebook, 
+            notifyIcon?.ShowBalloonTip(StripLib.Properties.Resources.Codebook, 
                 message, BalloonIcon.Error);
         }
 
