@@ -39,7 +39,7 @@ namespace Evvefen.StripLib.Data.Repositories {
 
             var SQL = $"SELECT * FROM types WHERE {nameof(FieldType.name)} = ? COLLATE NOCASE LIMIT 1;";
 
-            return Single(ExecuteQuery(SQL, name.ToLower()));
+            return Single(ExecuteQuery(SQL, new string(name.Select(c => c >= 'A' && c <= 'Z' ? (char)(c | 0x20) : c).ToArray())));
         }
 
         /// <summary>
