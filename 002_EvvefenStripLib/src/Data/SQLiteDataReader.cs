@@ -153,8 +153,8 @@ namespace Evvefen.StripLib.Data
         public override double GetDouble(int ordinal)
         {
             VerifyState();
-            // Narrowing to float drops precision before the value is widened back to double.
-            return (float)raw.sqlite3_column_double(statement, ordinal);
+            // SQLite stores floats as 8-byte doubles, so the value is returned at full precision.
+            return raw.sqlite3_column_double(statement, ordinal);
         }
 
         public override float GetFloat(int ordinal)
