@@ -138,6 +138,10 @@ namespace Evvefen.StripLib.Tests
             poll.Check();
             Assert.Null(b.CloudSync());
             Assert.NotNull(b.Entries.FindByName("Offline"));
+
+            // A failed apply renumbers the queue: chunk 1 again after 0, 1, 2 starts the next changeset.
+            var queue = new[] { 0, 1, 2, 1 }.Select(index => new ChangesetQueueItem { Csn = 5, ChunkIndex = index }).ToList();
+            Assert.Equal(new[] { 5, 5, 5, 6 }, new ChangesetQueueItemSequencer().Sequence(queue).Select(item => item.Csn));
         }
 
         [Fact]

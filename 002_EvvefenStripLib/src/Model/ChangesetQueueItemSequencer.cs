@@ -33,6 +33,10 @@ namespace Evvefen.StripLib.Model
                     queueItem.Csn = incomingCsn;
                     incomingIndex = queueItem.ChunkIndex;
                 }
+                else if (queueItem.Csn == incomingCsn)
+                {
+                    incomingIndex = queueItem.ChunkIndex;
+                }
             }
 
             return items;
