@@ -58,7 +58,7 @@ namespace Evvefen.StripLib.Model
 		    type_id IN ( 
                 SELECT t1.id
                 FROM 
-                    types t1 INNER JOIN types t2 ON (t2.name = t1.name AND t1.id <> t2.id)
+                    types t1 INNER JOIN types t2 ON (t2.name = t1.name AND t2.mode = t1.mode AND t1.id <> t2.id)
                     INNER JOIN ditto_reps r1 ON t1.id LIKE r1.rep_id || '-%'
                     INNER JOIN ditto_reps r2 ON t2.id LIKE r2.rep_id || '-%'
                 WHERE
@@ -66,7 +66,7 @@ namespace Evvefen.StripLib.Model
 		    );", @"DELETE FROM types WHERE id IN ( 
                 SELECT t1.id
                 FROM 
-                    types t1 INNER JOIN types t2 ON (t2.name = t1.name AND t1.id <> t2.id)
+                    types t1 INNER JOIN types t2 ON (t2.name = t1.name AND t2.mode = t1.mode AND t1.id <> t2.id)
                     INNER JOIN ditto_reps r1 ON t1.id LIKE r1.rep_id || '-%'
                     INNER JOIN ditto_reps r2 ON t2.id LIKE r2.rep_id || '-%'
                 WHERE
