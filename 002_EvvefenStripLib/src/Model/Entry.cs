@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Evvefen.StripLib.Attachments;
 using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Properties;
@@ -171,7 +172,7 @@ namespace Evvefen.StripLib.Model
         public bool Touch()
         {
             DateTime now = this.clock.GetCurrentUtcDateTime();
-            this.touched_at = now.ToString(TouchedAtDateFormat);
+            this.touched_at = now.ToString(TouchedAtDateFormat, CultureInfo.InvariantCulture);
             Touched = true;
             return true;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq.Expressions;
 using Evvefen.StripLib.Core;
 
@@ -29,8 +30,8 @@ namespace Evvefen.StripLib.Model
     {
         /// <summary>
         /// The format puts the year first and uses a 24-hour clock, whole seconds and no offset.
-        /// The ':' is the culture's time separator placeholder, so the output follows the current
-        /// culture.
+        /// The ':' is the culture's time separator placeholder, so values are formatted with the
+        /// invariant culture.
         /// </summary>
         public static readonly string TouchedAtDateFormat = "yyyy-MM-dd HH:mm:ss";
 
@@ -179,7 +180,7 @@ namespace Evvefen.StripLib.Model
         /// </summary>
         public virtual void SetUpdatedAtTimestamp(DateTime date)
         {
-            var value = date.ToString(TouchedAtDateFormat);
+            var value = date.ToString(TouchedAtDateFormat, CultureInfo.InvariantCulture);
             UpdateAuditTimestamp(value);
         }
 
@@ -195,7 +196,7 @@ namespace Evvefen.StripLib.Model
 
         public virtual void SetCreatedAtTimestamp(DateTime date)
         {
-            created_at = date.ToString(TouchedAtDateFormat);
+            created_at = date.ToString(TouchedAtDateFormat, CultureInfo.InvariantCulture);
         }
 
         #endregion
