@@ -69,6 +69,9 @@ namespace Evvefen.StripLib.Tests
 
             Assert.True(token.Matches(new[] { "codebook:token=abc&source=mail" }));
             Assert.Equal("abc", token.Value);
+            // The documented form: the key, '?', then the query.
+            Assert.True(token.Matches(new[] { "codebook:token?token=def" }));
+            Assert.Equal("def", token.Value);
             Assert.False(new LaunchIdentifier { Key = "contactId" }.Matches(new[] { "codebook:token=abc" }));
             Assert.False(token.Matches(null));
         }

@@ -48,9 +48,14 @@ namespace Evvefen.StripLib.Startup
                 // Only the first argument is parsed, even if the match came from a later one.
                 var arg = arguments[0];
                 var prefixIndex = arg.IndexOf(KeyPrefix, StringComparison.Ordinal);
-                // For "codebook:open?open=abc", the text after the prefix is "open?open=abc"; the
+                // For "codebook:open?open=abc", the text after the '?' is "open=abc"; the
                 // query parser then sees key "open" with value "abc".
                 var queryString = arg.Substring(prefixIndex + KeyPrefix.Length);
+                var questionIndex = queryString.IndexOf('?');
+                if (questionIndex >= 0)
+                {
+                    queryString = queryString.Substring(questionIndex + 1);
+                }
                 var query = HttpUtility.ParseQueryString(queryString);
                 Value = query[Key];
             }
