@@ -469,16 +469,16 @@ namespace Evvefen.StripLib.Sync.Cloud
                                 reporter.RaiseProgressUpdate(15, Resources.MigratingPreviousDatabase);
                                 var fullDatabasePath = Path.Combine(this.directoryLocator.GetSynchronizationRootDirectoryPath(), StripDatabaseFile);
                                 var migrationResult = this.MigrateStripDatabaseToChangeset(fullDatabasePath, syncContext);
-                                if (migrationResult.ErrorExists())
+                                if (migrationResult.ErrorExists() || !migrationResult.Value)
                                 {
-                                    if (migrationResult.Error == SessionSyncResultCode.AuthenticationError)
+                                    if (migrationResult.ErrorExists() && migrationResult.Error == SessionSyncResultCode.AuthenticationError)
                                     {
                                         DetailedErrorMessage = Resources.AuthorizationFailureDuringDatabaseMigrationError;
                                     }
                                     // A failed migration removes the remote Shards folder, so the
                                     // next attempt starts again as a first-time setup.
                                     Provider.DeleteDirectory(RemoteShardsDirectory);
-                                    syncContext.ResultCode = migrationResult.Error;
+                                    syncContext.ResultCode = migrationResult.ErrorExists() ? migrationResult.Error : SessionSyncResultCode.ErrorGenerateShardFromLegacyFailed;
                                     return Result(false);
                                 }
 
@@ -974,6 +974,7 @@ namespace Evvefen.StripLib.Sync.Cloud
                                     catch (Exception e)
                                     {
                                         logger.Error(e, "Failed to delete local changeset file from merge");
+                                        return Error<Unit>(new Error(e.Message));
                                     }
                                     finally
                                     {
@@ -1298,7 +1299,10 @@ namespace Evvefen.StripLib.Sync.Cloud
 
                             var changesetInfo = new SessionSyncChangesetInfo(syncContext.RemoteFilename, changesetFileLength, syncContext.RemoteCSN,
                                 DatabaseAlias.Metadata);
-                            InsertNewChangesetInfoIntoMetadata(databaseContext, changesetInfo);
+                            if (!InsertNewChangesetInfoIntoMetadata(databaseContext, changesetInfo))
+                            {
+                                return Error<Unit>(new Error("Failed to insert changeset into codebook-metadata"));
+                            }
                         }
 
                         return Result(Unit.Default);
@@ -1363,10 +1367,11 @@ namespace Evvefen.StripLib.Sync.Cloud
                     return ExecuteEvent(() =>
                     {
                         var syncLockResult = Provider.FileExists(RemoteSyncLockFile);
-                        // The lock is removed only when this client did not see another client
-                        // syncing. A lock younger than the threshold belongs to someone else and
-                        // must survive this client's cleanup.
-                        if (!syncLockResult.ErrorExists() && syncLockResult.Value && !syncContext.AnotherClientSyncing)
+                        // The lock is removed only when this client created it or found it stale,
+                        // and did not see another client syncing. A lock younger than the
+                        // threshold belongs to someone else and must survive this client's cleanup.
+                        if (!syncLockResult.ErrorExists() && syncLockResult.Value && !syncContext.AnotherClientSyncing
+                            && (syncContext.StaleSyncLockFilesPresent || processedStates.Contains(CloudSessionSyncState.CreateSyncLock)))
                         {
                             Provider.DeleteFile(RemoteSyncLockFile);
                         }
