@@ -252,6 +252,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 }
                 else
                 {
+                    if (response.Status == ResponseStatus.Failure)
+                        return response.ErrorAs<User>();
                     var result = response.Value;
                     if (result.StatusCode == HttpStatusCode.OK)
                     {
@@ -641,6 +643,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             long totalPartCount = 0;
             var startFromCsn = fromCsn;
 
+            try
+            {
             while (fetch)
             {
                 // Stats only drive the progress display. If they fail, stats is null and the
@@ -801,6 +805,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             // Flushes and closes the last open file. The stream is null when no part arrived.
             stream?.Flush(); // Flush to disk
             stream?.Close();
+            }
+            finally
+            {
+                stream?.Close();
+            }
 
             return Response<List<ChangesetFile>>.Success(files);
         }
@@ -1419,13 +1428,13 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
         {
             logger.Debug("Entered GetMessages");
             var fileList = new List<DownloadMessageFile>();
+            FileStream stream = null;
             try
             {
                 long? part = null;
 
                 long currentPayloadMaxCsn = -1;
                 bool fetch = true;
-                FileStream stream = null;
 
                 long totalPartCount = 0;
                 // -1 is sent as the starting CSN of the first request. Later requests send the
@@ -1584,6 +1593,10 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             {
                 logger.Error(ex, "Failure during GetMessageFiles");
                 return Response<List<DownloadMessageFile>>.Failure(new Error(ex.Message));
+            }
+            finally
+            {
+                stream?.Close();
             }
 
             return Response<List<DownloadMessageFile>>.Success(fileList);
