@@ -34,7 +34,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
         /// </summary>
         private long appliedChangesetCSN = -1;
         private readonly List<long> localCsnListToIgnore = new List<long>();
-        private ThreadLocal<bool> syncAccessEventAcquired;
+        private ThreadLocal<bool> syncAccessEventAcquired = new ThreadLocal<bool>(() => false);
         private bool performedDiff = false;
         private bool localCleanupForRestorePerformed = false;
         private bool localCleanupForOverwritePerformed = false;
@@ -186,12 +186,12 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 // only a lock that was actually acquired.
                 if (AcquireApplicationSyncLock())
                 {
-                    syncAccessEventAcquired = new ThreadLocal<bool>(() => true);
+                    syncAccessEventAcquired.Value = true;
                     logger.Debug("Acquired sync access event at beginning of sync");
                 }
                 else
                 {
-                    syncAccessEventAcquired = new ThreadLocal<bool>(() => false);
+                    syncAccessEventAcquired.Value = false;
                     var message = "Unable to acquire sync access event, exiting";
                     RaiseSyncPreFlightCheckFailure(message);
                     logger.Info(message);
@@ -346,6 +346,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 if (syncAccessEventAcquired != null && syncAccessEventAcquired.Value == true)
                 {
                     ReleaseApplicationSyncLock();
+                    syncAccessEventAcquired.Value = false;
                     logger.Debug("Released sync access event");
                 }
                 freshContext?.Close();
@@ -477,6 +478,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                     logger.Info("SendChangeset reported conflict, another client likely uploaded a competing consolidation changeset, attempting sync again.");
                     // Yes, reentrancy here... re-sync!
                     PerformSync(syncKey, configuration, changesetRemote, highWaterMarkStatus, dbContext);
+                    return;
                 }
                 else
                 {
@@ -1302,9 +1304,9 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
                 t.Connection.ExecuteNonQuery(t, "DELETE FROM messages_log;");
             });
 
-            // Checks attachment on the main databaseContext but attaches on dbContext. Afterwards
+            // Attaches on dbContext when it is not already attached there. Afterwards
             // the Local alias is detached unconditionally.
-            if (!databaseContext.IsSessionTrackingDatabaseAttached())
+            if (!dbContext.IsSessionTrackingDatabaseAttached())
             {
                 dbContext.AttachSessionTrackingDatabase();
             }
@@ -1461,6 +1463,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
             if (performedDiff)
             {
                 logger.Info("First time diff has already occurred, exiting");
+                return;
             }
 
             performedDiff = true;
