@@ -118,9 +118,9 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop.Data
             var sql = @"INSERT INTO " + this.GetTableName() + @"
                     (id, entry_id, user_id, message_type, is_seen, device_name, created_at, updated_at) 
                     VALUES (?, ?, ?, ?, ?, ?, ?, ?)";
-            // Runs without the passed transaction, so the insert does not belong to the caller's
+            // Runs within the passed transaction, so the insert belongs to the caller's
             // transaction.
-            return ExecuteNonQuery(sql, new Object[]{item.id, item.entry_id, item.user_id, item.message_type, item.is_seen, item.device_name, item.created_at, item.updated_at});
+            return ExecuteNonQuery(transaction, sql, new Object[]{item.id, item.entry_id, item.user_id, item.message_type, item.is_seen, item.device_name, item.created_at, item.updated_at});
         }
     }
 }
