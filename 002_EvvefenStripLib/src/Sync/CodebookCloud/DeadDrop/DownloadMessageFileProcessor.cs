@@ -242,32 +242,38 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
 
             dbContext.StartSessionTracking();
 
-            // remove existing tombstone deletes involving the entries, categories, types, fields, attachments, binaries and thumbnails from the message
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'fields' AND id IN ( SELECT id FROM {transferAlias}.fields );");
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'types' AND id IN ( SELECT id FROM {transferAlias}.types );");
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'entries' AND id IN ( SELECT id FROM {transferAlias}.entries );");
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'attachments' AND id IN ( SELECT id FROM {transferAlias}.attachments );");
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'binaries' AND id IN ( SELECT id FROM {transferAlias}.binaries );");
-            dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'thumbnails' AND id IN ( SELECT id FROM {transferAlias}.thumbnails );");
+            Maybe<long> tombstoneDeleteCsn;
+            try
+            {
+                // remove existing tombstone deletes involving the entries, categories, types, fields, attachments, binaries and thumbnails from the message
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'fields' AND id IN ( SELECT id FROM {transferAlias}.fields );");
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'types' AND id IN ( SELECT id FROM {transferAlias}.types );");
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'entries' AND id IN ( SELECT id FROM {transferAlias}.entries );");
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'attachments' AND id IN ( SELECT id FROM {transferAlias}.attachments );");
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'binaries' AND id IN ( SELECT id FROM {transferAlias}.binaries );");
+                dbContext.ExecuteNonQuery($@"DELETE FROM tombstone_deletes WHERE table_name = 'thumbnails' AND id IN ( SELECT id FROM {transferAlias}.thumbnails );");
 
-            // Apply the tombstone deletes included in the message to the local db
-            dbContext.ExecuteNonQuery($@"DELETE FROM fields WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'fields');");
-            dbContext.ExecuteNonQuery($@"DELETE FROM entries WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'entries');");
-            dbContext.ExecuteNonQuery($@"DELETE FROM attachments WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'attachments');");
-            // delete binaries and thumbnails if they are no longer referred to by an attachment
-            dbContext.ExecuteNonQuery($@"DELETE FROM binaries WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'binaries') AND id NOT IN (SELECT attachment_id FROM attachments);");
-            dbContext.ExecuteNonQuery($@"DELETE FROM thumbnails WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'thumbnails') AND id NOT IN (SELECT attachment_id FROM attachments);");
+                // Apply the tombstone deletes included in the message to the local db
+                dbContext.ExecuteNonQuery($@"DELETE FROM fields WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'fields');");
+                dbContext.ExecuteNonQuery($@"DELETE FROM entries WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'entries');");
+                dbContext.ExecuteNonQuery($@"DELETE FROM attachments WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'attachments');");
+                // delete binaries and thumbnails if they are no longer referred to by an attachment
+                dbContext.ExecuteNonQuery($@"DELETE FROM binaries WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'binaries') AND id NOT IN (SELECT attachment_id FROM attachments);");
+                dbContext.ExecuteNonQuery($@"DELETE FROM thumbnails WHERE id IN (SELECT id FROM {transferAlias}.tombstone_deletes WHERE table_name = 'thumbnails') AND id NOT IN (SELECT attachment_id FROM attachments);");
 
-            // delete the tombstone deletes from the message db so that they don't
-            // end up in the csn and thus picked up by other peers.
-            dbContext.ExecuteNonQuery($@"DELETE FROM {transferAlias}.tombstone_deletes;");
+                // delete the tombstone deletes from the message db so that they don't
+                // end up in the csn and thus picked up by other peers.
+                dbContext.ExecuteNonQuery($@"DELETE FROM {transferAlias}.tombstone_deletes;");
 
-            // remove from the message's types table any types already known locally
-            dbContext.ExecuteNonQuery($@"DELETE FROM {transferAlias}.types WHERE id IN (SELECT id FROM types);");
+                // remove from the message's types table any types already known locally
+                dbContext.ExecuteNonQuery($@"DELETE FROM {transferAlias}.types WHERE id IN (SELECT id FROM types);");
+            }
+            finally
+            {
+                tombstoneDeleteCsn = dbContext.StopSessionTracking();
 
-            var tombstoneDeleteCsn = dbContext.StopSessionTracking();
-
-            dbContext.DetachDatabase(transferAlias);
+                dbContext.DetachDatabase(transferAlias);
+            }
 
             return tombstoneDeleteCsn;
         }
@@ -376,6 +382,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
             {
                 logger.Error(e, "Failure during GenerateDiff");
                 this.dbContext.DetachDatabase(migrateAlias);
+                throw;
             }
 
             return tempChangesetPath;
@@ -385,6 +392,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
         {
             var changesetAlias = DatabaseAlias.Changeset;
             Maybe<long> changesetCsn = Maybe<long>.Nothing();
+            bool inTransaction = false;
 
             try
             {
@@ -399,6 +407,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
 
                 // count rows in changeset for log message
                 dbContext.ExecuteStatement($@"BEGIN TRANSACTION;");
+                inTransaction = true;
                 var changesetQueueCount = dbContext.QueryScalar<long>($@"SELECT COUNT(DISTINCT csn) FROM {changesetAlias}.changeset_queue;");
 
                 var applyCommand = $"SELECT session_apply('{changesetAlias}');";
@@ -406,6 +415,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
                 dbContext.ExecuteStatement(applyCommand);
 
                 dbContext.ExecuteStatement($@"COMMIT TRANSACTION;");
+                inTransaction = false;
 
                 logger.Debug(string.Format("Applied changesets from database file [changesets={0}, file={1}]", changesetQueueCount, tempChangesetPath));
 
@@ -426,6 +436,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
             catch (Exception e)
             {
                 logger.Error(e, "Failure during ApplyChangesetToLocalDatabase");
+                if (inTransaction)
+                {
+                    dbContext.ExecuteStatement($@"ROLLBACK TRANSACTION;");
+                }
+                dbContext.StopSessionTracking();
                 dbContext.DetachDatabase(changesetAlias);
             }
 
@@ -547,6 +562,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop
             catch (Exception e)
             {
                 logger.Error(e, "Failure during download message priming process");
+                throw;
             }
             finally
             {
