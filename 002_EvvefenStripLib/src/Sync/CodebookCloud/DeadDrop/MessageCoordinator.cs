@@ -160,6 +160,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
                             keyPair.registered_at = registerResult.RegisteredAt;
                             keyPairCsn = store.SaveKeyPair(keyPair, s);
 
+                            if (keyPairCsn == null || keyPairCsn.Status != ResponseStatus.Success) {
+                                CurrentKeyPairState = KeyPairState.Invalid;
+                                return Response<Unit>.Failure(Resources.FailureToSaveKeyPair);
+                            }
+
                             // The CSN is recorded only when the save succeeded and actually
                             // returned a sequence number.
                             if (keyPairCsn != null && keyPairCsn.Status == ResponseStatus.Success && keyPairCsn.Value.HasValue()) {
@@ -480,6 +485,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
 
             // Session tracking starts only once there are results to apply.
             dbContext.StartSessionTracking();
+            var sessionStopped = false;
+            try {
 
             var args = new ContactsRefreshedArgs();
 
@@ -502,9 +509,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
                                 args.NewContacts += 1;
                             }
                         } else {
-                            // An early return here leaves session tracking started without
-                            // StopSessionTracking, and changes from earlier items have already
-                            // been written.
+                            // An early return here stops session tracking in the finally block
+                            // below, and changes from earlier items have already been written.
                             return Response<Maybe<long>>.Failure(new Error("Invalid refresh keys request for NEW item type, missing data"));
                         }
 
@@ -563,8 +569,14 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
             // StopSessionTracking yields the CSN that covers every save and delete made in the
             // loop.
             var csn = dbContext.StopSessionTracking();
+            sessionStopped = true;
 
             return Response<Maybe<long>>.Success(csn);
+            } finally {
+                if (!sessionStopped) {
+                    dbContext.StopSessionTracking();
+                }
+            }
         }
 
         /// <summary>
@@ -670,6 +682,12 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.DeadDrop {
                     newKeyPair.registered_at = registerResult.RegisteredAt;
 
                     var saveResponse = store.SaveKeyPair(newKeyPair, options);
+
+                    if (saveResponse == null || saveResponse.Status != ResponseStatus.Success) {
+                        logger.Error("Failure to save replacement key pair");
+
+                        return Response<IList<long>>.Failure(new Error(Resources.FailureToSaveKeyPair));
+                    }
 
                     if (saveResponse != null && saveResponse.Status == ResponseStatus.Success && saveResponse.Value.HasValue()) {
                         result.Add(saveResponse.Value.Value);
