@@ -25,6 +25,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
 
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private CancellationTokenSource checkStatusTokenSource;
+        [ThreadStatic]
+        private static CancellationTokenSource loopTokenSource;
         private Task checkStatusTask;
         private bool running;
         public IDelegateInvoker Invoker;
@@ -264,13 +266,25 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
 
         public virtual bool Cancelled()
         {
-            return checkStatusTokenSource.IsCancellationRequested;
+            return (loopTokenSource ?? checkStatusTokenSource).IsCancellationRequested;
         }
 
         protected virtual void StartTaskMonitoring()
         {
-            checkStatusTokenSource = new CancellationTokenSource();
-            checkStatusTask = new Task(Check, checkStatusTokenSource.Token);
+            var tokenSource = new CancellationTokenSource();
+            checkStatusTokenSource = tokenSource;
+            checkStatusTask = new Task(() =>
+                                       {
+                                           loopTokenSource = tokenSource;
+                                           try
+                                           {
+                                               Check();
+                                           }
+                                           finally
+                                           {
+                                               loopTokenSource = null;
+                                           }
+                                       }, tokenSource.Token);
             checkStatusTask.Start();
             Invoker.Invoke(this, RemoteServerMonitorStarting, EventArgs.Empty);
         }
