@@ -134,6 +134,11 @@ namespace Evvefen.StripLib.Tests
             poll.Check();
             request.RaiseSyncRequest(this, new SyncConfiguration());
             Assert.Equal(SyncTriggerMonitorState.Off, triggers.CurrentState);
+            // Locking and unlocking meanwhile leaves it off, for the next poll to resume.
+            var context = ((TestContext)(object)a.Context).Values;
+            ((EventHandler<EventArgs>)context["add_ApplicationLocking"])(this, EventArgs.Empty);
+            ((EventHandler<EventArgs>)context["add_ApplicationUnlocking"])(this, EventArgs.Empty);
+            Assert.Equal(SyncTriggerMonitorState.Off, triggers.CurrentState);
             a.Unreachable = false;
             poll.Check();
             Assert.Null(b.CloudSync());

@@ -29,6 +29,8 @@ namespace Evvefen.StripLib.Tests
         protected override object Invoke(MethodInfo method, object[] args)
         {
             var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
+            // An event's handlers are kept under add_<event>, so a test can raise it.
+            if (name.StartsWith("add_")) return Values[name] = Delegate.Combine(Values.GetValueOrDefault(name) as Delegate, (Delegate)args[0]);
             if (Values.TryGetValue(name, out var value)) return value;
             return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
         }

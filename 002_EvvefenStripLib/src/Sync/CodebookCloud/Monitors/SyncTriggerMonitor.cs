@@ -229,6 +229,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
             else if (this.IsStoredMonitorStateDisabled())
             {
                 logger.Info("Application unlocking, sync trigger monitor remains off");
+                this.ChangeStateTo(this.StoredMonitorState);
             }
             else
             {
@@ -322,11 +323,13 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Monitors
             if (this.recheck)
             {
                 this.recheck = false;
-                Check(this.recheckSender, recheckOperation);
+                var queuedSender = this.recheckSender;
+                var queuedOperation = this.recheckOperation;
                 this.recheckSender = null;
-                // After replay, the queued operation falls back to a plain Sync with no conflict
+                // Before replay, the queued operation falls back to a plain Sync with no conflict
                 // authority.
                 this.recheckOperation = new SyncConfiguration { SyncOperation = SyncOperation.Sync, ConflictAuthority = Maybe<ConflictAuthority>.Nothing() };
+                Check(queuedSender, queuedOperation);
             }
         }
 
