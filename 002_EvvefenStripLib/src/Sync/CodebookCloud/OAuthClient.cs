@@ -1485,8 +1485,8 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 
 				        request.AddJsonBody(new
 				        {
-					        senderId = sentToKey.UserId,
-					        recipientId = keyPair.user_id,
+					        senderId = keyPair.user_id,
+					        recipientId = sentToKey.UserId,
 					        payload = base64FileChunk,
 					        snapshotChunkSize = base64FileChunk.Length,
 					        snapshotChunkIndex = part,
