@@ -32,9 +32,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Processors
             try
             {
                 // The try only covers scheduling the task; exceptions thrown inside the task body
-                // are not caught here.
+                // are caught within the task.
                 taskRunner.Run(() => 
                 {
+                    try
+                    {
                     if (!string.IsNullOrEmpty(Token))
                     {
                         logger.Info("Attempting Codebook Cloud authentication with login token");
@@ -86,9 +88,17 @@ namespace Evvefen.StripLib.Sync.CodebookCloud.Processors
                         logger.Info("Codebook Cloud login token is empty, exiting");
                     }
 
+                    }
+                    catch (Exception exception)
+                    {
+                        logger.Error(exception, "Failure during Codebook Cloud token authentication");
+                    }
+                    finally
+                    {
                     // Raised on every path through the task, including an empty token, so
                     // listeners can end a progress display.
                     eventRaiser.RaiseEvent(TokenProcessEnded, this, new MessageDetails());
+                    }
                 });
                 
             }
