@@ -125,9 +125,10 @@ namespace Evvefen.StripLib.Sync
         string mainDatabaseFile = Path.Combine(applicationContext.ApplicationSyncBackupFolder, mainDatabaseFilename);
         string changesetsDatabaseFile = Path.Combine(applicationContext.ApplicationSyncBackupFolder, changesetsDatabaseFilename);
         Either<Error, Unit> errorResult = Copy(mainDatabaseFile, applicationContext.ApplicationDataFolder);
-        // An error here returns with the database context still closed.
+        // An error here reopens the database context before returning.
         if (errorResult.ErrorExists())
         {
+          dataContext.Open();
           logger.Error("An error occurred rolling back " + mainDatabaseFile + " error:" + errorResult.Error.Message);
           return new Either<Error, Unit>(errorResult.Error);
         }
@@ -140,6 +141,7 @@ namespace Evvefen.StripLib.Sync
           errorResult = Copy(changesetsDatabaseFile, applicationContext.ApplicationSyncFolder);
           if (errorResult.ErrorExists())
           {
+            dataContext.Open();
             logger.Error("An error occurred rolling back " + changesetsDatabaseFile + " error:" + errorResult.Error.Message);
             return new Either<Error, Unit>(errorResult.Error);
           }
