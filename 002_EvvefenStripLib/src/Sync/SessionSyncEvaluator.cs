@@ -39,9 +39,9 @@ namespace Evvefen.StripLib.Sync {
         /// <param name="reporter">IProgressReporter to communicate to caller information about progress of the synchronization.</param>
         /// <returns>SessionSyncResultCode.Success on success or none zero return enum value on an error</returns>
         public virtual SessionSyncResultCode Run(IProgressReporter reporter) {
-            // If the commit before StartNew throws, stopWatch is still null, and the finally block
-            // hits a NullReferenceException when it calls Stop.
-            Stopwatch stopWatch = null;
+            // If the commit before StartNew throws, stopWatch has not been started, and the finally
+            // block stops an idle stopwatch.
+            Stopwatch stopWatch = new Stopwatch();
             SessionSyncResultCode retVal = SessionSyncResultCode.Success;
             try {
                 // make sure we commit open transactions, rolling back no-op transactions
@@ -246,6 +246,7 @@ namespace Evvefen.StripLib.Sync {
         protected virtual Either<Error, long> ApplyChangeset(string changesetFilePath, SessionSyncContext syncContext, ISQLCipherContext sqlcipherContext, Maybe<ConflictAuthority> conflictAuthority) {
             Log("Attaching database file to apply changesets [file=" + changesetFilePath + "]");
 
+            bool changesetAttached = false;
             try {
                 // PRAGMA jounral_mode= cannot be set inside of a transaction, so
                 // we have to force the database open, which will automatically perform
@@ -261,6 +262,7 @@ namespace Evvefen.StripLib.Sync {
                 string attachCommand = "ATTACH DATABASE ? as ? KEY ?;";
 
                 sqlcipherContext.ExecuteStatement(attachCommand, changesetFilePath, DatabaseAlias.Changeset, syncContext.BlobLiteralSyncKey);
+                changesetAttached = true;
                 sqlcipherContext.ExecuteStatement("BEGIN TRANSACTION;");
 
                 // The count is of distinct csn values, so a change set split into several chunks
@@ -274,12 +276,15 @@ namespace Evvefen.StripLib.Sync {
                 sqlcipherContext.ExecuteStatement("COMMIT TRANSACTION;");
 
                 sqlcipherContext.DetachDatabase(DatabaseAlias.Changeset);
+                changesetAttached = false;
                 Log(String.Format("Applied changesets from database file [changesets={0}, file={1}]", csnScalar, changesetFilePath));
                 return Result(csnScalar);
             } catch(Exception ex) {
                 logger.Error(ex, "Failed to apply changeset:" + changesetFilePath);
                 if(sqlcipherContext != null)
                     sqlcipherContext.ExecuteStatement("ROLLBACK TRANSACTION;");
+                if(sqlcipherContext != null && changesetAttached)
+                    sqlcipherContext.DetachDatabase(DatabaseAlias.Changeset);
                 return Error<long>(new Error(ex.Message));
             }
         }
