@@ -340,9 +340,10 @@ namespace Evvefen.StripLib.Sync {
                 }
             } catch (Exception ex) {
                 result = Error<SyncKeyDecodingResponse>(ex);
+            } finally {
+                DecodingEnded?.Invoke(this, EventArgs.Empty);
             }
 
-            DecodingEnded?.Invoke(this, EventArgs.Empty);
             return result;
         }
 
