@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using Evvefen.StripLib.Core;
 using Evvefen.StripLib.Data;
 using Evvefen.StripLib.Model;
 using Evvefen.StripLib.Sync;
@@ -62,6 +64,8 @@ namespace Evvefen.StripLib.Tests
                 device.Preferences.SetDropboxAccount("");
             });
             Assert.Empty(factory.GetAvailableRemoteServicesInformation());
+            // With no account linked the migration has nothing to move, and does not fail.
+            factory.MigrateRemoteServices(null, null, null, null, Maybe<Func<IWindowDialogPrompt>>.Nothing(), null);
         }
 
         private static void AssertEntryTravels(SyncServiceType service, string remote)

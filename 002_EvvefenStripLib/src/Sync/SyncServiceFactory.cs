@@ -55,7 +55,7 @@ namespace Evvefen.StripLib.Sync
         {
             AccountInformation[] availableAccounts = GetAvailableRemoteServicesInformation();
             bool hasMultipleAccounts = availableAccounts.Length > 1;
-            AccountInformation lastAccount = availableAccounts.Last();
+            AccountInformation lastAccount = availableAccounts.LastOrDefault();
 
             var syncConfiguration = new SyncConfiguration(SyncOperation.Sync, Maybe<ConflictAuthority>.Nothing());
 
