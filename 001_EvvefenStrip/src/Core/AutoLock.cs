@@ -108,7 +108,7 @@ namespace Evvefen.Strip.Core {
                     // Only signals once inspect is set, i.e. just before SyncLockHeld is read; the
                     // loop re-reads it after each wake. An AutoResetEvent set before WaitOne still
                     // releases that wait.
-                    void cdw(object sender, bool held) {
+                    void OnSyncLockHeldChanged(object sender, bool held) {
                         if(!inspect) return;
                         if(!held) {
                             syncComplete.Set(); 
@@ -117,7 +117,7 @@ namespace Evvefen.Strip.Core {
 
                     // Attached before SyncLockHeld is read, so a release after the check reaches
                     // the handler. If no sync holds the lock, the databases close at once.
-                    this.application.SyncLockHeldChanged += cdw;
+                    this.application.SyncLockHeldChanged += OnSyncLockHeldChanged;
                     inspect = true;
                     while(this.application.SyncLockHeld) {
                         logger.Info("Waiting for current sync to complete");
@@ -125,7 +125,7 @@ namespace Evvefen.Strip.Core {
                         logger.Info("Sync has completed");
                     }
 
-                    this.application.SyncLockHeldChanged -= cdw;
+                    this.application.SyncLockHeldChanged -= OnSyncLockHeldChanged;
                 
                     logger.Info("Application database connection closing");
                     this.application.CloseDatabases();
