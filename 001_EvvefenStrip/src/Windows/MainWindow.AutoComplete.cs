@@ -527,7 +527,7 @@ namespace Evvefen.Strip.Windows
                                       select x.Value).ToArray();
 
                     autocomplete.ItemsSource = staticActions;
-                    autocomplete.MinimumPrefixLength = (int)1;
+                    autocomplete.MinimumPrefixLength = 1;
                     autocomplete.Tag = fieldType;                    
                 } 
                 else
@@ -548,7 +548,7 @@ namespace Evvefen.Strip.Windows
 
                     autocomplete.ItemsSource = items;
                     autocomplete.ValueMemberPath = "Value";
-                    autocomplete.MinimumPrefixLength = (int)1;
+                    autocomplete.MinimumPrefixLength = 1;
                     // Other field types suggest stored values by case-sensitive prefix once one
                     // character is typed, and complete the text inline.
                     autocomplete.FilterMode = AutoCompleteFilterMode.StartsWithCaseSensitive;

@@ -687,7 +687,7 @@ namespace Evvefen.Strip.Windows
                             type = Native.INPUT_KEYBOARD,
                             ki = new Native.KEYBDINPUT
                             {
-                                wVk = (ushort)0,
+                                wVk = 0,
                                 wScan = (short)utf16[i / 2],
                                 time = 0,
                                 dwFlags = Native.KEYEVENTF_UNICODE,
@@ -701,7 +701,7 @@ namespace Evvefen.Strip.Windows
                             type = Native.INPUT_KEYBOARD,
                             ki = new Native.KEYBDINPUT
                             {
-                                wVk = (ushort)0,
+                                wVk = 0,
                                 wScan = (short)utf16[i / 2],
                                 time = 0,
                                 dwFlags = Native.KEYEVENTF_UNICODE | Native.KEYEVENTF_KEYUP,
@@ -732,7 +732,7 @@ namespace Evvefen.Strip.Windows
                             type = Native.INPUT_KEYBOARD,
                             ki = new Native.KEYBDINPUT
                             {
-                                wVk = (ushort)0,
+                                wVk = 0,
                                 wScan = (short)utf16[i / 2],
                                 time = 0,
                                 dwFlags = Native.KEYEVENTF_UNICODE,
@@ -746,7 +746,7 @@ namespace Evvefen.Strip.Windows
                             type = Native.INPUT_KEYBOARD,
                             ki = new Native.KEYBDINPUT
                             {
-                                wVk = (ushort)0,
+                                wVk = 0,
                                 wScan = (short)utf16[i / 2],
                                 time = 0,
                                 dwFlags = Native.KEYEVENTF_UNICODE | Native.KEYEVENTF_KEYUP,

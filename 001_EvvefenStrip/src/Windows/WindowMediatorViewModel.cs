@@ -29,7 +29,7 @@ namespace Evvefen.Strip.Windows
         /// Milliseconds is the millisecond component of the span, not its total, so this yields 200
         /// only while the delay stays under one second.
         /// </summary>
-        private readonly int throttleDelay = (int)TimeSpan.FromMilliseconds(200).Milliseconds;
+        private readonly int throttleDelay = TimeSpan.FromMilliseconds(200).Milliseconds;
 
         public WindowMediatorViewModel(IApplicationContext applicationContext)
             : base(applicationContext)

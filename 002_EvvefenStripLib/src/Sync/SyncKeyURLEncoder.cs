@@ -149,10 +149,10 @@ namespace Evvefen.StripLib.Sync {
 
             // Make a salt
             byte[] salt = Enumerable.Range(0, saltSize)
-                .Select(x => RandomByte((byte)0xff))
+                .Select(x => RandomByte(0xff))
                 .ToArray();
             byte[] iv = Enumerable.Range(0, ivSize)
-                .Select(y => RandomByte((byte)0xff))
+                .Select(y => RandomByte(0xff))
                 .ToArray();
             LogTime("generated IV");
 
