@@ -19,7 +19,7 @@
 **                                      order, its chunks joined in chunk_index order. conflict: 0 = omit
 **                                      (local wins), 1 = replace (incoming wins, default), 2 = abort.
 **                                      Returns the number of changesets applied; is_inverted is not read.
-** Built by 002_EvvefenStripLib/EvvefenStripLib.csproj (target BuildSessionExtension) on Linux.
+** Built by EvvefenStripLib/EvvefenStripLib.csproj (target BuildSessionExtension) on Linux.
 */
 #define _GNU_SOURCE 1
 #define SQLITE_ENABLE_SESSION 1
