@@ -88,6 +88,8 @@ namespace Evvefen.Strip.Windows
                                 acquired = true;
                             }
 
+                            // Read here, on the UI thread: the worker must not touch the box.
+                            string newPassword = TextboxPassword.Password;
                             worker = new System.ComponentModel.BackgroundWorker();
 
                             worker.DoWork += (object o, System.ComponentModel.DoWorkEventArgs args) =>
@@ -106,8 +108,8 @@ namespace Evvefen.Strip.Windows
                                     });
                                     // Both stores are rekeyed with the same new password, the
                                     // vault first and then the settings store.
-                                    Context.Rekey(TextboxPassword.Password);
-                                    _userSettingsContext.Rekey(TextboxPassword.Password);
+                                    Context.Rekey(newPassword);
+                                    _userSettingsContext.Rekey(newPassword);
                                     var app = (App)Application.Current;
                                     // The biometric credential is replaced only when one was
                                     // already stored. Deleting it first and then storing the new
@@ -115,7 +117,7 @@ namespace Evvefen.Strip.Windows
                                     if (app.WindowsHelloService.IsCredentialStored)
                                     {
                                         app.WindowsHelloService.DeleteStoredCredential();
-                                        app.WindowsHelloService.StoreCredential(TextboxPassword.Password);
+                                        app.WindowsHelloService.StoreCredential(newPassword);
                                     }
                                 }
                                 finally
@@ -124,12 +126,14 @@ namespace Evvefen.Strip.Windows
                                 }
                             };
 
-                            // This runs after the worker ends and then clears all three boxes, so
-                            // no password stays in the closed window.
+                            // This runs after the worker ends. A failed step is shown and the window
+                            // stays open; otherwise all three boxes are cleared, so no password
+                            // stays in the closed window.
                             worker.RunWorkerCompleted += (object o, System.ComponentModel.RunWorkerCompletedEventArgs args) =>
                             {
-                                Status.Text = LibResources.MasterPasswordChanged;
+                                Status.Text = args.Error?.Message ?? LibResources.MasterPasswordChanged;
                                 ActivityIndicator.Visibility = Visibility.Collapsed;
+                                if (args.Error != null) return;
                                 TextboxCurrentPassword.Password = TextboxPassword.Password = TextboxPasswordConfirm.Password = null;
                                 Close();
                             };
