@@ -218,7 +218,8 @@ namespace Evvefen.Strip.Windows.Setup {
                 Model.SetSkip(Visibility.Hidden, string.Empty);
 
                 // With a previous page, Previous stops the webcam before leaving. Without one,
-                // this is the first page, so Skip offers setting up sync later instead.
+                // this is the first page, so Skip offers setting up sync later instead, and
+                // stops the webcam the same way.
                 if (pageHostWindow.CanGoToPreviousPage())
                 {
                     Model.SetPrevious(Visibility.Visible, Evvefen.StripLib.Properties.Resources.Previous, () => true, () =>
@@ -240,6 +241,7 @@ namespace Evvefen.Strip.Windows.Setup {
 
                         StatsService.RecordEvent(StatsEventPayloadAction.AbortSyncSetup, payloads);
 
+                        this.WebcamSource.Stop();
                         pageHostWindow.NavigateToPage(Page.SetupMasterPassword);
                     });
                 }
