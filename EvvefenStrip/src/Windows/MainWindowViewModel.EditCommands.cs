@@ -152,13 +152,17 @@ namespace Evvefen.Strip.Windows
 
                     var taskScheduler = ApplicationContext.MainThreadScheduler;
                     // The continuation runs on the main thread scheduler because it raises UI
-                    // events. It runs on success, fault or cancel alike, so
-                    // LongRunningOperationEnded is always raised once the commit task finishes.
+                    // events. It runs on success and failure alike, so LongRunningOperationEnded
+                    // is always raised once the commit task finishes; the categories leave the
+                    // view only when the commit succeeded.
                     DefaultUnitOfWork.Instance.Commit().ContinueWith(t =>
                     {
-                        RemoveCategories(categories);
+                        if (t.Result)
+                        {
+                            RemoveCategories(categories);
     
-                        DeleteCategory?.Invoke(this, EventArgs.Empty);
+                            DeleteCategory?.Invoke(this, EventArgs.Empty);
+                        }
                         LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
                     }, taskScheduler);
                 },
@@ -286,11 +290,17 @@ namespace Evvefen.Strip.Windows
                             {
                                 // When not editing, the deletions are committed first and the
                                 // entries leave Entries only in the continuation, on the main
-                                // thread scheduler. ContinueWith without options runs whether the
-                                // commit succeeded, faulted or was cancelled, so the long-running
-                                // operation is always ended.
+                                // thread scheduler, and only when the commit succeeded.
+                                // ContinueWith without options runs either way, so the
+                                // long-running operation is always ended.
                                 DefaultUnitOfWork.Instance.Commit().ContinueWith(t =>
                                 {
+                                    if (!t.Result)
+                                    {
+                                        LongRunningOperationEnded?.Invoke(this, EventArgs.Empty);
+                                        return;
+                                    }
+
                                     // Iterating from the end keeps each index valid if removing an
                                     // entry from Entries also drops it from selectedEntries, as it
                                     // would when the list passed in is a live selection over that
