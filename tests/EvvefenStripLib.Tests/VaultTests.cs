@@ -232,6 +232,9 @@ namespace Evvefen.StripLib.Tests
             Assert.Equal("Bank of Test", moved.name);
             Assert.Contains(entries.GetFavorites(), e => e.id == stored.id);
             Assert.Equal(new[] { "0:9876" }, fields.FindByEntryId(stored.id).Select(f => f.idx + ":" + f.value));
+            // A value that no binding takes is refused, not written as NULL.
+            Assert.Throws<ArgumentException>(() => vault.Context.ExecuteNonQuery("UPDATE entries SET name = ? WHERE id = ?;", 1.5, stored.id));
+            Assert.Equal("Bank of Test", entries.FindById(stored.id).name);
 
             // DeleteEntryCommand: the entry's fields, then the entry.
             vault.Work.RegisterDeleted(fields.FindByEntryId(stored.id).Cast<ModelBase>().Append(moved).ToArray());
@@ -436,6 +439,14 @@ namespace Evvefen.StripLib.Tests
             Assert.True(Opens(settingsFile, newPassword));
             vault.Context.Close();
             Assert.False(LooksPlain(vault.File));
+
+            // A file opened without a key and keyed afterwards reopens as itself after a close.
+            using var plain = new SQLiteConnection();
+            plain.Open(vault.Folder.File("plain.db"));
+            plain.ExecuteNonQuery("CREATE TABLE kept(v);");
+            plain.ChangePassword(newPassword);
+            plain.Close();
+            Assert.Equal(0L, plain.ExecuteScalar("SELECT count(*) FROM kept;"));
         }
 
         [Fact]

@@ -85,11 +85,12 @@ namespace Evvefen.StripLib.Data
                         throw new SQLiteException($"Failed to key database rc:{rc}");
                     }
 
-                    // The filename and password are cached only when a password is given, so
-                    // VerifyConnectionState can reopen only keyed databases.
+                    // The password is cached only when one is given, so VerifyConnectionState
+                    // can reopen only keyed databases.
                     cachedPassword = password;
-                    cachedFilename = filename;
                 }
+                // Cached for every file, so one keyed later by ChangePassword reopens as itself.
+                cachedFilename = filename;
 
                 var licenseKey =
                     "YOUR_SQLCIPHER_LICENSE_KEY";
@@ -429,8 +430,9 @@ namespace Evvefen.StripLib.Data
         #region internal methods
 
         /// <summary>
-        /// Arguments bind to positions 1 to N in array order. A binding failure is logged at Info
-        /// and the statement is still returned.
+        /// Arguments bind to positions 1 to N in array order. A value of a type with no binding
+        /// throws; a binding failure from SQLite is logged at Info and the statement is still
+        /// returned.
         /// </summary>
         protected sqlite3_stmt InternalPrepare(string sql, params object[] args)
         {
@@ -467,6 +469,12 @@ namespace Evvefen.StripLib.Data
                         else if (arg.Is64BitNumber())
                         {
                             rc = raw.sqlite3_bind_int64(stmt, i + 1, Convert.ToInt64(arg));
+                        }
+                        else if (!arg.IsBoolean() && !(arg is byte[]))
+                        {
+                            // No branch binds it, and left unbound it would read as NULL.
+                            raw.sqlite3_finalize(stmt);
+                            throw new ArgumentException($"Value of type {arg.GetType().Name} at index:{i} cannot be bound");
                         }
 
                         // This check is not part of the else-if chain above, so a boolean argument
