@@ -474,7 +474,7 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 				// Actually receives the authorization token
 				string authCode = String.Empty;
 				// Created before the login is posted, so the handler can signal it from the
-				// listener's worker thread. The else branch below waits on it with no timeout.
+				// listener's worker thread. The else branch below checks it without waiting.
 				var redirectEvent = new AutoResetEvent(false);
 				RedirectListener listener = new RedirectListener("http://127.0.0.1:57420/authorize/", (x) =>
 				{
@@ -571,9 +571,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 					}
 
 					// Otherwise, we expect the login request itself to receive a 302 redirect that will
-					// be intercepted by our listener entirely
+					// be intercepted by our listener entirely. The listener hands on the code before it
+					// closes, and it is disposed by now, so a code that has not arrived never will:
+					// authCode then stays empty and the exchange below fails.
 
-					redirectEvent.WaitOne();
+					redirectEvent.WaitOne(0);
 				}
 
 				// 4. Now do the final exchange
@@ -739,8 +741,11 @@ namespace Evvefen.StripLib.Sync.CodebookCloud
 				else
 				{
 					// Otherwise, we expect the login request itself to receive a 302 redirect
-					// that will be intercepted by our listener entirely
-					redirectEvent.WaitOne();
+					// that will be intercepted by our listener entirely. The listener hands on the
+					// code before it closes, so a code that has not arrived by now never will:
+					// authCode then stays empty and the exchange below fails.
+					listener.Dispose();
+					redirectEvent.WaitOne(0);
 				}
 
 				// 4. Now do the final exchange
